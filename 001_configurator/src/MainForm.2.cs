@@ -1,10 +1,8 @@
 using System;
 using System.Windows.Forms;
 using System.Drawing;
-using HPD.Classes;
 using HPD;
 using System.ComponentModel;
-using HPD.Comms;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -46,6 +44,7 @@ public sealed partial class MainForm : Form
         }
         // The form must be built before the launch option is applied, because the branches below
         // change Text and global state that the form relies on.
+        configurator.global.ActiveProfileValue = new HPD.D100(Application.StartupPath);
         initialiseForm();
         Size = new Size(878, 710);
         blockReadyCallback = new BlockReadyCallback(this.BlockCallback);
@@ -95,6 +94,7 @@ public sealed partial class MainForm : Form
     }
 
     /// <summary>
+    /// Shared by every instance because it is static. It maps an integer code to display text.
     /// Error codes are whole thousands in the 101000-106000 range. A lookup of any other code
     /// throws KeyNotFoundException unless TryGetValue is used.
     /// </summary>
@@ -109,6 +109,7 @@ public sealed partial class MainForm : Form
         };
 
     /// <summary>
+    /// Static like errorMessages, so every instance sees the same code-to-text map.
     /// Status codes run from 201000 to 210000 in steps of 1000. The first two status codes share
     /// their strings with the first two error codes.
     /// </summary>

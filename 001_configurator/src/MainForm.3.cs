@@ -664,13 +664,4 @@ public sealed partial class MainForm : Form
 			Owner.lr[RowIndex, ColumnIndex].Value = ((double)CellValue).ToString();
 		}
 	}
-
-	private sealed partial class FirstGridHeaderSetup
-	{
-		public MainForm Owner;
-
-		public int RowCount;
-
-		public int ColumnIndex;
-	}
 }

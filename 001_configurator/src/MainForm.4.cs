@@ -604,7 +604,7 @@ public sealed partial class MainForm : Form
 		}
 	}
 
-	private sealed class CellWriter
+	private sealed partial class CellWriter
 	{
 		public int ComboIndex;
 

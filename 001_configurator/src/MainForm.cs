@@ -19,16 +19,6 @@ public sealed partial class MainForm : Form
 
 	private bool isCapturing = false;
 
-	/// <summary>
-	/// Shared by every instance because it is static. It maps an integer code to display text.
-	/// </summary>
-	private static Dictionary<int, string> errorMessages;
-
-	/// <summary>
-	/// Static like errorMessages, so every instance sees the same code-to-text map.
-	/// </summary>
-	private static Dictionary<int, string> statusMessages;
-
 	private BackgroundWorker backgroundWorker1;
 
 	private BackgroundWorker backgroundWorker2;

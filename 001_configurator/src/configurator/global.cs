@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
+using ActiveProfile = HPD.D100;
+using Device100 = HPD.D100;
 
 namespace configurator
 {

@@ -1,0 +1,142 @@
+using System.Drawing;
+using System.Windows.Forms;
+
+public sealed partial class MainForm
+{
+    // The controls that the form's code uses.
+    private DataGridView pc, jx, mi, hn, lt, qg, lr, qn, ly, oz, pl, ok, lo;
+    private DataGridView dddispoptionssettings, ddSettingsTable, ddDispCurveTable;
+    private ComboBox oi, mg, ic, oe;
+    private TextBox hz, hv, qy, ke, kc, ie;
+    private Button hp, hu, hx, mm;
+    private Label lblStatus;
+
+    private Label[] abn => labelGroup1;
+
+    private Label[] abo => labelGroup2;
+
+    /// <summary>
+    /// The device whose properties the grids show.
+    /// </summary>
+    private HPD.D100 oj => configurator.global.ActiveProfileValue;
+
+    /// <summary>
+    /// Builds the window: the settings grids on one page, the readings on the other.
+    /// </summary>
+    private void initialiseForm()
+    {
+        components = new System.ComponentModel.Container();
+        SuspendLayout();
+        var tabs = new TabControl { Dock = DockStyle.Fill };
+        var settingsPage = new TabPage("Settings");
+        var readingsPage = new TabPage("Readings");
+        tabs.TabPages.Add(settingsPage);
+        tabs.TabPages.Add(readingsPage);
+
+        var grids = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoScroll = true };
+        settingsPage.Controls.Add(grids);
+        pc = NewGrid(grids, nameof(pc), 1);
+        jx = NewGrid(grids, nameof(jx), 1);
+        mi = NewGrid(grids, nameof(mi), 1);
+        hn = NewGrid(grids, nameof(hn), 1);
+        lt = NewGrid(grids, nameof(lt), 2);
+        qg = NewGrid(grids, nameof(qg), 1);
+        lr = NewGrid(grids, nameof(lr), 1);
+        qn = NewGrid(grids, nameof(qn), 1);
+        ly = NewGrid(grids, nameof(ly), 1);
+        oz = NewGrid(grids, nameof(oz), 1);
+        pl = NewGrid(grids, nameof(pl), 1);
+        ok = NewGrid(grids, nameof(ok), (int)ConfiguratorColumnAndZeroOffset.ConfiguratorColumn.BLOCK_CHECK_COLUMN + 1);
+        lo = NewGrid(grids, nameof(lo), 1);
+        dddispoptionssettings = NewGrid(grids, nameof(dddispoptionssettings), 1);
+        ddSettingsTable = NewGrid(grids, nameof(ddSettingsTable), 1);
+        ddDispCurveTable = NewGrid(grids, nameof(ddDispCurveTable), 1);
+
+        var readings = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoScroll = true };
+        readingsPage.Controls.Add(readings);
+        oe = NewControl<ComboBox>(readings, nameof(oe));
+        oi = NewControl<ComboBox>(readings, nameof(oi));
+        mg = NewControl<ComboBox>(readings, nameof(mg));
+        ic = NewControl<ComboBox>(readings, nameof(ic));
+        hz = NewControl<TextBox>(readings, nameof(hz));
+        hv = NewControl<TextBox>(readings, nameof(hv));
+        qy = NewControl<TextBox>(readings, nameof(qy));
+        ke = NewControl<TextBox>(readings, nameof(ke));
+        kc = NewControl<TextBox>(readings, nameof(kc));
+        ie = NewControl<TextBox>(readings, nameof(ie));
+        hp = NewControl<Button>(readings, nameof(hp));
+        hu = NewControl<Button>(readings, nameof(hu));
+        hx = NewControl<Button>(readings, nameof(hx));
+        mm = NewControl<Button>(readings, nameof(mm));
+        for (int i = 0; i < labelGroup1.Length; i++)
+        {
+            labelGroup1[i] = NewControl<Label>(readings, nameof(abn) + i);
+            labelGroup2[i] = NewControl<Label>(readings, nameof(abo) + i);
+        }
+        lblStatus = NewControl<Label>(readings, nameof(lblStatus));
+        foreach (Button button in new[] { hp, hu, hx, mm })
+        {
+            button.Enabled = false;
+        }
+
+        Controls.Add(tabs);
+        ResumeLayout(false);
+    }
+
+    private static DataGridView NewGrid(Control parent, string name, int columns)
+    {
+        var grid = new DataGridView
+        {
+            Name = name,
+            Size = new Size(380, 200),
+            AllowUserToAddRows = false,
+            RowHeadersWidth = 200
+        };
+        for (int i = 0; i < columns; i++)
+        {
+            grid.Columns.Add(name + i, string.Empty);
+        }
+        parent.Controls.Add(grid);
+        return grid;
+    }
+
+    private static T NewControl<T>(Control parent, string name) where T : Control, new()
+    {
+        var control = new T { Name = name };
+        parent.Controls.Add(control);
+        return control;
+    }
+
+    /// <summary>
+    /// The number of entries in the entry list.
+    /// </summary>
+    private int bom()
+    {
+        return oe.Items.Count;
+    }
+
+    /// <summary>
+    /// Clears the readings before a new calculation.
+    /// </summary>
+    private void aes()
+    {
+        hz.Text = string.Empty;
+        hv.Text = string.Empty;
+    }
+
+    /// <summary>
+    /// Redraws the form with its new values.
+    /// </summary>
+    private void aev()
+    {
+        Refresh();
+    }
+
+    /// <summary>
+    /// The selected index of a list.
+    /// </summary>
+    private int acl(ComboBox list)
+    {
+        return list.SelectedIndex;
+    }
+}

@@ -1,0 +1,71 @@
+// Stand-in for the dispenser maker's device class HPD.D100 (device SDK): not the SDK itself. A plain
+// stand-in of an idle, connected dispenser: it opens and closes, its stage is never at a limit, and
+// it keeps its device properties in memory.
+using System.Collections.Generic;
+
+namespace HPD
+{
+    public class D100
+    {
+        public const int HW_OK = 0;
+
+        public D100(string path)
+        {
+            Path = path;
+            Hw = new HW();
+        }
+
+        public string Path { get; }
+
+        public HW Hw { get; }
+
+        /// <summary>
+        /// Device properties by id, with the defaults of a new device. A property the device does
+        /// not have is absent.
+        /// </summary>
+        public Dictionary<int, object> Properties { get; } = new Dictionary<int, object>
+        {
+            { 220039, 1.0 },
+            { 220041, 1.0 }
+        };
+
+        /// <summary>
+        /// Reads a device property: its boxed value, or null when the device does not have it.
+        /// </summary>
+        public object nh(int id, bool fromDevice)
+        {
+            return Properties.TryGetValue(id, out object value) ? value : null;
+        }
+
+        public class HW
+        {
+            public bool IsOpen { get; private set; }
+
+            public StageControl Stage { get; } = new StageControl();
+
+            public int Open(bool checkFirmware)
+            {
+                IsOpen = true;
+                return HW_OK;
+            }
+
+            public int Close()
+            {
+                IsOpen = false;
+                return HW_OK;
+            }
+        }
+
+        public class StageControl
+        {
+            /// <summary>
+            /// Whether the stage of the given axis stands at its plus limit.
+            /// </summary>
+            public int IsAtLimitPlus(int axis, out bool isAtLimit)
+            {
+                isAtLimit = false;
+                return HW_OK;
+            }
+        }
+    }
+}
