@@ -9,6 +9,8 @@ namespace HPD
     {
         public const int HW_OK = 0;
 
+        public const int HW_ERROR_COMMS = 1;
+
         public D100(string path)
         {
             Path = path;
@@ -41,7 +43,12 @@ namespace HPD
         {
             public bool IsOpen { get; private set; }
 
-            public StageControl Stage { get; } = new StageControl();
+            public HW()
+            {
+                Stage = new StageControl(this);
+            }
+
+            public StageControl Stage { get; }
 
             public int Open(bool checkFirmware)
             {
@@ -58,13 +65,26 @@ namespace HPD
 
         public class StageControl
         {
+            private readonly HW hw;
+
+            internal StageControl(HW hw)
+            {
+                this.hw = hw;
+            }
+
             /// <summary>
-            /// Whether the stage of the given axis stands at its plus limit.
+            /// The axes (by number) whose stage stands at its plus limit switch.
+            /// </summary>
+            public HashSet<int> AxesAtLimitPlus { get; } = new HashSet<int>();
+
+            /// <summary>
+            /// Whether the stage of the given axis stands at its plus limit. The query needs an
+            /// open connection to the device.
             /// </summary>
             public int IsAtLimitPlus(int axis, out bool isAtLimit)
             {
-                isAtLimit = false;
-                return HW_OK;
+                isAtLimit = AxesAtLimitPlus.Contains(axis);
+                return hw.IsOpen ? HW_OK : HW_ERROR_COMMS;
             }
         }
     }
