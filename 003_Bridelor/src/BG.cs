@@ -10,7 +10,7 @@ namespace Bridelor
     /// <summary>
     /// A list of background processes that might be run at various times
     /// </summary>
-    public enum BG_Process
+    public enum BG_UpdateProcess
     {
         /// <summary>
         /// Values index ProcessInfo, so each must stay below that array's length of 2.

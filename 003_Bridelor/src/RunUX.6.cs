@@ -533,7 +533,6 @@ namespace Bridelor
         private static HPD.D100.DHPriority[] DHPriorityForGroup = new HPD.D100.DHPriority[(int)GROUP.QTY];
 
 
-        private static List<int> HighConcDispenseIdxs = new List<int>();
 
         private static bool RunIncludesCountedCells = false;
         private static bool RunIncludesBulkCells = false;
@@ -882,7 +881,6 @@ namespace Bridelor
         #endregion Messages
         #region Run/Dispense
 
-        private static bool evaluate_busy = false;
 
         #endregion Run/Dispense
         #region Selection

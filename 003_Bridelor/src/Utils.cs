@@ -17,6 +17,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Xml;
 using System.Xml.XPath;
+using ValidationResult = System.Windows.Controls.ValidationResult;
 
 namespace Bridelor
 {

@@ -187,7 +187,6 @@ namespace Bridelor
             return ag;
         }
 
-        public enum FontSizes { Normal, Small, Large, XL, XXL, XXXL };
 
         private static TextBlock MakeTextBlock(string Text, FontSizes Size = FontSizes.Normal, bool Bold = false, bool Dim = false)
         {
