@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using Utils = HSU.Utils;
 using log4net;
 
 using HPD;

@@ -1,4 +1,3 @@
-using Bridelor.Wizards;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Forms;

@@ -1,4 +1,3 @@
-using Bridelor.Json;
 using System.Windows;
 using System.Windows.Baml2006;
 using System.Windows.Controls.Ribbon;

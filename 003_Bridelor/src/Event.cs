@@ -3,7 +3,6 @@ using System.Windows;
 using System.Collections.Generic;
 using Xfinium.Pdf;
 using System.Windows.Controls;
-using static Bridelor.Logging;
 
 namespace Bridelor
 {

@@ -12,8 +12,6 @@ using static System.Windows.Clipboard;
 using System.Windows.Threading;
 using Bridelor.FluidPlateEditor;
 using System.Windows.Media.Effects;
-using static Bridelor.Logging;
-using static Bridelor.ReportDilutions;
 
 
 namespace Bridelor

@@ -9,7 +9,6 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Xml;
 using System.Xml.XPath;
-using HPD.CyclerControl;
 using System.Windows.Media;
 
 namespace Bridelor {

@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Xml.XPath;
 using log4net;
 using System.Xml;
-using Attrib;
 
 namespace Bridelor {
 /// <summary>

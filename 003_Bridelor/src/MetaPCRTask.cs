@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Xml.XPath;
 using log4net;
-using Attrib;
 using System.Xml;
 
 namespace Bridelor {

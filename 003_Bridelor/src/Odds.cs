@@ -2,7 +2,6 @@ using Microsoft.Win32;
 using System.Windows.Controls;
 using Xfinium.Pdf;
 using Xfinium.Pdf.Graphics;
-using static Bridelor.Logging;
 
 namespace Bridelor
 {

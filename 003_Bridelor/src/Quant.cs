@@ -1,5 +1,4 @@
 using System;
-using Attrib;
 using System.Printing;
 
 namespace Bridelor {

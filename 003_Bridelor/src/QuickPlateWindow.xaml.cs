@@ -7,7 +7,6 @@ using System.Windows.Shapes;
 using System.Linq;
 using System.Windows.Markup;
 using log4net;
-using Repository;
 
 namespace Bridelor
 {

@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using System.Collections.Generic;
 using System.Windows.Threading;
-using CALVAREL.Hardware;
 using System.Windows.Media.Media3D;
 using System.Security;
 using System.Xml;
@@ -132,7 +131,7 @@ public class CassetteReportData
 {
     public Cassette CassetteType { get; set; }
     public string ID { get; set; }
-    public CALVAREL.D100.HW.CCFluidCellConcReportData CellConc { get; set; }
+    public HPD.D100.HW.CCFluidCellConcReportData CellConc { get; set; }
 
     /// <summary>
     /// CellConc starts null here, so reading Concentration or NumFitPoints before it is set throws.

@@ -1,7 +1,3 @@
-using TalneRix.Plates;
-using CommandsAndUtils;
-using Bridelor.DropAPlate;
-using Bridelor.Library.Logging;
 using System;
 using System.Collections.Concurrent;
 using System.Data.SQLite;

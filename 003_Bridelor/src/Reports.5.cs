@@ -11,8 +11,8 @@ using Humanizer;
 
 using Microsoft.Win32;
 
-using HPD.D100;
-using HPD.D100.HW;  // CCFluidCellConcReportData
+using static HPD.D100;
+using static HPD.D100.HW;  // CCFluidCellConcReportData
 
 namespace Bridelor {
     public static partial class Reports

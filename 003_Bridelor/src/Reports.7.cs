@@ -6,7 +6,6 @@ using System.Diagnostics;
 using System.Windows.Threading;
 using System.Windows.Media.Imaging;
 using System.Drawing;
-using CALVAREL.Hardware;
 using System.Windows.Media.Media3D;
 using System.Security;
 using System.Text;

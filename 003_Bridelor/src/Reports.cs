@@ -1,6 +1,4 @@
-using FluidHandlerHead;
-using FluidHandlerHead.DispenseDataCommon;
-using HPD.D100;
+using static HPD.D100;
 using hpdintf;
 using log4net;
 using log4net.Appender;

@@ -1,8 +1,7 @@
 using GongSolutions.Wpf.DragDrop;
-using HPD.D100;
+using static HPD.D100;
 using Humanizer;
 using log4net;
-using Bridelor.Pane;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -14,7 +13,6 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Threading;
 using WpfAnimatedGif;
-using XpsPrint;
 using ComboBox = System.Windows.Controls.ComboBox;
 using DataGrid = System.Windows.Controls.DataGrid;
 using Image = System.Windows.Controls.Image;

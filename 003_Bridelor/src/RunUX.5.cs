@@ -7,8 +7,8 @@ using System.Windows.Controls;
 using Xfinium.Pdf;
 using Xfinium.Pdf.Graphics;
 using Humanizer;
-using HPD.D100;
-using HPD.D100.HW;
+using static HPD.D100;
+using static HPD.D100.HW;
 
 namespace Bridelor
 {

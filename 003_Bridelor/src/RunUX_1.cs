@@ -9,7 +9,6 @@ using System.Windows.Documents;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using WpfAnimatedGif;
-using HPD = BiomekFxP.HPD;
 using System.Printing;
 using System.Runtime.InteropServices.ComTypes;
 using System.Windows.Automation;

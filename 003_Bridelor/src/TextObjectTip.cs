@@ -1,5 +1,4 @@
 using log4net;
-using Bridelor.LibraryWeb;
 using System.Collections.ObjectModel;
 using System.Text;
 using System.Windows.Controls;

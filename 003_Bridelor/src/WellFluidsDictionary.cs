@@ -12,7 +12,6 @@ using System.Xml.XPath;
 
 using Humanizer;
 
-using static Bridelor.Printf;
 
 namespace Bridelor
 {

@@ -1,5 +1,4 @@
 using CsvHelper.Configuration;
-using HostInterface;
 using log4net;
 using log4net.Appender;
 using log4net.Core;
@@ -34,7 +33,6 @@ using Orientation = System.Windows.Controls.Orientation;
 using ScrollViewer = System.Windows.Controls.ScrollViewer;
 using TextBox = System.Windows.Controls.TextBox;
 using UserControl = System.Windows.Controls.UserControl;
-using XMLRoutines;
 
 namespace Bridelor
 {

@@ -1,10 +1,8 @@
-using gxPLN;
 using System;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
-using VPlatePlanner;
 
 namespace Bridelor {
     /// <summary>
