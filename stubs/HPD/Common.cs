@@ -15,7 +15,10 @@ namespace HPD
         {
             NoKey,
             Tier2,
-            Tier3
+            Tier3,
+            TIER_HP,
+            TIER_SERVICE,
+            TIER_BETA
         }
 
         private static Tier tier = Tier.NoKey;
