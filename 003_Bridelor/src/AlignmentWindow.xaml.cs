@@ -7,6 +7,7 @@ using System.Windows.Threading;
 using log4net;
 
 using HPD;
+using static HPD.D100;
 
 namespace Bridelor
 {

@@ -7,6 +7,7 @@ using System.Windows;
 using System.Xml;
 using System.Globalization;
 using Humanizer;
+using HPD;
 
 namespace Bridelor
 {
