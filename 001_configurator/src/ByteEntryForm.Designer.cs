@@ -3,6 +3,14 @@ using System.Windows.Forms;
 
 public sealed partial class ByteEntryForm
 {
+    /// <summary>
+    /// The bytes entered, once OK was pressed; empty otherwise.
+    /// </summary>
+    public byte[] GetEnteredBytes()
+    {
+        return stdin;
+    }
+
     private void InitializeComponent()
     {
         tbPassword = new TextBox();
@@ -33,6 +41,7 @@ public sealed partial class ByteEntryForm
         btnPassReset.TabIndex = 1;
         btnPassReset.Text = "OK";
         btnPassReset.UseVisualStyleBackColor = true;
+        btnPassReset.Click += (sender, e) => stdin = System.Text.Encoding.ASCII.GetBytes(tbPassword.Text);
         //
         // pbPassCancel
         //

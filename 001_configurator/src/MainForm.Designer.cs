@@ -78,8 +78,19 @@ public sealed partial class MainForm
         {
             button.Enabled = false;
         }
+        ic.SelectedIndexChanged += ChannelChosen;
+
+        var commands = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true };
+        NewCommand(commands, "Read", ReadReadings);
+        NewCommand(commands, "Block check", CheckBlocks);
+        NewCommand(commands, "Stage status", ShowStageStatus);
+        NewCommand(commands, "Text entry", EnterText);
+        NewCommand(commands, "Password", EnterBytes);
+        NewCommand(commands, "Output file", ChooseOutputFile);
 
         Controls.Add(tabs);
+        Controls.Add(commands);
+        Load += (sender, e) => LoadInstrumentSettings();
         ResumeLayout(false);
     }
 
@@ -98,6 +109,13 @@ public sealed partial class MainForm
         }
         parent.Controls.Add(grid);
         return grid;
+    }
+
+    private static void NewCommand(Control parent, string text, System.EventHandler click)
+    {
+        var button = new Button { Text = text, AutoSize = true };
+        button.Click += click;
+        parent.Controls.Add(button);
     }
 
     private static T NewControl<T>(Control parent, string name) where T : Control, new()

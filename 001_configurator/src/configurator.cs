@@ -423,7 +423,7 @@ public sealed partial class MainForm : Form {
   }//end stagesettingstablerows
 }//end MainForm
 
-public sealed class OutputFileForm : Form {
+public sealed partial class OutputFileForm : Form {
   #pragma warning disable 169
   #pragma warning disable 649
   private System.ComponentModel.IContainer components;

@@ -1,43 +1,34 @@
 using System.Diagnostics;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
 public class StartTests
 {
-    internal static MainForm NewForm()
-    {
-        HPD.Common.SetTierForTest(HPD.Common.Tier.Tier2);
-        return new MainForm();
-    }
-
-    internal static T Field<T>(object owner, string name)
-    {
-        return (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
-    }
-
     [Fact]
     public void Window_HoldsEveryControlItsCodeUses_AndTheDevice()
     {
-        using (MainForm form = NewForm())
+        Ui.Run(() =>
         {
+            HPD.Common.SetTierForTest(HPD.Common.Tier.Tier2);
+            MainForm form = new MainForm();
             string[] names = { "pc", "jx", "mi", "hn", "lt", "qg", "lr", "qn", "ly", "oz", "pl", "ok", "lo",
                 "dddispoptionssettings", "ddSettingsTable", "ddDispCurveTable", "oi", "mg", "ic", "oe",
                 "hz", "hv", "qy", "ke", "kc", "ie", "hp", "hu", "hx", "mm", "lblStatus" };
             foreach (string name in names)
             {
-                Control control = Field<Control>(form, name);
+                Control control = Ui.Field<Control>(form, name);
                 Assert.Same(form, control.FindForm());
             }
             foreach (string name in new[] { "labelGroup1", "labelGroup2" })
             {
-                Assert.All(Field<Label[]>(form, name), label => Assert.Same(form, label.FindForm()));
+                Assert.All(Ui.Field<Label[]>(form, name), label => Assert.Same(form, label.FindForm()));
             }
             Assert.StartsWith(StringTable.akg(612260891), form.Text);
             Assert.Equal(OverlayMode.HPD, configurator.global.CurrentMode);
             Assert.NotNull(configurator.global.ActiveProfileValue);
-        }
+            form.Dispose();
+        });
     }
 
     private static string Launch(params string[] args)

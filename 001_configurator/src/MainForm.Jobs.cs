@@ -1,0 +1,306 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Linq;
+using System.Windows.Forms;
+
+/// <summary>
+/// Joins the form's helpers to the window: the settings grids are built and filled when the form
+/// loads, the readings are read and the block check and the dialogs run from the form's buttons.
+/// </summary>
+public sealed partial class MainForm
+{
+    /// <summary>
+    /// Device property ids. Each settings table's rows are read from the odd ids after the id of its
+    /// row 0, the second value of a row from the id after the row's own; the stage settings table's
+    /// calibration rows are 220039 and 220041, as RefreshStageSettingsRows reads them.
+    /// </summary>
+    private static readonly Dictionary<Type, int> SettingsTableIds = new Dictionary<Type, int>
+    {
+        { typeof(stagesettingstablerows), 220035 },
+        { typeof(dpfsparamstablerows), 221001 },
+        { typeof(fsparamstablerows), 222001 },
+        { typeof(platesettingstablerows), 223001 },
+        { typeof(masksettablerows), 224001 },
+        { typeof(nozparamstablerows), 225001 },
+        { typeof(dropvoltablerows), 226001 },
+        { typeof(stagepostablerows), 227001 },
+        { typeof(dvpconstantstablerows), 228001 },
+        { typeof(dvpfreqtablerows), 229001 },
+        { typeof(dispparamssettingstablerows), 230001 },
+        { typeof(dispoptssettingstablerows), 231001 }
+    };
+
+    /// <summary>
+    /// Device property ids of the readings (a count, three values, a stored count) and of the result
+    /// of each block's check.
+    /// </summary>
+    private const int ReadingsId = 240001;
+    private const int BlockCheckId = 241001;
+
+    private void LoadInstrumentSettings()
+    {
+        bool ready = configurator.global.IsReady;
+        new PrimaryGridInitializer { Owner = this, RowCount = ready ? 30 : 14 }.PopulatePrimaryGridHeaders();
+        new ThirdGridHeaderSetup { Owner = this, RowCount = ready ? 10 : 7 }.Populate();
+        new FourthGridHeaderSetup { Owner = this, RowCount = 10 }.Populate();
+        new TertiaryGridInitializer { Owner = this, RowCount = 5 }.PopulateTertiaryGridHeaders();
+        new SecondaryGridInitializer { Owner = this, RowCount = 2 }.PopulateSecondaryGridHeaders();
+        new QuaternaryGridInitializer { Owner = this, RowCount = 3 }.PopulateQuaternaryGridHeaders();
+        new QuinaryGridInitializer { Owner = this, RowCount = 4 }.PopulateQuinaryGridHeaders();
+        new FirstGridHeaderSetup { Owner = this, RowCount = 3 }.Populate();
+        new SecondGridHeaderSetup { Owner = this, RowCount = 4 }.Populate();
+        new HeaderRowBuilder { owner = this, rowCount = 1 }.BuildHeaderRows();
+        new NumberedRowBuilder { owner = this, rowCount = configurator.global.CodeList.Count }.BuildNumberedRows();
+        new RowLayoutWriter { OwnerForm = this, RowCount = 1 }.ResetHeaderRows();
+        new TooltipRowWriter { OwnerForm = this, RowCount = 9 }.FillRowHeaders();
+        settingsTableRows = NamedRows<stagesettingstablerows>(jx);
+        NamedRows<dispparamssettingstablerows>(lo);
+        NamedRows<dispoptssettingstablerows>(dddispoptionssettings);
+
+        var pcw = new PrimaryCellWriter { Owner = this };
+        pcw.CaptureRowCount();
+        FillTable(pc, typeof(dpfsparamstablerows), 0, (row, value) => { pcw.RowIndex = row; pcw.CellValue = value; Write(value, pcw.WriteDoubleCell, pcw.WriteIntCell, pcw.WriteBoolCell); });
+        var hnw = new ThirdGridValueWriter { Owner = this };
+        FillTable(hn, typeof(fsparamstablerows), 0, (row, value) => { hnw.ColumnIndex = row; hnw.FirstValue = value as double? ?? 0; hnw.SecondValue = value as int? ?? 0; Write(value, hnw.WriteCellOne, hnw.WriteCellSix, null); });
+        var miw = new CellWriter { Owner = this };
+        miw.CaptureState();
+        FillTable(mi, typeof(platesettingstablerows), 0, (row, value) => { miw.ColumnIndex = row; miw.PendingValue = value; Write(value, miw.WriteFirstCell, miw.WriteFourthCell, null); });
+        var qgw = new TertiaryNozzleWriter { Owner = this };
+        qgw.CaptureRowCount();
+        FillTable(qg, typeof(masksettablerows), 0, (row, value) => { qgw.RowIndex = row; qgw.CellValue = value; Write(value, qgw.WriteDoubleCell, qgw.WriteNozzleCell, null); });
+        var ozw = new SecondaryCellWriter { Owner = this };
+        ozw.CaptureRowCount();
+        FillTable(oz, typeof(nozparamstablerows), 0, (row, value) => { ozw.RowIndex = row; ozw.CellValue = value; Write(value, ozw.WriteDoubleCell, null, ozw.WriteBoolCell); });
+        // The indexers of these two writers take RowIndex as the column and ColumnIndex as the row.
+        var qnw = new QuaternaryCellWriter { Owner = this };
+        qnw.CaptureRowCount();
+        FillTable(qn, typeof(dropvoltablerows), 0, (row, value) => { qnw.ColumnIndex = row; qnw.CellValue = value; Write(value, qnw.WriteDoubleCell, null, null); });
+        var lrw = new QuinaryCellWriter { Owner = this };
+        lrw.CaptureRowCount();
+        FillTable(lr, typeof(stagepostablerows), 0, (row, value) => { lrw.ColumnIndex = row; lrw.CellValue = value; Write(value, lrw.WriteDoubleCell, null, null); });
+        var lyw = new FirstGridValueWriter { Owner = this };
+        lyw.CaptureItemCount();
+        FillTable(ly, typeof(dvpconstantstablerows), 0, (row, value) => { lyw.RowIndex = row; lyw.Value = value; Write(value, lyw.WriteFirstValue, null, null); });
+        var ltw = new SecondGridValueWriter { Owner = this };
+        ltw.CaptureItemCount();
+        FillTable(lt, typeof(dvpfreqtablerows), 0, (row, value) => { ltw.RowIndex = row; ltw.Value = value; Write(value, ltw.WriteFirstValue, null, null); });
+        FillTable(lt, typeof(dvpfreqtablerows), 1, (row, value) => { ltw.RowIndex = row; ltw.Value = value; Write(value, ltw.WriteSecondValue, null, null); });
+        var low = new LoCellWriter { Owner = this };
+        FillTable(lo, typeof(dispparamssettingstablerows), 0, (row, value) => { low.RowIndex = row; low.CellValue = value; Write(value, low.WriteDoubleCell, low.WriteIntCell, low.WriteBoolCell); });
+        var ddw = new CellWriter { Owner = this };
+        FillTable(dddispoptionssettings, typeof(dispoptssettingstablerows), 0, (row, value) => { ddw.ColumnIndex = row; ddw.PendingValue = value; Write(value, null, ddw.WriteIntCell, ddw.WriteBoolCell); });
+        var jxw = new GridRefresher { owner = this };
+        FillTable(jx, typeof(stagesettingstablerows), 0, (row, value) => { jxw.rowIndex = row; jxw.pendingValue = value; Write(value, jxw.PushDoubleToCell1, jxw.PushIntToCell1, jxw.PushBoolToCell1); });
+        RefreshStageCalibration();
+        LoadChannelLists();
+    }
+
+    /// <summary>
+    /// Adds a row for each member of the table's row enum, headed by its name.
+    /// </summary>
+    private static List<T> NamedRows<T>(DataGridView grid)
+    {
+        List<T> rows = Enum.GetValues(typeof(T)).Cast<T>().ToList();
+        grid.Rows.Clear();
+        grid.Rows.Add(rows.Count);
+        for (int i = 0; i < rows.Count; i++)
+        {
+            grid.Rows[i].HeaderCell.Value = rows[i].ToString();
+        }
+        return rows;
+    }
+
+    /// <summary>
+    /// Reads each row's value of a settings table from the device; a property the device lacks
+    /// leaves its cell as it is.
+    /// </summary>
+    private void FillTable(DataGridView grid, Type rows, int slot, Action<int, object> write)
+    {
+        for (int row = 0; row < grid.Rows.Count; row++)
+        {
+            object value = oj.nh(SettingsTableIds[rows] + 2 * row + slot, true);
+            if (value != null)
+            {
+                write(row, value);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Runs the writer for the value's type (double, int or bool), where the grid has one.
+    /// </summary>
+    private static void Write(object value, MethodInvoker asDouble, MethodInvoker asInt, MethodInvoker asBool)
+    {
+        MethodInvoker write = value is double ? asDouble : value is int ? asInt : value is bool ? asBool : null;
+        write?.Invoke();
+    }
+
+    /// <summary>
+    /// Reads the stage calibration rows again from the device.
+    /// </summary>
+    private void RefreshStageCalibration()
+    {
+        var refresher = new GridRefresher { owner = this };
+        refresher.CaptureSelectionState();
+        refresher.CaptureRowCount();
+        refresher.RefreshStageSettingsRows();
+    }
+
+    /// <summary>
+    /// Lists the channels by name and by code, and resets the input field.
+    /// </summary>
+    private void LoadChannelLists()
+    {
+        var loader = new ComboItemsLoader { Owner = this, Codes = configurator.global.CodeList.ToArray() };
+        loader.ClearItems();
+        foreach (string name in configurator.global.ResourceNames)
+        {
+            loader.Item = name;
+            loader.AddItem();
+        }
+        loader.SelectDefault();
+        var codes = new ListSelectionHelper { owner = this, items = loader.Codes };
+        codes.ClearListItems();
+        foreach (int code in codes.items)
+        {
+            new ItemAdder { owner = codes, itemNumber = code }.AddNumberItem();
+        }
+        codes.SelectFirstItem();
+        ic.Items.Clear();
+        ic.Items.AddRange(configurator.global.ResourceNames.ToArray());
+        var input = new InputFieldResetter { Owner = this };
+        input.ClearInput();
+        input.SelectFirstItem();
+    }
+
+    /// <summary>
+    /// The code of the channel chosen in ic goes into the input field.
+    /// </summary>
+    private void ChannelChosen(object sender, EventArgs e)
+    {
+        var input = new InputFieldResetter { Owner = this, SelectedIndex = ic.SelectedIndex };
+        if (input.SelectedIndex >= 0)
+        {
+            input.Number = configurator.global.CodeList[input.SelectedIndex];
+            input.WriteNumberToInput();
+        }
+    }
+
+    /// <summary>
+    /// Reads the readings from the device and shows them; each indicator is green where its value
+    /// was read, and the status tells whether all were.
+    /// </summary>
+    private void ReadReadings(object sender, EventArgs e)
+    {
+        object count = oj.nh(ReadingsId, true);
+        double?[] values = { oj.nh(ReadingsId + 2, true) as double?, oj.nh(ReadingsId + 4, true) as double?, oj.nh(ReadingsId + 6, true) as double? };
+        object stored = oj.nh(ReadingsId + 8, true);
+        var reading = new ReadingTextUpdater
+        {
+            Owner = this,
+            Value = count,
+            IsSet = values[0].HasValue && values[1].HasValue ? 0 : 1,
+            First = values[0] ?? 0,
+            Second = values[1] ?? 0,
+            HasThird = values[2].HasValue,
+            Third = values[2] ?? 0
+        };
+        reading.ResetCalculation();
+        if (count is int)
+        {
+            reading.WriteText();
+        }
+        reading.UpdateSummary();
+        reading.EnableControls();
+        var status = new StatusTextUpdater { Owner = this, StoredValue = stored };
+        if (count is int)
+        {
+            status.Value = (int)count;
+            status.WriteValueText();
+        }
+        else
+        {
+            status.ClearStatusText();
+        }
+        if (stored is int)
+        {
+            status.WriteStoredText();
+        }
+        status.RefreshView();
+        var labels = new LabelTextUpdater { Owner = this, Values = values.Select(v => v ?? 0).ToArray() };
+        var painter = new IndicatorLabelPainter { Owner = this };
+        for (int i = 0; i < abn.Length; i++)
+        {
+            painter.LabelIndex = i;
+            painter.ShowLabelOne();
+            if (values[i].HasValue)
+            {
+                painter.PaintGreen();
+            }
+            else
+            {
+                painter.PaintGray();
+            }
+            labels.Index = i;
+            labels.SetLabelText();
+        }
+        new StatusWriter { OwnerForm = this, IsSuccess = count is int && values.All(v => v.HasValue) }.ApplyStatus();
+    }
+
+    /// <summary>
+    /// Paints each block's check result as the device reports it; a failed block is shown in the
+    /// overlay at the block grid.
+    /// </summary>
+    private void CheckBlocks(object sender, EventArgs e)
+    {
+        new GridColumnClearer { grid = ok }.ClearColumnTwo();
+        bool failed = false;
+        for (int row = 0; row < ok.Rows.Count; row++)
+        {
+            if (oj.nh(BlockCheckId + 2 * row, true) is int status)
+            {
+                new RowStatusPainter { grid = ok, rowIndex = row, statusCode = status }.ApplyStatusColor();
+                failed |= status == (int)BlockCheckProgress.Failed;
+            }
+        }
+        if (failed)
+        {
+            configurator.global.ShowMessage(StringTable.akg(612239759));
+            configurator.global.ShowOverlay(ok.PointToScreen(Point.Empty), 3000, 1);
+        }
+        else
+        {
+            configurator.global.HideOverlay();
+        }
+    }
+
+    private void ShowStageStatus(object sender, EventArgs e)
+    {
+        hardwareStatusForm = new HardwareStatusForm();
+        hardwareStatusForm.ShowDialog(this);
+    }
+
+    /// <summary>
+    /// Each dialog's result goes to the status: success when a value was entered or chosen.
+    /// </summary>
+    private void EnterText(object sender, EventArgs e)
+    {
+        deviceSettings.ShowDialog(this);
+        new StatusWriter { OwnerForm = this, IsSuccess = deviceSettings.GetEnteredText().Length > 0 }.ApplyStatus();
+    }
+
+    private void EnterBytes(object sender, EventArgs e)
+    {
+        captureSettings = new ByteEntryForm();
+        bool entered = captureSettings.ShowDialog(this) == DialogResult.OK;
+        new StatusWriter { OwnerForm = this, IsSuccess = entered && captureSettings.GetEnteredBytes().Length > 0 }.ApplyStatus();
+    }
+
+    private void ChooseOutputFile(object sender, EventArgs e)
+    {
+        captureState = new OutputFileForm();
+        bool chosen = captureState.ShowDialog(this) == DialogResult.OK;
+        new StatusWriter { OwnerForm = this, IsSuccess = chosen && captureState.FileName.Length > 0 }.ApplyStatus();
+    }
+}
