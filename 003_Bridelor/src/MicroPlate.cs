@@ -7,7 +7,7 @@ using System.Linq;
 namespace Bridelor
 {
     [DebuggerDisplay("{Name,nq}")]
-    public class MicroPlate
+    public class WellPlate
     {
         #region --- Types ---
         public enum ShakeTypes
@@ -68,9 +68,10 @@ namespace Bridelor
         public int DLLNozzlesIndex  = 0;
 
         /// <summary>
-        /// Non-null only for child plates; IsChildPlate, FullID and FullName depend on it.
+        /// Non-null only for child plates; IsSubPlate, FullID and FullName depend on it (a plate read
+        /// from a file with a SubID is a sub plate too).
         /// </summary>
-        public MicroPlate ParentPlate = null;
+        public WellPlate ParentPlate = null;
 
         #endregion --- DLL Variables ---
 
@@ -80,8 +81,13 @@ namespace Bridelor
         //HasChildPlates is a flag which indicates whether or not the current plate has child plates
         public bool HasChildPlates { get { return ChildPlates.Count > 0; } }
 
-        //IsChildPlate is a flag which indicates whether or not the current plate is one.
-        public bool IsChildPlate { get { return ParentPlate != null; } }
+        //IsSubPlate is a flag which indicates whether or not the current plate is one.
+        public bool IsSubPlate { get { return ParentPlate != null || _SubID_set; } }
+
+        public bool IsCustomPlate()
+        {
+            return this is CustomWellPlate;
+        }
 
         private string _ID;
         protected bool _ID_set = false;
@@ -100,7 +106,7 @@ namespace Bridelor
         /// <summary>
         /// Child plates append their SubID, e.g. ID "Default96" with SubID 2 gives "Default96.2".
         /// </summary>
-        public string FullID { get { return ID + (IsChildPlate ? "." + SubID.ToString() : ""); } }
+        public string FullID { get { return ID + (IsSubPlate ? "." + SubID.ToString() : ""); } }
 
         private string _DLLName;
         protected bool _DLLName_set = false;
@@ -130,7 +136,7 @@ namespace Bridelor
         /// <summary>
         /// Child plates append " - " and SubName to the name.
         /// </summary>
-        public string FullName { get { return Name + (IsChildPlate ? " - " + SubName : ""); } }
+        public string FullName { get { return Name + (IsSubPlate ? " - " + SubName : ""); } }
 
         private int _Rows;
         protected bool _Rows_set = false;
@@ -236,6 +242,17 @@ namespace Bridelor
         public double WellHeight { get; set; }
         public double PlateWidth { get; set; } // width in mm
         public double PlateHeight { get; set; }// height in mm
+        public double WidthHeightRatio { get { return PlateWidth / PlateHeight; } }
+
+        // A1 position from the plate's corner; custom plates give theirs relative to the 384 default
+        public double Abs_A1OffsetX { get; set; }
+        public double Abs_A1OffsetY { get; set; }
+        public double HorizontalOffset { get; set; }
+
+        // Counted-cell heads: what one plate of this type adds to a head's plate count, and the count
+        // at which the head is changed
+        public int CassetteHeadPlateAddOn { get; set; }
+        public int CassetteHeadPlateLimit { get; set; }
 
         // These exist primarily to temporarily handle for the current contents of the Bridelor.ini
         public double ExtraOffsetX { get; set; } // An extra offset or irregularity to consider, from the A1 offset position (distal to proximal)
@@ -244,16 +261,16 @@ namespace Bridelor
         public bool IsRoundWell { get; set; }
 
         //Lists
-        public List<MicroPlate> ChildPlates = new List<MicroPlate>();
+        public List<WellPlate> ChildPlates = new List<WellPlate>();
         #endregion --- Members ---
 
         #region --- Constructors ---
         /// <summary>
         /// Leaves every field at its default and IsInvalid false, even though Rows and Cols are 0.
         /// </summary>
-        public MicroPlate() { }
+        public WellPlate() { }
 
-        public MicroPlate(
+        public WellPlate(
             string ID,
             string DLLName,
             string Name,
@@ -286,6 +303,8 @@ namespace Bridelor
             this.CustomA1 = Custom_A1;
             this.A1OffsetX = A1_Offset_X;
             this.A1OffsetY = A1_Offset_Y;
+            this.Abs_A1OffsetX = A1_Offset_X;
+            this.Abs_A1OffsetY = A1_Offset_Y;
             this.Rows = Rows;
             this.Cols = Cols;
             // Well_Spacing_X feeds RowPitch and Well_Spacing_Y feeds ColPitch.
@@ -303,53 +322,65 @@ namespace Bridelor
         #endregion --- Constructors ---
 
         #region --- MicroPlate Array (Static) ---
-        public static MicroPlate FindWellPlateByFullID(string FindFullID)
+        public static WellPlate FindWellPlateByFullID(string FindFullID)
         {
-            // Returns the first match or null; child plates are not in MicroPlates, so a dotted
+            // Returns the first match or null; child plates are not in WellPlates, so a dotted
             // FullID is never found here.
-            return MicroPlates.FirstOrDefault(plate => plate.FullID == FindFullID);
+            return WellPlates.FirstOrDefault(plate => plate.FullID == FindFullID);
         }
-        public static MicroPlate FindWellPlateByRowsCols(int Rows, int Cols)
+        public static WellPlate FindWellPlateByRowsCols(int Rows, int Cols)
         {
             // First match by grid only; two plates with the same rows and cols cannot be told
             // apart, the earlier one wins.
-            return MicroPlates.FirstOrDefault(plate => plate.Rows == Rows && plate.Cols == Cols);
+            return WellPlates.FirstOrDefault(plate => plate.Rows == Rows && plate.Cols == Cols);
         }
         #endregion --- MicroPlate Array (Static) ---
 
         #region --- MicroPlate Array (Static) ---
         //*does not include child plates
-        public static ObservableCollection<MicroPlate> MicroPlates = new ObservableCollection<MicroPlate>();
+        public static ObservableCollection<WellPlate> WellPlates = new ObservableCollection<WellPlate>();
+        public static bool HasValidCustomWellPlates = false;
         /// <summary>
         /// Replaces the static collection with a new instance instead of clearing it, so any
         /// binding still holding the old collection keeps the stale list.
+        /// Which: callers pass "All" (every plate the device can take).
         /// </summary>
-        public static ObservableCollection<MicroPlate> RebuildValidWellPlates()
+        public static ObservableCollection<WellPlate> RebuildValidWellPlates(string Which)
         {
-            MicroPlates = new ObservableCollection<MicroPlate>();
-            foreach (MicroPlate plate in AllMicroPlates)
+            WellPlates = new ObservableCollection<WellPlate>();
+            foreach (WellPlate plate in AllWellPlates)
             {
                 // Plates with more wells than the device allows are dropped, e.g. 1536 wells (32 x
                 // 48) is skipped when Device.MaxPlateWells is 384.
                 if (plate.WellQty > Device.MaxPlateWells) continue;
-                MicroPlates.Add(plate);
+                WellPlates.Add(plate);
             }
 
-            return MicroPlates;
+            return WellPlates;
+        }
+
+        public static ObservableCollection<string> RebuildValidWellPlatesCustomPlates()
+        {
+            ObservableCollection<string> CustomPlates = new ObservableCollection<string>();
+            foreach (WellPlate plate in RebuildValidWellPlates("All"))
+            {
+                if (plate.IsCustomPlate()) CustomPlates.Add(plate.FullName);
+            }
+            return CustomPlates;
         }
 
         /// <summary>
         /// Standard formats in ascending well count; RebuildValidWellPlates keeps this order, and
         /// the first-match lookups depend on it.
         /// </summary>
-        public static List<MicroPlate> AllMicroPlates = new List<MicroPlate>()
+        public static List<WellPlate> AllWellPlates = new List<WellPlate>()
         {
-            new MicroPlate(ID : "Default12", DLLName : "12 Default", Name : "12 well", Rows : 3, Cols : 4, Default_Assay_Volume : 8e5, Enable_Shake : true, Never_Shake : false, Custom_A1 : false, A1_Offset_X : 24.9, A1_Offset_Y : 16.8, Well_Spacing_X : 26, Well_Spacing_Y : 26, Well_Size_X : 26, Well_Size_Y : 26, Is_Round_Well : true, Plate_Width_X : 127.4, Plate_Height_Y : 85.4, Image_File_Name : ""),
-            new MicroPlate(ID : "Default24", DLLName : "24 Default", Name : "24 well", Rows : 4, Cols : 6, Default_Assay_Volume : 4e5, Enable_Shake : true, Never_Shake : false, Custom_A1 : false, A1_Offset_X : 16.4, A1_Offset_Y : 14.2, Well_Spacing_X : 19, Well_Spacing_Y : 19, Well_Size_X : 19, Well_Size_Y : 19, Is_Round_Well : true, Plate_Width_X : 127.4, Plate_Height_Y : 85.4, Image_File_Name : ""),
-            new MicroPlate(ID : "Default48", DLLName : "48 Default", Name : "48 well", Rows : 6, Cols : 8, Default_Assay_Volume : 200000, Enable_Shake : true, Never_Shake : false, Custom_A1 : false, A1_Offset_X : 18.4, A1_Offset_Y : 10.2, Well_Spacing_X : 13, Well_Spacing_Y : 13, Well_Size_X : 13, Well_Size_Y : 13, Is_Round_Well : true, Plate_Width_X : 127.4, Plate_Height_Y : 85.4, Image_File_Name : ""),
-            new MicroPlate(ID : "Default96", DLLName : "96 Default", Name : "96 well", Rows : 8, Cols : 12, Default_Assay_Volume : 100000, Enable_Shake : false, Never_Shake : false, Custom_A1 : false, A1_Offset_X : 14.4, A1_Offset_Y : 11.2, Well_Spacing_X : 9, Well_Spacing_Y : 9, Well_Size_X : 9, Well_Size_Y : 9, Is_Round_Well : true, Plate_Width_X : 127.4, Plate_Height_Y : 85.4, Image_File_Name : ""),
-            new MicroPlate(ID : "Default384", DLLName : "384 Default", Name : "384 well", Rows : 16, Cols : 24, Default_Assay_Volume : 5e4, Enable_Shake : false, Never_Shake : false, Custom_A1 : false, A1_Offset_X : 12.1, A1_Offset_Y : 9, Well_Spacing_X : 4.5, Well_Spacing_Y : 4.5, Well_Size_X : 4.5, Well_Size_Y : 4.5, Is_Round_Well : true, Plate_Width_X : 127.4, Plate_Height_Y : 85.4, Image_File_Name : ""),
-            new MicroPlate(ID: "Default1536", DLLName: "1536 Default", Name: "1536 well", Rows: 32, Cols: 48, Default_Assay_Volume: 1e4, Enable_Shake: false, Never_Shake: true, Custom_A1: true, A1_Offset_X: 11.005, A1_Offset_Y: 7.865, Well_Spacing_X: 2.25, Well_Spacing_Y: 2.25, Well_Size_X: 2.25, Well_Size_Y: 2.25, Is_Round_Well: true, Plate_Width_X: 127.4, Plate_Height_Y: 85.4, Image_File_Name: "")
+            new WellPlate(ID : "Default12", DLLName : "12 Default", Name : "12 well", Rows : 3, Cols : 4, Default_Assay_Volume : 8e5, Enable_Shake : true, Never_Shake : false, Custom_A1 : false, A1_Offset_X : 24.9, A1_Offset_Y : 16.8, Well_Spacing_X : 26, Well_Spacing_Y : 26, Well_Size_X : 26, Well_Size_Y : 26, Is_Round_Well : true, Plate_Width_X : 127.4, Plate_Height_Y : 85.4, Image_File_Name : ""),
+            new WellPlate(ID : "Default24", DLLName : "24 Default", Name : "24 well", Rows : 4, Cols : 6, Default_Assay_Volume : 4e5, Enable_Shake : true, Never_Shake : false, Custom_A1 : false, A1_Offset_X : 16.4, A1_Offset_Y : 14.2, Well_Spacing_X : 19, Well_Spacing_Y : 19, Well_Size_X : 19, Well_Size_Y : 19, Is_Round_Well : true, Plate_Width_X : 127.4, Plate_Height_Y : 85.4, Image_File_Name : ""),
+            new WellPlate(ID : "Default48", DLLName : "48 Default", Name : "48 well", Rows : 6, Cols : 8, Default_Assay_Volume : 200000, Enable_Shake : true, Never_Shake : false, Custom_A1 : false, A1_Offset_X : 18.4, A1_Offset_Y : 10.2, Well_Spacing_X : 13, Well_Spacing_Y : 13, Well_Size_X : 13, Well_Size_Y : 13, Is_Round_Well : true, Plate_Width_X : 127.4, Plate_Height_Y : 85.4, Image_File_Name : ""),
+            new WellPlate(ID : "Default96", DLLName : "96 Default", Name : "96 well", Rows : 8, Cols : 12, Default_Assay_Volume : 100000, Enable_Shake : false, Never_Shake : false, Custom_A1 : false, A1_Offset_X : 14.4, A1_Offset_Y : 11.2, Well_Spacing_X : 9, Well_Spacing_Y : 9, Well_Size_X : 9, Well_Size_Y : 9, Is_Round_Well : true, Plate_Width_X : 127.4, Plate_Height_Y : 85.4, Image_File_Name : ""),
+            new WellPlate(ID : "Default384", DLLName : "384 Default", Name : "384 well", Rows : 16, Cols : 24, Default_Assay_Volume : 5e4, Enable_Shake : false, Never_Shake : false, Custom_A1 : false, A1_Offset_X : 12.1, A1_Offset_Y : 9, Well_Spacing_X : 4.5, Well_Spacing_Y : 4.5, Well_Size_X : 4.5, Well_Size_Y : 4.5, Is_Round_Well : true, Plate_Width_X : 127.4, Plate_Height_Y : 85.4, Image_File_Name : ""),
+            new WellPlate(ID: "Default1536", DLLName: "1536 Default", Name: "1536 well", Rows: 32, Cols: 48, Default_Assay_Volume: 1e4, Enable_Shake: false, Never_Shake: true, Custom_A1: true, A1_Offset_X: 11.005, A1_Offset_Y: 7.865, Well_Spacing_X: 2.25, Well_Spacing_Y: 2.25, Well_Size_X: 2.25, Well_Size_Y: 2.25, Is_Round_Well: true, Plate_Width_X: 127.4, Plate_Height_Y: 85.4, Image_File_Name: "")
         };
 
         #endregion --- MicroPlate Array (Static) ---
