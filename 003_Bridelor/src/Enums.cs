@@ -354,6 +354,16 @@ namespace Bridelor {
       PartiallyUsed = 5,
    }
 
+   /// <summary>
+   /// What a wizard layout step did to its place in the plate region.
+   /// </summary>
+   public enum NewRowColResult : int {
+      Normal = 0,
+      NewRowCol = 1,
+      RegionFull = 2,
+      NewPlate = 3,
+   }
+
    public enum Notifications : int {
       Raw = 0,
       Debug = 1,
@@ -513,6 +523,10 @@ namespace Bridelor {
       Molarity = 1,
       Mass = 2,
       CountByVol = 3,
+      /// <summary>
+      /// No unit in Units has this type; a unit that has it is replaced by the default stock unit.
+      /// </summary>
+      Unnormalized_Ratio = 4,
    }
 
    public enum VisualModes : int {

@@ -64,6 +64,12 @@ namespace Bridelor
 			A4 = 1,
 		}
 
+		// Style indices the report code names; the styles are defined by Reports
+		public enum Style
+		{
+			Percent = 7,		// Reports' PERCENT_STYLE
+		}
+
 		private class TableStyle
 		{
 			public PdfStringAppearanceOptions AppearanceOptions;
@@ -635,7 +641,7 @@ namespace Bridelor
 						catch (Exception E)
 						{
 							logger.Warn("Certificate error: " + E.Message);
-							Message.Show("S.Settings.InvalidCertificate.Title", "S.Settings.InvalidCertificate.Message");
+							Message.Show("S.Settings.InvalidCertificate.Title", "S.Settings.InvalidCertificate.Message", Message.ButtonSet.OK);
 							PDFSignatureCertificate = null;
 						}
 

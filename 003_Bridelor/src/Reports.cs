@@ -117,6 +117,29 @@ namespace Bridelor
 
 		public const int DEFAULT_STYLE = LEFT_STYLE;
 
+		// The styles above by the names the report code casts to int
+		public enum Style
+		{
+			TimeWithMs = CENTER_TIMEWITHTENTHS_STYLE,
+			DateOnly = DATEONLY_STYLE,
+			TimeOnly = TIMEONLY_STYLE,
+			DateAndTime = DATETIME_STYLE,
+			WrapTop = LEFT_WRAPPED_STYLE,
+			BoldCenter = BOLD_CENTER_HEADER,
+			WarningRedder = RED_BOLD_CENTER_HEADER,
+		}
+		public enum FontStyles
+		{
+			Bold = BOLD_LEFT_HEADER,
+			BoldHeader = BOLD_CENTER_HEADER,
+			RedBold = RED_BOLD_CENTER_HEADER,
+			RedBoldCenter = RED_BOLD_CENTER_HEADER,
+		}
+		public enum ColorIndex
+		{
+			Normal = DEFAULT_STYLE,
+		}
+
 		const int FLUID_STYLE_START = 100;
 		static int LeftFluidStyleStart = 0;
 		static int CenterFluidStyleStart = 0;
@@ -441,7 +464,7 @@ namespace Bridelor
 												total_desired_cells += WD.CellsDesired;
 												// A CellQuestionable note still counts as a success;
 												// any other note fails the well.
-												if (WD.Note != DISPENSE_NOTE.NoNote && WD.Note != DISPENSE_NOTE.CellQuestionable)
+												if (WD.Note != DISPENSE_NOTE.None && WD.Note != DISPENSE_NOTE.CellQuestionable)
 												{
 													well_qual_success = false;
 													well_completed = false;
@@ -628,7 +651,7 @@ namespace Bridelor
 
 			// Cell-count sheets need both developer access or higher and counted-cell data in the
 			// run.
-			if ((int)Globals.AccessLevel >= (int)User.ACCESS.DEVELOPER && IncludesCountedCells)
+			if ((int)Globals.AccessLevel >= (int)AccessLevels.Developer && IncludesCountedCells)
 			{
 				WriteStandardSheet(PlateIdx, Reports.StandardSheets.TotalCellsDesired, CountedOnly: true, TabColor: BETA_TAB_COLOR);
 				WriteStandardSheet(PlateIdx, Reports.StandardSheets.TotalCellsDispensed, CountedOnly: true, TabColor: BETA_TAB_COLOR);

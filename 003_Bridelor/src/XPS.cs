@@ -46,6 +46,12 @@ namespace Bridelor
         private static List<Canvas> PageCanvas = new List<Canvas>();
         public static int PageCount { get { return Pages.Count; } }
 
+        // Style indices the report code names; the styles are defined by Reports
+        public enum Style
+        {
+            Percent = 7,        // Reports' PERCENT_STYLE
+        }
+
 
         private class TableStyle
         {
