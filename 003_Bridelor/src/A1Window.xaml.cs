@@ -286,7 +286,7 @@ namespace Bridelor
 				}
 				// Open is attempted only when hardware initialization returns false. These early
 				// returns come before the try, so Close is not called for them.
-				if (Device.InitializeHWOnlyWithUI() || Device.Open(false) != Errors.OK)
+				if (Device.InitializeHWOnlyWithUI() || Device.Open(false) != (int)hpdintf.Defines.DEVICEERROR.DEVICE_OK)
 				{
 					return;
 				}

@@ -595,7 +595,7 @@ namespace Bridelor
             {
                 // With no cassette loaded, the last one used guides the plan and zero heads are
                 // offered as available.
-                CalcSplitsInBackground(LastOrCurrentGroup, DesiredPlateIdx, CurrentCassetteType ?? LastCassetteType, (CurrentCassetteType == null) ? 0 : AvailHeadCount(0, Usable: false), null, EvaluateAfterRecalcSplits);
+                CalcSplitsInBackground(LastOrCurrentGroup, DesiredPlateIdx, CurrentCassetteType ?? LastCassetteType, (CurrentCassetteType == null) ? 0 : AvailHeadCount(0, false), null, EvaluateAfterRecalcSplits);
             }
         }
 

@@ -51,7 +51,7 @@ namespace Bridelor
             if (Globals.FeatureEnabled("COUNTED_CELL"))
             {
                 Protocol_CellGroup.Visibility = Visibility.Visible;
-                if (Globals.AccessLevel >= Globals.User.Level.developer)
+                if (Globals.AccessLevel >= AccessLevels.Developer)
                     Advanced_CellGroup.Visibility = Visibility.Visible;
                 else
                     Advanced_CellGroup.Visibility = Visibility.Collapsed;

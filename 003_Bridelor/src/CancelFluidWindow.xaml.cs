@@ -66,7 +66,7 @@ namespace Bridelor
 
 				var sp = headinfo_list[idx].Split;
 
-				CheckFluid ch = new CheckFluid(sp.Fluid, sp.DispenseTo(FP.DispenseToUnits.nL));
+				CheckFluid ch = new CheckFluid(sp.Fluid, sp.DispenseTo());
 				ch_fluid_arr[i] = ch;
 
 				Grid.SetRow(ch, i);

@@ -66,7 +66,7 @@ namespace Bridelor
 		{
 			// If the device cannot be opened the window closes before the polling thread is
 			// started.
-			if (Device.Open(false) != Errors.DispenserOKSuccess)
+			if (Device.Open(false) != (int)hpdintf.Defines.DEVICEERROR.DEVICE_OK)
 			{
 				logger .Error("Errors.Device");
 				Message.ShowError(Errors.Device);

@@ -274,7 +274,7 @@ namespace Bridelor {
                     (PCRActors actor, MetaPCRFluid metaFluid) = PCR.ExtractFluidMetaData(fluid);
                     PCRReporters checkReporter = metaFluid.Reporter;
 
-                    if (checkReporter != PCRReporters.None) {
+                    if (checkReporter != PCRReporters.Undefined) {
                         if (reporters.Contains(metaFluid.Reporter)) {
                             this.CompatibilityErrorTB.Text = UILocalization.GetString("S.PCR.ListErr.DuplicateReporters", false);
                             this.CompatibilityErrorTB.Visibility = Visibility.Visible;

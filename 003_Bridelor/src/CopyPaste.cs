@@ -1585,7 +1585,7 @@ namespace Bridelor
                     else if (TempRawFluid.MatchingOrNewFluid != null)
                         FluidConcUnits = TempRawFluid.MatchingOrNewFluid.StockConcentrationUnit;
 
-                    if ((FluidByVol && TempRawFluid.GridUnits.Type != UnitTypes.VOL) ||
+                    if ((FluidByVol && TempRawFluid.GridUnits.Type != UnitType.Volume) ||
                         (!FluidByVol && TempRawFluid.GridUnits.Type != FluidConcUnits.Type))
                     {
                         Message.ShowFamilyError(PASTE_ERRFAMILY, Errors.ClipIncompatibleGridUnits);

@@ -443,7 +443,7 @@ namespace Bridelor {
                     is_simulator = false;
                     // If the device does not open, the constructor returns before any query.
                     // device_id stays 0 and the connection is left open.
-                    if (Device.Open(false) != Device.Success.OK) // On error, disable logging
+                    if (Device.Open(false) != (int)hpdintf.Defines.DEVICEERROR.DEVICE_OK) // On error, disable logging
                     {
                         MessageBox.Show("Error opening device");
                         return;

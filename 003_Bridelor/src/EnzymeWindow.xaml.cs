@@ -847,7 +847,7 @@ namespace Bridelor
 				// only change this when the user checked one of the Titration or Fixed checkboxes
 				if (TitrationCBChanged)
 				{
-					LogLin sel = (fp.Type == EnzTypes.Inhibitor ? LogLin.Log : LogLin.Linear);
+					LogLin sel = (fp.Type == EnzTypes.Inhibitor ? LogLin.Logarithmic : LogLin.Linear);
 					wt.EmbeddedPanel.T_LogLinCB.SelectedIndex = KeyValue.FindByValue(Globals.LogLins, ((int)sel));
 				}
 				wt.EmbeddedPanel.SetMinAndMaxDispense(

@@ -1477,10 +1477,10 @@ namespace Bridelor
                 {
                     str = str + " (" + mpf.Biogroup + ")";
                 }
-                if (mpf.Reporter != PCR.ReporterEnum.NONE)
+                if (mpf.Reporter != PCRReporters.Undefined)
                 {
                     str += " (" + Quant.ReporterDisplayString(mpf.Reporter);
-                    if (mpf.Quencher != PCR.QuencherEnum.NONE)
+                    if (mpf.Quencher != PCRQuenchers.Undefined)
                     {
                         str = str + "/" + Quant.QuencherString(mpf.Quencher);
                     }

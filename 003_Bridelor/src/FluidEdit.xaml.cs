@@ -789,7 +789,7 @@ namespace Bridelor
 				int num = ((fluidClassEdit == null) ? (-1) : fluidClassEdit.ID);
 				int iD = EditItem.ID;
 				Errors errors = Fluid.CheckName(NameEdit, iD);
-				if (errors != Errors.None)
+				if (errors != Errors.NO_ERROR)
 				{
 					Message.ShowErrorWithParameter(errors, NameEdit, ObscureGrid);
 					return false;
@@ -913,7 +913,7 @@ namespace Bridelor
 					if (fluid_before.MaxWellValue > 0.0 && fluid_before.IsCountedCellClass != fluid.IsCountedCellClass && fluid.ID == fluid_before.ID)
 					{
 						prevIsCountedCellClass = true;
-						Message.Show("S.FluidEdit.FluidChangingCountedCell", Message.ButtonSet.Close, null, null, "Icon_Alert", null, manualTranslation: false);
+						Message.Show("S.FluidEdit.FluidChangingCountedCell", Message.ButtonSet.Close, null, null, "Icon_Alert", null);
 						try
 						{
 							Globals.CurrentProtocol.BeginFluidsBulkChange();

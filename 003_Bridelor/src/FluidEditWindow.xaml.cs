@@ -578,7 +578,7 @@ namespace Bridelor
             int FluidID = EditFluid.ID;
             Errors error = Fluid.CheckName(NameEdit, FluidID);
 
-            if (error != Errors.NoError_)
+            if (error != Errors.NO_ERROR)
             {
                 logger.Error(error.ToString());
                 Message.ShowErrorWithParameter(error, NameEdit, ObscureGrid);

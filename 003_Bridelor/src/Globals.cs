@@ -118,7 +118,7 @@ namespace Bridelor
             if (dispense_db.LoadFeaturesFromDatabase(OEM, PLATFORM, Globals.Properties.Features) == false)
             {
                 //hard code default features
-                Globals.Properties.Features.Add(new Feature("YUKON_SF_CASSETTES", "YUKON surfactant free cassettes", (Globals.AccessLevel >= AccessLevels.Advanced)));
+                Globals.Properties.Features.Add(new Feature("YUKON_SF_CASSETTES", "YUKON surfactant free cassettes", (Globals.AccessLevel >= AccessLevels.Beta)));
                 Globals.Properties.Features.Add(new Feature("PROTEOMICS_FLUIDS", "Proteomics fluids", true));
                 Globals.Properties.Features.Add(new Feature("BETA_MASTER_MIX", "Beta master mix fluids", false));
                 Globals.Properties.Features.Add(new Feature("CELL_DISPENSE", "Cell dispensing, General", true));
@@ -311,6 +311,10 @@ namespace Bridelor
         /// BuildNote is a string used to indicate a special build that needs to be called out
         /// </summary>
         public static string BuildNote;
+
+        // The About window's extra lines (the second one a web address when it starts with "www.")
+        public static string CustomAboutMessage { get { return Branding.AboutMessage1; } }
+        public static string CustomAboutMessage2 { get { return Branding.AboutMessage2; } }
 
         public static bool IsGxPAdmin = false;
 

@@ -997,7 +997,7 @@ namespace Bridelor {
         /// <param name="Obscure"></param>
         /// <param name="ex"></param>
         static void ShowError(string ErrorFamily, Errors Error, Object[] Params, FrameworkElement Obscure = null, Exception ex = null) {
-            if (Error == Errors.None) {
+            if (Error == Errors.NO_ERROR) {
                 return;
             }
 
@@ -1047,7 +1047,7 @@ namespace Bridelor {
             ShowError(ErrorFamily, Error, Params, null, null);
         }
 
-        public static void ShowFamilyErrorWithParameters(string ErrorFamily, Errors Error, Object[] Params) {
+        public static void ShowFamilyErrorWithParameters(string ErrorFamily, Errors Error, params Object[] Params) {
             ShowError(ErrorFamily, Error, Params, null, null);
         }
 

@@ -412,7 +412,7 @@ namespace Bridelor
 			}
 		}
 
-		public FrameworkElement FixedDontDispenseTooltip(bool dispense)
+		public FrameworkElement FixedDontDispenseTooltip(bool dispense = false)
 		{
 			if (dispense)
 			{
@@ -433,7 +433,7 @@ namespace Bridelor
 			}
 		}
 
-		public FrameworkElement FixedDontShakeTooltip(bool shake)
+		public FrameworkElement FixedDontShakeTooltip(bool shake = false)
 		{
 			if (shake)
 			{

@@ -1798,7 +1798,7 @@ namespace Bridelor
 
 			private void GlobalEventReceived(GlobalEvents Event, object Param)
 				{
-				if (Event == GlobalEvents.AllCountsChange || Event == GlobalEvents.FluidListChange)
+				if (Event == GlobalEvents.FluidCountsChange || Event == GlobalEvents.FluidListChange)
 					{
 					CountDMSOAndAqueous();
 					UpdateRelatedFluids();

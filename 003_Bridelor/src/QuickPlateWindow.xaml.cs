@@ -664,7 +664,7 @@ namespace Bridelor
                     // Only plate offset 0 is drawn. Wells that spill into a later dummy region, or
                     // cells that stay empty, are shown white.
                     if (DummyPRCs.TryGetValue(Utils.MakePRC(0, r, c), out LVs) && LVs.Count > 0)
-                        TheColor = BridelorColor.BridelorColors[LVs[0].ID].FadedBridelorColor(LVs[0].Value);
+                        TheColor = BridelorColor.BridelorColors[LVs[0].ID].FadedBridelorColor(LVs[0].Value, 100);
                     else
                         TheColor = Colors.White;
                     Rectangle R = new Rectangle();

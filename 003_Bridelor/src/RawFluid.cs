@@ -125,14 +125,14 @@ namespace Bridelor {
             // Reached only with a unit present, because a null unit together with ByVol not true
             // has already returned.
             switch (StockConcentrationUnit.Type) {
-                case UnitType.Concentration:
-                case UnitType.FluorescenceConcentration:
+                case UnitType.Molarity:
+                case UnitType.Mass:
                     return Fluid.DispenseType.Concentration;
 
                 case UnitType.CountByVol:
                     // Count-by-volume units count as a CountByVol dispense only for counted-cell
                     // classes; any other class falls back to Other.
-                    return IsCountedCellClass ? Fluid.DispenseType.CountByVol : Fluid.DispenseType.Other;
+                    return IsCountedCellClass ? Fluid.DispenseType.CountVolume : Fluid.DispenseType.Other;
 
                 default:
                     return Fluid.DispenseType.Other;

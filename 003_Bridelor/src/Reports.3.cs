@@ -602,7 +602,7 @@ namespace Bridelor
                                     DISPENSE_NOTE dnote = wellData.FirstNote(wellData, f.DispenseIdx);
                                     // A dispense note turns the cell into text: the number
                                     // followed by the note.
-                                    if (dnote != DISPENSE_NOTE.NONE)
+                                    if (dnote != DISPENSE_NOTE.None)
                                     {
                                         string dispenseVol = NumberAsString(thisWellFluidSum);
                                         StringRowCell(firstConcColumn + column2, dispenseVol + ' ' + Note(dnote), CenterFluidStyleStart + f.DispenseIdx);

@@ -268,7 +268,7 @@ namespace Bridelor
                                         meta = "Junk well";
 
                                     // handle well based notes
-                                    if( dispense.Note != FluidDispenseNotes.NONE)
+                                    if( dispense.Note != DISPENSE_NOTE.None)
                                         meta = Note( dispense.Note);
 
                                     // and meta data
@@ -492,7 +492,7 @@ namespace Bridelor
                                             writer.WriteAttributeString( "Head", details.HeadIdx.ToString(CultureInfo.InvariantCulture));
                                             writer.WriteAttributeString( "Volume", Utils.Round( Units.FromDefaultUnits( details.VolumeDispensed, VolumeUnit), RED_BOLD_CENTER_HEADER).ToString(CultureInfo.InvariantCulture));
 
-                                            if( details.Note != FluidDispenseNotes.NONE)
+                                            if( details.Note != DISPENSE_NOTE.None)
                                                 writer.WriteAttributeString("Notes", Note( details.Note));
 
                                             writer.WriteEndElement();
@@ -662,9 +662,9 @@ namespace Bridelor
                             StringRowCell( 8, Quant.ColorString( wmdi.target_colors[row]), -1, false);
                             // A NONE reporter is exported as OTHER, so the reporter column is
                             // never left blank for a target.
-                            StringRowCell( 9, Quant.ReporterExportString( wmdi.reporters[row] == PCRReporters.NONE ? PCRReporters.OTHER : wmdi.reporters[row]), -1, false);
+                            StringRowCell( 9, Quant.ReporterExportString( wmdi.reporters[row] == PCRReporters.Undefined ? PCRReporters.OTHER : wmdi.reporters[row]), -1, false);
 
-                            if( wmdi.quenchers[row] != PCRQuenchers.NONE)
+                            if( wmdi.quenchers[row] != PCRQuenchers.Undefined)
                                 StringRowCell( 10, Quant.QuencherString( wmdi.quenchers[row]), -1, false);
 
                             // Column L Quantity
@@ -759,7 +759,7 @@ namespace Bridelor
 
                 (PCRActors actor, MetaPCRFluid fluidata) = PCR.ExtractFluidMetaData( GetFluidMetaData( f));
 
-                if( actor == PCRActors.NOT_PCR)
+                if( actor == PCRActors.Undefined)
                     continue;
 
                 // Convert the volume into the volume unit, or the concentration or the counts

@@ -426,7 +426,6 @@ namespace Bridelor {
                                                 , null
                                                 , null
                                                 , null
-                                                , null
                                                 , 0
                                                 );
                     wrd.DispensedEx.Add(hw);
@@ -619,7 +618,7 @@ namespace Bridelor {
 
             // In make-new-name mode the name is made unique on disk and only its base is kept; in
             // append mode the date and time are added only when the plain name already exists.
-            if (Globals.ReportOverwriteMode == ReportOverwriteModes.MakeNewFileName)
+            if (Globals.ReportOverwriteMode == ReportOverwriteModes.MakeUnique)
             {
                 FName = Utils.MakeUniqueFileName(BasePath + "\\" + FName, Extension);
                 FName = Path.GetFileNameWithoutExtension(FName);
@@ -774,13 +773,13 @@ namespace Bridelor {
                 Console.WriteLine(e.ToString());
                 logger.Warn("Cannot write report file " + ReportPath + ":\n" + Utils.ExceptionString(e));
                 Event.LogGxP("FILE", "ERR", "REPORT", "Error writing report file " + ReportPath + "\n" + Utils.ExceptionString(e));
-                Result = IsAutoReports ? Errors.AutoReportDirFail : Errors.FileWriteFail;
+                Result = IsAutoReports ? Errors.AutoReportFail : Errors.ReportFail;
             }
             finally
             {
                 // The completion callback always runs on the UI thread, whether the reports
                 // succeeded or failed.
-                BridelorApp.Current.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, (OneParamDelegate)WriteFormattedReport_complete, Result);
+                App.Current.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, (OneParamDelegate)WriteFormattedReport_complete, Result);
             }
         }
         #endregion

@@ -127,7 +127,7 @@ namespace Bridelor
             Message.CloseNotification(Notifications.WritingReport);
 
             Errors e = (Errors)(o);
-            if (e != Errors.OK)
+            if (e != Errors.NO_ERROR)
             {
                 logger.Error("Error " + e.ToString());
 

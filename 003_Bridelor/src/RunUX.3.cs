@@ -317,7 +317,7 @@ namespace Bridelor
                         {
                             // Root-level users only, for counted-cell cassettes. The prompt
                             // repeats the prime check until the operator answers No.
-                            if (LastSplit.Cassette.IsCountedCellCassette && Globals.AccessLevel >= AccessLevels.Root)
+                            if (LastSplit.Cassette.IsCountedCellCassette && Globals.AccessLevel >= AccessLevels.Developer)
                             {
                                 bool NotDone = false;
                                 while (!NotDone)

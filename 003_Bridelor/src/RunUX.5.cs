@@ -712,7 +712,7 @@ namespace Bridelor
                 Split s = PrevHeadSplit;
                 try
                 {
-                    if (s.Cassette.IsCountedCellCassette && Globals.AccessLevel >= UserLevels.Service)
+                    if (s.Cassette.IsCountedCellCassette && Globals.AccessLevel >= AccessLevels.Service)
                     {
                         bool retBool = false;
                         while (retBool == false)

@@ -304,9 +304,9 @@ namespace Bridelor
 
         static public bool InPreRunState
         {
-            // Relies on the RunStates enum order: every state declared before Initializing counts
+            // Relies on the RunStates enum order: every state declared before Starting counts
             // as pre-run.
-            get { return (int)RunState < (int)RunStates.Initializing; }
+            get { return (int)RunState < (int)RunStates.Starting; }
         }
 
         static public bool RunningProtocol
@@ -744,7 +744,7 @@ namespace Bridelor
             // Dispense indices are dense from 0 in run order. Example: with 2 backfills placed
             // FIRST and 3 fluids, the backfills get 0 and 1 and the fluids get 2 to 4; otherwise
             // the fluids get 0 to 2 and the backfills 3 and 4.
-            if( BackfillFluids.Count > 0 && BackfillOrder == BackfillOrderType.FIRST ){
+            if( BackfillFluids.Count > 0 && BackfillOrder == BackfillOrders.First ){
                 foreach( Fluid backfill_fluid in BackfillFluids )
                 {
  					backfill_fluid.DispenseIdx = dispense_idx++;
@@ -756,7 +756,7 @@ namespace Bridelor
                 fluid.DispenseIdx = dispense_idx++;
                 RunFluidsByDispenseIdx.Add( fluid );
             }
-            if( BackfillFluids.Count > 0 && BackfillOrder != BackfillOrderType.FIRST ){
+            if( BackfillFluids.Count > 0 && BackfillOrder != BackfillOrders.First ){
                 foreach( Fluid backfill_fluid in BackfillFluids )
                 {
  					backfill_fluid.DispenseIdx = dispense_idx++;

@@ -170,7 +170,7 @@ namespace Bridelor
                     && !LowVolPlannedForGroup[GROUP_START_NONCELL + 8])
                 maxWells = 8;
 
-            int totalWells = Globals.CurrentProtocol.TotalWellQty(autoSkipNonEnabledPlates: true);
+            int totalWells = Globals.CurrentProtocol.TotalWellQty(true);
             if (totalWells > 1536 || plateCount > maxWells)
             {
                 int total = totalWells;
@@ -359,7 +359,7 @@ namespace Bridelor
             }
 
             if (CurrentVisualPlate != null)
-                CurrentVisualPlate.SetImageBrush(runEx.PlateLoadVisual, maskStyleTint: true);
+                CurrentVisualPlate.SetImageBrush(runEx.PlateLoadVisual, true);
 
             runEx.SpecEx.SetCurrentPlate(CurrentVisualPlate);
 

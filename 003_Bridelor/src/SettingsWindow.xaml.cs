@@ -1139,7 +1139,7 @@ namespace Bridelor
             if (fc.IsCountedCells)
                 EnableDispenseBy = false;
 
-            DispenseByT.UnitType = fc.IsCells ? UnitType.CountByVol : UnitType.MolarityByVol;
+            DispenseByT.UnitType = fc.IsCells ? UnitType.CountByVol : UnitType.Molarity;
         }
 
         /// <summary>

@@ -33,7 +33,7 @@ namespace Bridelor
         private void SoftWareModeAccessKeyRegistrationOperation()
         {            
             // On a rejected key the window stays open for another try.
-            bool IsAccessKeyValid = AccessKey.FeatAccessKeyRegistration(AccessKeyVal);
+            bool IsAccessKeyValid = BetaFeatureAccess.BetaFeatAccessRegistration(AccessKeyVal);
             if (IsAccessKeyValid)
             {
                 Close();                

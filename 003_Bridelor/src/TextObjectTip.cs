@@ -35,6 +35,17 @@ namespace Bridelor
             foreach (TextObjectTip TOT in TOTList)
                 TOTCollection.Add(new TextObjectTip(TOT.Name, UILocalization.GetString(TOT.Text), TOT.Ob, UILocalization.GetString(TOT.ToolTip)));
         }
+
+        /// <summary>
+        /// The first item whose Ob equals Ob, or null.
+        /// </summary>
+        public static TextObjectTip FindValue(ObservableCollection<TextObjectTip> TOTCollection, object Ob)
+        {
+            foreach (TextObjectTip TOT in TOTCollection)
+                if (Equals(TOT.Ob, Ob))
+                    return TOT;
+            return null;
+        }
     }
 
     public class TextTemplateObjectTip : TextObjectTip // For ribbon gallery item collection

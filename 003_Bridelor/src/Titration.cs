@@ -66,7 +66,7 @@ namespace Bridelor
 
     private static log4net.ILog logger = log4net.LogManager.GetLogger("Debug");
 
-    public enum Recommendation { OK, NoSolution, Extension, Shift, MultiAccept };
+    public enum Recommendation { OK, NoSolution, Extension, Shift, MultiAccept, SingleAccept };
 
     // ------------------
     // Dilution Value Calculations

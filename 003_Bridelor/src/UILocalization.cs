@@ -118,6 +118,10 @@ namespace Bridelor {
 			return ret;
 		}
 
+		public static string GetStringWithParameters(string MessageKey, params Object[] Params) {
+			return GetStringWithParameters(MessageKey, Params, false);
+		}
+
 		/// <summary>
 		/// A quantity of exactly 1 uses the base key, and every other value, including 0 and
 		/// negatives, uses the "_P" key. For example, with base "Item", a quantity of 3 looks up

@@ -612,11 +612,11 @@ namespace Bridelor {
 			
 			foreach (Meta m in MetaList) {
 				// The group is shown one-based, so internal group 0 is shown as group 1.
-				if (m is MetaPCRGroup g) return UILocalization.GetStringWithParameter("S.PCR.GroupLabel", g.Group + 1, keepAccels: false);
+				if (m is MetaPCRGroup g) return UILocalization.GetStringWithParameter("S.PCR.GroupLabel", g.Group + 1, false);
 				if (m is MetaPCRTask t) {
-					// A Dispense task adds no label, so the search goes on to the next metadata
+					// An Undefined task adds no label, so the search goes on to the next metadata
 					// record.
-					if (t.Task != MetaPCRTask.PCRTasks.Dispense) return UILocalization.GetString("S.PCR." + t.Task.ToString(), keepAccels: false);
+					if (t.Task != PCRTasks.Undefined) return UILocalization.GetString("S.PCR." + t.Task.ToString(), false);
 				}
 				
 			}

@@ -299,7 +299,7 @@ namespace Bridelor
 					" head of " + split.Cassette.Name +
 					" with " + split.LoadVolumeString + " of fluid " + split.Fluid.LongLabel;
 			Dictionary<string, object> gpxLogData = split.ToDictionary();
-			Event.LogGxP("DISPENSING", "RESPOND", "FLUID", "User has acknowledged filling " + gxpLogMessage, GxPTypeData: Event.GxPTypeData("SPLIT", gpxLogData), FluidData: Event.GxPTypeData("FLUID", split.Fluid.ToDictionary()));
+			Event.LogGxP("DISPENSING", "RESPOND", "FLUID", "User has acknowledged filling " + gxpLogMessage, Event.GxPTypeData("SPLIT", gpxLogData), additional_data: Event.GxPTypeData("FLUID", split.Fluid.ToDictionary()));
 			RunUX.OneHeadFilled();
 		}
 		
@@ -323,7 +323,7 @@ namespace Bridelor
 				" dispense head  of " + split.Cassette.Name +
 				" cassette with " + split.LoadVolumeString + " of " + split.Fluid.LongLabel;
 			Dictionary<string, object> gpxLogData = split.ToDictionary();
-			Event.LogGxP("DISPENSING", "SKIP", "FLUID", "User has skipped " + gxpLogMessage, GxPTypeData: Event.GxPTypeData("SPLIT", gpxLogData));
+			Event.LogGxP("DISPENSING", "SKIP", "FLUID", "User has skipped " + gxpLogMessage, Event.GxPTypeData("SPLIT", gpxLogData));
 
 			FilledBtn.Focus();	// Make sure we aren't focused on plate/cassette IDBox, or it can grab the enter and stick it in the ID.
 			RunUX.HeadSkipped();			

@@ -243,7 +243,7 @@ namespace Bridelor.FluidPlateEditor
         /// </summary>
         /// <param name="RequestedEditType">String type to edit, like "Plate" or "Fluid"</param>
         /// <param name="Target">An element under the mouse that tells which fluid to show by default, IF the type matches</param>
-        public void ShowBlocking(string RequestedEditType, DependencyObject? Target = null)
+        public void ShowBlocking(string RequestedEditType = "Plate", DependencyObject? Target = null)
         {
             Utils.WriteToConsole("Globals.FluidPlateEditorWindow.ShowBlocking - start");
             Utils.WriteToConsole("Globals.FluidPlateEditorWindow.ShowBlocking - have new Editor");
