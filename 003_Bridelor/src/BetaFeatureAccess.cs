@@ -209,9 +209,9 @@ namespace Bridelor
                             fluidGrp = FluidClass.FluidGroupList.Where(fg => fg.GroupType == FluidGroupType.BulkCells).FirstOrDefault();
                             if (fluidGrp != null)
                             {
-                                if (!FluidEdit.FilteredFluidGroupList.Contains(fluidGrp))
+                                if (!FluidPlateEditor.FluidEdit.FilteredFluidGroupList.Contains(fluidGrp))
                                 {
-                                    FluidEdit.FilteredFluidGroupList.Add(fluidGrp);
+                                    FluidPlateEditor.FluidEdit.FilteredFluidGroupList.Add(fluidGrp);
                                 }
                                 FluidClass.AddBulkCell();
                                 String message = fluidGrp.Name + " " + UILocalization.GetString("S.Settings.BetaFeatureRegSuccessMessage");

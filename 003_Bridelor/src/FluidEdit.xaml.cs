@@ -8,7 +8,7 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Media;
 
-namespace Bridelor
+namespace Bridelor.FluidPlateEditor
 {
 	public partial class FluidEdit : UserControl, INotifyPropertyChanged
 	{
@@ -32,43 +32,43 @@ namespace Bridelor
 
 		private FluidClass PreviousFluidClassOnGroupChange;
 
-		public static readonly DependencyProperty EditItemProperty = DependencyProperty.Register("EditItem", typeof(Fluid), typeof(FluidEditWindow), new PropertyMetadata(null));
+		public static readonly DependencyProperty EditItemProperty = DependencyProperty.Register("EditItem", typeof(Fluid), typeof(FluidEdit), new PropertyMetadata(null));
 
-		public static readonly DependencyProperty FluidLabelProperty = DependencyProperty.Register("FluidLabel", typeof(string), typeof(FluidEditWindow));
+		public static readonly DependencyProperty FluidLabelProperty = DependencyProperty.Register("FluidLabel", typeof(string), typeof(FluidEdit));
 
-		public static readonly DependencyProperty NameEditProperty = DependencyProperty.Register("NameEdit", typeof(string), typeof(FluidEditWindow));
+		public static readonly DependencyProperty NameEditProperty = DependencyProperty.Register("NameEdit", typeof(string), typeof(FluidEdit));
 
-		public static readonly DependencyProperty FluidGroupEditProperty = DependencyProperty.Register("FluidGroupEdit", typeof(FluidGroup), typeof(FluidEditWindow));
+		public static readonly DependencyProperty FluidGroupEditProperty = DependencyProperty.Register("FluidGroupEdit", typeof(FluidGroup), typeof(FluidEdit));
 
-		public static readonly DependencyProperty FluidClassEditProperty = DependencyProperty.Register("FluidClassEdit", typeof(FluidClass), typeof(FluidEditWindow));
+		public static readonly DependencyProperty FluidClassEditProperty = DependencyProperty.Register("FluidClassEdit", typeof(FluidClass), typeof(FluidEdit));
 
-		public static readonly DependencyProperty ConcEditProperty = DependencyProperty.Register("ConcEdit", typeof(string), typeof(FluidEditWindow));
+		public static readonly DependencyProperty ConcEditProperty = DependencyProperty.Register("ConcEdit", typeof(string), typeof(FluidEdit));
 
-		public static readonly DependencyProperty MaxVolumeEditProperty = DependencyProperty.Register("MaxDidspenseVolumeEdit", typeof(string), typeof(FluidEditWindow));
+		public static readonly DependencyProperty MaxVolumeEditProperty = DependencyProperty.Register("MaxDidspenseVolumeEdit", typeof(string), typeof(FluidEdit));
 
-		public static readonly DependencyProperty ByVolEditProperty = DependencyProperty.Register("ByVolEdit", typeof(bool), typeof(FluidEditWindow));
+		public static readonly DependencyProperty ByVolEditProperty = DependencyProperty.Register("ByVolEdit", typeof(bool), typeof(FluidEdit));
 
-		public static readonly DependencyProperty SrcPlateEditProperty = DependencyProperty.Register("SrcPlateEdit", typeof(string), typeof(FluidEditWindow));
+		public static readonly DependencyProperty SrcPlateEditProperty = DependencyProperty.Register("SrcPlateEdit", typeof(string), typeof(FluidEdit));
 
-		public static readonly DependencyProperty SrcWellEditProperty = DependencyProperty.Register("SrcWellEdit", typeof(string), typeof(FluidEditWindow));
+		public static readonly DependencyProperty SrcWellEditProperty = DependencyProperty.Register("SrcWellEdit", typeof(string), typeof(FluidEdit));
 
-		public static readonly DependencyProperty ColorEditProperty = DependencyProperty.Register("ColorEdit", typeof(BridelorColor), typeof(FluidEditWindow));
+		public static readonly DependencyProperty ColorEditProperty = DependencyProperty.Register("ColorEdit", typeof(BridelorColor), typeof(FluidEdit));
 
-		public static readonly DependencyProperty NoDispenseEditProperty = DependencyProperty.Register("NoDispenseEdit", typeof(bool), typeof(FluidEditWindow));
+		public static readonly DependencyProperty NoDispenseEditProperty = DependencyProperty.Register("NoDispenseEdit", typeof(bool), typeof(FluidEdit));
 
-		public static readonly DependencyProperty EnableNameAndClassProperty = DependencyProperty.Register("EnableNameAndClass", typeof(bool), typeof(FluidEditWindow));
+		public static readonly DependencyProperty EnableNameAndClassProperty = DependencyProperty.Register("EnableNameAndClass", typeof(bool), typeof(FluidEdit));
 
-		public static readonly DependencyProperty EnableConcProperty = DependencyProperty.Register("EnableConc", typeof(bool), typeof(FluidEditWindow));
+		public static readonly DependencyProperty EnableConcProperty = DependencyProperty.Register("EnableConc", typeof(bool), typeof(FluidEdit));
 
-		public static readonly DependencyProperty ShowConcProperty = DependencyProperty.Register("ShowConc", typeof(bool), typeof(FluidEditWindow));
+		public static readonly DependencyProperty ShowConcProperty = DependencyProperty.Register("ShowConc", typeof(bool), typeof(FluidEdit));
 
-		public static readonly DependencyProperty EnableDispenseByProperty = DependencyProperty.Register("EnableDispenseBy", typeof(bool), typeof(FluidEditWindow));
+		public static readonly DependencyProperty EnableDispenseByProperty = DependencyProperty.Register("EnableDispenseBy", typeof(bool), typeof(FluidEdit));
 
-		public static readonly DependencyProperty UnitTypeProperty = DependencyProperty.Register("UnitType", typeof(UnitType), typeof(FluidEditWindow));
+		public static readonly DependencyProperty UnitTypeProperty = DependencyProperty.Register("UnitType", typeof(UnitType), typeof(FluidEdit));
 
-		public static readonly DependencyProperty SmallMoleculeEditProperty = DependencyProperty.Register("SmallMoleculeEdit", typeof(bool?), typeof(FluidEditWindow));
+		public static readonly DependencyProperty SmallMoleculeEditProperty = DependencyProperty.Register("SmallMoleculeEdit", typeof(bool?), typeof(FluidEdit));
 
-		public static readonly DependencyProperty IsJunkableEditProperty = DependencyProperty.Register("IsJunkableEdit", typeof(bool?), typeof(FluidEditWindow));
+		public static readonly DependencyProperty IsJunkableEditProperty = DependencyProperty.Register("IsJunkableEdit", typeof(bool?), typeof(FluidEdit));
 
 		private Brush _ButtonBrush = Application.Current.FindResource("AccentBrushLight") as Brush;
 
