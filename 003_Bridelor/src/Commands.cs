@@ -214,7 +214,7 @@ namespace Bridelor
             uie.CommandBindings.Add(new CommandBinding(PlateMoveNextCommand, PlateMoveNextCommand_Executed, MainCommands_CanExecute));
             // Add is bound without a CanExecute handler, so WPF treats it as always enabled while
             // this window has it.
-            uie.CommandBindings.Add(new CommandBinding(AddCommand, PlateEditWindow.AddCommand_Executed));
+            uie.CommandBindings.Add(new CommandBinding(AddCommand, FluidPlateEditor.Editor.AddCommand_Executed));
         }
 
         public static void AddFluidCommand_Executed(object sender, ExecutedRoutedEventArgs e)

@@ -174,6 +174,15 @@ namespace Bridelor.FluidPlateEditor
         }
 
         /// <summary>
+        /// The Add command of the plate edit window (Commands.CreatePlateEditWindowCommandBindings):
+        /// the same as its Add button.
+        /// </summary>
+        public static void AddCommand_Executed(object sender, ExecutedRoutedEventArgs e)
+        {
+            (sender as Editor ?? Globals.FluidPlateEditorWindow).AddItemBtn_Click(sender, e);
+        }
+
+        /// <summary>
         /// For fluids, collect the fluids to determine use/delete before prompting. In all cases, ask user to verify.
         /// </summary>
         private void RemoveItemBtn_Click(object sender, RoutedEventArgs e)
