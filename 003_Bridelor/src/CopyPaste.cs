@@ -739,7 +739,7 @@ namespace Bridelor
             if (IsPasteSpecial || !IsPlateEmpty)
             {
                 DestFluidIDs = null;
-                if (!PastePlateWindow.ShowBlocking(ParsedFluids, ref DestFluidIDs,
+                if (!PasteValuesWindow.ShowBlocking(ParsedFluids, ref DestFluidIDs,
                     IsPasteSpecial,
                     ref Replace, ref Deriving, ref BackfillChoice))
                 { return; }
@@ -969,7 +969,7 @@ namespace Bridelor
                 {
                     List<Int32> DestFluidIDs = null;
 
-                    if (!PasteSpecialWindow.ShowBlocking(ParsedFluids, ref DestFluidIDs,
+                    if (!PasteValuesWindow.ShowBlocking(ParsedFluids, ref DestFluidIDs,
                         ref Replace, ref BueZebra, ref AsRowsCols, ClipGUID))
                     { return; }
 

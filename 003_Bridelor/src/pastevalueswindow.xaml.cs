@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Windows;
 using System.Windows.Controls;
@@ -12,6 +13,91 @@ namespace Bridelor
 
 		public ObservableCollection<Fluid> SelectionFluids { get; set; }
 		public Fluid SelectedFluid { get; set; }
+
+		/// <summary>
+		/// One fluid of the pasted data and what it becomes: TargetID is a protocol fluid's ID,
+		/// -2 to take it as copied (its own match or a new fluid) or -1 not to paste it.
+		/// </summary>
+		public class FluidMapping
+		{
+			public string Name { get; set; }
+			public List<ValueAndString> Targets { get; set; }
+			public int TargetID { get; set; }
+		}
+		public List<FluidMapping> Mappings { get; set; }
+
+		// The mapping chosen last, offered again when the same clip is pasted again
+		private static Guid LastClipGUID = Guid.Empty;
+		private static List<int> LastDestFluidIDs;
+
+		/// <summary>
+		/// Paste of a whole plate: with IsPasteSpecial the pasted fluids can be mapped, else they
+		/// come as copied. BackfillChoice null hides the backfill option. Deriving is left as
+		/// given: no choice here sets it.
+		/// </summary>
+		public static bool ShowBlocking(List<RawFluid> Fluids, ref List<int> DestFluidIDs, bool IsPasteSpecial,
+			ref bool Replace, ref bool Deriving, ref bool? BackfillChoice)
+		{
+			bool? transpose = null;
+			PasteValuesWindow win = new PasteValuesWindow() { Title = "Paste Plate" };
+			win.SetUpMapping(Fluids, IsPasteSpecial, Guid.Empty);
+			return win.ShowMapping(Fluids, ref DestFluidIDs, ref Replace, ref BackfillChoice, ref transpose, Guid.Empty);
+		}
+
+		/// <summary>
+		/// Paste special into wells: map the pasted fluids; BueZebra (backfill) and AsRowsCols
+		/// (transpose) null hide those options.
+		/// </summary>
+		public static bool ShowBlocking(List<RawFluid> Fluids, ref List<int> DestFluidIDs, ref bool Replace,
+			ref bool? BueZebra, ref bool? AsRowsCols, Guid ClipGUID)
+		{
+			PasteValuesWindow win = new PasteValuesWindow() { Title = "Paste Special" };
+			win.SetUpMapping(Fluids, true, ClipGUID);
+			return win.ShowMapping(Fluids, ref DestFluidIDs, ref Replace, ref BueZebra, ref AsRowsCols, ClipGUID);
+		}
+
+		private void SetUpMapping(List<RawFluid> Fluids, bool ShowMapping, Guid ClipGUID)
+		{
+			bool remembered = ClipGUID != Guid.Empty && ClipGUID == LastClipGUID && LastDestFluidIDs != null && LastDestFluidIDs.Count == Fluids.Count;
+			List<ValueAndString> targets = new List<ValueAndString>() { new ValueAndString(-2, "(as copied)"), new ValueAndString(-1, "(don't paste)") };
+			foreach (Fluid f in Globals.CurrentProtocol.Fluids)
+				targets.Add(new ValueAndString(f.ID, f.Name));
+			Mappings = new List<FluidMapping>();
+			for (int i = 0; i < Fluids.Count; i++)
+				Mappings.Add(new FluidMapping() { Name = Fluids[i].Name, Targets = targets, TargetID = remembered ? LastDestFluidIDs[i] : -2 });
+			FluidSP.Visibility = Visibility.Collapsed;
+			if (ShowMapping)
+				MappingIC.Visibility = Visibility.Visible;
+		}
+
+		private bool ShowMapping(List<RawFluid> Fluids, ref List<int> DestFluidIDs, ref bool Replace, ref bool? Backfill, ref bool? Transpose, Guid ClipGUID)
+		{
+			ClearRegionCB.IsChecked = Replace;
+			BackfillCB.IsChecked = Backfill == true;
+			if (Backfill != null)
+				BackfillCB.Visibility = Visibility.Visible;
+			TransposeCB.IsChecked = Transpose == true;
+			if (Transpose != null)
+				TransposeCB.Visibility = Visibility.Visible;
+
+			// On cancel the ref arguments are left unchanged.
+			if (Utils.ShowBlockingHelper(this) != true)
+				return false;
+			DestFluidIDs = new List<int>();
+			foreach (FluidMapping m in Mappings)
+				DestFluidIDs.Add(m.TargetID);
+			if (ClipGUID != Guid.Empty)
+			{
+				LastClipGUID = ClipGUID;
+				LastDestFluidIDs = DestFluidIDs;
+			}
+			Replace = ClearRegionCB.IsChecked.Value;
+			if (Backfill != null)
+				Backfill = BackfillCB.IsChecked.Value;
+			if (Transpose != null)
+				Transpose = TransposeCB.IsChecked.Value;
+			return true;
+		}
 
 		public static bool ShowBlocking(ObservableCollection<Fluid> FluidList, ref int FluidID, ref bool? IncludeTranspose, ref bool ClearRegion)
 		{
