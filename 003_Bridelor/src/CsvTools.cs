@@ -87,7 +87,7 @@ namespace Bridelor
 		/// <summary>
 		/// Begins a section with 3 blank lines and a label.
 		/// </summary>
-		public static void BeginSection(StreamWriter writer, string Label, bool SuppressAllSpace = false)
+		public static void BeginSection(TextWriter writer, string Label, bool SuppressAllSpace = false)
 		{
 			if (!SuppressAllSpace)
 				for (int i = 0; i < 3; i++)
@@ -102,7 +102,7 @@ namespace Bridelor
 		/// Writes a blank line immediately.
 		/// </summary>
 		/// <param name="writer"></param>
-		public static void BlankLine(StreamWriter writer)
+		public static void BlankLine(TextWriter writer)
 		{
 			writer.WriteLine();
 		}
@@ -112,7 +112,7 @@ namespace Bridelor
 		/// Mark a good spot to break a oversized raw data table
 		/// </summary>
 		/// <param name="writer"></param>
-		public static void Break(StreamWriter writer)
+		public static void Break(TextWriter writer)
 		{
 			BlankLine(writer);
 		}
@@ -155,7 +155,7 @@ namespace Bridelor
 		/// <param name="writer"></param>
 		/// <param name="data">The value of the cell, written as given.</param>
 		/// <param name="col">Column to insert the value into. -1 automatically increments from RowBegin</param>
-		private static void AddRowData(StreamWriter writer, string data, int col = -1)
+		private static void AddRowData(TextWriter writer, string data, int col = -1)
 		{
 			data = Utils.NotNull(data);
 			// A negative col means append at the current cursor, so no padding cells are emitted.
@@ -176,12 +176,12 @@ namespace Bridelor
 
 			ColumnIdx++;
 		}
-		public static void AddNumberRowData(StreamWriter writer, string data, int col = -1)
+		public static void AddNumberRowData(TextWriter writer, string data, int col = -1)
 		{
 			AddRowData(writer, data, col);
 		}
 
-		public static void AddStringRowData( StreamWriter writer, string data, int col = -1, bool Quant = false )
+		public static void AddStringRowData( TextWriter writer, string data, int col = -1, bool Quant = false )
 		{
 			//Add quotes for strings, as they most likely contain commas
 			bool bQuotes = !Quant;
@@ -215,7 +215,7 @@ namespace Bridelor
 			AddRowData(writer, data, col);
 		}
 
-		public static void RowEnd(StreamWriter writer)
+		public static void RowEnd(TextWriter writer)
 		{
 			// Pads short rows to the width counted by ColumnDefsEnd so every row has the same
 			// number of fields; with no column defs ColumnQty is 0 and nothing is padded.
