@@ -16,6 +16,7 @@ using Forms = System.Windows.Forms;
 using System.Globalization;
 using System.Xml;
 using System.Xml.XPath;
+using Bridelor;
 
 namespace branefen
 {
@@ -640,8 +641,8 @@ namespace branefen
         };
         dlg.ShowDialog();
         // Writing happens only if the dialog chose a report type; a cancelled dialog is expected
-        // to leave NoReport.
-        if (Reports.RType != Reports.ReportTypes.NoReport)
+        // to leave None.
+        if (Reports.RType != Reports.ReportTypes.None)
         {
             Reports.WriteOutput();
         }
@@ -1739,11 +1740,11 @@ namespace branefen
       int major = Int32.Parse(tokens[0], Globals.ParseCulture);
       int minor = Int32.Parse(tokens[1], Globals.ParseCulture);
       int point = Int32.Parse(tokens[2], Globals.ParseCulture);
-      Globals.WriteToConsole("Protocol Version is " + major.ToString("d") + "." + minor.ToString("d") + "." + point.ToString("d"));
+      WriteToConsole("Protocol Version is " + major.ToString("d") + "." + minor.ToString("d") + "." + point.ToString("d"));
       // Each of minor and point is given two decimal places, so 2.2.1 becomes 20201; a part of 100
       // or more would run into the next place.
       Globals.ProtocolSWVersionNumber = major * 10000 + minor * 100 + point;
-      Globals.WriteToConsole("Protocol Version is " + major.ToString("d") + "." + minor.ToString("d") + "." + point.ToString("d") + " (" + Globals.ProtocolSWVersionNumber.ToString() + ")");
+      WriteToConsole("Protocol Version is " + major.ToString("d") + "." + minor.ToString("d") + "." + point.ToString("d") + " (" + Globals.ProtocolSWVersionNumber.ToString() + ")");
 
       // Required software version is not old
       if (Globals.ProtocolSWVersionNumber < 20201)

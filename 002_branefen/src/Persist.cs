@@ -60,9 +60,7 @@ namespace branefen
                 case "datafolder":
                     Globals.DataFolder = nav.Value.Trim();
                     break;
-                // Reads the element "ALDANIXFolder", but the writer saves it as "ALDANIXFolder",
-                // so this value does not round-trip.
-                case "hpddfolder":
+                case "aldanixfolder":
                     Globals.ALDANIXFolder = nav.Value.Trim();
                     break;
                 case "outputfolder":

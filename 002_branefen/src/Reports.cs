@@ -9,6 +9,7 @@ using System.Windows.Media;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using System.Xml;
+using Bridelor;
 using Media = System.Windows.Media;
 
 namespace branefen {
@@ -382,7 +383,7 @@ namespace branefen {
 					XML.StartExcelWorksheet(xwriter, Heading, FreezeTopRow, TabColor);
 					break;
 				case ReportTypes.CSV:
-					CSV.BeginSection(textwriter, SuppressAllSpace);
+					CSV.BeginSection(textwriter, Heading, SuppressAllSpace);
 					break;
 				case ReportTypes.Clipboard:
 					// On the clipboard, sections are separated by three empty rows unless
