@@ -1,0 +1,123 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using branefen;
+using Xunit;
+
+// Globals is shared static state: the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>
+/// Opening the dispenser's report: the rows of its Fluids, Plates and Tabular detail sections as
+/// MainWindow hands them over (tokens of one row), read with the report's culture.
+/// </summary>
+public class ReportTests
+{
+    public ReportTests()
+    {
+        Globals.ParseCulture = CultureInfo.InvariantCulture;
+        Globals.Fluids.Clear();
+    }
+
+    // Fluids row as the report writes it: index, name, stock conc, units, class, source plate,
+    // source well, no-dispense, by-volume, small molecule, heads, loaded, dispensed.
+    private static List<string> FluidRow(string Number, string Name, string Conc, string ByVol)
+    {
+        return new List<string> { Number, Name, Conc, "mM", "SM", "Source", "A1", "", ByVol, "", "1", "5", "4" };
+    }
+
+    // Tabular detail row: plate id, plate, well, row, col, orig well/row/col, fluid, name,
+    // cassette, head, time, conc, units, volume, units, total volume.
+    private static List<string> DetailRow(string Fluid, string Conc, string Vol)
+    {
+        return new List<string> { "", "1", "B3", "2", "3", "B3", "2", "3", Fluid, "F", "C1", "1", "12:00", Conc, "uM", Vol, "nL", "100" };
+    }
+
+    [Fact]
+    public void Fluid_ReadsNumberNameConcentrationAndByVolume()
+    {
+        var fluid = new Fluid(FluidRow("3", "Compound A", "10", "X"));
+
+        Assert.Equal(3, fluid.Number);
+        Assert.Equal("Compound A", fluid.Name);
+        Assert.True(fluid.HasConc);
+        Assert.True(fluid.ByVol);
+        Assert.False(fluid.IsBackfill);
+    }
+
+    [Fact]
+    public void Fluid_BlankConcentrationAndNormalizationName_AndShortRowsAreRefused()
+    {
+        var backfill = new Fluid(FluidRow("4", "DMSO Normalization", "", ""));
+        Assert.False(backfill.HasConc);
+        Assert.False(backfill.ByVol);
+        Assert.True(backfill.IsBackfill);
+
+        // Ten tokens: no units column and no by-volume column.
+        Assert.False(new Fluid(FluidRow("5", "B", "1", "X").GetRange(0, 10)).ByVol);
+        Assert.Throws<ApplicationException>(() => new Fluid(FluidRow("6", "C", "1", "").GetRange(0, 9)));
+        Assert.Throws<ApplicationException>(() => new Fluid(FluidRow("x", "C", "1", "")));
+        Assert.Throws<ApplicationException>(() => new Fluid(FluidRow("7", " ", "1", "")));
+    }
+
+    [Fact]
+    public void Plate_IsNumberedFromZero_WithItsSize()
+    {
+        var plate = new Plate(new List<string> { "2", "Assay", "BC17", "96 well", "8", "12", "0" });
+
+        Assert.Equal(1, plate.Number);
+        Assert.Equal("Assay", plate.Name);
+        Assert.Equal("BC17", plate.ID);
+        Assert.Equal(8, plate.Rows);
+        Assert.Equal(12, plate.Cols);
+        Assert.Throws<ApplicationException>(() => new Plate(new List<string> { "1", "A", "", "96", "eight", "12", "0" }));
+        Assert.Throws<ApplicationException>(() => new Plate(new List<string> { "1", "A", "", "96", "8", "12" }));
+    }
+
+    [Fact]
+    public void Detail_SavesVolumeAndConcentrationPerFluid()
+    {
+        Globals.Fluids.Add(1, new Fluid(FluidRow("1", "A", "10", "")));
+        Globals.Fluids.Add(2, new Fluid(FluidRow("2", "B", "", "")));
+        var detail = new Detail(0, 1, 2, 1, 2);
+
+        detail.SaveFluid(DetailRow("1", "2.5", "25"));
+        // A fluid without concentration records 0, whatever the row says.
+        detail.SaveFluid(DetailRow("2", "n/a", "40"));
+
+        Assert.Equal(2.5, detail.FluidConc.GetValue(1));
+        Assert.Equal(25, detail.FluidVol.GetValue(1));
+        Assert.Equal(0, detail.FluidConc.GetValue(2));
+        Assert.Equal(40, detail.FluidVol.GetValue(2));
+    }
+
+    [Fact]
+    public void Detail_RefusesBadNumbersAndASecondValue_LeavingTheWellAsItWas()
+    {
+        Globals.Fluids.Add(1, new Fluid(FluidRow("1", "A", "10", "")));
+        var detail = new Detail(0, 0, 0, 0, 0);
+
+        Assert.Throws<ApplicationException>(() => detail.SaveFluid(DetailRow("1", "2", "lots")));
+        Assert.Throws<ApplicationException>(() => detail.SaveFluid(DetailRow("1", "much", "2")));
+        Assert.Throws<ApplicationException>(() => detail.SaveFluid(DetailRow("one", "2", "2")));
+        Assert.False(detail.FluidVol.ContainsKey(1));
+        Assert.False(detail.FluidConc.ContainsKey(1));
+
+        detail.SaveFluid(DetailRow("1", "2", "20"));
+        Assert.Throws<ApplicationException>(() => detail.SaveFluid(DetailRow("1", "3", "30")));
+        Assert.Equal(20, detail.FluidVol.GetValue(1));
+    }
+
+    [Fact]
+    public void SimpleDoubleDictionary_ReadsMissingAsZero_AndTakesANewValueOnlyOverZero()
+    {
+        var values = new SimpleDoubleDictionary();
+
+        Assert.Equal(0, values.GetValue(7));
+        values.SetValue(7, 0);
+        values.SetValue(7, 1.5);
+        Assert.Equal(1.5, values.GetValue(7));
+        Assert.Equal(1, values.ItemCount);
+        Assert.Throws<ApplicationException>(() => values.SetValue(7, 2));
+    }
+}
