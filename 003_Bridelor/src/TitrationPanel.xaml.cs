@@ -320,6 +320,61 @@ namespace Bridelor
             return r;
         }
 
+        /// <summary>
+        /// Fills the page and its entries from Results, as GetResults would read them back; the
+        /// panel keeps its own fluid. ValidOrModifiedChanged is raised once at the end.
+        /// </summary>
+        public void SetResults(TitrationPanelResults Results)
+        {
+            Ready = false;
+            _Page = Results.Page;
+            if (Results.Page == 0)
+                V_ValueTB.Text = Results.HighValue.ToString();
+            else
+            {
+                // The targeted page has no type and takes both values.
+                TitrationTypes type = (Results as TitrationPageResults)?.Type ?? TitrationTypes.HighLow;
+                if (Results is TitrationPageResults)
+                {
+                    T_HiLoRB.IsChecked = type == TitrationTypes.HighLow;
+                    T_HiRB.IsChecked = type == TitrationTypes.High;
+                    T_LoRB.IsChecked = type == TitrationTypes.Low;
+                }
+                if (type != TitrationTypes.Low) T_HiTB.Text = Results.HighValue.ToString();
+                if (type != TitrationTypes.High) T_LoTB.Text = Results.LowValue.ToString();
+                if (type == TitrationTypes.HighLow)
+                    T_LogLinCB.SelectedIndex = KeyValue.FindByValue(Globals.LogLins, (int)(Results.IsLog ? LogLin.Logarithmic : LogLin.Linear));
+                else
+                {
+                    TitrationPageResults tr = (TitrationPageResults)Results;
+                    T_SpacingCB.SelectedIndex = KeyValue.FindByValue(Globals.SpacingList, tr.Spacing);
+                    if (tr.Spacing == 6) T_NTB.Text = tr.N_or_Incr.ToString();
+                    if (tr.Spacing == 7) T_IncrTB.Text = tr.N_or_Incr.ToString();
+                }
+                T_CountTB.Text = Results.LevelsWithoutZero.ToString();
+                T_ZeroCB.IsChecked = Results.IncludeZero;
+                T_ReplicatesTB.Text = Results.Replicates.ToString();
+                T_FlowCB.SelectedIndex = KeyValue.FindByValue(Globals.FlowPatterns, Results.Flow);
+                T_DirectionCB.SelectedIndex = KeyValue.FindByValue(Globals.HiLoDirections, Results.LowToHigh ? 1 : 0);
+
+                TargetedTitrationPageResults gr = Results as TargetedTitrationPageResults;
+                // Only a valid targeted page has its dense part worked out.
+                if (gr != null && gr.Valid)
+                {
+                    G_TargetTB.Text = gr.Target.ToString();
+                    G_DenseCountTB.Text = gr.DenseLevels.ToString();
+                    // The range is the wider side of the dense part around the target (the
+                    // narrower one may be cut off at the high or low value).
+                    Func<double, double> toSpace = v => gr.IsLog ? Math.Log10(v) : v;
+                    double range = Math.Max(toSpace(gr.DenseHigh) - toSpace(gr.Target), toSpace(gr.Target) - toSpace(gr.DenseLow));
+                    (gr.IsLog ? G_LogRangeTB : G_LinRangeTB).Text = range.ToString();
+                }
+            }
+            Ready = true;
+            ShowForPageAndType();
+            Input_Changed(this, null);
+        }
+
         private TitrationPageRaw ReadRaw()
         {
             return new TitrationPageRaw

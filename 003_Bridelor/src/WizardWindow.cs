@@ -356,6 +356,19 @@ namespace Bridelor
 
         #endregion
 
+        #region Titration panels
+
+        /// <summary>
+        /// Gives To the titration settings of From (page, levels, zero, replicates, values,
+        /// spacing, flow and direction); To keeps its own fluid.
+        /// </summary>
+        protected void CopyTitration(WizardTitration From, WizardTitration To)
+        {
+            To.EmbeddedPanel.SetResults(From.EmbeddedPanel.GetResults(false));
+        }
+
+        #endregion
+
         #region Summary
 
         protected void ClearNewPlates()
