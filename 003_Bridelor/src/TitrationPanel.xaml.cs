@@ -326,6 +326,7 @@ namespace Bridelor
         /// </summary>
         public void SetResults(TitrationPanelResults Results)
         {
+            bool ready = Ready;
             Ready = false;
             _Page = Results.Page;
             if (Results.Page == 0)
@@ -370,7 +371,7 @@ namespace Bridelor
                     (gr.IsLog ? G_LogRangeTB : G_LinRangeTB).Text = range.ToString();
                 }
             }
-            Ready = true;
+            Ready = ready;
             ShowForPageAndType();
             Input_Changed(this, null);
         }
