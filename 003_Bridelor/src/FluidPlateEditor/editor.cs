@@ -34,6 +34,7 @@ namespace Bridelor.FluidPlateEditor
             IsPlateEdit = false;
             // These setters raise change notices, so both sub-editors start hidden.
             IsFluidEdit = false;
+            Commands.CreatePlateEditWindowCommandBindings(this);
             }
 
         public ObservableCollection<WellPlate> PlateTypes
