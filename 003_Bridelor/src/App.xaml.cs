@@ -235,6 +235,7 @@ namespace Bridelor
 			}
 
 			Utils.CopyInstallFilesIfNeeded();
+			SettingsWindow.VetFolders();		// Settings' folders (else the defaults just made) become this session's folders
 
 			// Owned windows close with the main window and stay above it.
 			Globals.TitrationWindow = new TitrationWindow();
