@@ -3,8 +3,8 @@ using System.Windows.Controls.Primitives;
 namespace Bridelor
 {
     /// <summary>
-    /// Toggles between dispensing by volume (unchecked) and by the other way the unit type allows
-    /// (checked): by count for counted units, by concentration otherwise.
+    /// Toggles between dispensing by volume (checked) and by the other way the unit type allows
+    /// (unchecked): by count for counted units, by concentration otherwise.
     /// </summary>
     public class DispenseByToggle : ToggleButton
     {
@@ -26,7 +26,7 @@ namespace Bridelor
 
         private void ShowState()
         {
-            if (IsChecked != true) Content = "Volume";
+            if (IsChecked == true) Content = "Volume";
             else Content = UnitType == UnitType.CountByVol ? "Count" : "Concentration";
         }
     }
