@@ -1,7 +1,7 @@
 // Stand-in for the dispenser maker's device SDK (HPD.D100.HW): the hardware of the dispenser. Not
 // the SDK itself. It opens and initializes as a connected, idle device whose firmware is up to date,
 // and dispenses a plan's wells one by one, raising a status event per well and keeping a record of
-// what it dispensed.
+// what it dispensed. With BypassAll set (the program's simulation) it answers as connected unopened.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -54,7 +54,7 @@ namespace HPD
 
             internal int Status()
             {
-                return IsOpen ? HW_OK : HW_ERROR_COMMS;
+                return IsOpen || BypassAll ? HW_OK : HW_ERROR_COMMS;
             }
 
             public int Open(bool checkFirmware)
@@ -66,7 +66,7 @@ namespace HPD
             public int Close()
             {
                 IsOpen = false;
-                return HW_OK;
+                return (int)DeviceErrorCodes.DEVICE_OK;
             }
 
             /// <summary>
@@ -79,7 +79,7 @@ namespace HPD
 
             public int InitPlate(bool deionize, string plateName = null)
             {
-                if (!IsOpen)
+                if (Status() != HW_OK)
                     return HW_ERROR_COMMS;
                 return plateName == null || Rom.HasPlate(plateName) ? HW_OK : (int)DeviceErrorCodes.HW_ERROR_BADPLATENAME;
             }
@@ -91,7 +91,7 @@ namespace HPD
             {
                 type = FirSys.DispenseheadType;
                 dhStatus = -201;
-                if (!IsOpen)
+                if (Status() != HW_OK)
                     return HW_ERROR_COMMS;
                 if (!FirSys.DispenseheadConnected)
                     return (int)DeviceErrorCodes.HW_ERROR_BADCASSETTE;
@@ -176,7 +176,7 @@ namespace HPD
                 message = "";
                 lock (gate)
                 {
-                    if (!IsOpen)
+                    if (Status() != HW_OK)
                         return HW_ERROR_COMMS;
                     if (IsDispensing)
                         return (int)DeviceErrorCodes.HW_ERROR_BUSY;
