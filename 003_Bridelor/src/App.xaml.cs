@@ -209,6 +209,8 @@ namespace Bridelor
 			InitializeGxP(startup_args);
 			StartupStatusWindow.UpdateStatus("Loading fluid classes...");
 			FluidClass.LoadClasses();
+			CellType.LoadTypes();
+			CellDispenseStrategy.LoadStrategies();
 			Persist.ReadPersistentValues();
 			Persist.RunCount++;
 			Persist.PersistentValuesChanged();

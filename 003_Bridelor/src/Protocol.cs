@@ -1874,9 +1874,7 @@ namespace Bridelor
 				switch (nav.Name.ToLowerInvariant())
 					{
 					case "celldispensemode":
-						// The strategy is looked up, but the result is not assigned to
-						// CellDispenseMode.
-						CellDispenseStrategy.GetStrategy(nav.ValueAsInt, false);
+						CellDispenseMode = CellDispenseStrategy.GetStrategy(nav.ValueAsInt, false);
 						return true;
 					case "blockfluidoncellfail":
 						BlockFluidOnCellFail = XML.ParseBooleanValue(nav);
