@@ -850,6 +850,8 @@ namespace Bridelor
 			// then, replaces the \r ones with an empty string.
 			if (data != null)
 			{
+				// Escaped here and written raw, so the &#10; below reaches Excel as a line break.
+				if (!raw) { data = System.Security.SecurityElement.Escape(data); raw = true; }
 				// Both the two-character text "\n" and real newlines are mapped. Escaped forms are
 				// handled before the control characters.
 				data = data.Replace("\\n", "&#10;");
