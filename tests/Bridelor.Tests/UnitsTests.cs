@@ -1,0 +1,87 @@
+using System.Linq;
+using Bridelor;
+using Xunit;
+
+// Units, XML's column index, CSV's column state and log4net's configuration are static: the tests
+// run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>
+/// Unit conversions. Units' lookups and linear/log conversions load under Mono; its Current*
+/// members, logM checks and Utils' unit helpers (Vol2*, *2Vol) reach Globals or Utils and cannot.
+/// </summary>
+public class UnitsTests
+{
+    public UnitsTests()
+    {
+        Units.Initialize();
+    }
+
+    [Fact]
+    public void UnitsWrittenByID_AreFoundAgain_AndInitializeSetsTheDefaults()
+    {
+        // Protocol and settings files store a unit as its ID and read it back by that string.
+        foreach (Unit unit in Units.MolarityConcentrationUnits.Concat(Units.MassConcentrationUnits).Concat(Units.CountConcentrationUnits))
+            Assert.Same(unit, Units.FindConcentrationUnitByStringID(unit.ID.ToString()));
+        foreach (Unit unit in Units.VolumeUnits)
+            Assert.Same(unit, Units.FindVolumeUnitByStringID(unit.ID.ToString()));
+        Assert.Null(Units.FindConcentrationUnitByStringID("nL"));
+
+        Assert.Equal(UnitID.mM, Units.DefaultAndLegacyStockConcentrationUnit.ID);
+        Assert.Equal(UnitID.µL, Units.LargeVolumeUnit.ID);
+        Assert.Equal(UnitID.count, Units.CountUnit.ID);
+        Assert.Equal(UnitID.count_µL, Units.DefaultCellStockConcentrationUnit.ID);
+        Assert.Equal(new[] { UnitID.mM, UnitID.µM, UnitID.mg_mL, UnitID.µg_mL }, Units.SelectableStockConcentrationUnits.Select(u => u.ID).ToArray());
+        Assert.Equal(new[] { UnitID.count_µL, UnitID.count_mL }, Units.SelectableCountStockConcentrationUnits.Select(u => u.ID).ToArray());
+    }
+
+    [Theory]
+    [InlineData(5, "mM", "uM", 5000)]          // linear, through the default unit
+    [InlineData(2, "mg/mL", "ug/mL", 2000)]
+    [InlineData(1.5, "uL", "nL", 1500)]
+    [InlineData(-3, "logM", "uM", 1000)]       // a logM source is made linear first
+    [InlineData(1000, "uM", "logM", -3)]       // a logM destination takes log10 last
+    [InlineData(7, "cells/uL", "cells/mL", 7)] // counts pass through unscaled
+    public void ConvertBetweenUnits_LinearLogAndCountBranches(double value, string from, string to, double expected)
+    {
+        Assert.Equal(expected, Units.ConvertBetweenUnits(value, Units.FindUnitByName(from), Units.FindUnitByName(to)), 9);
+    }
+
+    [Theory]
+    [InlineData(5, "mM", 5000)]
+    [InlineData(-3, "logM", 1000)]
+    [InlineData(9, "cells/mL", 9)]
+    public void ToAndFromDefaultUnits_AreInverse(double value, string unit, double inDefault)
+    {
+        Unit u = Units.FindUnitByName(unit);
+        Assert.Equal(inDefault, Units.ToDefaultUnits(value, u), 9);
+        Assert.Equal(value, Units.FromDefaultUnits(inDefault, u), 9);
+    }
+
+    [Theory]
+    [InlineData("UL", UnitID.µL)]          // any case
+    [InlineData("µl", UnitID.µL)]          // display name as well as clean name
+    [InlineData("ng/mL", UnitID.ng_mL)]
+    [InlineData("cells/uL", UnitID.count_µL)]
+    public void FindUnitByName_MatchesNameOrCleanName(string name, UnitID id)
+    {
+        Assert.Equal(id, Units.FindUnitByName(name).ID);
+    }
+
+    [Fact]
+    public void FindConcentrationUnitByName_RefusesVolumesAndUnknownNames()
+    {
+        Assert.Null(Units.FindConcentrationUnitByName("nL"));
+        Assert.Null(Units.FindConcentrationUnitByName("furlong"));
+        Assert.Equal(UnitID.pM, Units.FindConcentrationUnitByName("PM").ID);
+    }
+
+    // Titration values: only this step loads (the rest goes through Fluid and Utils).
+    [Theory]
+    [InlineData(2, true, 100)]   // log titrations step in log10 space
+    [InlineData(2, false, 2)]
+    public void TitratingValue_LogLevelsBackToDefaultUnits(double value, bool isLog, double expected)
+    {
+        Assert.Equal(expected, Titration.ConvertTitratingValueToDefaultUnits(value, isLog), 9);
+    }
+}
