@@ -42,9 +42,9 @@ public sealed partial class MainForm : Form
             // unsupported tiers. The exit code is 0 even though this is an error path.
             System.Environment.Exit(0);
         }
+        configurator.global.ActiveProfileValue = new HPD.D100(Application.StartupPath);
         // The form must be built before the launch option is applied, because the branches below
         // change Text and global state that the form relies on.
-        configurator.global.ActiveProfileValue = new HPD.D100(Application.StartupPath);
         initialiseForm();
         Size = new Size(878, 710);
         blockReadyCallback = new BlockReadyCallback(this.BlockCallback);
