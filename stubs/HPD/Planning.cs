@@ -108,7 +108,7 @@ namespace HPD
         /// (wrapping round), wells row by row. A well goes to the family's high-volume head when
         /// that head is allowed and the well holds at least one of its large drops; counted cells
         /// go to the counted-cell head; the rest to the family's standard head. Each head is filled
-        /// up to what it can dispense, a well too big for the room left going on in the next fill.
+        /// up to what it can dispense; the part of a well beyond the room left goes in the next fill.
         /// This planner never reduces a fill, so it reports no reductions.
         /// </summary>
         public DHDispenseData[] FormatDispenseData(PlateFluidData[] plateFluidData, FluidPriority fluidPriority, DHPriority dhPriority, int startPlate, out DHReductionData[] reductionData)
