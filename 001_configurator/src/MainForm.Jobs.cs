@@ -60,38 +60,104 @@ public sealed partial class MainForm
 
         var pcw = new PrimaryCellWriter { Owner = this };
         pcw.CaptureRowCount();
-        FillTable(pc, typeof(dpfsparamstablerows), 0, (row, value) => { pcw.RowIndex = row; pcw.CellValue = value; Write(value, pcw.WriteDoubleCell, pcw.WriteIntCell, pcw.WriteBoolCell); });
+        FillTable(pc, typeof(dpfsparamstablerows), 0, (row, value) =>
+        {
+            pcw.RowIndex = row;
+            pcw.CellValue = value;
+            Write(value, pcw.WriteDoubleCell, pcw.WriteIntCell, pcw.WriteBoolCell);
+        });
         var hnw = new ThirdGridValueWriter { Owner = this };
-        FillTable(hn, typeof(fsparamstablerows), 0, (row, value) => { hnw.ColumnIndex = row; hnw.FirstValue = value as double? ?? 0; hnw.SecondValue = value as int? ?? 0; Write(value, hnw.WriteCellOne, hnw.WriteCellSix, null); });
+        FillTable(hn, typeof(fsparamstablerows), 0, (row, value) =>
+        {
+            hnw.ColumnIndex = row;
+            hnw.FirstValue = value as double? ?? 0;
+            hnw.SecondValue = value as int? ?? 0;
+            Write(value, hnw.WriteCellOne, hnw.WriteCellSix, null);
+        });
         var miw = new CellWriter { Owner = this };
         miw.CaptureState();
-        FillTable(mi, typeof(platesettingstablerows), 0, (row, value) => { miw.ColumnIndex = row; miw.PendingValue = value; Write(value, miw.WriteFirstCell, miw.WriteFourthCell, null); });
+        FillTable(mi, typeof(platesettingstablerows), 0, (row, value) =>
+        {
+            miw.ColumnIndex = row;
+            miw.PendingValue = value;
+            Write(value, miw.WriteFirstCell, miw.WriteFourthCell, null);
+        });
         var qgw = new TertiaryNozzleWriter { Owner = this };
         qgw.CaptureRowCount();
-        FillTable(qg, typeof(masksettablerows), 0, (row, value) => { qgw.RowIndex = row; qgw.CellValue = value; Write(value, qgw.WriteDoubleCell, qgw.WriteNozzleCell, null); });
+        FillTable(qg, typeof(masksettablerows), 0, (row, value) =>
+        {
+            qgw.RowIndex = row;
+            qgw.CellValue = value;
+            Write(value, qgw.WriteDoubleCell, qgw.WriteNozzleCell, null);
+        });
         var ozw = new SecondaryCellWriter { Owner = this };
         ozw.CaptureRowCount();
-        FillTable(oz, typeof(nozparamstablerows), 0, (row, value) => { ozw.RowIndex = row; ozw.CellValue = value; Write(value, ozw.WriteDoubleCell, null, ozw.WriteBoolCell); });
+        FillTable(oz, typeof(nozparamstablerows), 0, (row, value) =>
+        {
+            ozw.RowIndex = row;
+            ozw.CellValue = value;
+            Write(value, ozw.WriteDoubleCell, null, ozw.WriteBoolCell);
+        });
         // The indexers of these two writers take RowIndex as the column and ColumnIndex as the row.
         var qnw = new QuaternaryCellWriter { Owner = this };
         qnw.CaptureRowCount();
-        FillTable(qn, typeof(dropvoltablerows), 0, (row, value) => { qnw.ColumnIndex = row; qnw.CellValue = value; Write(value, qnw.WriteDoubleCell, null, null); });
+        FillTable(qn, typeof(dropvoltablerows), 0, (row, value) =>
+        {
+            qnw.ColumnIndex = row;
+            qnw.CellValue = value;
+            Write(value, qnw.WriteDoubleCell, null, null);
+        });
         var lrw = new QuinaryCellWriter { Owner = this };
         lrw.CaptureRowCount();
-        FillTable(lr, typeof(stagepostablerows), 0, (row, value) => { lrw.ColumnIndex = row; lrw.CellValue = value; Write(value, lrw.WriteDoubleCell, null, null); });
+        FillTable(lr, typeof(stagepostablerows), 0, (row, value) =>
+        {
+            lrw.ColumnIndex = row;
+            lrw.CellValue = value;
+            Write(value, lrw.WriteDoubleCell, null, null);
+        });
         var lyw = new FirstGridValueWriter { Owner = this };
         lyw.CaptureItemCount();
-        FillTable(ly, typeof(dvpconstantstablerows), 0, (row, value) => { lyw.RowIndex = row; lyw.Value = value; Write(value, lyw.WriteFirstValue, null, null); });
+        FillTable(ly, typeof(dvpconstantstablerows), 0, (row, value) =>
+        {
+            lyw.RowIndex = row;
+            lyw.Value = value;
+            Write(value, lyw.WriteFirstValue, null, null);
+        });
         var ltw = new SecondGridValueWriter { Owner = this };
         ltw.CaptureItemCount();
-        FillTable(lt, typeof(dvpfreqtablerows), 0, (row, value) => { ltw.RowIndex = row; ltw.Value = value; Write(value, ltw.WriteFirstValue, null, null); });
-        FillTable(lt, typeof(dvpfreqtablerows), 1, (row, value) => { ltw.RowIndex = row; ltw.Value = value; Write(value, ltw.WriteSecondValue, null, null); });
+        FillTable(lt, typeof(dvpfreqtablerows), 0, (row, value) =>
+        {
+            ltw.RowIndex = row;
+            ltw.Value = value;
+            Write(value, ltw.WriteFirstValue, null, null);
+        });
+        FillTable(lt, typeof(dvpfreqtablerows), 1, (row, value) =>
+        {
+            ltw.RowIndex = row;
+            ltw.Value = value;
+            Write(value, ltw.WriteSecondValue, null, null);
+        });
         var low = new LoCellWriter { Owner = this };
-        FillTable(lo, typeof(dispparamssettingstablerows), 0, (row, value) => { low.RowIndex = row; low.CellValue = value; Write(value, low.WriteDoubleCell, low.WriteIntCell, low.WriteBoolCell); });
+        FillTable(lo, typeof(dispparamssettingstablerows), 0, (row, value) =>
+        {
+            low.RowIndex = row;
+            low.CellValue = value;
+            Write(value, low.WriteDoubleCell, low.WriteIntCell, low.WriteBoolCell);
+        });
         var ddw = new CellWriter { Owner = this };
-        FillTable(dddispoptionssettings, typeof(dispoptssettingstablerows), 0, (row, value) => { ddw.ColumnIndex = row; ddw.PendingValue = value; Write(value, null, ddw.WriteIntCell, ddw.WriteBoolCell); });
+        FillTable(dddispoptionssettings, typeof(dispoptssettingstablerows), 0, (row, value) =>
+        {
+            ddw.ColumnIndex = row;
+            ddw.PendingValue = value;
+            Write(value, null, ddw.WriteIntCell, ddw.WriteBoolCell);
+        });
         var jxw = new GridRefresher { owner = this };
-        FillTable(jx, typeof(stagesettingstablerows), 0, (row, value) => { jxw.rowIndex = row; jxw.pendingValue = value; Write(value, jxw.PushDoubleToCell1, jxw.PushIntToCell1, jxw.PushBoolToCell1); });
+        FillTable(jx, typeof(stagesettingstablerows), 0, (row, value) =>
+        {
+            jxw.rowIndex = row;
+            jxw.pendingValue = value;
+            Write(value, jxw.PushDoubleToCell1, jxw.PushIntToCell1, jxw.PushBoolToCell1);
+        });
         RefreshStageCalibration();
         LoadChannelLists();
     }

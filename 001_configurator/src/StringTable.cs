@@ -1,6 +1,6 @@
 /// <summary>
-/// The program's hidden strings, looked up by id. The table itself is not part of this source and
-/// is not recreated here: every id gives one neutral placeholder made from the id alone.
+/// The program's hidden strings, looked up by id. The table of strings is not part of this source:
+/// every id gives a placeholder made from the id.
 /// </summary>
 internal static class StringTable
 {

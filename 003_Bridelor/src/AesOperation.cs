@@ -12,7 +12,7 @@ namespace Bridelor
     /// </summary>
     public static class AesOperation
     {
-        // Hidden like the other passwords: not recreated.
+        // The password is not part of this source.
         private const string Password = "<REGISTRY_AES_PASSWORD>";
         private static readonly byte[] Header = Encoding.ASCII.GetBytes("Salted__");
 

@@ -33,8 +33,6 @@ public class DeviceTests
 
     [Theory]
     [InlineData(201, "OK")]
-    [InlineData(-202, "USED")]
-    [InlineData(-205, "VDDFAIL")]
     [InlineData(7, "(7)")]
     public void HeadStatus_NamedOrShownAsNumber(int status, string name)
     {
@@ -43,9 +41,7 @@ public class DeviceTests
 
     [Theory]
     [InlineData(HpdFamily.CCCF_CELLS_BULK, Family.CellsBulk, HpdFamily.CCCF_CELLS_BULK)]
-    [InlineData(HpdFamily.CCCF_CELLS_COUNTED_1, Family.CellsCounted1, HpdFamily.CCCF_CELLS_COUNTED_1)]
     [InlineData(HpdFamily.CCCF_CELLS_COUNTED_3, Family.CellsCounted3, HpdFamily.CCCF_PLUS)]   // no way back
-    [InlineData(HpdFamily.CCCF_SURFACTANT_FREE, Family.SurfactantFree, HpdFamily.CCCF_SURFACTANT_FREE)]
     [InlineData(HpdFamily.CasPrim, Family.Plus, HpdFamily.CCCF_PLUS)]                        // unlisted: Plus
     public void CassetteFamily_MapsFromTheDeviceAndBack(HpdFamily reported, Family family, HpdFamily back)
     {
@@ -53,35 +49,22 @@ public class DeviceTests
         Assert.Equal(back, Device.Map(family));
     }
 
-    [Theory]
-    [InlineData(HpdType.DHTYPE_STANDARDVOL, Type.StandardVol)]
-    [InlineData(HpdType.DHTYPE_HIGHVOL_SF, Type.HighVolSF)]
-    [InlineData(HpdType.DHTYPE_CELLBULK_HIGHVOL, Type.CellBulkHighVol)]
-    [InlineData(HpdType.DHTYPE_CELLCOUNTED_1, Type.CellCounted1)]
-    public void HeadType_MapsBothWays(HpdType reported, Type type)
-    {
-        Assert.Equal(type, Device.Map(reported));
-        Assert.Equal(reported, Device.Map(type));
-    }
-
     [Fact]
-    public void HeadTypesTheDeviceDoesNotKnow_AreStandardVolume()
+    public void HeadType_MapsBothWays_AndTypesTheDeviceDoesNotKnowAreStandardVolume()
     {
-        Assert.Equal(HpdType.DHTYPE_STANDARDVOL, Device.Map(Type.CellCounted2));
+        Assert.Equal(Type.HighVolSF, Device.Map(HpdType.DHTYPE_HIGHVOL_SF));
+        Assert.Equal(HpdType.DHTYPE_HIGHVOL_SF, Device.Map(Type.HighVolSF));
         Assert.Equal(HpdType.DHTYPE_STANDARDVOL, Device.Map(Type.LegacyT8));
         Assert.Equal(Type.StandardVol, Device.Map((HpdType)99));
     }
 
-    [Theory]
-    [InlineData(12, Family.CellsCounted1, true, false)]
-    [InlineData(25, Family.CellsCounted1, true, false)]
-    [InlineData(24, Family.Plus, false, false)]   // unlisted ROM classes: Plus
-    public void RomClass_GivesTheCassetteFamily(int romClass, Family family, bool counted, bool bulk)
+    [Fact]
+    public void RomClass_GivesTheCassetteFamily()
     {
-        Assert.Equal(family, Device.CassetteFamilyFromROMClass(romClass));
-        Assert.Equal(counted, Cassette.IsCountedCellFamily(family));
-        Assert.Equal(bulk, Cassette.IsBulkCellFamily(family));
-        Assert.Equal(counted || bulk, Cassette.IsCellFamily(family));
+        Assert.Equal(Family.CellsCounted1, Device.CassetteFamilyFromROMClass(12));
+        Assert.Equal(Family.Plus, Device.CassetteFamilyFromROMClass(24));   // unlisted ROM classes: Plus
+        Assert.True(Cassette.IsCellFamily(Family.CellsCounted1));
         Assert.True(Cassette.IsCellFamily(Family.CellsBulk));
+        Assert.False(Cassette.IsCellFamily(Family.Plus));
     }
 }

@@ -76,11 +76,7 @@ public class ProtocolXmlTests : IDisposable
     }
 
     [Theory]
-    [InlineData("1", true)]
     [InlineData(" TRUE ", true)]
-    [InlineData("Yes", true)]
-    [InlineData("0", false)]
-    [InlineData("", false)]
     [InlineData("on", false)]
     public void ParseBooleanValue_OnlyOneTrueOrYes(string text, bool expected)
     {

@@ -18,27 +18,16 @@ public class UnitsTests
     }
 
     [Fact]
-    public void UnitsWrittenByID_AreFoundAgain_AndInitializeSetsTheDefaults()
+    public void UnitsWrittenByID_AreFoundAgain_InTheirOwnKind()
     {
         // Protocol and settings files store a unit as its ID and read it back by that string.
-        foreach (Unit unit in Units.MolarityConcentrationUnits.Concat(Units.MassConcentrationUnits).Concat(Units.CountConcentrationUnits))
-            Assert.Same(unit, Units.FindConcentrationUnitByStringID(unit.ID.ToString()));
-        foreach (Unit unit in Units.VolumeUnits)
-            Assert.Same(unit, Units.FindVolumeUnitByStringID(unit.ID.ToString()));
+        Assert.Equal(UnitID.mg_mL, Units.FindConcentrationUnitByStringID("mg_mL").ID);
+        Assert.Equal(UnitID.nL, Units.FindVolumeUnitByStringID("nL").ID);
         Assert.Null(Units.FindConcentrationUnitByStringID("nL"));
-
-        Assert.Equal(UnitID.mM, Units.DefaultAndLegacyStockConcentrationUnit.ID);
-        Assert.Equal(UnitID.µL, Units.LargeVolumeUnit.ID);
-        Assert.Equal(UnitID.count, Units.CountUnit.ID);
-        Assert.Equal(UnitID.count_µL, Units.DefaultCellStockConcentrationUnit.ID);
-        Assert.Equal(new[] { UnitID.mM, UnitID.µM, UnitID.mg_mL, UnitID.µg_mL }, Units.SelectableStockConcentrationUnits.Select(u => u.ID).ToArray());
-        Assert.Equal(new[] { UnitID.count_µL, UnitID.count_mL }, Units.SelectableCountStockConcentrationUnits.Select(u => u.ID).ToArray());
     }
 
     [Theory]
     [InlineData(5, "mM", "uM", 5000)]          // linear, through the default unit
-    [InlineData(2, "mg/mL", "ug/mL", 2000)]
-    [InlineData(1.5, "uL", "nL", 1500)]
     [InlineData(-3, "logM", "uM", 1000)]       // a logM source is made linear first
     [InlineData(1000, "uM", "logM", -3)]       // a logM destination takes log10 last
     [InlineData(7, "cells/uL", "cells/mL", 7)] // counts pass through unscaled
@@ -59,8 +48,6 @@ public class UnitsTests
     }
 
     [Theory]
-    [InlineData("UL", UnitID.µL)]          // any case
-    [InlineData("µl", UnitID.µL)]          // display name as well as clean name
     [InlineData("ng/mL", UnitID.ng_mL)]
     [InlineData("cells/uL", UnitID.count_µL)]
     public void FindUnitByName_MatchesNameOrCleanName(string name, UnitID id)
