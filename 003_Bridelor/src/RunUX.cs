@@ -834,7 +834,7 @@ namespace Bridelor
                 return;
             }
 
-            CompleteCalcOfSplits(ShowRunUX_complete_2, UpdatePrepAfterSplitCalc);
+            CompleteCalcOfSplits(new OneParamDelegate(ShowRunUX_complete_2), UpdatePrepAfterSplitCalc);
         }
 
         private static void UpdatePrepAfterSplitCalc(object PassThrough, object Result)
