@@ -1,10 +1,11 @@
 // Stand-in for the dispenser maker's device SDK (HPD.D100.HW): the hardware of the dispenser. Not
 // the SDK itself. It opens and initializes as a connected, idle device whose firmware is up to date,
 // and dispenses a plan's wells one by one, raising a status event per well and keeping a record of
-// what it dispensed. With BypassAll set (the program's simulation) it answers as connected unopened.
+// what it dispensed. Its loaded dispensehead is the one the latest plan still needs first. With BypassAll set (the program's simulation) it answers as connected unopened.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Linq;
 using System.Threading;
 
 namespace HPD
@@ -25,6 +26,8 @@ namespace HPD
             private readonly object gate = new object();
             private bool suspendRequested, abortRequested;
             private DispenseReportData report = new DispenseReportData();
+            private DHDispenseData[] plan = new DHDispenseData[0];
+            private readonly HashSet<PlateFluidDataSplit> dispensed = new HashSet<PlateFluidDataSplit>();
             private string firmwareStatus = "";
 
             public bool IsOpen { get; private set; }
@@ -51,6 +54,31 @@ namespace HPD
             public bool IsDispensing { get; private set; }
 
             internal int SimulationDelay { get; set; }
+
+            /// <summary>
+            /// Keeps the program's latest plan, none of it dispensed yet.
+            /// </summary>
+            internal void Planned(DHDispenseData[] fills)
+            {
+                lock (gate)
+                {
+                    plan = fills;
+                    dispensed.Clear();
+                }
+            }
+
+            /// <summary>
+            /// The head type that the latest plan needs first: that of its first fill with a split
+            /// not yet dispensed, or a standard head when none is left.
+            /// </summary>
+            internal DHType HeadNeededFirst()
+            {
+                lock (gate)
+                {
+                    DHDispenseData fill = plan.FirstOrDefault(f => f.SplitData.Any(s => !dispensed.Contains(s)));
+                    return fill == null ? DHType.DHTYPE_STANDARDVOL : fill.DhType;
+                }
+            }
 
             internal int Status()
             {
@@ -210,6 +238,8 @@ namespace HPD
                         message = "Dispense aborted";
                         return (int)DeviceErrorCodes.HW_ERROR_USERABORT;
                     }
+                    lock (gate)
+                        dispensed.Add(split);
                     return HW_OK;
                 }
                 finally

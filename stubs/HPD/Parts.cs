@@ -93,9 +93,13 @@ namespace HPD
             public bool Bypass { get; set; }
 
             /// <summary>
-            /// The type of the dispensehead in the device.
+            /// The type of the dispensehead in the device: the user loads the one that the
+            /// program's latest plan needs first.
             /// </summary>
-            public DHType DispenseheadType { get; set; } = DHType.DHTYPE_STANDARDVOL;
+            public DHType DispenseheadType
+            {
+                get { return hw.HeadNeededFirst(); }
+            }
 
             /// <summary>
             /// Whether a dispensehead is in the device. Taking it out marks a disconnection and

@@ -109,7 +109,8 @@ namespace HPD
         /// that head is allowed and the well holds at least one of its large drops; counted cells
         /// go to the counted-cell head; the rest to the family's standard head. Each head is filled
         /// up to what it can dispense; the part of a well beyond the room left goes in the next fill.
-        /// This planner never reduces a fill, so it reports no reductions.
+        /// This planner never reduces a fill, so it reports no reductions. The hardware keeps the
+        /// plan: its loaded head is the one the plan still needs first.
         /// </summary>
         public DHDispenseData[] FormatDispenseData(PlateFluidData[] plateFluidData, FluidPriority fluidPriority, DHPriority dhPriority, int startPlate, out DHReductionData[] reductionData)
         {
@@ -162,7 +163,9 @@ namespace HPD
                 result = fills.OrderBy(f => Heads[f.Data.DhType].IsHighVolume ? 0 : 1);
             else if (dhPriority == DHPriority.LowVolDH)
                 result = fills.OrderBy(f => Heads[f.Data.DhType].IsHighVolume ? 1 : 0);
-            return result.Select(f => f.Finish()).ToArray();
+            DHDispenseData[] plan = result.Select(f => f.Finish()).ToArray();
+            Hw.Planned(plan);
+            return plan;
         }
 
         private static bool IsCountedCellFamily(CassetteFamily family)
