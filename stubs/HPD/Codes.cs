@@ -14,7 +14,6 @@ namespace HPD
         HW_ERROR_INITFIRSYS = -10,
         HW_ERROR_INITPOGO = -11,
         HW_ERROR_ROMFULL = -17,
-        HW_ERROR_BADCASSETTE = -19,
         HW_ERROR_BADPLATENAME = -101,
         HW_ERROR_USERABORT = -104
     }

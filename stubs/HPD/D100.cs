@@ -9,24 +9,24 @@ namespace HPD
 {
     public partial class D100
     {
-        public const int HW_OK = (int)DeviceErrorCodes.HW_OK;
+        private const int HW_OK = (int)DeviceErrorCodes.HW_OK;
 
-        public const int HW_ERROR_COMMS = (int)DeviceErrorCodes.HW_ERROR_COMMS;
+        private const int HW_ERROR_COMMS = (int)DeviceErrorCodes.HW_ERROR_COMMS;
 
         /// <summary>
         /// Fluid classes held in the device's tables: ROM classes 0 to 33, the ids the program
         /// maps its fluid classes to.
         /// </summary>
-        public const int FluidClassCount = 34;
+        private const int FluidClassCount = 34;
 
+        /// <summary>
+        /// The SDK's folder for its own files; the stand-in keeps nothing on disk.
+        /// </summary>
         public D100(string path)
         {
-            Path = path;
             Hw = new HW();
             Ram = new RamControl();
         }
-
-        public string Path { get; }
 
         public HW Hw { get; }
 

@@ -113,7 +113,8 @@ namespace HPD
             }
 
             /// <summary>
-            /// Reads the loaded dispensehead: its type and its status (201 OK, -201 no head).
+            /// Reads the loaded dispensehead: its type and its status (201 OK, -201 not read: no
+            /// connection).
             /// </summary>
             public int InitDispensehead(out DHType type, out int dhStatus)
             {
@@ -121,20 +122,18 @@ namespace HPD
                 dhStatus = -201;
                 if (Status() != HW_OK)
                     return HW_ERROR_COMMS;
-                if (!FirSys.DispenseheadConnected)
-                    return (int)DeviceErrorCodes.HW_ERROR_BADCASSETTE;
                 dhStatus = 201;
                 return HW_OK;
             }
 
             /// <summary>
-            /// Reads the prime sensor for a fluid class: primed when a head is loaded. The stand-in
-            /// has no sensor readings, so the figures are zero.
+            /// Reads the prime sensor for a fluid class: the loaded head is primed once the device is
+            /// open. The stand-in has no sensor readings, so the figures are zero.
             /// </summary>
             public int PrimeDetect(int romClass, out bool primed, out int sensor, out double value1, out double value2, out double value3,
                 out double value4, out double value5, out double value6, out double value7, out double value8, out double value9)
             {
-                primed = IsOpen && FirSys.DispenseheadConnected;
+                primed = IsOpen;
                 sensor = 0;
                 value1 = value2 = value3 = value4 = value5 = value6 = value7 = value8 = value9 = 0;
                 return Status();

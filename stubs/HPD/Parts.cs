@@ -83,7 +83,7 @@ namespace HPD
         public class FirSysControl
         {
             private readonly HW hw;
-            private bool connected = true, disconnectedRecently, used;
+            private bool used;
 
             internal FirSysControl(HW hw)
             {
@@ -102,43 +102,20 @@ namespace HPD
             }
 
             /// <summary>
-            /// Whether a dispensehead is in the device. Taking it out marks a disconnection and
-            /// makes the next head a new, unused one.
+            /// A dispensehead is always in the device: the stand-in's head is never taken out.
             /// </summary>
-            public bool DispenseheadConnected
-            {
-                get { return connected; }
-                set
-                {
-                    if (connected && !value)
-                    {
-                        disconnectedRecently = true;
-                        used = false;
-                    }
-                    connected = value;
-                }
-            }
-
-            /// <summary>
-            /// LED states and intensities by LED number, as last set.
-            /// </summary>
-            public Dictionary<int, int> LedStates { get; } = new Dictionary<int, int>();
-
-            public Dictionary<int, int> LedIntensities { get; } = new Dictionary<int, int>();
-
             public int IsDispenseheadConnected(out bool isConnected)
             {
-                isConnected = connected;
+                isConnected = true;
                 return hw.Status();
             }
 
             /// <summary>
-            /// Whether the dispensehead was taken out since the last time this was asked.
+            /// Whether the dispensehead was taken out since the last time this was asked: never.
             /// </summary>
             public int IsDispenseheadDisconnectedRecently(out bool wasDisconnected)
             {
-                wasDisconnected = disconnectedRecently;
-                disconnectedRecently = false;
+                wasDisconnected = false;
                 return hw.Status();
             }
 
@@ -164,17 +141,16 @@ namespace HPD
                 return hw.Status();
             }
 
+            /// <summary>
+            /// Sets an LED's state or intensity; the stand-in has no LED to show it.
+            /// </summary>
             public int SetLEDState(int led, int state)
             {
-                if (hw.IsOpen)
-                    LedStates[led] = state;
                 return hw.Status();
             }
 
             public int SetLEDIntensity(int led, int intensity)
             {
-                if (hw.IsOpen)
-                    LedIntensities[led] = intensity;
                 return hw.Status();
             }
         }
@@ -214,19 +190,12 @@ namespace HPD
             /// <summary>
             /// The OEM code of the device; 2 is the vendor this program is built for.
             /// </summary>
-            public int OEMCode { get; set; } = 2;
-
-            public string SerialNumber { get; set; } = "";
+            private const int OEMCode = 2;
 
             /// <summary>
             /// The device's name; a new device holds the placeholder 1234567890.
             /// </summary>
-            public string MCID { get; set; } = "1234567890";
-
-            /// <summary>
-            /// The ROM fluid classes whose reduction plan uses thresholds.
-            /// </summary>
-            public HashSet<int> RPThresholdClasses { get; } = new HashSet<int>();
+            private string mcid = "1234567890";
 
             internal static double CenteredA1(double length, int wells, double pitch)
             {
@@ -271,10 +240,14 @@ namespace HPD
             }
 
             public int GetOEMCode(bool fromRam, out int code) { code = OEMCode; return HW_OK; }
-            public int GetSerialNumber(bool fromRam, out string serial) { serial = SerialNumber; return HW_OK; }
-            public int GetMCID(bool fromRam, out string id) { id = MCID; return HW_OK; }
-            public int SetMCID(bool ramOnly, string id) { MCID = id; return HW_OK; }
-            public bool GetRPUseThresholds(int romClass) { return RPThresholdClasses.Contains(romClass); }
+            /// <summary>
+            /// The stand-in has no serial number, and no fluid class whose reduction plan uses
+            /// thresholds.
+            /// </summary>
+            public int GetSerialNumber(bool fromRam, out string serial) { serial = ""; return HW_OK; }
+            public int GetMCID(bool fromRam, out string id) { id = mcid; return HW_OK; }
+            public int SetMCID(bool ramOnly, string id) { mcid = id; return HW_OK; }
+            public bool GetRPUseThresholds(int romClass) { return false; }
 
             public int GetPlateExists(bool fromRam, string name, out bool exists) { exists = HasPlate(name); return HW_OK; }
             public int GetPlateNames(bool fromRam, out string[] names) { names = plates.Keys.ToArray(); return HW_OK; }

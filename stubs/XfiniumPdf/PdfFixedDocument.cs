@@ -37,14 +37,11 @@ namespace Xfinium.Pdf
 
         public PdfVersion PdfVersion { get; set; } = PdfVersion.PDF_1_4;
 
-        // The field and the changes allowed after certification, as CertifyDocument was told.
-        internal PdfSignatureField? CertificationField { get; private set; }
-        internal PdfDigitalSignatureAllowedChanges AllowedChanges { get; private set; }
-
+        /// <summary>
+        /// The stand-in does not sign: the field stays an unsigned field of its page.
+        /// </summary>
         public void CertifyDocument(PdfSignatureField field, PdfDigitalSignatureAllowedChanges allowedChanges)
         {
-            CertificationField = field;
-            AllowedChanges = allowedChanges;
         }
 
         public void Save(string fileName)
