@@ -1,10 +1,11 @@
 // Stand-in for the dispenser maker's device SDK (HPD.D100.HW): the hardware of the dispenser. Not
 // the SDK itself. It opens and initializes as a connected, idle device whose firmware is up to date,
 // and dispenses a plan's wells one by one, raising a status event per well and keeping a record of
-// what it dispensed. With BypassAll set (the program's simulation) it answers as connected unopened.
+// what it dispensed. Its loaded dispensehead is the one the latest plan still needs first. With BypassAll set (the program's simulation) it answers as connected unopened.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Linq;
 using System.Threading;
 
 namespace HPD
@@ -25,6 +26,8 @@ namespace HPD
             private readonly object gate = new object();
             private bool suspendRequested, abortRequested;
             private DispenseReportData report = new DispenseReportData();
+            private DHDispenseData[] plan = new DHDispenseData[0];
+            private readonly HashSet<PlateFluidDataSplit> dispensed = new HashSet<PlateFluidDataSplit>();
             private string firmwareStatus = "";
 
             public bool IsOpen { get; private set; }
@@ -51,6 +54,31 @@ namespace HPD
             public bool IsDispensing { get; private set; }
 
             internal int SimulationDelay { get; set; }
+
+            /// <summary>
+            /// Keeps the program's latest plan, none of it dispensed yet.
+            /// </summary>
+            internal void Planned(DHDispenseData[] fills)
+            {
+                lock (gate)
+                {
+                    plan = fills;
+                    dispensed.Clear();
+                }
+            }
+
+            /// <summary>
+            /// The head type that the latest plan needs first: that of its first fill with a split
+            /// not yet dispensed, or a standard head when none is left.
+            /// </summary>
+            internal DHType HeadNeededFirst()
+            {
+                lock (gate)
+                {
+                    DHDispenseData fill = plan.FirstOrDefault(f => f.SplitData.Any(s => !dispensed.Contains(s)));
+                    return fill == null ? DHType.DHTYPE_STANDARDVOL : fill.DhType;
+                }
+            }
 
             internal int Status()
             {
@@ -85,7 +113,8 @@ namespace HPD
             }
 
             /// <summary>
-            /// Reads the loaded dispensehead: its type and its status (201 OK, -201 no head).
+            /// Reads the loaded dispensehead: its type and its status (201 OK, -201 not read: no
+            /// connection).
             /// </summary>
             public int InitDispensehead(out DHType type, out int dhStatus)
             {
@@ -93,20 +122,18 @@ namespace HPD
                 dhStatus = -201;
                 if (Status() != HW_OK)
                     return HW_ERROR_COMMS;
-                if (!FirSys.DispenseheadConnected)
-                    return (int)DeviceErrorCodes.HW_ERROR_BADCASSETTE;
                 dhStatus = 201;
                 return HW_OK;
             }
 
             /// <summary>
-            /// Reads the prime sensor for a fluid class: primed when a head is loaded. The stand-in
-            /// has no sensor readings, so the figures are zero.
+            /// Reads the prime sensor for a fluid class: the loaded head is primed once the device is
+            /// open. The stand-in has no sensor readings, so the figures are zero.
             /// </summary>
             public int PrimeDetect(int romClass, out bool primed, out int sensor, out double value1, out double value2, out double value3,
                 out double value4, out double value5, out double value6, out double value7, out double value8, out double value9)
             {
-                primed = IsOpen && FirSys.DispenseheadConnected;
+                primed = IsOpen;
                 sensor = 0;
                 value1 = value2 = value3 = value4 = value5 = value6 = value7 = value8 = value9 = 0;
                 return Status();
@@ -210,6 +237,8 @@ namespace HPD
                         message = "Dispense aborted";
                         return (int)DeviceErrorCodes.HW_ERROR_USERABORT;
                     }
+                    lock (gate)
+                        dispensed.Add(split);
                     return HW_OK;
                 }
                 finally
