@@ -1,7 +1,8 @@
 // Stand-in for the dispenser maker's device SDK (HPD.D100.HW): the hardware of the dispenser. Not
 // the SDK itself. It opens and initializes as a connected, idle device whose firmware is up to date,
 // and dispenses a plan's wells one by one, raising a status event per well and keeping a record of
-// what it dispensed. Its loaded dispensehead is the one the latest plan still needs first. With BypassAll set (the program's simulation) it answers as connected unopened.
+// what it dispensed. Its loaded dispensehead is the one the latest plan still needs first. With
+// BypassAll set (the program's simulation) it answers as connected unopened.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
