@@ -472,14 +472,19 @@ namespace Bridelor
                     List<Plate> plates = new List<Plate>();
                     for (int offset = 0; offset < NewPlateCount; offset++)
                     {
-                        Plate plate = new Plate(Globals.CurrentProtocol, Globals.CurrentPlates.Count, PlateType);
+                        int first = Globals.CurrentPlates.Count;
+                        Plate plate = new Plate(Globals.CurrentProtocol, first, PlateType);
                         plate.Name = PlateName(offset);
                         plate.AssayVolume = AssayVolume;
                         plate.DMSOLimit = DMSOLimit;
                         Plate.AddPlateToList(ref Globals.CurrentProtocol.PlateList, plate);
                         UndoRedo.SaveNewPlateIdx(plate.Idx);
-                        plate.Initializing = false;
-                        Globals.MultiPlate.CreateVisualPlate(plate);
+                        // A type with custom sub-plates adds them after the plate: each gets its visual plate
+                        for (int i = first; i < Globals.CurrentPlates.Count; i++)
+                        {
+                            Globals.CurrentPlates[i].Initializing = false;
+                            Globals.MultiPlate.CreateVisualPlate(Globals.CurrentPlates[i]);
+                        }
                         plates.Add(plate);
                     }
                     foreach (KeyValuePair<int, List<IDAndValue>> kvp in Layout)
