@@ -458,12 +458,25 @@ namespace Bridelor
 
         /// <summary>
         /// Adds the summary's plates to the protocol after its last plate, with the wizard's
-        /// fluids, as one undo step; then logs and closes.
+        /// fluids, backfill and randomization, as one undo step; then logs and closes.
         /// </summary>
         private void Finish()
         {
             if (Layout != null && NewPlateCount > 0)
             {
+                // Backfill ticked: the type is chosen in the Backfill command's window (wizard
+                // mode) for the control's class; cancelling there keeps the wizard open.
+                BackfillGroup backfill = null;
+                if (BackfillAndRandomize?.BackfillCB.IsChecked == true)
+                {
+                    BackfillTypes type = BackfillTypes.ToMaxVolume;
+                    double param = 0;
+                    int classID = (BackfillAndRandomize.BackfillClassCB.SelectedItem as FluidClass)?.ID ?? -1;
+                    if (!BackfillWindow.ShowBlocking(this, (List<FluidClass>)BackfillAndRandomize.BackfillClassCB.ItemsSource, ref type, ref param, ref classID, true)
+                        || type == BackfillTypes.Unknown)
+                        return;
+                    backfill = new BackfillGroup(Globals.CurrentProtocol, type, param, classID, false);
+                }
                 UndoRedo.CreatePlatesUndoPointWithDescription(WizardID, true);
                 try
                 {
@@ -487,11 +500,27 @@ namespace Bridelor
                         }
                         plates.Add(plate);
                     }
+                    if (backfill != null)
+                    {
+                        backfill.AddToBackfillGroups(Globals.CurrentProtocol);
+                        UndoRedo.SaveNewBackfillID(backfill.ID);
+                    }
+                    List<int> wells = new List<int>();
                     foreach (KeyValuePair<int, List<IDAndValue>> kvp in Layout)
                     {
                         Utils.SplitPRC(kvp.Key, out int offset, out int row, out int col);
                         foreach (IDAndValue idv in kvp.Value)
                             plates[offset].Wells[row, col].SetValue(Globals.CurrentProtocol.FindFluid(idv.ID), idv.Value);
+                        if (backfill != null)
+                            plates[offset].Wells[row, col].AddBackfill(backfill);
+                        wells.Add(Utils.MakePRC(plates[offset].Idx, row, col));
+                    }
+                    if (backfill != null)
+                        Event.LogGxP("PROTOCOL", "CREATE", "NORMALIZATION", backfill.Label + " over " + wells.Count + " wells on " + plates.Count + " plate(s)");
+                    if (BackfillAndRandomize?.RandomizeCB.IsChecked == true)
+                    {
+                        Randomize.DoRandomize(plates, wells);
+                        Globals.CurrentProtocol.CountRandomizedNow(null);
                     }
                     Globals.MultiPlate.SetCurrentPlate(firstIdx);
                     DoWhileUndoActive();
