@@ -5,13 +5,26 @@ namespace Bridelor
 {
     /// <summary>
     /// One fluid of a wizard, with the choice of titrating it or keeping it fixed, and for a
-    /// titrated fluid the plate dimension its levels run along.
+    /// titrated fluid the plate dimension its levels run along, which a click flips.
     /// </summary>
     public partial class FluidFixedOrTitrate : UserControl
     {
         public enum GridDimensions { None, Rows, Columns };
 
         private GridDimensions _GridDimension = GridDimensions.None;
+
+        public static readonly RoutedEvent DimensionChangedEvent =
+            EventManager.RegisterRoutedEvent("DimensionChanged", RoutingStrategy.Bubble, typeof(RoutedEventHandler), typeof(FluidFixedOrTitrate));
+
+        /// <summary>
+        /// Raised when the user flips the dimension of a titrated fluid. GridDimension still holds
+        /// the one shown; the window answers by assigning the flipped dimensions.
+        /// </summary>
+        public event RoutedEventHandler DimensionChanged
+        {
+            add { AddHandler(DimensionChangedEvent, value); }
+            remove { RemoveHandler(DimensionChangedEvent, value); }
+        }
 
         public FluidFixedOrTitrate()
         {
@@ -49,8 +62,16 @@ namespace Bridelor
             set
             {
                 _GridDimension = value;
-                DimensionTB.Text = value == GridDimensions.None ? "" : value.ToString();
+                DimensionBtn.Content = value.ToString();
+                DimensionBtn.Visibility = value == GridDimensions.None ? Visibility.Collapsed : Visibility.Visible;
             }
+        }
+
+        private void DimensionBtn_Click(object sender, RoutedEventArgs e)
+        {
+            // Handled, so the click does not also reach the page's CheckBox.Click handler
+            e.Handled = true;
+            RaiseEvent(new RoutedEventArgs(DimensionChangedEvent, this));
         }
     }
 }
