@@ -35,6 +35,7 @@ namespace Bridelor.FluidPlateEditor
             // These setters raise change notices, so both sub-editors start hidden.
             IsFluidEdit = false;
             Commands.CreatePlateEditWindowCommandBindings(this);
+            Commands.CreateFluidEditCommandBindings(this);
             }
 
         public ObservableCollection<WellPlate> PlateTypes
@@ -344,8 +345,9 @@ namespace Bridelor.FluidPlateEditor
         /// </summary>
         public void PromptAndRemoveSelectedFluids()
         {
-            // Calls from outside do nothing while the editor is hidden.
-            if (IsClosed)
+            // Calls from outside do nothing while the editor is hidden, shows the plates or has
+            // no fluid selected.
+            if (IsClosed || !(ItemList.SelectedItem is Fluid))
                 return;
             Fluid.PromptAndRemoveSelectedFluids(ItemList.SelectedItems, UndoRedo.CreateFluidsAndWellsUndoPoint, ObscureGrid);
         }
