@@ -1502,10 +1502,11 @@ namespace branefen
         {
           if (this.FindSubSection(out Tokens, LookAtFirstRow) == false)
             throw new ApplicationException("Cannot find Fluid well units sub-section");
-          // The well units sub-section heading is the first short row (fewer than seven tokens)
-          // that starts a block; longer block-start rows belong to other sub-sections and are
-          // passed over.
-          if (Tokens.Count < 7)  // Short row is the sub-section heading
+          // The well units sub-section heading is the first short row (four to six non-empty
+          // tokens, as CSV rows are padded with empty ones) that starts a block; longer
+          // block-start rows and the three-token fluid notes heading are passed over.
+          int filled = Tokens.Count(t => !string.IsNullOrEmpty(t));
+          if (filled > 3 && filled < 7)  // Short row is the sub-section heading
             break;
           LookAtFirstRow = false;
         }
