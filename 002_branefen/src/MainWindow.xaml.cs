@@ -1432,7 +1432,7 @@ namespace branefen
       RedrawHighlightsAndStatus();
     }
 
-    private bool ParseALDANIXFile()
+    private bool ParseALDANIXReport(string FileName)
     {
       string readername = "";
       try
@@ -1614,7 +1614,7 @@ namespace branefen
       }
       catch (Exception ex)
       {
-        string msg = "Trouble reading " + readername + " from report file:\n" + ALDANIXFilename.Text;
+        string msg = "Trouble reading " + readername + " from report file:\n" + Path.GetFileName(FileName);
         // Only ApplicationException messages are shown in detail; other exceptions, such as a
         // token index past the row length, give only the section name.
         if (ex is ApplicationException)
@@ -1816,7 +1816,7 @@ namespace branefen
       FileStream infile = new FileStream(FileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
       using (this.sreader = new StreamReader(infile))
       {
-        return this.ParseALDANIXFile();
+        return this.ParseALDANIXReport(FileName);
       }
     }
 
@@ -1947,7 +1947,7 @@ namespace branefen
     private bool ExcelParseFile(string FileName)
     {
       xpathnav = ExcelOpenFile(FileName, "Workbook", "urn:schemas-microsoft-com:office:spreadsheet");
-      return this.ParseALDANIXFile();
+      return this.ParseALDANIXReport(FileName);
     }
 
     /// <summary>
