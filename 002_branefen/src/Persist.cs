@@ -110,6 +110,12 @@ namespace branefen
                 case "condense":
                     Globals.Condense = XML.ParseBooleanValue(nav);
                     break;
+                case "concentrationout":
+                    Globals.ConcentrationOut = XML.ParseBooleanValue(nav);
+                    break;
+                case "volumeout":
+                    Globals.VolumeOut = XML.ParseBooleanValue(nav);
+                    break;
                 default:
                     break;
             }
@@ -152,8 +158,6 @@ namespace branefen
             writer.WriteElementString("OutByRowsOrCols", Globals.OutByRowsOrCols.ToString());
             writer.WriteElementString("DeRandomize", Globals.DeRandomize.ToString());
             writer.WriteElementString("Condense", Globals.Condense.ToString());
-            // ConcentrationOut and VolumeOut are written but the reader has no case for them, so
-            // they are not restored on the next start.
             writer.WriteElementString("ConcentrationOut", Globals.ConcentrationOut.ToString());
             writer.WriteElementString("VolumeOut", Globals.VolumeOut.ToString());
         }
