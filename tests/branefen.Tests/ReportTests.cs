@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
+using System.Xml;
 using branefen;
 using Xunit;
 
@@ -33,6 +35,16 @@ public class ReportTests
         return new List<string> { "", "1", "B3", "2", "3", "B3", "2", "3", Fluid, "F", "C1", "1", "12:00", Conc, "uM", Vol, "nL", "100" };
     }
 
+    // A string of 003's dictionary (Strings.xaml, copied beside the tests).
+    private static string DispenserString(string Key)
+    {
+        var strings = new XmlDocument();
+        strings.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Strings.xaml"));
+        var ns = new XmlNamespaceManager(strings.NameTable);
+        ns.AddNamespace("x", "http://schemas.microsoft.com/winfx/2006/xaml");
+        return strings.SelectSingleNode("//*[@x:Key='" + Key + "']", ns).InnerText;
+    }
+
     [Fact]
     public void Fluid_ReadsNumberNameConcentrationAndByVolume()
     {
@@ -52,6 +64,8 @@ public class ReportTests
         Assert.False(backfill.HasConc);
         Assert.False(backfill.ByVol);
         Assert.True(backfill.IsBackfill);
+        // The dispenser names a run's backfill fluids with S.Run.BackfillFluidName and the class.
+        Assert.True(new Fluid(FluidRow("8", string.Format(DispenserString("S.Run.BackfillFluidName"), "DMSO"), "", "X")).IsBackfill);
 
         // Ten tokens: no units column and no by-volume column.
         Assert.False(new Fluid(FluidRow("5", "B", "1", "X").GetRange(0, 10)).ByVol);
