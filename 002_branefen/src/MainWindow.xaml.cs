@@ -1432,7 +1432,7 @@ namespace branefen
       RedrawHighlightsAndStatus();
     }
 
-    private bool ParseALDANIXFile()
+    private bool ParseALDANIXReport(string FileName)
     {
       string readername = "";
       try
@@ -1502,10 +1502,11 @@ namespace branefen
         {
           if (this.FindSubSection(out Tokens, LookAtFirstRow) == false)
             throw new ApplicationException("Cannot find Fluid well units sub-section");
-          // The well units sub-section heading is the first short row (fewer than seven tokens)
-          // that starts a block; longer block-start rows belong to other sub-sections and are
-          // passed over.
-          if (Tokens.Count < 7)  // Short row is the sub-section heading
+          // The well units sub-section heading is the first short row (four to six non-empty
+          // tokens, as CSV rows are padded with empty ones) that starts a block; longer
+          // block-start rows and the three-token fluid notes heading are passed over.
+          int filled = Tokens.Count(t => !string.IsNullOrEmpty(t));
+          if (filled > 3 && filled < 7)  // Short row is the sub-section heading
             break;
           LookAtFirstRow = false;
         }
@@ -1613,7 +1614,7 @@ namespace branefen
       }
       catch (Exception ex)
       {
-        string msg = "Trouble reading " + readername + " from report file:\n" + ALDANIXFilename.Text;
+        string msg = "Trouble reading " + readername + " from report file:\n" + Path.GetFileName(FileName);
         // Only ApplicationException messages are shown in detail; other exceptions, such as a
         // token index past the row length, give only the section name.
         if (ex is ApplicationException)
@@ -1815,7 +1816,7 @@ namespace branefen
       FileStream infile = new FileStream(FileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
       using (this.sreader = new StreamReader(infile))
       {
-        return this.ParseALDANIXFile();
+        return this.ParseALDANIXReport(FileName);
       }
     }
 
@@ -1946,7 +1947,7 @@ namespace branefen
     private bool ExcelParseFile(string FileName)
     {
       xpathnav = ExcelOpenFile(FileName, "Workbook", "urn:schemas-microsoft-com:office:spreadsheet");
-      return this.ParseALDANIXFile();
+      return this.ParseALDANIXReport(FileName);
     }
 
     /// <summary>
