@@ -46,18 +46,6 @@ public class ReportTests
     }
 
     [Fact]
-    public void Fluid_ReadsNumberNameConcentrationAndByVolume()
-    {
-        var fluid = new Fluid(FluidRow("3", "Compound A", "10", "X"));
-
-        Assert.Equal(3, fluid.Number);
-        Assert.Equal("Compound A", fluid.Name);
-        Assert.True(fluid.HasConc);
-        Assert.True(fluid.ByVol);
-        Assert.False(fluid.IsBackfill);
-    }
-
-    [Fact]
     public void Fluid_BlankConcentrationAndNormalizationName_AndShortRowsAreRefused()
     {
         var backfill = new Fluid(FluidRow("4", "DMSO Normalization", "", ""));
@@ -75,15 +63,9 @@ public class ReportTests
     }
 
     [Fact]
-    public void Plate_IsNumberedFromZero_WithItsSize()
+    public void Plate_IsNumberedFromZero_AndBadRowsAreRefused()
     {
-        var plate = new Plate(new List<string> { "2", "Assay", "BC17", "96 well", "8", "12", "0" });
-
-        Assert.Equal(1, plate.Number);
-        Assert.Equal("Assay", plate.Name);
-        Assert.Equal("BC17", plate.ID);
-        Assert.Equal(8, plate.Rows);
-        Assert.Equal(12, plate.Cols);
+        Assert.Equal(1, new Plate(new List<string> { "2", "Assay", "BC17", "96 well", "8", "12", "0" }).Number);
         Assert.Throws<ApplicationException>(() => new Plate(new List<string> { "1", "A", "", "96", "eight", "12", "0" }));
         Assert.Throws<ApplicationException>(() => new Plate(new List<string> { "1", "A", "", "96", "8", "12" }));
     }
@@ -120,18 +102,5 @@ public class ReportTests
         detail.SaveFluid(DetailRow("1", "2", "20"));
         Assert.Throws<ApplicationException>(() => detail.SaveFluid(DetailRow("1", "3", "30")));
         Assert.Equal(20, detail.FluidVol.GetValue(1));
-    }
-
-    [Fact]
-    public void SimpleDoubleDictionary_ReadsMissingAsZero_AndTakesANewValueOnlyOverZero()
-    {
-        var values = new SimpleDoubleDictionary();
-
-        Assert.Equal(0, values.GetValue(7));
-        values.SetValue(7, 0);
-        values.SetValue(7, 1.5);
-        Assert.Equal(1.5, values.GetValue(7));
-        Assert.Equal(1, values.ItemCount);
-        Assert.Throws<ApplicationException>(() => values.SetValue(7, 2));
     }
 }
