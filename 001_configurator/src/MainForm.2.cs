@@ -634,7 +634,7 @@ public sealed partial class MainForm : Form
             // they were.
             if (statusCode == (int)BlockCheckProgress.NotStarted)
             {
-                grid[(int)ConfiguratorColumnAndZeroOffset.ConfiguratorColumn.BLOCK_CHECK_COLUMN, rowIndex].Style.BackColor = Color.LimeGreen;
+                grid[(int)ConfiguratorColumnAndZeroOffset.ConfiguratorColumn.BLOCK_CHECK_COLUMN, rowIndex].Style.BackColor = Color.Empty;
                 grid[(int)ConfiguratorColumnAndZeroOffset.ConfiguratorColumn.BLOCK_CHECK_COLUMN, rowIndex].Value = StringTable.akg(612239744);
             }
             else if( statusCode == (int)BlockCheckProgress.Failed)
@@ -644,8 +644,8 @@ public sealed partial class MainForm : Form
             }
             else if (statusCode == (int)BlockCheckProgress.Passed)
             {
-                // Passed changes only the text, so the cell keeps whatever back colour it had
-                // before.
+                // Passed sets both the back colour and the text.
+                grid[(int)ConfiguratorColumnAndZeroOffset.ConfiguratorColumn.BLOCK_CHECK_COLUMN, rowIndex].Style.BackColor = Color.LimeGreen;
                 grid[(int)ConfiguratorColumnAndZeroOffset.ConfiguratorColumn.BLOCK_CHECK_COLUMN, rowIndex].Value = StringTable.akg(612239770);
             }
         }

@@ -57,7 +57,7 @@ public class JobTests
             var ok = Ui.Field<DataGridView>(form, "ok");
             ok[2, 3].Value = "old";
             Ui.Click(form, "Block check");
-            Assert.Equal(new[] { Color.LimeGreen, Color.Red, Color.Empty }, Enumerable.Range(0, 3).Select(r => ok[2, r].Style.BackColor));
+            Assert.Equal(new[] { Color.Empty, Color.Red, Color.LimeGreen }, Enumerable.Range(0, 3).Select(r => ok[2, r].Style.BackColor));
             Assert.Equal(new[] { 612239744, 612239759, 612239770 }.Select(StringTable.akg), Enumerable.Range(0, 3).Select(r => (string)ok[2, r].Value));
             Assert.Null(ok[2, 3].Value);
             Assert.True(configurator.global.IsOverlayVisible());
