@@ -618,10 +618,13 @@ public sealed class HardwareStatusForm : Form {
 
   private void Stage_Load(object sender, System.EventArgs e) {
     // Hw.Open reports success as either 0 or 1000. Any other value leaves the timer stopped, so
-    // the label keeps its designer text of "Stage Ready" and never polls.
+    // the label shows the error state and never polls.
     int num = configurator.@global.ActiveProfileValue.Hw.Open(false);
     if ((num == 1000) || (num == 0)) {
       tmrVPOpen.Start();
+    } else {
+      lblStageReady.BackColor = System.Drawing.Color.Red;
+      lblStageReady.Text = "Stage Error";
     }//end if hresult
   }//end Stage_Load
 
