@@ -73,10 +73,13 @@ namespace configurator
                 overlayVisible = true;
                 if (overlayForm.InvokeRequired)
                 {
-                    // The form is only queued for an update on the UI thread here; Show and
-                    // BringToFront are skipped on this path, yet overlayVisible is already true,
-                    // so a later call will not retry until HideOverlay runs.
-                    overlayForm.Invoke(new MethodInvoker(() => overlayForm.fw(aLocation, aPressTimeOut,aAuxMode)));
+                    // The form is updated, shown and brought to front on the UI thread here.
+                    overlayForm.Invoke(new MethodInvoker(() =>
+                    {
+                        overlayForm.fw(aLocation, aPressTimeOut, aAuxMode);
+                        overlayForm.Show();
+                        overlayForm.BringToFront();
+                    }));
                     return;                  
                 }
                 overlayForm.fw(aLocation, aPressTimeOut, aAuxMode);
