@@ -2208,7 +2208,7 @@ namespace branefen
             // Every well of the selected plate must have a Tabular entry; when one is missing,
             // processing stops part-way, leaving PlateDetail only partly filled.
             MessageBox.Show("Unexpected inconsistency in report file", "Error", MessageBoxButton.OK, MessageBoxImage.Hand);
-            return;
+            throw new ApplicationException("Unexpected inconsistency in report file");
           }
           Globals.PlateDetail.Add(pld);
         }
