@@ -346,10 +346,11 @@ namespace branefen
         {
             if (data != null)
             {
-                // Converts both literal backslash-n sequences and real newlines into the Excel
-                // line-break entity. This only renders as a break when raw is true; otherwise
-                // WriteString escapes the ampersand and the cell shows the entity text.
-                data = data.Replace("\\n", "&#10;").Replace("\n", "&#10;");
+                // Converts both literal backslash-n sequences and real newlines into a line break:
+                // the Excel line-break entity when raw is true, or a real newline that WriteString
+                // writes as text otherwise.
+                string lineBreak = raw ? "&#10;" : "\n";
+                data = data.Replace("\\n", lineBreak).Replace("\n", lineBreak);
                 // Carriage returns are dropped entirely, both literal and real, so CRLF input
                 // yields one line break rather than two.
                 data = data.Replace("\\r", "").Replace("\r", "");

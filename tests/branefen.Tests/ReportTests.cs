@@ -103,4 +103,19 @@ public class ReportTests
         Assert.Throws<ApplicationException>(() => detail.SaveFluid(DetailRow("1", "3", "30")));
         Assert.Equal(20, detail.FluidVol.GetValue(1));
     }
+
+    [Fact]
+    public void OutputTextCell_KeepsALineBreakAndEscapesPlainText()
+    {
+        var text = new StringWriter();
+        using (XmlWriter w = XmlWriter.Create(text, XML.GetWriterSettings()))
+        {
+            w.WriteStartElement("Row");
+            XML.ExcelStringCell(w, -1, "a\nb & c");
+            w.WriteEndElement();
+        }
+        var doc = new XmlDocument();
+        doc.LoadXml(text.ToString());
+        Assert.Equal("a\nb & c", doc.DocumentElement.InnerText);
+    }
 }
