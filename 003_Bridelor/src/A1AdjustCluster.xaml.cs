@@ -43,9 +43,9 @@ namespace Bridelor
         private static void AdjustWellPlateChanged(DependencyObject o, DependencyPropertyChangedEventArgs e)
         {
             A1AdjustCluster d = o as A1AdjustCluster;
-            if (d == null)
+            if (d == null || d.AdjustWellPlate == null)
                 return;
-            // Throws if the plate is set to null, because Name is read with no check.
+            // Name is read only once a plate has been set.
             Utils.WriteToConsole("AdjustWellPlate set to " + d.AdjustWellPlate.Name);
             d.GetCurrentA1();
         }
