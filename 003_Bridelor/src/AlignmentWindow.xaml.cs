@@ -232,10 +232,10 @@ namespace Bridelor
 
             // Steps by Rows-1 so only the first and last rows get a drop. For a 96-well plate
             // (8x12) rows 0 and 7 and columns 0 and 11 are filled, giving the four corner wells.
-            // With Rows or Cols of 1 the step is zero and the loop never ends.
-            for (int row = 0; row < AdjustPlate.Rows; row += (AdjustPlate.Rows - 1))
+            // With Rows or Cols of 1 the step is one, so that single row or column is filled.
+            for (int row = 0; row < AdjustPlate.Rows; row += Math.Max(1, AdjustPlate.Rows - 1))
             {
-                for (int col = 0; col < AdjustPlate.Cols; col += (AdjustPlate.Cols - 1))
+                for (int col = 0; col < AdjustPlate.Cols; col += Math.Max(1, AdjustPlate.Cols - 1))
                 {
                     FluidData.WellVolume[col, row] = DispenseVolume;
                 }
@@ -659,8 +659,8 @@ namespace Bridelor
             {
                 logger.Error("Exception running Dispense:\n" + Utils.ExceptionString(ex));
                 // The finally block below always posts completion, whether the dispense succeeded,
-                // failed or threw. Error codes are not checked afterwards; only an aborted state
-                // stops the move to the adjust page.
+                // failed or threw. An aborted state or a nonzero error code stops the move to the
+                // adjust page.
                 Error = -9001;
             }
             finally
@@ -681,6 +681,13 @@ namespace Bridelor
             {
                 logger.Debug("Dispense was aborted ... Closing");
                 BeginClose();
+                return;
+            }
+
+            if (Error != 0)
+            {
+                logger.Error("Dispense failed with error " + Error);
+                ShowErrorAndClose(false);
                 return;
             }
 
