@@ -57,7 +57,7 @@ namespace Bridelor
                                  TwoParamDelegate CompleteDelegate)
         {
             BG_Info info = ProcessInfo[(int)Process];
-            Event.LogEvent("SOFTWARE", "THREAD", "START", info.Name);
+            if (info != null) Event.LogEvent("SOFTWARE", "THREAD", "START", info.Name);
             // This should NEVER happen
             if (info == null || info.IsBusy)
             {
