@@ -343,7 +343,7 @@ namespace Bridelor
 
 					if (Parsed)
 					{
-						if (PctAssay <= 0 || PctAssay >= 100)
+						if (PctAssay <= 0 || PctAssay >= 1)
 						{ ErrorString = UILocalization.GetString("BackfillError.InvalidPct"); }
 						else
 						{ EnabledOK = true; }
