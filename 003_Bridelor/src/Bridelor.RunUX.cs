@@ -506,6 +506,7 @@ namespace Bridelor
             catch (Exception ex)
             {
                 logger.Error("Exception calculating splits:\n" + Utils.ExceptionString(ex, ""));
+                bG_Info.Result = Errors.UnexpectedError;
             }
             finally
             {
