@@ -329,7 +329,7 @@ namespace Bridelor
             }
 
             FormatDispenseData_Status_TB.Text = resultStr;
-            double vol = DH_Dispense_Data[0].SplitData[0].WellsOrdered[0].Volume;
+            double vol = allOK ? DH_Dispense_Data[0].SplitData[0].WellsOrdered[0].Volume : 0.0;
 
             // allOK here reflects only the formatting step, since it is reassigned after the
             // define step.
