@@ -367,7 +367,7 @@ namespace Bridelor {
             // Derived fluids are skipped unless AllowDilutedFluids is set. The single ignored
             // fluid is still kept in AllFluids, so it returns when the ignore is cleared.
             if (AddFluid.IsDerivedFluid && !AllowDilutedFluids) { return; }
-            if (AddFluid.IsCellClass) { return; }
+            if (AddFluid.IsCellClass && !AllowCellFluids) { return; }
 
             if (!AllFluids.Contains(AddFluid)) { AllFluids.Add(AddFluid); }
             if (AddFluid != IgnoreThisFluid) { AddCheckFluid(AddFluid, IsChecked); }
