@@ -169,7 +169,7 @@ namespace Bridelor
                 for (int i = 0; i < SrcIndexes.Count; i++)
                 {
                     Plate p = FindPlate(SrcIndexes[i]);
-                    if (AreSimilar(p, DestPlate))
+                    if (AreSimilar(p, DestPlate) && p.Idx != DestPlate.Idx)
                     {
                         SrcPlateCB.SelectedIndex = i;
                         break;
