@@ -615,12 +615,12 @@ namespace Bridelor
                             // Check for duplicate subplate IDs or Names
                             if (ThisPlate.IsSubPlate && CheckPlate.IsSubPlate)
                             {
-                                if (CheckPlate.ID == ThisPlate.ID)
+                                if (CheckPlate.ID == ThisPlate.ID && CheckPlate.SubID == ThisPlate.SubID)
                                 {
                                     HasError = AddWarning("DuplicateSubplateID", ThisPlate.SourceFilePath);
                                     break;
                                 }
-                                else if (CheckPlate.Name == ThisPlate.Name)
+                                else if (CheckPlate.ID != ThisPlate.ID && CheckPlate.Name == ThisPlate.Name)
                                 {
                                     HasError = AddWarning("DuplicateSubplateName", ThisPlate.SourceFilePath);
                                     break;
