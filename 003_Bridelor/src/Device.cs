@@ -622,8 +622,9 @@ namespace Bridelor
                 {
                     Event.LogTrace("DEVICE", "UPD", "FIRMWARE", "YES");
 
-                    // The update runs on a background thread. FWUpdateNeeded is read on the next
-                    // line, right after the thread starts.
+                    // The update runs on a background thread. UpdateFirmware returns when its
+                    // blocking notification is closed at the end of the update, so FWUpdateNeeded
+                    // is read after it.
                     UpdateFirmware();
                     // Don't continue unless successful. Setting offline gate lets init devldgall stuff (which normally calls this function on mainwin activation) 
                     // allow tabs for estimating, precoding, scenario management, but not cassettedefs, certain feature switches, general settings.
@@ -1328,8 +1329,8 @@ namespace Bridelor
         }
 
         /// <summary>
-        /// The defaults (StandardVol, empty status list, Ret 0) are what the callback receives if
-        /// the hardware call throws. Callers can tell that case apart only by the empty list.
+        /// If the hardware call throws, the callback receives UNEXPECTED_ERROR with the defaults
+        /// (StandardVol, empty status list).
         /// </summary>
         private static void InitDispenseheads_thread(object o)
         {
@@ -1350,6 +1351,7 @@ namespace Bridelor
             catch
             {
                 // swallow it. Rethrow here if we want to do some local logging
+                Ret = Device.UNEXPECTED_ERROR;
             }
             finally
             {
@@ -1426,6 +1428,7 @@ namespace Bridelor
             catch
             {
                 // swallow it. Rethrow here if we want to do some local logging
+                Error = Device.UNEXPECTED_ERROR;
             }
             finally
             {
