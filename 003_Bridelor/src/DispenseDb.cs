@@ -38,8 +38,8 @@ namespace Bridelor {
 
             String db_file = @"C:\Users\devuser\Documents\Development\BioPrinter\DispenseDataBase\DispenseConfig.db";
 
-            // A missing file makes Initialize return false and leaves connection null. CreateEntry
-            // tolerates that, but StartSession and GetEventInfo do not check for it.
+            // A missing file makes Initialize return false and leaves connection null. CreateEntry,
+            // StartSession and GetEventInfo tolerate that.
             if (!File.Exists(db_file))
             {
                 return false;
@@ -67,6 +67,11 @@ namespace Bridelor {
         public void StartSession()
         {
             if (!Globals.EnableGxP)
+            {
+                return;
+            }
+
+            if (connection == null)
             {
                 return;
             }
@@ -162,6 +167,13 @@ namespace Bridelor {
         /// </summary>
         public void GetEventInfo(string category, string action, string target, out bool is_consequential, out bool prompt_results)
         {
+            if (connection == null)
+            {
+                is_consequential = false;
+                prompt_results = false;
+                return;
+            }
+
             GxPEventInfo event_info = new GxPEventInfo(connection, category, action, target);
 
             is_consequential = event_info.is_consequential;
