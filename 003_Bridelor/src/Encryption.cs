@@ -453,25 +453,25 @@ public class Encryption
                             {
                                 // And use it... anywhere
                                 var cassetteName = csv.GetField("Cassette");
-                                // int.Parse and double.Parse here use the current culture, so
-                                // decimal commas in some locales change the results. A parse
+                                // int.Parse and double.Parse here use the invariant culture, so
+                                // decimal points are read the same in every locale. A parse
                                 // failure goes to the catch, which returns false without clearing
                                 // cassettes already added.
-                                var heads = int.Parse(csv.GetField("Heads"));
+                                var heads = int.Parse(csv.GetField("Heads"), CultureInfo.InvariantCulture);
                                 var DH_type = csv.GetField("DH Type");
                                 var family = csv.GetField("Family");
                                 var device = csv.GetField("Device");
                                 var imageName = csv.GetField("ImageName");
-                                var leftOffset = double.Parse(csv.GetField("LeftOffset"));
-                                var topOffset = double.Parse(csv.GetField("TopOffset"));
-                                var hpitch = double.Parse(csv.GetField("HPitch"));
-                                var height = double.Parse(csv.GetField("Height"));
-                                var blockTopOffset = double.Parse(csv.GetField("BlockTopOffset"));
-                                var fontSize = double.Parse(csv.GetField("FontSize"));
-                                var pinchPointCount = int.Parse(csv.GetField("PinchpointCount"));
+                                var leftOffset = double.Parse(csv.GetField("LeftOffset"), CultureInfo.InvariantCulture);
+                                var topOffset = double.Parse(csv.GetField("TopOffset"), CultureInfo.InvariantCulture);
+                                var hpitch = double.Parse(csv.GetField("HPitch"), CultureInfo.InvariantCulture);
+                                var height = double.Parse(csv.GetField("Height"), CultureInfo.InvariantCulture);
+                                var blockTopOffset = double.Parse(csv.GetField("BlockTopOffset"), CultureInfo.InvariantCulture);
+                                var fontSize = double.Parse(csv.GetField("FontSize"), CultureInfo.InvariantCulture);
+                                var pinchPointCount = int.Parse(csv.GetField("PinchpointCount"), CultureInfo.InvariantCulture);
                                 // Only the exact value 1 marks an alias; any other integer means
                                 // not an alias.
-                                var isAlias = int.Parse(csv.GetField("IsAlias")) == 1;
+                                var isAlias = int.Parse(csv.GetField("IsAlias"), CultureInfo.InvariantCulture) == 1;
                                 var hintImageName = csv.GetField("HintImageName");
                                 // correct row(s) already matched by field name!
 
