@@ -873,7 +873,9 @@ namespace Bridelor
             if (f1.DispenseBy == DispenseType.Volume)
             {
                 if (rf2.DispenseBy == Fluid.DispenseType.Volume) return true;
+                return false;
             }
+            if (rf2.DispenseBy == Fluid.DispenseType.Volume) return false;
             return f1.StockConcentrationUnit.Type == rf2.StockConcentrationUnit.Type;
         }
         public bool ValidateFluidClassAndCellType()
@@ -1071,8 +1073,8 @@ namespace Bridelor
             FluidClass.FixConcAndUnitsAndByVol(ClassID, ref DefaultConc, ref DefaultConcUnit, ref DefaultIsByVol);
             SetConcentrationAndUnitAndByVol(DefaultConc, DefaultConcUnit, DefaultIsByVol);
             TotalVolume = 0;
-            // A handler is registered for every fluid, including copies. The finalizer removes it.
-            Globals.Properties.PropertyChanged += Properties_PropertyChanged;
+            // A weak handler is registered for every fluid, including copies, so it does not keep the fluid alive.
+            PropertyChangedEventManager.AddHandler(Globals.Properties, Properties_PropertyChanged, string.Empty);
             ShowMore = Globals.Properties.MoreFluidInfo;
         }
         ~Fluid()
