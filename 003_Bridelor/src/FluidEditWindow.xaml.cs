@@ -288,12 +288,13 @@ namespace Bridelor
 
             user_logger.Debug("New Fluid (user)");
 
-            LastAccessedFluid = NewFluid(EditFluid);
+            var SourceFluid = EditFluid;
+            LastAccessedFluid = NewFluid(SourceFluid);
             SelectSingleFluid(LastAccessedFluid);
             AdjustEditForSelected();
-            // The audit text reads EditFluid as the source fluid; with no fluid in edit this
-            // dereference throws.
-            Event.LogGxP("PROTOCOL", "CREATE", "FLUID", "User created new fluid ID=" + LastAccessedFluid.ID.ToString() + " (" + LastAccessedFluid.Description + ") based on fluid ID=" + EditFluid.ID.ToString() + " (" + EditFluid.Description + ") via fluid edit window", Event.GxPTypeData("FLUID", LastAccessedFluid.ToDictionary(false)));
+            // The audit text names the fluid that was in edit as the source, when there was one.
+            var SourceText = SourceFluid == null ? "" : " based on fluid ID=" + SourceFluid.ID.ToString() + " (" + SourceFluid.Description + ")";
+            Event.LogGxP("PROTOCOL", "CREATE", "FLUID", "User created new fluid ID=" + LastAccessedFluid.ID.ToString() + " (" + LastAccessedFluid.Description + ")" + SourceText + " via fluid edit window", Event.GxPTypeData("FLUID", LastAccessedFluid.ToDictionary(false)));
         }
 
 
@@ -761,7 +762,7 @@ namespace Bridelor
 
         /// <summary>
         /// StartupFluid is read from the protocol's fluid list before the window opens: index 0
-        /// when none is given. Any exception, including one from an empty list, is swallowed, and
+        /// when none is given, or none when the list is empty. Any exception is swallowed, and
         /// the finally block always clears Singleton and ends the obscure overlay.
         /// </summary>
         public static void ShowBlocking(int ShowFluidIdx = -1)
@@ -778,7 +779,7 @@ namespace Bridelor
                 {
                     Singleton.StartupFluid = Globals.CurrentProtocol.Fluids[ShowFluidIdx];
                 }
-                else
+                else if (Globals.CurrentProtocol.Fluids.Count > 0)
                     Singleton.StartupFluid = Globals.CurrentProtocol.Fluids[0];
 
                 Singleton.ShowDialog();
