@@ -133,12 +133,11 @@ namespace Bridelor {
 
         /// <summary>
         /// Any click on a notification dismisses it right away, skipping the minimum display time.
-        /// MinTimer is created only when MinTime is above zero, so this relies on ShowNotification
-        /// always passing a positive time.
+        /// MinTimer is created only when MinTime is above zero, so it may be null here.
         /// </summary>
         private void LayoutRoot_MouseDown(object sender, MouseButtonEventArgs e) {
             if (IsNotificationStyle) {
-                MinTimer.Stop();
+                MinTimer?.Stop();
                 Close();
                 e.Handled = true;
             }
@@ -963,7 +962,7 @@ namespace Bridelor {
                 Style S = new Style(typeof(TextBox));
                 DataTrigger DT = new DataTrigger();
                 DT.Binding = new Binding("IsChecked") { Source = ShowHide };
-                DT.Value = true;
+                DT.Value = false;
                 Setter BS1 = new Setter(TextBox.VisibilityProperty, Visibility.Visible);
                 DT.Setters.Add(BS1);
                 Setter BS2 = new Setter(TextBox.VisibilityProperty, Visibility.Collapsed);
@@ -978,6 +977,7 @@ namespace Bridelor {
                 ZipLogs.SetResourceReference(Button.StyleProperty, "ModernButton");
                 ZipLogs.Tag = "Secondary";
                 ZipLogs.Click += AboutWindow.ZipLogs_Click;
+                BS.Children.Add(ShowHide);
                 BS.Children.Add(ZipLogs);
             }
             Content.Children.Add(BS);
