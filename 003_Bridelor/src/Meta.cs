@@ -65,13 +65,13 @@ namespace Bridelor
             {
                 return metas;
             }
-            // Walks backwards, so the returned metas are in reverse order of the IDs.
+            // Walks backwards so RemoveAt is safe; inserting at the front keeps the metas in the order of the IDs.
             for (int i = MetaDataIDs.Count - 1; i >= 0; i--)
             {
                 Meta m = protocol.GetMeta(MetaDataIDs[i]);
                 if (m != null)
                 {
-                    metas.Add(m);
+                    metas.Insert(0, m);
                 }
                 else
                 {
