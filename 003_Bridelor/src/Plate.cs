@@ -135,7 +135,7 @@ namespace Bridelor
 			get
 			{
 				string s = "";
-				if (PlateType.IsCustomPlate())
+				if (PlateType != null && PlateType.IsCustomPlate())
 				{
 					if (PlateType.IsSubPlate)
 					{
@@ -1301,9 +1301,9 @@ namespace Bridelor
 			}
 			// Same for Backfills which also recalculates Classes
 
-			lock (DirtyBackfillList)
+			lock (DirtyBackfillVolumeList)
 			{
-				lock (DirtyBackfillVolumeList)
+				lock (DirtyBackfillList)
 				{
 					foreach (KeyValuePair<int, BackfillGroup> kvp in ParentProtocol.BackfillGroups)
 					{
@@ -1720,7 +1720,7 @@ namespace Bridelor
 			TheList.Add(ThePlate);
 			// A custom plate with sub-plates adds one child plate per sub-plate right after the
 			// parent. Their Idx continues from the current plate count.
-			if (ThePlate.PlateType.IsCustomPlate() && ((CustomWellPlate)ThePlate.PlateType).HasCustomSubPlates())
+			if (ThePlate.PlateType != null && ThePlate.PlateType.IsCustomPlate() && ((CustomWellPlate)ThePlate.PlateType).HasCustomSubPlates())
 			{
 				int ctr = 0;
 				foreach (CustomWellPlate cwp in ((CustomWellPlate)ThePlate.PlateType).CustomSubPlates)
