@@ -254,20 +254,20 @@ namespace Bridelor {
 
         #region ISerializable implementation
         /// <summary>
-        /// Calls .ID on the unit and .Value on NoDispense and ByVol, so each must be non-null by
-        /// the time this is serialized.
+        /// Writes a missing unit, NoDispense or ByVol as null, and the constructor reads it back
+        /// as null.
         /// </summary>
         void ISerializable.GetObjectData(SerializationInfo info, StreamingContext context) {
             info.AddValue("Name", Name);
             info.AddValue("StockConcentration", StockConcentration);
             // The unit is stored by its string ID and looked up again on read, so a unit with no
             // matching concentration unit will not round-trip.
-            info.AddValue("StockConcentrationUnit", StockConcentrationUnit.ID.ToString());
+            info.AddValue("StockConcentrationUnit", StockConcentrationUnit == null ? null : StockConcentrationUnit.ID.ToString());
             info.AddValue("ClassID", ClassID);
             info.AddValue("SourcePlate", SourcePlate);
             info.AddValue("SourceWell", SourceWell);
-            info.AddValue("NoDispense", NoDispense.Value);
-            info.AddValue("ByVol", ByVol.Value);
+            info.AddValue("NoDispense", NoDispense);
+            info.AddValue("ByVol", ByVol);
 
             // Keys here must match the reads in the deserializing constructor, including the
             // "Linked_ID" key that maps to Linked_MyID.
@@ -283,15 +283,14 @@ namespace Bridelor {
         protected RawFluid(SerializationInfo info, StreamingContext context) {
 
             Name                    = info.GetString("Name");
-            // Read as a plain double, so a value written as a null Double? does not read back as
-            // null.
-            StockConcentration      = info.GetDouble("StockConcentration");
+            // Read as a Double?, so a value written as a null Double? reads back as null.
+            StockConcentration      = (Double?)info.GetValue("StockConcentration", typeof(Double?));
             StockConcentrationUnit  = Units.FindConcentrationUnitByStringID(info.GetString("StockConcentrationUnit"));
             ClassID                 = info.GetInt32("ClassID");
             SourcePlate             = info.GetString("SourcePlate");
             SourceWell              = info.GetString("SourceWell");
-            NoDispense              = info.GetBoolean("NoDispense");
-            ByVol                   = info.GetBoolean("ByVol");
+            NoDispense              = (bool?)info.GetValue("NoDispense", typeof(bool?));
+            ByVol                   = (bool?)info.GetValue("ByVol", typeof(bool?));
 
             Linked_MyID             = info.GetInt32("Linked_ID");
             Linked_RootID           = info.GetInt32("Linked_RootID");

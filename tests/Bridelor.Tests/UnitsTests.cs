@@ -1,4 +1,7 @@
+using System;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.Serialization;
 using Bridelor;
 using Xunit;
 
@@ -70,5 +73,19 @@ public class UnitsTests
     public void TitratingValue_LogLevelsBackToDefaultUnits(double value, bool isLog, double expected)
     {
         Assert.Equal(expected, Titration.ConvertTitratingValueToDefaultUnits(value, isLog), 9);
+    }
+
+    [Fact]
+    public void CopiedRawFluid_WithNoUnitConcentrationOrFlags_ReadsBackEmpty()
+    {
+        // A copied plate region serializes its fluids this way for the clipboard.
+        var info = new SerializationInfo(typeof(RawFluid), new FormatterConverter());
+        ((ISerializable)new RawFluid { Name = "F" }).GetObjectData(info, new StreamingContext());
+        var back = (RawFluid)Activator.CreateInstance(typeof(RawFluid), BindingFlags.NonPublic | BindingFlags.Instance,
+            null, new object[] { info, new StreamingContext() }, null);
+        Assert.Equal("F", back.Name);
+        Assert.Null(back.StockConcentration);
+        Assert.Null(back.StockConcentrationUnit);
+        Assert.Null(back.NoDispense);
     }
 }
