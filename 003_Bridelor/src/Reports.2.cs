@@ -826,6 +826,8 @@ namespace Bridelor
                 RowEnd();
             }
 
+            TableEnd();
+
             Break();
 
             // Table of plates
