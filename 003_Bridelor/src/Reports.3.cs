@@ -207,18 +207,20 @@ namespace Bridelor
                 }
 
                 Bitmap bitMap = new Bitmap(item.Value);
-                // Whole page heights in the image, truncated. For example, a height of 2500 on a
-                // page of 1000 gives 2, so the image is cut into two strips of 1250 each.
-                var split_count = (int)(bitMap.Height / PDF.PageHeight);
+                // Page heights in the image, rounded up. For example, a height of 2500 on a
+                // page of 1000 gives 3, so the image is cut into three strips of 833 each.
+                var split_count = (int)Math.Ceiling((double)bitMap.Height / PDF.PageHeight);
                 // An image no taller than a page goes in as one row in its own table.
                 if (bitMap.Height > PDF.PageHeight)
                 {
                     Bitmap[] bitmaps = SplitBitmap(bitMap, 1, split_count);
                     foreach (var bitmap in bitmaps)
                     {
+                        TableBegin();
                         RowBegin();
                         PDF.AddGraphicRowData(0, bitmap, 1);
                         RowEnd();
+                        TableEnd();
 
                         bitmap.Dispose();
                     }
@@ -545,9 +547,9 @@ namespace Bridelor
 
                             foreach (Fluid f in ReportFluidsByListOrder)
                             {
-                                // Fluids with ShowConcCount off are skipped here, so they take no
-                                // concentration column in this loop.
-                                if (f.NoDispense || f.IsBackfillOrFake || !f.ShowConcCount) continue;
+                                // Fluids with ShowConcCount off still take their concentration
+                                // column, written empty.
+                                if (f.NoDispense || f.IsBackfillOrFake) continue;
 
                                 // compute conc or count, including handling of double units
                                 double thisWellFluidSum;
