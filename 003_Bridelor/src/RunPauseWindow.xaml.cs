@@ -13,8 +13,8 @@ namespace Bridelor
         static RunPauseWindow Singleton = null;
         static Results Result;
         /// <summary>
-        /// Static, so a cancel made through Edit Fluids is still set on later pauses and is never
-        /// reset in this class.
+        /// Static; cleared by ShowBlocking at the start of each pause, so a cancel made through
+        /// Edit Fluids applies only to the pause in which it was made.
         /// </summary>
         static bool CancelCurrentDispense = false;
         bool PlateWasMoved = false;
@@ -171,6 +171,7 @@ namespace Bridelor
             // Cleared before showing, so an exception, or a close that sets no result, returns
             // None.
             Result = Results.None;
+            CancelCurrentDispense = false;
             try
             {
                 Singleton = new RunPauseWindow();
