@@ -685,13 +685,15 @@ namespace Bridelor
                                 plate = CurrentVisualPlate.ThePlate;
                             }
                       
-                            if (plate != null && CurrentCassetteHeadInfo.Count > 0 && CurrentCassetteType.IsCountedCellCassette && (plate.PlateType.IsCustomPlate()  || Singleton.CurrentPlate.PlateType.IsCustomPlate()))
+                            if (plate != null && CurrentCassetteHeadInfo.Count > 0 && CurrentCassetteType.IsCountedCellCassette && (plate.PlateType.IsCustomPlate()  || (Singleton.CurrentPlate != null && Singleton.CurrentPlate.PlateType.IsCustomPlate())))
                             {
                                 CurrentCassetteHeadInfo[0].HeadPlateCount += 500;
                             }
                             else if ((plate != null && CurrentCassetteHeadInfo.Count > 0 && CurrentCassetteType.IsCountedCellCassette) || (Singleton.CurrentPlate != null && CurrentCassetteHeadInfo.Count > 0 && CurrentCassetteType.IsCountedCellCassette))
                             {
-                                CurrentCassetteHeadInfo[0].HeadPlateCount += Math.Max(plate.PlateType.CassetteHeadPlateAddOn, Singleton.CurrentPlate.PlateType.CassetteHeadPlateAddOn);
+                                CurrentCassetteHeadInfo[0].HeadPlateCount += plate == null ? Singleton.CurrentPlate.PlateType.CassetteHeadPlateAddOn
+                                    : Singleton.CurrentPlate == null ? plate.PlateType.CassetteHeadPlateAddOn
+                                    : Math.Max(plate.PlateType.CassetteHeadPlateAddOn, Singleton.CurrentPlate.PlateType.CassetteHeadPlateAddOn);
                             }
                         }
                     }
