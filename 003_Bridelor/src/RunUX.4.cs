@@ -605,8 +605,10 @@ namespace Bridelor
 
             var chi = CurrentCassetteHeadInfo[HeadIdx];
             Split sp = chi.Split;
-            // Reads the split before it is cleared below. A head with no split would fail here.
-            Reports.AddEvent(EventTypes.HeadLoad, UILocalization.GetStringWithParameters("S.Report.FluidCancel", new object[] { sp.FillHeadIdx + 1, sp.Fluid.Name }, false));
+            // Reads the split before it is cleared below; a head whose split a cell dispense error
+            // cleared has none.
+            if (sp != null)
+                Reports.AddEvent(EventTypes.HeadLoad, UILocalization.GetStringWithParameters("S.Report.FluidCancel", new object[] { sp.FillHeadIdx + 1, sp.Fluid.Name }, false));
 
             // The loop walks backwards so that RemoveAt does not shift the indices still to be
             // visited.
@@ -624,7 +626,8 @@ namespace Bridelor
                         RunSubSplitOrder.RemoveAt(i);
                 }
             }
-            sp.HeadWasCancelled = true;
+            if (sp != null)
+                sp.HeadWasCancelled = true;
             CurrentCassetteHeadInfo[HeadIdx].HeadState = HeadStates.Skipped;
             CurrentCassetteHeadInfo[HeadIdx].Split = null;
             Reports.AddEvent(EventTypes.HeadLoad, UILocalization.GetStringWithParameter("S.Report.HeadCancelled", HeadIdx + 1));
@@ -823,7 +826,7 @@ namespace Bridelor
             for (int h = 0; h < CurrentCassetteHeadInfo.Count(); h++)
             {
                 var chi = CurrentCassetteHeadInfo[h];
-                if (chi.HeadState != HeadStates.Filled)
+                if (chi.HeadState != HeadStates.Filled || chi.Split == null)
                 {
                     continue;
                 }
