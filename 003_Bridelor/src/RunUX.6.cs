@@ -721,12 +721,12 @@ namespace Bridelor
             {
                 var ToSensorFamily = Errors.LowVolPlate;
                 var ToSensorFamily2 = Errors.LowVolSplitPlate;
-                // Only one low-volume warning is raised; the plate warning takes priority, and
-                // split-only fluids appear only when no plate fluid is low.
+                // A plate warning and a split warning are raised separately, each naming its own
+                // low-volume fluids.
                 if (PlateFluidsNames != null)
                     AddStrongFamilyWarningWithParameter(LOWVOL_ERRFAMILY, ToSensorFamily,
                         Utils.WellVol2VolString(LOWVOLSPLIT_LIMIT, true, false, true), " – " + PlateFluidsNames + ".");
-                else if (SplitFluidsNames != null)
+                if (SplitFluidsNames != null)
                     AddStrongFamilyWarningWithParameter(LOWVOL_ERRFAMILY, ToSensorFamily2,
                         Utils.WellVol2VolString(LOWVOLSPLIT_LIMIT, true, false, true), " – " + SplitFluidsNames + ".");
             }
