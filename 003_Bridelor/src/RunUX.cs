@@ -120,19 +120,13 @@ namespace Bridelor
                     wellsDone[countDone++] = wod;
             }
 
-            // With a user defined junk well, the oversized array is packed down to the entries
-            // whose Coord is set. The default padding slots are dropped by the IsEmpty test.
+            // With a user defined junk well, the oversized array is cut down to the countDone
+            // entries filled in above, dropping the default padding slots.
             if (Singleton.RunIncludesUserDefinedJunkWell)
             {
-                // The packed array is one longer than countDone, so its final slot is never filled
-                // by this loop and stays default.
-                WellOrderData[] wellsDoneWithoutDummy = new WellOrderData[countDone + 1];
-                int count = 0;
-                for (int idx = 0; idx < wellsDone.Count(); idx++)
-                {
-                    if (wellsDone[idx].Coord.IsEmpty == false)
-                        wellsDoneWithoutDummy[count++] = wellsDone[idx];
-                }
+                // The packed array holds exactly the countDone entries filled in above.
+                WellOrderData[] wellsDoneWithoutDummy = new WellOrderData[countDone];
+                Array.Copy(wellsDone, wellsDoneWithoutDummy, countDone);
                 CurrentSubSplit.WellsOrdered = wellsDoneWithoutDummy;
             }
             else
