@@ -150,7 +150,7 @@ namespace Bridelor
         private double _DefaultCellFluidEstMult;
         public double DefaultCellFluidEstMult {
             get { return _DefaultCellFluidEstMult; }
-            set { _DefaultCellFluidEstMult = value; OnPropertyChanged("_DefaultCellFluidEstMult"); }
+            set { _DefaultCellFluidEstMult = value; OnPropertyChanged("DefaultCellFluidEstMult"); }
         }
         private double _DefaultPeakConcAllowedVariation;
         public double DefaultPeakConcAllowedVariation {
@@ -665,6 +665,8 @@ namespace Bridelor
         {
             VolumeUnits = Units.VolumeUnits;
             DefaultVolumeUnit = Globals.DefaultVolumeUnit;
+            OnPropertyChanged("VolumeUnits");
+            OnPropertyChanged("DefaultVolumeUnit");
 
             FluidClassesCB.SelectedItem = FluidClass.GetValidClass(Globals.DefaultFluidClassID);
             // A stored 0 shows as an empty box. Otherwise the value is converted into the stock
