@@ -17,6 +17,7 @@ namespace Bridelor {
 		private EventHandler Handler;
 		private bool CreateInvoked = false;
 		private System.Windows.Threading.DispatcherTimer DelayTimer;
+		private System.Windows.Threading.DispatcherOperation CreateOperation;
 
 		public Throttle(string Name, TimeSpan Delay, Action AfterDelayCall) {
 			this.Name = Name;
@@ -25,6 +26,11 @@ namespace Bridelor {
 		}
 
 		public void DereferenceAndDisconnect() {
+			if (CreateOperation != null) {
+				CreateOperation.Abort();
+				CreateOperation = null;
+				CreateInvoked = false;
+			}
 			if (DelayTimer != null) {
 				DelayTimer.Stop();
 				DelayTimer.Tick -= Handler;
@@ -57,7 +63,7 @@ namespace Bridelor {
 				//
 				// The System.Windows.Threading.DispatcherTimer must be created with the UI Thread as the Application context...
 				//
-				Application.Current.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, (Action) CreateTimerAndStart);
+				CreateOperation = Application.Current.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, (Action) CreateTimerAndStart);
 				CreateInvoked = true;
 				return;
 			}
