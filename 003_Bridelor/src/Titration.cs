@@ -746,7 +746,7 @@ namespace Bridelor
       // Narrows the accumulated range to the intersection across fluids; a value of zero or below
       // means not yet set.
       if (LowLimit > AccumLowLimit || AccumLowLimit <= 0) AccumLowLimit = LowLimit;
-      if (HighLimit < AccumHighLimit || AccumHighLimit <= 0) AccumHighLimit = HighLimit;
+      if (HighLimit > 0 && (HighLimit < AccumHighLimit || AccumHighLimit <= 0)) AccumHighLimit = HighLimit;
     }
 
     public static (double low, double high) DispenseLimitsWithOverrideCurrentUnits(Fluid f,
