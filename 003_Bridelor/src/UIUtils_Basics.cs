@@ -292,12 +292,12 @@ namespace Bridelor
         public static Color RGBFactor(Color source, double factor) => Color.FromRgb(RGBFactor(source.R, factor), RGBFactor(source.G, factor), RGBFactor(source.B, factor));
         public static byte RGBFactor(byte source, double factor)   // Factor between 0 (no change) and 1 (maximum factoring to white)
         {
-            // This is the distance from full brightness. Scaling it by the factor moves the
+            // This is the distance from full brightness. Scaling it by one minus the factor moves the
             // channel toward 255. Example: source 55 with factor 0.5 gives 255 - 100 = 155.
             int rgbDrop = (0xFF - source);    // Where we are now
             // The cast truncates the result rather than rounding it. A factor outside 0..1 pushes
             // the result out of byte range.
-            return (byte)(0xFF - rgbDrop * factor);
+            return (byte)(0xFF - rgbDrop * (1 - factor));
         }
 
     }   // BridelorColor Class
