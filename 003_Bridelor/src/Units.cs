@@ -251,10 +251,10 @@ namespace Bridelor
         // Is the log(M) concentration conversion active for the specificied ThisRawFluid?
         public static bool logMUnitsActive(RawFluid ThisRawFluid)
         {
-            // The stock unit may be null here. The Unit overload then returns the default molarity
-            // unit.
+            // The stock unit may be null here. The RawFluid overload then follows the protocol's
+            // unit for the default stock unit's type.
             if (Globals.CurrentProtocol == null || ThisRawFluid == null || ThisRawFluid.ByVol == true) return false;
-            return CurrentConcentrationOrCountUnit(ThisRawFluid.StockConcentrationUnit).IsLogM;
+            return CurrentConcentrationOrCountUnit(ThisRawFluid).IsLogM;
         }
 
         // convert from the specified linear units to the log units
