@@ -352,6 +352,7 @@ namespace Bridelor
             // Captured before the toggle so the audit message can state the previous value.
             bool WasDispense = ThePlate.DontDispense;
             Plate OldPlate = ThePlate;
+            var OldPlateData = OldPlate.ToDictionary();
             ThePlate.DontDispense = !ThePlate.DontDispense;
             Event.LogGxP(
                     "PROTOCOL"
@@ -371,7 +372,7 @@ namespace Bridelor
 
                     ,
 
-                    (Event.GxPTypeData("PLATE", OldPlate.ToDictionary(), ""))
+                    (Event.GxPTypeData("PLATE", OldPlateData, ""))
                 );
 
         }
@@ -381,6 +382,7 @@ namespace Bridelor
             // Holds the previous DontShake value for the audit message.
             bool WasDispense = ThePlate.DontShake;
             Plate OldPlate = ThePlate;
+            var OldPlateData = OldPlate.ToDictionary();
             ThePlate.DontShake = !ThePlate.DontShake;
             Event.LogGxP(
                     "PROTOCOL"
@@ -400,7 +402,7 @@ namespace Bridelor
 
                     ,
 
-                    (Event.GxPTypeData("PLATE", OldPlate.ToDictionary(), ""))
+                    (Event.GxPTypeData("PLATE", OldPlateData, ""))
                 );
         }
 
