@@ -371,6 +371,10 @@ namespace Bridelor
                 if (a.ClassVolume == 0 && a.BackfillID < 0) // if the class dispense and the backfill are 0, remove this class
                 {
                     ClassDataList.RemoveAt(i);
+                    if (i < TotalVolumeBackfillIdx)
+                    {
+                        TotalVolumeBackfillIdx--;
+                    }
                 }
                 else
                 {
