@@ -526,7 +526,7 @@ namespace Bridelor
                 HeadingItems = new List<FrameworkElement>(CurrentRowItems);
             CurrentPage.Arrange(PageRect);
             CurrentPage.UpdateLayout();
-            if (CurrentTableGrid.ActualHeight > BodyHeightRemaining)
+            if (!Continuation && CurrentTableGrid.ActualHeight > BodyHeightRemaining)
             {
                 // The overflowing row is taken out of the old grid before TableEnd. That way the
                 // page's height accounting covers only the rows that stay on it.
