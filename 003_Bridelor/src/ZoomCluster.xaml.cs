@@ -136,7 +136,7 @@ namespace Bridelor
 			if (zoomvalue < 1.0)
 				zoomvalue = 1.0;
 
-			Zoomer.Value = zoomvalue;
+			Zoomer.Value = Math.Log10(zoomvalue);
 
 		}
 		public void HandleMouseWheel(MouseWheelEventArgs e)
