@@ -545,6 +545,7 @@ namespace Bridelor {
                     TitrationPanelResults tr2 = tr.Clone();
                     tr2.Fluid = f;
                     TitrationResults.Add(tr2);
+                    SelectedFluids.Add(f);
                 }
                 if (AnyDMSO) {
                     DMSOCount++;
