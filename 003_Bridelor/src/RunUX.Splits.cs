@@ -136,42 +136,42 @@ namespace Bridelor
                 RemainingPlateProgressCCOrAll[i] = 0;
                 RemainingPlateProgressNonCC[i] = 0;
             }
-            foreach (DispenseGroupInfo list in GroupedSplits)
+            foreach (DispenseGroupInfo group in GroupedSplits)
             {
-                foreach (Split split in list.AllSplits)
+                foreach (Split split in group.AllSplits)
                 {
                     // Splits with no sub-split list contribute nothing.
                     if (split.SubSplits == null)
                     {
                         continue;
                     }
-                    bool flag = true;
+                    bool countedCells = true;
                     // The classification belongs to the split's group, not to the fluid, so every
                     // sub-split of one split lands in the same bucket.
-                    flag = IsCountedCellGroup(split.DispenseGroup);
+                    countedCells = IsCountedCellGroup(split.DispenseGroup);
                     for (int i = 0; i < split.SubSplits.Count; i++)
                     {
                         if (split.SubSplits[i] != null)
                         {
                             int plateNumber = split.SubSplits[i].PlateNumber;
-                            int num = DispenseLocationCount(split.SubSplits[i]);
-                            if (flag)
+                            int locations = DispenseLocationCount(split.SubSplits[i]);
+                            if (countedCells)
                             {
-                                RunUX.RemainingProgressCCOrAll += num;
+                                RunUX.RemainingProgressCCOrAll += locations;
                                 // A plate number outside the per-plate array still counts toward
                                 // the overall total but is not counted per plate. Overall and
                                 // per-plate sums can therefore differ.
                                 if (plateNumber >= 0 && plateNumber < RemainingPlateProgressCCOrAll.Count())
                                 {
-                                    RunUX.RemainingPlateProgressCCOrAll[plateNumber] += num;
+                                    RunUX.RemainingPlateProgressCCOrAll[plateNumber] += locations;
                                 }
                             }
                             else
                             {
-                                RunUX.RemainingProgressNonCC += num;
+                                RunUX.RemainingProgressNonCC += locations;
                                 if (plateNumber >= 0 && plateNumber < RemainingPlateProgressNonCC.Count())
                                 {
-                                    RunUX.RemainingPlateProgressNonCC[plateNumber] += num;
+                                    RunUX.RemainingPlateProgressNonCC[plateNumber] += locations;
                                 }
                             }
                         }
@@ -339,11 +339,11 @@ namespace Bridelor
         /// </summary>
         private static void InitialDispenseCalcToCheckHighVolDispenseEtc_thread(object info)
         {
-            BG_Info bG_Info = info as BG_Info;
+            BG_Info bgInfo = info as BG_Info;
             try
             {
-                List<HPD.D100.PlateFluidData>[] array = new List<HPD.D100.PlateFluidData>[NUM_GROUPS];
-                HPD.D100.DHDispenseData[][] array2 = new HPD.D100.DHDispenseData[NUM_GROUPS][];
+                List<HPD.D100.PlateFluidData>[] groupPlateData = new List<HPD.D100.PlateFluidData>[NUM_GROUPS];
+                HPD.D100.DHDispenseData[][] groupDispenseData = new HPD.D100.DHDispenseData[NUM_GROUPS][];
                 BackfillInRun = false;
                 // The counters and option flags are reset because the loop below only sets or
                 // increments them.
@@ -353,32 +353,32 @@ namespace Bridelor
                 Errors errors = RunUX.CreateSplitsFromProtocol(InitialSplits: true);
                 if (errors != Errors.NO_ERROR)
                 {
-                    bG_Info.Result = errors;
+                    bgInfo.Result = errors;
                     return;
                 }
-                bool flag = false;
+                bool anyToDispense = false;
                 for (int i = 0; i < NUM_GROUPS; i++)
                 {
                     RunUX.HighVolPlannedForGroup[i] = (RunUX.LowVolPlannedForGroup[i] = false);
-                    array[i] = RunUX._AllSplitsToPlateFluidData(i);
-                    if (array[i].Count < 1)
+                    groupPlateData[i] = RunUX._AllSplitsToPlateFluidData(i);
+                    if (groupPlateData[i].Count < 1)
                     {
                         continue;
                     }
-                    HPD.D100.DHDispenseData[] array3 = FormatDispenseData(array[i], HPD.D100.FluidPriority.ReduceSplitData, HPD.D100.DHPriority.HighVolDH, 0, out var DhReductionData);
-                    array2[i] = array3;
-                    flag = true;
+                    HPD.D100.DHDispenseData[] dispenseData = FormatDispenseData(groupPlateData[i], HPD.D100.FluidPriority.ReduceSplitData, HPD.D100.DHPriority.HighVolDH, 0, out var DhReductionData);
+                    groupDispenseData[i] = dispenseData;
+                    anyToDispense = true;
                     // Only the first plate entry of the group is checked for a normalization
                     // fluid.
-                    if (array[i][0].IsNormalizationFluid)
+                    if (groupPlateData[i][0].IsNormalizationFluid)
                     {
                         RunUX.BackfillInRun = true;
                     }
-                    HPD.D100.DHDispenseData[] array4 = array3;
-                    foreach (HPD.D100.DHDispenseData dHDispenseData in array4)
+                    HPD.D100.DHDispenseData[] array4 = dispenseData;
+                    foreach (HPD.D100.DHDispenseData dhData in array4)
                     {
                         // Group index 9 is passed as a flag to the cassette lookup.
-                        Cassette cassette = Cassette.FindCassetteByDHType(Device.Map(dHDispenseData.DhType), i == 9);
+                        Cassette cassette = Cassette.FindCassetteByDHType(Device.Map(dhData.DhType), i == 9);
                         if (cassette.IsHighVolType)
                         {
                             RunUX.HighVolPlannedForGroup[i] = true;
@@ -397,13 +397,13 @@ namespace Bridelor
                         }
                     }
                     HPD.D100.DHReductionData[] array5 = DhReductionData;
-                    foreach (HPD.D100.DHReductionData dHReductionData in array5)
+                    foreach (HPD.D100.DHReductionData reduction in array5)
                     {
-                        if (dHReductionData.DhReductionType == HPD.D100.DHReductionType.ReducedByDeltaT8)
+                        if (reduction.DhReductionType == HPD.D100.DHReductionType.ReducedByDeltaT8)
                         {
                             RunUX.RestrictedToT8HighFill++;
                         }
-                        else if (dHReductionData.DhReductionType == HPD.D100.DHReductionType.ReducedByT8)
+                        else if (reduction.DhReductionType == HPD.D100.DHReductionType.ReducedByT8)
                         {
                             RunUX.RestrictedToT8LowFill++;
                         }
@@ -425,52 +425,52 @@ namespace Bridelor
                 }
                 // This is checked after the option flags are set, so the UI options still reflect
                 // the plan even when there is nothing to dispense.
-                if (!flag)
+                if (!anyToDispense)
                 {
-                    bG_Info.Result = Errors.NothingToDispenseLater;
+                    bgInfo.Result = Errors.NothingToDispenseLater;
                     return;
                 }
                 // Splits the non-empty groups into runs of neighbouring groups that share a
                 // cassette family. Empty groups in between are skipped and do not break a run. For
                 // example, groups 0 (Plus), 2 (Plus) and 3 (Cells) give [[0,2],[3]].
-                List<List<int>> list = new List<List<int>>();
-                int num = 0;
-                while (num < NUM_GROUPS)
+                List<List<int>> familyRuns = new List<List<int>>();
+                int runStart = 0;
+                while (runStart < NUM_GROUPS)
                 {
-                    if (array[num].Count < 1)
+                    if (groupPlateData[runStart].Count < 1)
                     {
-                        num++;
+                        runStart++;
                         continue;
                     }
-                    List<int> item = new List<int> { num };
+                    List<int> run = new List<int> { runStart };
                     int j;
-                    for (j = num + 1; j < NUM_GROUPS; j++)
+                    for (j = runStart + 1; j < NUM_GROUPS; j++)
                     {
-                        if (array[j].Count < 1)
+                        if (groupPlateData[j].Count < 1)
                         {
                             continue;
                         }
-                        if (array[num][0].CasFamily != array[j][0].CasFamily)
+                        if (groupPlateData[runStart][0].CasFamily != groupPlateData[j][0].CasFamily)
                         {
                             break;
                         }
-                        item.Add(j);
+                        run.Add(j);
                     }
-                    list.Add(item);
-                    num = j;
+                    familyRuns.Add(run);
+                    runStart = j;
                 }
                 // Within each run, the first group that plans only one head kind fixes its own
                 // priority. Every earlier group in the run gets the opposite priority of the group
                 // after it, so the priorities alternate going backwards. Later groups keep
                 // whatever they had.
-                foreach (List<int> item2 in list)
+                foreach (List<int> run in familyRuns)
                 {
                     HPD.D100.DHPriority DHPri;
-                    bool flag2 = false;
-                    for (int k = 0; k < item2.Count && !flag2; k++)
+                    bool decided = false;
+                    for (int k = 0; k < run.Count && !decided; k++)
                     {
-                        int num2 = item2[k];
-                        if (RunUX.LowVolPlannedForGroup[num2] && !RunUX.HighVolPlannedForGroup[num2])
+                        int group = run[k];
+                        if (RunUX.LowVolPlannedForGroup[group] && !RunUX.HighVolPlannedForGroup[group])
                         {
                             DHPri = HPD.D100.DHPriority.LowVolDH;
                         }
@@ -478,27 +478,27 @@ namespace Bridelor
                         {
                             // A group that plans both head kinds, or neither, cannot decide the
                             // priority, so the search moves on.
-                            if (!RunUX.HighVolPlannedForGroup[num2] || RunUX.LowVolPlannedForGroup[num2])
+                            if (!RunUX.HighVolPlannedForGroup[group] || RunUX.LowVolPlannedForGroup[group])
                             {
                                 continue;
                             }
                             DHPri = HPD.D100.DHPriority.HighVolDH;
                         }
-                        RunUX.DHPriorityForGroup[num2] = DHPri;
-                        for (int num3 = k - 1; num3 >= 0; num3--)
+                        RunUX.DHPriorityForGroup[group] = DHPri;
+                        for (int earlier = k - 1; earlier >= 0; earlier--)
                         {
-                            int num4 = item2[num3];
+                            int earlierGroup = run[earlier];
                             DHPri = (DHPri != HPD.D100.DHPriority.LowVolDH) ? HPD.D100.DHPriority.LowVolDH : HPD.D100.DHPriority.HighVolDH;
-                            RunUX.DHPriorityForGroup[num4] = DHPri;
+                            RunUX.DHPriorityForGroup[earlierGroup] = DHPri;
                         }
-                        flag2 = true;
+                        decided = true;
                     }
                     // When no group in the run can decide, only the first group gets the priority
                     // of the head that its earliest dispense uses.
-                    if (!flag2)
+                    if (!decided)
                     {
-                        int num5 = item2[0];
-                        RunUX.DHPriorityForGroup[num5] = RunUX._FindFirstUse(array2[num5]);
+                        int firstGroup = run[0];
+                        RunUX.DHPriorityForGroup[firstGroup] = RunUX._FindFirstUse(groupDispenseData[firstGroup]);
                     }
                 }
                 RunUX.CalcSplitsToCheckForBulkDispenseEtcSpecific();
@@ -506,14 +506,14 @@ namespace Bridelor
             catch (Exception ex)
             {
                 logger.Error("Exception calculating splits:\n" + Utils.ExceptionString(ex, ""));
-                bG_Info.Result = Errors.UnexpectedError;
+                bgInfo.Result = Errors.UnexpectedError;
             }
             finally
             {
                 System.Windows.Application current = System.Windows.Application.Current;
                 if (current != null)
                 {
-                    current.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new OneParamDelegate(BG.WorkerComplete), bG_Info);
+                    current.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new OneParamDelegate(BG.WorkerComplete), bgInfo);
                 }
             }
         }
@@ -526,21 +526,21 @@ namespace Bridelor
         {
             for (int i = 0; i < Globals.CurrentPlates.Count; i++)
             {
-                foreach (Fluid item in RunUX.RunFluidsByDispenseIdx)
+                foreach (Fluid fluid in RunUX.RunFluidsByDispenseIdx)
                 {
                     HPD.D100.DHDispenseData[] array = dhdd_array;
-                    foreach (HPD.D100.DHDispenseData dHDispenseData in array)
+                    foreach (HPD.D100.DHDispenseData dhData in array)
                     {
-                        if (dHDispenseData.FluidNumber != item.DispenseIdx)
+                        if (dhData.FluidNumber != fluid.DispenseIdx)
                         {
                             continue;
                         }
-                        HPD.D100.PlateFluidDataSplit[] splitData = dHDispenseData.SplitData;
-                        foreach (HPD.D100.PlateFluidDataSplit plateFluidDataSplit in splitData)
+                        HPD.D100.PlateFluidDataSplit[] splitData = dhData.SplitData;
+                        foreach (HPD.D100.PlateFluidDataSplit subSplit in splitData)
                         {
-                            if (plateFluidDataSplit.PlateNumber == i)
+                            if (subSplit.PlateNumber == i)
                             {
-                                Cassette cassette = Cassette.FindCassetteByDHType(Device.Map(dHDispenseData.DhType));
+                                Cassette cassette = Cassette.FindCassetteByDHType(Device.Map(dhData.DhType));
                                 return (cassette != null && cassette.IsHighVolType) ? HPD.D100.DHPriority.HighVolDH : HPD.D100.DHPriority.LowVolDH;
                             }
                         }
@@ -557,8 +557,8 @@ namespace Bridelor
         /// </summary>
         private static List<int> WrappedPlateOrder(List<Split> SplitList, int StartPlate)
         {
-            List<int> list = new List<int>();
-            int num = StartPlate;
+            List<int> plates = new List<int>();
+            int plateIdx = StartPlate;
             do
             {
                 bool found = false;
@@ -566,9 +566,9 @@ namespace Bridelor
                 {
                     foreach (HPD.D100.PlateFluidDataSplit subSplit in split.SubSplits)
                     {
-                        if (subSplit.PlateNumber == num)
+                        if (subSplit.PlateNumber == plateIdx)
                         {
-                            list.Add(num);
+                            plates.Add(plateIdx);
                             found = true;
                             break;
                         }
@@ -578,10 +578,10 @@ namespace Bridelor
                         break;
                     }
                 }
-                num = NextWrappedPlateIdx(num);
+                plateIdx = NextWrappedPlateIdx(plateIdx);
             }
-            while (num != StartPlate);
-            return list;
+            while (plateIdx != StartPlate);
+            return plates;
         }
 
         private static void CompleteCalcOfSplits(object PassThrough, TwoParamDelegate CompleteDelegate)
@@ -620,10 +620,10 @@ namespace Bridelor
 
         private static void CalcSplitsInBackground_post(object info)
         {
-            BG_Info bG_Info = info as BG_Info;
+            BG_Info bgInfo = info as BG_Info;
             try
             {
-                FirstCassetteAfterCalc = (bG_Info.Result as CassetteInfo);
+                FirstCassetteAfterCalc = (bgInfo.Result as CassetteInfo);
                 ClearDispenseInfo();
                 SetDesiredCassetteTypeAndPlate(FirstCassetteAfterCalc);
             }
@@ -649,25 +649,25 @@ namespace Bridelor
                 return list;
             }
 
-            foreach (Split item in allSplits)
+            foreach (Split split in allSplits)
             {
-                foreach (HPD.D100.PlateFluidDataSplit subSplit in item.SubSplits)
+                foreach (HPD.D100.PlateFluidDataSplit subSplit in split.SubSplits)
                 {
                     Plate plate = Globals.CurrentPlates[subSplit.PlateNumber];
                     HPD.D100.PlateFluidData plateFluidData = new HPD.D100.PlateFluidData(plate.Cols, plate.Rows);
-                    plateFluidData.CasFamily = Device.Map(item.CasFamily);
+                    plateFluidData.CasFamily = Device.Map(split.CasFamily);
                     // A fluid restricted to low volume never allows the high-volume head, whatever
                     // the plan chose.
                     bool allowD = RunUX.Singleton.PlanUsingHighVolCassettes;
-                    if (item.Fluid != null && item.Fluid.IsLowVolumeOnly)
+                    if (split.Fluid != null && split.Fluid.IsLowVolumeOnly)
                     {
                         allowD = false;
                     }
                     plateFluidData.AllowD1 = allowD;
-                    plateFluidData.IsBelowBulkThreshold = item.IsBelowBulkThreshold;
-                    plateFluidData.FluidConcentration = item.FluidConcentration;
-                    plateFluidData.FluidConcUnits = item.FluidConcUnits;
-                    plateFluidData.AllowReduction = item.AllowReduction;
+                    plateFluidData.IsBelowBulkThreshold = split.IsBelowBulkThreshold;
+                    plateFluidData.FluidConcentration = split.FluidConcentration;
+                    plateFluidData.FluidConcUnits = split.FluidConcUnits;
+                    plateFluidData.AllowReduction = split.AllowReduction;
                     plateFluidData.PlateNumber = subSplit.PlateNumber;
                     plateFluidData.LayerNumber = subSplit.LayerNumber;
                     plateFluidData.FluidNumber = subSplit.FluidNumber;
@@ -681,21 +681,21 @@ namespace Bridelor
                     }
                     else
                     {
-                        foreach (HPD.D100.WellOrderData item2 in subSplit.WellsOrdered)
+                        foreach (HPD.D100.WellOrderData wellOrder in subSplit.WellsOrdered)
                         {
-                            System.Drawing.Point coord = item2.Coord;
+                            System.Drawing.Point coord = wellOrder.Coord;
                             // A well that is dispensed to is marked as not junk first. Junk wells
                             // listed next can then set it back.
-                            plateFluidData.WellVolume[coord.X, coord.Y] += item2.Volume;
+                            plateFluidData.WellVolume[coord.X, coord.Y] += wellOrder.Volume;
                             plateFluidData.WellIsJunk[coord.X, coord.Y] = false;
                             if (subSplit.IsCountedCellDispense)
                             {
-                                plateFluidData.WellCellCount[coord.X, coord.Y] += item2.CellCount;
+                                plateFluidData.WellCellCount[coord.X, coord.Y] += wellOrder.CellCount;
                             }
                         }
-                        foreach (System.Drawing.Point item3 in subSplit.WellsJunk)
+                        foreach (System.Drawing.Point junkWell in subSplit.WellsJunk)
                         {
-                            plateFluidData.WellIsJunk[item3.X, item3.Y] = true;
+                            plateFluidData.WellIsJunk[junkWell.X, junkWell.Y] = true;
                         }
                     }
                     list.Add(plateFluidData);
@@ -777,28 +777,28 @@ namespace Bridelor
             for (int i = 0; i < NUM_GROUPS; i++)
             {
                 DispenseGroupInfo dispenseGroupInfo = GroupedSplits[i];
-                bool flag = false;
+                bool removedAny = false;
                 // The loop runs backwards so that RemoveAt does not shift entries not yet visited.
-                for (int num = dispenseGroupInfo.AllSplits.Count - 1; num >= 0; num--)
+                for (int splitIdx = dispenseGroupInfo.AllSplits.Count - 1; splitIdx >= 0; splitIdx--)
                 {
-                    if (dispenseGroupInfo.AllSplits[num].SubSplits.Count < 1)
+                    if (dispenseGroupInfo.AllSplits[splitIdx].SubSplits.Count < 1)
                     {
-                        dispenseGroupInfo.AllSplits.RemoveAt(num);
-                        flag = true;
+                        dispenseGroupInfo.AllSplits.RemoveAt(splitIdx);
+                        removedAny = true;
                     }
                 }
-                if (!flag)
+                if (!removedAny)
                 {
                     continue;
                 }
                 _CleanSplits_CassetteGroup(dispenseGroupInfo.PatternGroupedByCassette);
-                for (int num2 = dispenseGroupInfo.GroupedByType.Count - 1; num2 >= 0; num2--)
+                for (int typeIdx = dispenseGroupInfo.GroupedByType.Count - 1; typeIdx >= 0; typeIdx--)
                 {
-                    RunUX.CassetteTypeInfo cassetteTypeInfo = dispenseGroupInfo.GroupedByType[num2];
+                    RunUX.CassetteTypeInfo cassetteTypeInfo = dispenseGroupInfo.GroupedByType[typeIdx];
                     RunUX._CleanSplits_CassetteGroup(cassetteTypeInfo.GroupedByCassette);
                     if (cassetteTypeInfo.GroupedByCassette.Count < 1)
                     {
-                        dispenseGroupInfo.GroupedByType.RemoveAt(num2);
+                        dispenseGroupInfo.GroupedByType.RemoveAt(typeIdx);
                     }
                 }
             }
@@ -806,19 +806,19 @@ namespace Bridelor
 
         private static void _CleanSplits_CassetteGroup(List<CassetteInfo> cassettes)
         {
-            for (int num = cassettes.Count - 1; num >= 0; num--)
+            for (int cassetteIdx = cassettes.Count - 1; cassetteIdx >= 0; cassetteIdx--)
             {
-                CassetteInfo cassetteInfo = cassettes[num];
-                for (int num2 = cassetteInfo.GroupedByHead.Count - 1; num2 >= 0; num2--)
+                CassetteInfo cassetteInfo = cassettes[cassetteIdx];
+                for (int headIdx = cassetteInfo.GroupedByHead.Count - 1; headIdx >= 0; headIdx--)
                 {
-                    if (cassetteInfo.GroupedByHead[num2].SubSplits.Count < 1)
+                    if (cassetteInfo.GroupedByHead[headIdx].SubSplits.Count < 1)
                     {
-                        cassetteInfo.GroupedByHead.RemoveAt(num2);
+                        cassetteInfo.GroupedByHead.RemoveAt(headIdx);
                     }
                 }
                 if (cassetteInfo.GroupedByHead.Count < 1)
                 {
-                    cassettes.RemoveAt(num);
+                    cassettes.RemoveAt(cassetteIdx);
                 }
             }
         }
@@ -846,18 +846,18 @@ namespace Bridelor
 
         private static int PreviousWrappedPlateIdx(int Idx)
         {
-            int num = Globals.CurrentPlates.Count();
+            int plateCount = Globals.CurrentPlates.Count();
             // Adding the count keeps the value non-negative. For example, with 4 plates, 0 goes to
             // 3.
-            return (Idx + num - 1) % num;
+            return (Idx + plateCount - 1) % plateCount;
         }
 
         private static bool PlateIndexOutOfSeq(int PreviousIdx, int NextIdx)
         {
             // A negative previous index means no plate has been used yet, so plate 0 is the
             // expected next plate.
-            int num = (PreviousIdx >= 0) ? NextWrappedPlateIdx(PreviousIdx) : 0;
-            return NextIdx != num;
+            int expectedIdx = (PreviousIdx >= 0) ? NextWrappedPlateIdx(PreviousIdx) : 0;
+            return NextIdx != expectedIdx;
         }
 
         private static List<Fluid> GetBackfillListCopy()
@@ -872,15 +872,15 @@ namespace Bridelor
 
         private static int AllocatedAndUndispensedHeadCount()
         {
-            int num = 0;
+            int count = 0;
             foreach (CassetteHeadInfo item in CurrentCassetteHeadInfo)
             {
                 if (item.Split != null && item.Split.HasAssignedSubsplits)
                 {
-                    num++;
+                    count++;
                 }
             }
-            return num;
+            return count;
         }
 
         /// <summary>
@@ -889,21 +889,21 @@ namespace Bridelor
         /// </summary>
         private static int UnallocatedPlannedSplitCount(out int FirstUnallocatedIdx)
         {
-            int num = 0;
+            int count = 0;
             FirstUnallocatedIdx = -1;
             for (int i = 0; i < RunHeadOrder.Count; i++)
             {
                 Split split = RunHeadOrder[i].Split;
                 if (split.SubSplits.Count >= 1 && split.HasNeverAssignedSubsplits)
                 {
-                    num++;
+                    count++;
                     if (FirstUnallocatedIdx < 0)
                     {
                         FirstUnallocatedIdx = i;
                     }
                 }
             }
-            return num;
+            return count;
         }
 
         private static int UnallocatedPlannedSplitCount()
@@ -919,8 +919,8 @@ namespace Bridelor
         private static bool FillCurrentCassetteFromRunHeadOrder()
         {
             System.Console.WriteLine("FillCurrentCassetteFromRunHeadOrder");
-            int num = 0;
-            int num2 = 0;
+            int orderIdx = 0;
+            int filledCount = 0;
             for (int i = 0; i < CurrentCassetteHeadInfo.Count; i++)
             {
                 CassetteHeadInfo cassetteHeadInfo = CurrentCassetteHeadInfo[i];
@@ -935,27 +935,27 @@ namespace Bridelor
                     // The old split's head link is cleared before the head may take a new split.
                     cassetteHeadInfo.Split.PreFillHeadIdx = -1;
                 }
-                while (num < RunHeadOrder.Count)
+                while (orderIdx < RunHeadOrder.Count)
                 {
                     // The index moves past splits that are already filled, so each split is
                     // assigned to at most one head.
-                    Split split = RunHeadOrder[num++].Split;
+                    Split split = RunHeadOrder[orderIdx++].Split;
                     if (split.NotFilled)
                     {
                         cassetteHeadInfo.Split = split;
                         cassetteHeadInfo.Split.PreFillHeadIdx = i;
-                        num2++;
+                        filledCount++;
                         break;
                     }
                 }
             }
-            if (num2 < RunHeadOrder.Count)
+            if (filledCount < RunHeadOrder.Count)
             {
-                Utils.WriteToConsole("   Filled " + num2 + " heads, but had " + RunHeadOrder.Count);
+                Utils.WriteToConsole("   Filled " + filledCount + " heads, but had " + RunHeadOrder.Count);
             }
-            bool flag = RunHeadOrder.Count > num;
-            System.Console.WriteLine("   uncopied heads = " + flag);
-            return flag;
+            bool uncopiedHeads = RunHeadOrder.Count > orderIdx;
+            System.Console.WriteLine("   uncopied heads = " + uncopiedHeads);
+            return uncopiedHeads;
         }
 
         /// <summary>
@@ -964,12 +964,12 @@ namespace Bridelor
         private static void CleanRunSubSplits()
         {
             List<Split> splits = CurrentCassetteSplits();
-            for (int num = RunSubSplitOrder.Count - 1; num >= 0; num--)
+            for (int orderIdx = RunSubSplitOrder.Count - 1; orderIdx >= 0; orderIdx--)
             {
-                SubSplitInfo subSplitInfo = RunSubSplitOrder[num];
+                SubSplitInfo subSplitInfo = RunSubSplitOrder[orderIdx];
                 if (!splits.Contains(subSplitInfo.Split))
                 {
-                    RunSubSplitOrder.RemoveAt(num);
+                    RunSubSplitOrder.RemoveAt(orderIdx);
                 }
             }
         }
