@@ -145,10 +145,9 @@ namespace Bridelor
                     {
                         continue;
                     }
-                    bool countedCells = true;
                     // The classification belongs to the split's group, not to the fluid, so every
                     // sub-split of one split lands in the same bucket.
-                    countedCells = IsCountedCellGroup(split.DispenseGroup);
+                    bool countedCells = IsCountedCellGroup(split.DispenseGroup);
                     for (int i = 0; i < split.SubSplits.Count; i++)
                     {
                         if (split.SubSplits[i] != null)
@@ -374,8 +373,7 @@ namespace Bridelor
                     {
                         RunUX.BackfillInRun = true;
                     }
-                    HPD.D100.DHDispenseData[] array4 = dispenseData;
-                    foreach (HPD.D100.DHDispenseData dhData in array4)
+                    foreach (HPD.D100.DHDispenseData dhData in dispenseData)
                     {
                         // Group index 9 is passed as a flag to the cassette lookup.
                         Cassette cassette = Cassette.FindCassetteByDHType(Device.Map(dhData.DhType), i == 9);
@@ -396,8 +394,7 @@ namespace Bridelor
                             RunUX.LowVolPlannedForGroup[i] = true;
                         }
                     }
-                    HPD.D100.DHReductionData[] array5 = DhReductionData;
-                    foreach (HPD.D100.DHReductionData reduction in array5)
+                    foreach (HPD.D100.DHReductionData reduction in DhReductionData)
                     {
                         if (reduction.DhReductionType == HPD.D100.DHReductionType.ReducedByDeltaT8)
                         {
@@ -528,15 +525,13 @@ namespace Bridelor
             {
                 foreach (Fluid fluid in RunUX.RunFluidsByDispenseIdx)
                 {
-                    HPD.D100.DHDispenseData[] array = dhdd_array;
-                    foreach (HPD.D100.DHDispenseData dhData in array)
+                    foreach (HPD.D100.DHDispenseData dhData in dhdd_array)
                     {
                         if (dhData.FluidNumber != fluid.DispenseIdx)
                         {
                             continue;
                         }
-                        HPD.D100.PlateFluidDataSplit[] splitData = dhData.SplitData;
-                        foreach (HPD.D100.PlateFluidDataSplit subSplit in splitData)
+                        foreach (HPD.D100.PlateFluidDataSplit subSplit in dhData.SplitData)
                         {
                             if (subSplit.PlateNumber == i)
                             {
