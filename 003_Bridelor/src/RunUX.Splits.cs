@@ -346,8 +346,8 @@ namespace Bridelor
                 BackfillInRun = false;
                 // The counters and option flags are reset because the loop below only sets or
                 // increments them.
-                RestrictedToT8HighFill = (RestrictedToT8LowFill = 0);
-                RunUX.Singleton.ShowHighVolOption = (RunUX.Singleton.ShowHighVolCellOption = false);
+                RestrictedToT8HighFill = RestrictedToT8LowFill = 0;
+                RunUX.Singleton.ShowHighVolOption = RunUX.Singleton.ShowHighVolCellOption = false;
                 Utils.WriteToConsole(">> Creating/calculating initial splits to check for high volume use");
                 Errors errors = RunUX.CreateSplitsFromProtocol(InitialSplits: true);
                 if (errors != Errors.NO_ERROR)
@@ -358,7 +358,7 @@ namespace Bridelor
                 bool anyToDispense = false;
                 for (int i = 0; i < NUM_GROUPS; i++)
                 {
-                    RunUX.HighVolPlannedForGroup[i] = (RunUX.LowVolPlannedForGroup[i] = false);
+                    RunUX.HighVolPlannedForGroup[i] = RunUX.LowVolPlannedForGroup[i] = false;
                     groupPlateData[i] = RunUX._AllSplitsToPlateFluidData(i);
                     if (groupPlateData[i].Count < 1)
                     {
@@ -408,7 +408,7 @@ namespace Bridelor
                 }
                 // The high-volume cassettes are planned by default only when bulk cassettes are
                 // the default and the matching option was found above.
-                RunUX.Singleton.PlanUsingHighVolCassettes = (RunUX.Singleton.PlanUsingHighVolCellCassettes = false);
+                RunUX.Singleton.PlanUsingHighVolCassettes = RunUX.Singleton.PlanUsingHighVolCellCassettes = false;
                 if (Globals.DefaultUseBulkCassettes)
                 {
                     if (RunUX.Singleton.ShowHighVolOption)
@@ -744,7 +744,7 @@ namespace Bridelor
             RunUX.LoadSurfactantFreeCassetteForEventLog = LoadSurfactantFreeCassette;
             Globals.RunEx.MainEx.PanelCV.SetCassetteType(DesiredCassetteType);
             Singleton.CassetteName = DesiredCassetteType.Name;
-            Singleton.CurrentFillHeadIdx = (Singleton.DispenseHead = -1);
+            Singleton.CurrentFillHeadIdx = Singleton.DispenseHead = -1;
             SetCassetteLoadMessage();
             SetupCassetteHelp(DesiredCassetteType);
             DesiredPlateIdx = cassette_info.FirstPlate;
