@@ -651,15 +651,15 @@ namespace Bridelor
 
             try
             {
-                int StartingHeads = (int)((object[])bgInfo.WorkerParams)[0];
+                int LastGroup = (int)((object[])bgInfo.WorkerParams)[0];
                 int StartPlate = (int)((object[])bgInfo.WorkerParams)[1];
                 Cassette PreviousCassetteType = (Cassette)((object[])bgInfo.WorkerParams)[2];
-                int PreviousHeadsUsed = (int)((object[])bgInfo.WorkerParams)[3];
+                int HeadsAvailable = (int)((object[])bgInfo.WorkerParams)[3];
                 int OriginalStartPlate = StartPlate;
                 CassetteInfo FirstCassette = null;
-                bool StartEndAuto = StartingHeads < 0;
+                bool StartEndAuto = LastGroup < 0;
                 if (StartEndAuto)
-                    StartingHeads = 13;
+                    LastGroup = 13;
                 
                 CleanSplits();
                 
@@ -781,18 +781,18 @@ namespace Bridelor
                             // But we can only do this if reducing Heads available past the first cassette, 
                             // Or we're ready to assume a successful dispense after the first cassette and have our heads reset
                             if (FirstCassette == null && PlannedCassette != PreviousCassetteType)
-                                PreviousHeadsUsed = 0;
+                                HeadsAvailable = 0;
 
                             // It's important to build them based on maximals available regardless
-                            if (PreviousHeadsUsed < 1)
-                                PreviousHeadsUsed = Splits[0].Cassette.Heads;
+                            if (HeadsAvailable < 1)
+                                HeadsAvailable = Splits[0].Cassette.Heads;
 
-                            List<Split> OrderedSplits = OrderSplitsFromPlate(StartPlate, Splits, PreviousHeadsUsed);
+                            List<Split> OrderedSplits = OrderSplitsFromPlate(StartPlate, Splits, HeadsAvailable);
                             if (OrderedSplits.Count < 1)
                                 break;
 
                             // Start a cassette
-                            CassetteInfo CI = new CassetteInfo(CSTI.GroupedByCassette.Count, i, StartPlate, OrderedSplits, PreviousHeadsUsed);
+                            CassetteInfo CI = new CassetteInfo(CSTI.GroupedByCassette.Count, i, StartPlate, OrderedSplits, HeadsAvailable);
                             CSTI.GroupedByCassette.Add(CI);
 
                             CurrentSplitFluid = OrderedSplits[0].Fluid;
@@ -807,7 +807,7 @@ namespace Bridelor
                                 FirstCassette = CI;
 
                             // want to reset this if we continue onto next plate
-                            PreviousHeadsUsed = 0;
+                            HeadsAvailable = 0;
 
                             // need to continue to next plate?
                             if (CI.LastPlate != StartPlate)
