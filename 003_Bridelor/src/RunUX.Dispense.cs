@@ -113,7 +113,7 @@ namespace Bridelor
                 logger.Error("Exception running Dispense:\n" + Utils.ExceptionString(e, ""));
                 // Any exception from Dispense is turned into a result code so that the completion
                 // handler still runs and the run does not hang waiting for a result.
-                HWReturn = -9001;
+                HWReturn = Device.UNEXPECTED_ERROR;
             }
             finally
             {

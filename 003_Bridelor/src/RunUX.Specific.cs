@@ -18,8 +18,8 @@ namespace Bridelor
 {
     public partial class RunUX : PropertyChangedBase
     {
-        const int NUM_GROUPS = 14;
-        const int GROUP_START_NONCELL = 5; // This is used to properly bin cells.
+        const int NUM_GROUPS = (int)GROUP.QTY;
+        const int GROUP_START_NONCELL = (int)GROUP.FLUID_SF_BACKFILL_FIRST; // This is used to properly bin cells.
 
         // defined on plates
         private static DispensePlate CurrentDispensePlate = null;
@@ -96,7 +96,7 @@ namespace Bridelor
 
         private static bool IsCountedCellGroup(int Group)
         {
-            return Group == 0 || Group == 1 || Group == 2;
+            return Group == (int)GROUP.CELL_COUNTED1 || Group == (int)GROUP.CELL_COUNTED2 || Group == (int)GROUP.CELL_COUNTED3;
         }
 
         // any initial setup

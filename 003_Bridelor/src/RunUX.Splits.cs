@@ -375,8 +375,8 @@ namespace Bridelor
                     }
                     foreach (HPD.D100.DHDispenseData dhData in dispenseData)
                     {
-                        // Group index 9 is passed as a flag to the cassette lookup.
-                        Cassette cassette = Cassette.FindCassetteByDHType(Device.Map(dhData.DhType), i == 9);
+                        // The lookup's star flag is set only for the surfactant-free star group.
+                        Cassette cassette = Cassette.FindCassetteByDHType(Device.Map(dhData.DhType), i == (int)GROUP.FLUID_SF_STAR);
                         if (cassette.IsHighVolType)
                         {
                             RunUX.HighVolPlannedForGroup[i] = true;
