@@ -515,21 +515,21 @@ namespace Bridelor
             {
 
                 if (IsBackfill)
-                    return 4;
+                    return (int)GROUP.CELL_BACKFILL;
                 if (fluid.IsBulkCellClass)
-                    return 3;
+                    return (int)GROUP.CELL_BULK;
 
                 switch (Device.CassetteFamilyFromCellClass(fluid.ClassID))
                 {
                     default:
                     case Device.CassetteFamily.CellsCounted1:
-                        return 0;
+                        return (int)GROUP.CELL_COUNTED1;
 
                     case Device.CassetteFamily.CellsCounted2:
-                        return 1;
+                        return (int)GROUP.CELL_COUNTED2;
 
                     case Device.CassetteFamily.CellsCounted3:
-                        return 2;
+                        return (int)GROUP.CELL_COUNTED3;
                 }
             }
 
@@ -540,36 +540,36 @@ namespace Bridelor
                         if (fluid.IsSurfactantFreeClass)
                         {
                             if (Globals.FeatureEnabled("YUKON_SF_CASSETTES"))
-                                return IsBackfill ? 5 : 8;
+                                return IsBackfill ? (int)GROUP.FLUID_SF_BACKFILL_FIRST : (int)GROUP.FLUID_SF;
                             else
-                                return IsBackfill ? 6 : 9;
+                                return IsBackfill ? (int)GROUP.FLUID_SF_STAR_BACKFILL_FIRST : (int)GROUP.FLUID_SF_STAR;
                         }
                         else
-                            return IsBackfill ? 7 : 10;
+                            return IsBackfill ? (int)GROUP.FLUID_STD_BACKFILL_FIRST : (int)GROUP.FLUID_STD;
                     }
                 case BackfillOrders.Last:
                     {
                         if (fluid.IsSurfactantFreeClass)
                         {
                             if (Globals.FeatureEnabled("YUKON_SF_CASSETTES"))
-                                return IsBackfill ? 11 : 8;
+                                return IsBackfill ? (int)GROUP.FLUID_SF_BACKFILL_LAST : (int)GROUP.FLUID_SF;
                             else
-                                return IsBackfill ? 12 : 9;
+                                return IsBackfill ? (int)GROUP.FLUID_SF_STAR_BACKFILL_LAST : (int)GROUP.FLUID_SF_STAR;
                         }
                         else
-                            return IsBackfill ? 13 : 10;
+                            return IsBackfill ? (int)GROUP.FLUID_STD_BACKFILL_LAST : (int)GROUP.FLUID_STD;
                     }
                 default:
                     {
                         if (fluid.IsSurfactantFreeClass)
                         {
                             if (Globals.FeatureEnabled("YUKON_SF_CASSETTES"))
-                                return 8;
+                                return (int)GROUP.FLUID_SF;
                             else
-                                return 9;
+                                return (int)GROUP.FLUID_SF_STAR;
                         }
                         else
-                            return 10;
+                            return (int)GROUP.FLUID_STD;
                     }
             }
         }
@@ -580,21 +580,21 @@ namespace Bridelor
             {
 
                 if (IsBackfill)
-                    return 4;
+                    return (int)GROUP.CELL_BACKFILL;
                 if (fluid.IsBulkCellClass)
-                    return 3;
+                    return (int)GROUP.CELL_BULK;
 
                 switch (Device.CassetteFamilyFromCellClass(fluid.ClassID))
                 {
                     default:
                     case Device.CassetteFamily.CellsCounted1:
-                        return 0;
+                        return (int)GROUP.CELL_COUNTED1;
 
                     case Device.CassetteFamily.CellsCounted2:
-                        return 1;
+                        return (int)GROUP.CELL_COUNTED2;
 
                     case Device.CassetteFamily.CellsCounted3:
-                        return 2;
+                        return (int)GROUP.CELL_COUNTED3;
                 }
             }
 
@@ -610,36 +610,36 @@ namespace Bridelor
                         if (fluid.IsSurfactantFreeClass && IsSF)
                         {
                             if (Globals.FeatureEnabled("YUKON_SF_CASSETTES"))
-                                return IsBackfill ? 5 : 8;
+                                return IsBackfill ? (int)GROUP.FLUID_SF_BACKFILL_FIRST : (int)GROUP.FLUID_SF;
                             else
-                                return IsBackfill ? 6 : 9;
+                                return IsBackfill ? (int)GROUP.FLUID_SF_STAR_BACKFILL_FIRST : (int)GROUP.FLUID_SF_STAR;
                         }
                         else
-                            return IsBackfill ? 7 : 10;
+                            return IsBackfill ? (int)GROUP.FLUID_STD_BACKFILL_FIRST : (int)GROUP.FLUID_STD;
                     }
                 case BackfillOrders.Last:
                     {
                         if (fluid.IsSurfactantFreeClass && IsSF)
                         {
                             if (Globals.FeatureEnabled("YUKON_SF_CASSETTES"))
-                                return IsBackfill ? 11 : 8;
+                                return IsBackfill ? (int)GROUP.FLUID_SF_BACKFILL_LAST : (int)GROUP.FLUID_SF;
                             else
-                                return IsBackfill ? 12 : 9;
+                                return IsBackfill ? (int)GROUP.FLUID_SF_STAR_BACKFILL_LAST : (int)GROUP.FLUID_SF_STAR;
                         }
                         else
-                            return IsBackfill ? 13 : 10;
+                            return IsBackfill ? (int)GROUP.FLUID_STD_BACKFILL_LAST : (int)GROUP.FLUID_STD;
                     }
                 default:
                     {
                         if (fluid.IsSurfactantFreeClass && IsSF)
                         {
                             if (Globals.FeatureEnabled("YUKON_SF_CASSETTES"))
-                                return 8;
+                                return (int)GROUP.FLUID_SF;
                             else
-                                return 9;
+                                return (int)GROUP.FLUID_SF_STAR;
                         }
                         else
-                            return 10;
+                            return (int)GROUP.FLUID_STD;
                     }
             }
         }
