@@ -193,7 +193,7 @@ namespace Bridelor
                             if (vol > 0)
                             {
                                 vol = Utils.Round(Units.FromDefaultUnits(vol, VolumeUnit));
-                                NumberRowCell(AtLeastOneCell ? -1 : C + 1, (object)vol, CenterFluidStyle(CheckForSingleFluid(WD, DispIdx)), true, null);
+                                NumberRowCell(AtLeastOneCell ? -1 : C + 1, vol, CenterFluidStyle(CheckForSingleFluid(WD, DispIdx)), true, null);
 
                                 continue;
                             }
@@ -252,7 +252,7 @@ namespace Bridelor
                                 // gives +10%. A desired volume of 0 is skipped, which avoids
                                 // dividing by zero.
                                 double errPercent = (dispVol - desVol) / (double)desVol * 100.0;
-                                NumberRowCell(AtLeastOneCell ? -1 : C + 1, (object)(Utils.Round(errPercent)), CenterFluidStyle(CheckForSingleFluid(WD, DispIdx)), false, null);
+                                NumberRowCell(AtLeastOneCell ? -1 : C + 1, Utils.Round(errPercent), CenterFluidStyle(CheckForSingleFluid(WD, DispIdx)), false, null);
 
                                 continue;
                             }
@@ -377,7 +377,7 @@ namespace Bridelor
                             // values are left out.
                             if (Total_Peaks >= 0)
                             {
-                                NumberRowCell(AtLeastOneCell ? -1 : C + 1, (object)Total_Peaks, CenterFluidStyle(CheckForSingleFluid(WD, DispIdx)), false, null);
+                                NumberRowCell(AtLeastOneCell ? -1 : C + 1, Total_Peaks, CenterFluidStyle(CheckForSingleFluid(WD, DispIdx)), false, null);
                                 continue;
                             }
                             AtLeastOneCell = false;
@@ -709,7 +709,7 @@ namespace Bridelor
                 // then moves two columns to the left.
                 if (loaded != null)
                 {
-                    LargeVolumeNumberRowCell(-1, loaded.VolumeLoaded, CenterFluidStyleStart + rho.FluidDispenseIdx, (bool)rho.CassetteType.IsHighVolType, Units.LargeVolumeUnit.Name);
+                    LargeVolumeNumberRowCell(-1, loaded.VolumeLoaded, CenterFluidStyleStart + rho.FluidDispenseIdx, rho.CassetteType.IsHighVolType, Units.LargeVolumeUnit.Name);
                     LargeVolumeNumberRowCell(-1, loaded.VolumeDispensed, CenterFluidStyleStart + rho.FluidDispenseIdx, false, Units.LargeVolumeUnit.Name);
                 }
                 if (rho.Note!= DISPENSE_NOTE.None)
@@ -809,13 +809,13 @@ namespace Bridelor
                 {
                     if (pair.Value.CellConc.NumFitPoints >= 20)
                     {
-                        NumberRowCell(-1, (object)(Math.Round(pair.Value.CellConc.Concentration)), (int)FontStyles.RedBold, false, null);
+                        NumberRowCell(-1, Math.Round(pair.Value.CellConc.Concentration), (int)FontStyles.RedBold, false, null);
                         if (Utils.HasServiceAccess)
                         {
-                            NumberRowCell(-1, (object)(pair.Value.CellConc.NumFitPoints), (int)FontStyles.RedBold, false, null);
-                            NumberRowCell(-1, (object)(pair.Value.CellConc.Slope), (int)FontStyles.RedBold, false, null);
-                            NumberRowCell(-1, (object)(pair.Value.CellConc.Intercept), (int)FontStyles.RedBold, false, null);
-                            NumberRowCell(-1, (object)(pair.Value.CellConc.RSquared), (int)FontStyles.RedBold, false, null);
+                            NumberRowCell(-1, pair.Value.CellConc.NumFitPoints, (int)FontStyles.RedBold, false, null);
+                            NumberRowCell(-1, pair.Value.CellConc.Slope, (int)FontStyles.RedBold, false, null);
+                            NumberRowCell(-1, pair.Value.CellConc.Intercept, (int)FontStyles.RedBold, false, null);
+                            NumberRowCell(-1, pair.Value.CellConc.RSquared, (int)FontStyles.RedBold, false, null);
                         }
                     }
                     else
@@ -861,7 +861,7 @@ namespace Bridelor
                         // The percentage is divided by 100 because PercentRowCell takes a
                         // fraction. The division happens in the field's own type before the cast,
                         // so an integer field would truncate, for example 95 / 100 gives 0.
-                        PercentRowCell(-1, (double)(Globals.CurrentPlates[rpi.Idx].single_cell_well_success_percent / 100));
+                        PercentRowCell(-1, Globals.CurrentPlates[rpi.Idx].single_cell_well_success_percent / 100);
                     }
                     else
                     {

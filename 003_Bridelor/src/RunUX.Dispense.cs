@@ -959,18 +959,18 @@ namespace Bridelor
 
         private static void AddStrongWarning(Errors Error)
         {
-            AddStrongWarning((string)null, Error, (object[])null, (string)null);
+            AddStrongWarning(null, Error, null, null);
         }
 
         public static void AddStrongWarningWithParameter(Errors Error, object Param1)
         {
             object[] Params = { Param1 };
-            AddStrongWarning((string)null, Error, Params, (string)null);
+            AddStrongWarning(null, Error, Params, null);
         }
 
         public static void AddStrongWarningWithParameters(Errors Error, object[] Params)
         {
-            AddStrongWarning((string)null, Error, Params, (string)null);
+            AddStrongWarning(null, Error, Params, null);
         }
 
         private static void AddStrongFamilyWarningWithParameter(string ErrorFamily, Errors Error, object Param1, string TitleSuffix = null)

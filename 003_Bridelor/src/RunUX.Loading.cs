@@ -207,7 +207,7 @@ namespace Bridelor
             if (LoaderUnloadPlateNumber != -1)
                 Device.Loader_UnloadPlate(LoaderUnloadPlateNumber, UnloadPlate_continue);
             else
-                Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new OneParamDelegate(UnloadPlate_continue), (int)0); // act as if unload went well
+                Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new OneParamDelegate(UnloadPlate_continue), 0); // act as if unload went well
         }
 
         private static void UnloadPlate_continue(object o)
@@ -230,7 +230,7 @@ namespace Bridelor
                 if (LoaderPlateNumber != -1)
                     Device.Loader_LoadPlate(LoaderPlateNumber, LoadPlate_continue);
                 else
-                    Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new OneParamDelegate(LoadPlate_continue), (int)0); // act as if load went well
+                    Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new OneParamDelegate(LoadPlate_continue), 0); // act as if load went well
             }
         }
 
