@@ -210,7 +210,8 @@ namespace Bridelor
                 // Page heights in the image, rounded up. For example, a height of 2500 on a
                 // page of 1000 gives 3, so the image is cut into three strips of 833 each.
                 var split_count = (int)Math.Ceiling((double)bitMap.Height / PDF.PageHeight);
-                // An image no taller than a page goes in as one row in its own table.
+                // An image taller than a page is cut into strips no taller than a page, each one
+                // row in its own table. A shorter image goes in as one row in its own table.
                 if (bitMap.Height > PDF.PageHeight)
                 {
                     Bitmap[] bitmaps = SplitBitmap(bitMap, 1, split_count);

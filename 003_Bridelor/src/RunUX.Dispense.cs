@@ -269,8 +269,9 @@ namespace Bridelor
             }
             else
             {
-                // CheckDeviceReturn can return Retry or Abort; in both cases the sub-split stays
-                // at the head of RunSubSplitOrder.
+                // With the ignore option, CheckDeviceReturn returns Continue for success and
+                // Ignore or Abort for an error. Ignore finishes the sub-split like a success;
+                // after Abort it stays at the head of RunSubSplitOrder.
                 cont = CheckDeviceReturn(DispenseResult, null, false, true);     // Checking for abort cases
             }
 
