@@ -250,13 +250,13 @@ namespace Bridelor
                 throw ex;
             }
 
-            foreach (DispenseGroupInfo item in GroupedSplits)
+            foreach (DispenseGroupInfo group in GroupedSplits)
             {
-                foreach (Split allSplit in item.AllSplits)
+                foreach (Split split in group.AllSplits)
                 {
                     // The fluid of the first sub-split stands for the whole split. This assumes
                     // every split has at least one sub-split of a single fluid.
-                    Fluid fluid = RunUX.RunFluidFromDispenseIdx(allSplit.SubSplits[0].FluidNumber);
+                    Fluid fluid = RunUX.RunFluidFromDispenseIdx(split.SubSplits[0].FluidNumber);
                     if (fluid.IsAqueousClass)
                     {
                         RunUX.Singleton.RunIncludesAqueous = true;
@@ -266,12 +266,12 @@ namespace Bridelor
                     if (fluid.IsBulkCellClass)
                     {
                         RunUX.RunIncludesBulkCells = true;
-                        allSplit.CasFamily = Device.CassetteFamily.CellsBulk;
+                        split.CasFamily = Device.CassetteFamily.CellsBulk;
                     }
                     else if (fluid.IsCountedCellClass)
                     {
                         RunUX.RunIncludesCountedCells = true;
-                        allSplit.CasFamily = Device.CassetteFamilyFromCellClass(fluid.ClassID);
+                        split.CasFamily = Device.CassetteFamilyFromCellClass(fluid.ClassID);
                         // Any counted-cell fluid starts the initial plan in the counted-only
                         // stage, so counted cells are dispensed in a pass of their own first.
                         if (InitialSplits)
@@ -281,7 +281,7 @@ namespace Bridelor
                     }
                     else if (fluid.NotCellsUsingBulkDH)
                     {
-                        allSplit.CasFamily = Device.CassetteFamily.CellsBulk;
+                        split.CasFamily = Device.CassetteFamily.CellsBulk;
                     }
                     else if (fluid.IsSurfactantFreeClass)
                     {
@@ -290,21 +290,21 @@ namespace Bridelor
                         // on a feature flag.
                         if (fluid.IsOptionalSurfactantFree && !RunUX.Singleton.PlanUsingSurfactantFreeCassettes)
                         {
-                            allSplit.CasFamily = Device.CassetteFamily.Plus;
+                            split.CasFamily = Device.CassetteFamily.Plus;
                         }
                         else if (Globals.FeatureEnabled("YUKON_SF_CASSETTES"))
                         {
-                            allSplit.CasFamily = Device.CassetteFamily.SurfactantFree;
+                            split.CasFamily = Device.CassetteFamily.SurfactantFree;
                         }
                         else
                         {
-                            allSplit.CasFamily = Device.CassetteFamily.SurfactantFreeLegacy;
+                            split.CasFamily = Device.CassetteFamily.SurfactantFreeLegacy;
                         }
 
                     }
                     else
                     {
-                        allSplit.CasFamily = Device.CassetteFamily.Plus;
+                        split.CasFamily = Device.CassetteFamily.Plus;
                     }
                 }
             }
@@ -320,11 +320,11 @@ namespace Bridelor
         {
             if (RunUX.CountedCellRunStage != CountedCellRunStages.NA)
             {
-                foreach (DispenseGroupInfo item in GroupedSplits)
+                foreach (DispenseGroupInfo group in GroupedSplits)
                 {
-                    if ((item.IsCountedCells && RunUX.CountedCellRunStage == CountedCellRunStages.NonCountedOnly) || (!item.IsCountedCells && RunUX.CountedCellRunStage == CountedCellRunStages.CountedOnly))
+                    if ((group.IsCountedCells && RunUX.CountedCellRunStage == CountedCellRunStages.NonCountedOnly) || (!group.IsCountedCells && RunUX.CountedCellRunStage == CountedCellRunStages.CountedOnly))
                     {
-                        item.AllSplits.Clear();
+                        group.AllSplits.Clear();
                     }
                 }
             }
@@ -705,13 +705,13 @@ namespace Bridelor
         /// </summary>
         private static HPD.D100.DHPriority _DHPriorityForFamilyAndLastCassette(int Group, Device.CassetteFamily Family, Cassette LastPlannedCassette)
         {
-            HPD.D100.DHPriority dHPriority = DHPriorityForGroup[Group];
+            HPD.D100.DHPriority priority = DHPriorityForGroup[Group];
             if (LastPlannedCassette != null && LastPlannedCassette.Family == Family)
             {
-                dHPriority = LastPlannedCassette.IsHighVolType ? HPD.D100.DHPriority.HighVolDH : HPD.D100.DHPriority.LowVolDH;
+                priority = LastPlannedCassette.IsHighVolType ? HPD.D100.DHPriority.HighVolDH : HPD.D100.DHPriority.LowVolDH;
 
             }
-            return dHPriority;
+            return priority;
         }
 
         /// <summary>
@@ -728,11 +728,11 @@ namespace Bridelor
             }
 
             cassette_info.IsSurfactantFree = false;
-            foreach (Split item in cassette_info.GroupedByHead)
+            foreach (Split split in cassette_info.GroupedByHead)
             {
                 // This ends up holding the fluid of the last split on the cassette.
-                CurrentSplitFluid = item.Fluid;
-                if (item.Fluid.IsSurfactantFreeClass)
+                CurrentSplitFluid = split.Fluid;
+                if (split.Fluid.IsSurfactantFreeClass)
                 {
                     cassette_info.IsSurfactantFree = true;
                 }
@@ -868,9 +868,9 @@ namespace Bridelor
         private static int AllocatedAndUndispensedHeadCount()
         {
             int count = 0;
-            foreach (CassetteHeadInfo item in CurrentCassetteHeadInfo)
+            foreach (CassetteHeadInfo headInfo in CurrentCassetteHeadInfo)
             {
-                if (item.Split != null && item.Split.HasAssignedSubsplits)
+                if (headInfo.Split != null && headInfo.Split.HasAssignedSubsplits)
                 {
                     count++;
                 }
