@@ -554,12 +554,12 @@ namespace Bridelor.FluidPlateEditor
 					// units. If it is zero or still the stock default, the cell default replaces
 					// it. It is written back in the legacy unit, truncated by the int cast, so 2.7
 					// becomes "2".
-					double num = Units.ToDefaultUnits(result, Units.DefaultAndLegacyStockConcentrationUnit);
-					if (num == 0.0 || num == Globals.DefaultStockConcentration)
+					double concentration = Units.ToDefaultUnits(result, Units.DefaultAndLegacyStockConcentrationUnit);
+					if (concentration == 0.0 || concentration == Globals.DefaultStockConcentration)
 					{
-						num = Globals.DefaultCellConcentration;
+						concentration = Globals.DefaultCellConcentration;
 					}
-					ConcEdit = ((int)(num * Units.DefaultAndLegacyStockConcentrationUnit.Multiplier)).ToString();
+					ConcEdit = ((int)(concentration * Units.DefaultAndLegacyStockConcentrationUnit.Multiplier)).ToString();
 				}
 				// Cell classes need a count unit. The global default is used when it is a count
 				// unit, otherwise the cell default.
@@ -595,18 +595,18 @@ namespace Bridelor.FluidPlateEditor
 						double.TryParse(ConcEdit, out result);
 						// Mirror of the cell branch: a zero or cell-default value is reset to the
 						// stock default.
-						double num = Units.ToDefaultUnits(result, Units.DefaultAndLegacyStockConcentrationUnit);
-						if (num == 0.0 || num == Globals.DefaultCellConcentration)
+						double concentration = Units.ToDefaultUnits(result, Units.DefaultAndLegacyStockConcentrationUnit);
+						if (concentration == 0.0 || concentration == Globals.DefaultCellConcentration)
 						{
-							num = Globals.DefaultStockConcentration;
+							concentration = Globals.DefaultStockConcentration;
 						}
-						ConcEdit = ((int)(num * Units.DefaultAndLegacyStockConcentrationUnit.Multiplier)).ToString();
+						ConcEdit = ((int)(concentration * Units.DefaultAndLegacyStockConcentrationUnit.Multiplier)).ToString();
 					}
 					else
 					{
-						double result2;
-						double.TryParse(ConcEdit, out result2);
-						if (result2 == 0.0)
+						double result;
+						double.TryParse(ConcEdit, out result);
+						if (result == 0.0)
 						{
 							ConcEdit = ((int)(Globals.DefaultStockConcentration * Units.DefaultAndLegacyStockConcentrationUnit.Multiplier)).ToString();
 						}
@@ -614,7 +614,7 @@ namespace Bridelor.FluidPlateEditor
 				}
 				// Non-cell classes need a non-count unit. The global default is used unless it is
 				// a count unit.
-				if (!(ConcentrationUnitsCB.SelectedItem is Unit unit2) || unit2.IsCount)
+				if (!(ConcentrationUnitsCB.SelectedItem is Unit unit) || unit.IsCount)
 				{
 					ConcentrationUnitsCB.SelectedItem = (Globals.DefaultStockConcentrationUnit.IsCount ? Units.DefaultAndLegacyStockConcentrationUnit : Globals.DefaultStockConcentrationUnit);
 				}
@@ -786,9 +786,9 @@ namespace Bridelor.FluidPlateEditor
 			get
 			{
 				FluidClass fluidClassEdit = FluidClassEdit;
-				int num = ((fluidClassEdit == null) ? (-1) : fluidClassEdit.ID);
-				int iD = EditItem.ID;
-				Errors errors = Fluid.CheckName(NameEdit, iD);
+				int classId = ((fluidClassEdit == null) ? (-1) : fluidClassEdit.ID);
+				int fluidId = EditItem.ID;
+				Errors errors = Fluid.CheckName(NameEdit, fluidId);
 				if (errors != Errors.NO_ERROR)
 				{
 					Message.ShowErrorWithParameter(errors, NameEdit, ObscureGrid);
@@ -826,7 +826,7 @@ namespace Bridelor.FluidPlateEditor
 				}
 				result = Units.ToDefaultUnits(result, unit);
 				// An excessive concentration is only reported; validation still passes.
-				if (Fluid.HighConcentration(result, unit, num, SmallMoleculeEditAsBool))
+				if (Fluid.HighConcentration(result, unit, classId, SmallMoleculeEditAsBool))
 				{
 					Message.ShowErrorWithParameter(Errors.SourceConc, Fluid.HighConcentrationLimit(unit), ObscureGrid);
 				}
@@ -839,7 +839,7 @@ namespace Bridelor.FluidPlateEditor
 			double result = 0.0;
 			Unit unit = Globals.DefaultVolumeUnit;
 			// Maximum volume in the default volume unit. Counted cells get 0.
-			double num = 1000.0;
+			double maxVolume = 1000.0;
 			if (!IsModified)
 			{
 				return false;
@@ -849,33 +849,33 @@ namespace Bridelor.FluidPlateEditor
 				return false;
 			}
 			FluidClass fluidClassEdit = FluidClassEdit;
-			int iD = fluidClassEdit?.ID ?? (-1);
+			int classId = fluidClassEdit?.ID ?? (-1);
 			bool isJunkable = IsJunkableEditAsBool;
-			Unit unit2;
+			Unit concUnit;
 			if (fluidClassEdit.IsCells)
 			{
-				unit2 = CellConcentrationUnitsCB.SelectedItem as Unit;
-				if (unit2 == null)
+				concUnit = CellConcentrationUnitsCB.SelectedItem as Unit;
+				if (concUnit == null)
 				{
-					unit2 = Globals.DefaultCountConcentrationUnit;
+					concUnit = Globals.DefaultCountConcentrationUnit;
 				}
 				if (fluidClassEdit.IsCountedCells)
 				{
-					num = 0.0;
+					maxVolume = 0.0;
 				}
 			}
 			else
 			{
-				unit2 = ConcentrationUnitsCB.SelectedItem as Unit;
-				if (unit2 == null)
+				concUnit = ConcentrationUnitsCB.SelectedItem as Unit;
+				if (concUnit == null)
 				{
-					unit2 = Globals.DefaultMolarityConcentrationUnit;
+					concUnit = Globals.DefaultMolarityConcentrationUnit;
 				}
 			}
 			BindingExpression bindingExpression = ConcEditTB.GetBindingExpression(TextBox.TextProperty);
 			bindingExpression.UpdateSource();
 			Utils.ParseDouble(ConcEdit, out result, out _, true, true, false);
-			result = Units.ToDefaultUnits(result, unit2);
+			result = Units.ToDefaultUnits(result, concUnit);
 			try
 			{
 				NameEdit = NameEdit.Trim();
@@ -899,14 +899,14 @@ namespace Bridelor.FluidPlateEditor
 					fluid = EditItem;
 					// If nothing would change, the method leaves before an undo point is made. The
 					// finally blocks still close undo.
-					if (fluid.Name == NameEdit && fluid.ClassID == iD && fluid.StockConcentration == result && fluid.StockConcentrationUnit.ID == unit2.ID && (iD < 0 || fluid.ClassID == iD) && fluid.SmallMolecule == SmallMoleculeEditAsBool && fluid.GetByVol() == ByVolEdit && Utils.NotNullTrimmed(fluid.SourcePlate) == SrcPlateEdit && Utils.NotNullTrimmed(fluid.SourceWell) == SrcWellEdit && fluid.Color == ColorEdit && fluid.NoDispense == NoDispenseEdit && fluid.IsJunkable == isJunkable)
+					if (fluid.Name == NameEdit && fluid.ClassID == classId && fluid.StockConcentration == result && fluid.StockConcentrationUnit.ID == concUnit.ID && (classId < 0 || fluid.ClassID == classId) && fluid.SmallMolecule == SmallMoleculeEditAsBool && fluid.GetByVol() == ByVolEdit && Utils.NotNullTrimmed(fluid.SourcePlate) == SrcPlateEdit && Utils.NotNullTrimmed(fluid.SourceWell) == SrcWellEdit && fluid.Color == ColorEdit && fluid.NoDispense == NoDispenseEdit && fluid.IsJunkable == isJunkable)
 					{
 						return false;
 					}
 					// The undo point precedes the first mutation, so undo restores the whole
 					// previous state.
 					UndoRedo.CreateFluidsAndWellsUndoPoint("S.Undo.FluidChange");
-					fluid.SetClassID(iD);
+					fluid.SetClassID(classId);
 					bool prevIsCountedCellClass = false;
 					// A fluid already placed in wells whose counted-cell status flips is removed
 					// from every plate. The End call in the finally always closes the bulk change.
@@ -934,8 +934,8 @@ namespace Bridelor.FluidPlateEditor
 					{
 						fluid.Name = NameEdit;
 						fluid.IsJunkable = IsJunkableEditAsBool;
-						fluid.SetConcentrationAndUnitAndByVol(result, unit2, ByVolEdit, ObscureGrid, prevIsCountedCellClass);
-						fluid.SetMaxVolumeAndUnit(num, unit);
+						fluid.SetConcentrationAndUnitAndByVol(result, concUnit, ByVolEdit, ObscureGrid, prevIsCountedCellClass);
+						fluid.SetMaxVolumeAndUnit(maxVolume, unit);
 						fluid.SmallMolecule = SmallMoleculeEditAsBool;
 						fluid.Validate();
 					}
@@ -1057,10 +1057,10 @@ namespace Bridelor.FluidPlateEditor
 				else
 				{
 					Unit unit = ((CellConcentrationUnitsCB.SelectedItem == null) ? CellConcentrationUnits.First() : (CellConcentrationUnitsCB.SelectedItem as Unit));
-					UnitID iD = unit.ID;
-					if (iD != UnitID.count_µL)
+					UnitID unitId = unit.ID;
+					if (unitId != UnitID.count_µL)
 					{
-						if (iD == UnitID.count_mL)
+						if (unitId == UnitID.count_mL)
 						{
 							CellConcEditRule.Max = 400000;
 						}
