@@ -1062,16 +1062,16 @@ namespace Bridelor.FluidPlateEditor
 					{
 						if (unitId == UnitID.count_mL)
 						{
-							CellConcEditRule.Max = 400000;
+							CellConcEditRule.Max = MAX_CELL_CONCENTRATION_ML;
 						}
 						else
 						{
-							CellConcEditRule.Max = 400;
+							CellConcEditRule.Max = MAX_CELL_CONCENTRATION_UL;
 						}
 					}
 					else
 					{
-						CellConcEditRule.Max = 400;
+						CellConcEditRule.Max = MAX_CELL_CONCENTRATION_UL;
 					}
 				}
 				// Text that is not a whole number skips the clamp. A count-per-µL entry of 500 is
