@@ -90,8 +90,8 @@ namespace Bridelor
 			}
 			// Assumes the new plate is non-null. Only the four default IDs below allow guided
 			// alignment; any other plate is limited to manual adjustment.
-			string iD = a1Window.CurrentWellPlate.ID;
-			if (iD == "Default96" || iD == "Default384" || iD == "Default1536" || iD == "DefaultArray0")
+			string plateId = a1Window.CurrentWellPlate.ID;
+			if (plateId == "Default96" || plateId == "Default384" || plateId == "Default1536" || plateId == "DefaultArray0")
 			{
 				a1Window.OkForGuidedAlign = true;
 			}
@@ -157,16 +157,16 @@ namespace Bridelor
 					// custom A1.
 					if (wellPlate.CustomA1 && (!Utils.IsD100 || !(wellPlate is CustomWellPlate)))
 					{
-						bool flag = false;
+						bool alreadyListed = false;
 						foreach (WellPlate a1WellPlate in A1WellPlates)
 						{
 							if (a1WellPlate.ID == wellPlate.ID)
 							{
-								flag = true;
+								alreadyListed = true;
 							}
 						}
 						// Skips a plate whose ID is already listed, such as a second Default384.
-						if (!flag)
+						if (!alreadyListed)
 						{
 							A1PlateLabels.Add(wellPlate.Name);
 							A1WellPlates.Add(wellPlate);
@@ -277,8 +277,8 @@ namespace Bridelor
 
 		public static void ShowBlocking(bool LeaveDeviceOpen = false)
 		{
-			bool num = Utils.SpecialDebug("a");
-			if (!num)
+			bool debugSimulating = Utils.SpecialDebug("a");
+			if (!debugSimulating)
 			{
 				if (Device.CheckDeviceOEMWithMessage())
 				{
@@ -293,7 +293,7 @@ namespace Bridelor
 			}
 			try
 			{
-				if (!num)
+				if (!debugSimulating)
 				{
 					CustomWellPlate.UpdateCustomPlatesInDevice(true);
 				}
