@@ -956,7 +956,7 @@ namespace Bridelor
             if (ValidateParsedDataDims()) return;
 
             Boolean Replace = true;
-            Boolean? BueZebra = InBackfill != null ? (Boolean?)true : null;
+            Boolean? BackfillChoice = InBackfill != null ? (Boolean?)true : null;
             Boolean? AsRowsCols = InIsMultipleWells ? (Boolean?)false : null;
             Int32 SpecialValue = 0;
             Boolean Transpose = false;
@@ -970,7 +970,7 @@ namespace Bridelor
                     List<Int32> DestFluidIDs = null;
 
                     if (!PasteValuesWindow.ShowBlocking(ParsedFluids, ref DestFluidIDs,
-                        ref Replace, ref BueZebra, ref AsRowsCols, ClipGUID))
+                        ref Replace, ref BackfillChoice, ref AsRowsCols, ClipGUID))
                     { return; }
 
                     ProcessFluidMapping(DestFluidIDs);
@@ -989,7 +989,7 @@ namespace Bridelor
                 ParsedFluids.Add(rf);
             }
 
-            if (BueZebra != true) ParsedBackfillIdxLists = null;
+            if (BackfillChoice != true) ParsedBackfillIdxLists = null;
 
             Transpose = AsRowsCols == true;
 
@@ -1279,17 +1279,17 @@ namespace Bridelor
 
                 if (IsWellFluid)
                 {
-                    Double?[,] GooeyParsedData = new Double?[InRawRows, InRawCols];
+                    Double?[,] CellValues = new Double?[InRawRows, InRawCols];
 
                     for (int i = 0; i < InRawRows; i++)
                     {
                         for (int j = 0; j < InRawCols; j++)
                         {
-                            GooeyParsedData[i, j] = DataGridMixed[i, j] is NumberCell ? ((NumberCell)DataGridMixed[i, j]).Data : (Double?)null;
+                            CellValues[i, j] = DataGridMixed[i, j] is NumberCell ? ((NumberCell)DataGridMixed[i, j]).Data : (Double?)null;
                         }
                     }
 
-                    ParsedData.Add(GooeyParsedData);
+                    ParsedData.Add(CellValues);
 
                     InDataRows = InRawRows;
                     InDataCols = InRawCols;

@@ -45,15 +45,15 @@ namespace Bridelor
 		}
 
 		/// <summary>
-		/// Paste special into wells: map the pasted fluids; BueZebra (backfill) and AsRowsCols
+		/// Paste special into wells: map the pasted fluids; BackfillChoice (backfill) and AsRowsCols
 		/// (transpose) null hide those options.
 		/// </summary>
 		public static bool ShowBlocking(List<RawFluid> Fluids, ref List<int> DestFluidIDs, ref bool Replace,
-			ref bool? BueZebra, ref bool? AsRowsCols, Guid ClipGUID)
+			ref bool? BackfillChoice, ref bool? AsRowsCols, Guid ClipGUID)
 		{
 			PasteValuesWindow win = new PasteValuesWindow() { Title = "Paste Special" };
 			win.SetUpMapping(Fluids, true, ClipGUID);
-			return win.ShowMapping(Fluids, ref DestFluidIDs, ref Replace, ref BueZebra, ref AsRowsCols, ClipGUID);
+			return win.ShowMapping(Fluids, ref DestFluidIDs, ref Replace, ref BackfillChoice, ref AsRowsCols, ClipGUID);
 		}
 
 		private void SetUpMapping(List<RawFluid> Fluids, bool ShowMapping, Guid ClipGUID)
