@@ -872,9 +872,9 @@ namespace Bridelor
 		{
 			// This only matches the invariant symbols ("NaN", "-Infinity", "Infinity"), as
 			// produced by formatting a double with the invariant culture.
-			string[] Belch = { NumberFormatInfo.InvariantInfo.NaNSymbol, NumberFormatInfo.InvariantInfo.NegativeInfinitySymbol, NumberFormatInfo.InvariantInfo.PositiveInfinitySymbol };
+			string[] NonNumericSymbols = { NumberFormatInfo.InvariantInfo.NaNSymbol, NumberFormatInfo.InvariantInfo.NegativeInfinitySymbol, NumberFormatInfo.InvariantInfo.PositiveInfinitySymbol };
 
-			if (Belch.Contains(data))
+			if (NonNumericSymbols.Contains(data))
 			{
 				logger.Warn("Attemmpted to write Excel Number Cell with value " + data + ", which is non-numeric.  Value replaced with empty string.");
 				data = "";
