@@ -3146,12 +3146,12 @@ namespace Bridelor
 		/// </summary>
 		public void MarkDirty()
 			{
-			bool IsMercDirty = Reports.IsValid;
+			bool ReportsWereValid = Reports.IsValid;
 			_IsDirty = true;
 			IsNew = false;
 			Reports.IsValid = false; // mark report tab as dirty
 
-			if (IsMercDirty)
+			if (ReportsWereValid)
 				Globals.MultiPlate.Redraw();
 			BridelorRibbon.UpdateLastRun();
 			OnPropertyChanged("IsDirty");
