@@ -692,7 +692,7 @@ namespace Bridelor
 			Name = "";
 			// The value is stored in picoliters, so 99000 is 99 nanoliters. Constructors that
 			// receive a plate type then replace it with the type's default.
-			AssayVolume = (double)99000;  // picoliters = 99 nanoliters
+			AssayVolume = 99000;  // picoliters = 99 nanoliters
 			DMSOLimit = Globals.DefaultDMSOLimit;
 			PromptPlateLoad = true;
             Deionize = true;

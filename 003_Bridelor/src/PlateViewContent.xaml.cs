@@ -70,8 +70,8 @@ namespace Bridelor
 			}
 			AlreadyLoaded = true;
 
-			mw = (MainWindow)Bridelor.Globals.MainWindow;
-			vmp = (VisualMultiPlate)mw.TheVisualMultiPlate;
+			mw = Bridelor.Globals.MainWindow;
+			vmp = mw.TheVisualMultiPlate;
 
 			ViewFluid.ItemsSource = ViewFluidsList;
 		}

@@ -179,8 +179,8 @@ namespace Bridelor
         public static Color DarkTextColor = Colors.Black;  // Colors to set in DosingScreen.Opaque() for text with reverse contrast against backgrounds
         public static Color LightTextColor = Colors.White;
         public Color TextColor => LightTextAndIcons ? LightTextColor : DarkTextColor;
-        public static Color DarkIconColor = Color.FromRgb((byte)120, (byte)120, (byte)120);  // Colors to set in DosingScreen.Opaque() for highlightable icon lines only
-        public static Color LightIconColor = Color.FromRgb((byte)211, (byte)211, (byte)211);
+        public static Color DarkIconColor = Color.FromRgb(120, 120, 120);  // Colors to set in DosingScreen.Opaque() for highlightable icon lines only
+        public static Color LightIconColor = Color.FromRgb(211, 211, 211);
         public Color IconColor => LightTextAndIcons ? LightIconColor : DarkIconColor;
 
         public static Brush DarkTextBrush = Brushes.Black;  // Brushes to set in DosingScreen.Opaque() for text with reverse contrast against backgrounds

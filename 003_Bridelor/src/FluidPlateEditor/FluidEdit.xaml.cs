@@ -540,7 +540,7 @@ namespace Bridelor.FluidPlateEditor
 			FluidClass fluidClass = ((e.AddedItems.Count == 0) ? null : ((FluidClass)e.AddedItems[0]));
 			// After a group change the class list was rebuilt, so the combo may report no removed
 			// item. The class captured in the group handler then stands in as the previous class.
-			FluidClass prev = ((e.RemovedItems.Count == 0) ? ((PreviousFluidClassOnGroupChange != null) ? PreviousFluidClassOnGroupChange : null) : ((FluidClass)e.RemovedItems[0]));
+			FluidClass prev = ((e.RemovedItems.Count == 0) ? PreviousFluidClassOnGroupChange : ((FluidClass)e.RemovedItems[0]));
 			// Cleared so the captured class serves only the first class change after a group
 			// change.
 			PreviousFluidClassOnGroupChange = null;

@@ -154,7 +154,7 @@ namespace Bridelor.FluidPlateEditor
                 newFluid!.Idx = newFluid.ParentProtocol.TotalFluidCount;
                 newFluid.Color = newFluid.ParentProtocol.NextFluidColor();
                 newFluid.ID = newFluid.ParentProtocol.NextFluidID();
-                newFluid.Name = (string)newFluid.ParentProtocol.NextStandardName();
+                newFluid.Name = newFluid.ParentProtocol.NextStandardName();
                 newFluid.MaxWellValue = 0;
                 FluidEdit.fluid_before = newFluid;     // So cancel can remove it if needed
                 Globals.CurrentProtocol.Fluids.Add(newFluid);
