@@ -661,7 +661,7 @@ namespace Bridelor
                 // The finally block below always posts completion, whether the dispense succeeded,
                 // failed or threw. An aborted state or a nonzero error code stops the move to the
                 // adjust page.
-                Error = -9001;
+                Error = Device.UNEXPECTED_ERROR;
             }
             finally
             {
