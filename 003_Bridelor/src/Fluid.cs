@@ -1079,7 +1079,7 @@ namespace Bridelor
         }
         ~Fluid()
         {
-            Globals.Properties.PropertyChanged -= Properties_PropertyChanged; // need this due to 'weak' destruction rules in C# and garbage collection
+            Globals.Properties.PropertyChanged -= Properties_PropertyChanged; // removes nothing: the constructor adds the handler weakly (PropertyChangedEventManager), not with +=
         }
         public void RefreshUnits()
         {
