@@ -271,7 +271,7 @@ namespace Bridelor
             // the page is left as it is.
             if (!StateIsWaitingOrReady(CassetteState))    // Home pogo first
             {
-                if (HomoPogo())     //close on failure
+                if (HomePogoFailed())     //close on failure
                 {
                     return;
                 }
@@ -307,7 +307,7 @@ namespace Bridelor
             LoadPageUpdate();
         }
 
-        private bool HomoPogo()
+        private bool HomePogoFailed()
         {
             if (Device.PogoHome() != 0)
             {
@@ -508,7 +508,7 @@ namespace Bridelor
 
                 // After a cassette error the pogo is homed again so that a new cassette can be
                 // loaded. If this fails, the window closes and validation does not continue.
-                if (HomoPogo())     //close on failure
+                if (HomePogoFailed())     //close on failure
                 {
                     return;
                 }
