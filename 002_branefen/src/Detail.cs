@@ -35,15 +35,15 @@ namespace branefen
         /// </summary>
         public void SaveFluid(List<string> Tokens)
         {
-            int num;
+            int fluidNumber;
             double dVal = 0F;
-            if (!int.TryParse(Tokens[8], NumberStyles.Any, Globals.ParseCulture, out num))
+            if (!int.TryParse(Tokens[8], NumberStyles.Any, Globals.ParseCulture, out fluidNumber))
             {
                 throw new ApplicationException("Invalid fluid number");
             }
             // Concentration is parsed only for fluids that have one; otherwise 0 is recorded so
             // both dictionaries still get an entry for the fluid.
-            if (Globals.HasConc(num))
+            if (Globals.HasConc(fluidNumber))
             {
                 if (!double.TryParse(Tokens[13], NumberStyles.Any, Globals.ParseCulture, out dVal))
                 {
@@ -57,8 +57,8 @@ namespace branefen
             }
             // Both values are written only after all parsing succeeds, so a failed line leaves the
             // dictionaries unchanged.
-            FluidConc.SetValue(num, dVal);
-            FluidVol.SetValue(num, vol);
+            FluidConc.SetValue(fluidNumber, dVal);
+            FluidVol.SetValue(fluidNumber, vol);
         }
     }
 }
