@@ -859,9 +859,8 @@ namespace Bridelor
                     if (Globals.CurrentPlates[rpi.Idx].single_cell_well_success_percent != -1)
                     {
                         // The percentage is divided by 100 because PercentRowCell takes a
-                        // fraction. The division happens in the field's own type before the cast,
-                        // so an integer field would truncate, for example 95 / 100 gives 0.
-                        PercentRowCell(-1, Globals.CurrentPlates[rpi.Idx].single_cell_well_success_percent / 100);
+                        // fraction, for example 95 gives 0.95.
+                        PercentRowCell(-1, Globals.CurrentPlates[rpi.Idx].single_cell_well_success_percent / 100.0);
                     }
                     else
                     {

@@ -102,8 +102,8 @@ namespace Bridelor
                     if (Globals.CurrentPlates[rec.Idx].single_cell_well_success_percent != -1)
                     {
                         // The stored value is on a 0–100 scale and PercentRowCell takes a
-                        // fraction. For example, 87.5 becomes 0.875.
-                        PercentRowCell(-1, Globals.CurrentPlates[rec.Idx].single_cell_well_success_percent / 100);
+                        // fraction. For example, 87 becomes 0.87.
+                        PercentRowCell(-1, Globals.CurrentPlates[rec.Idx].single_cell_well_success_percent / 100.0);
                     }
                     else
                     {
