@@ -4,7 +4,8 @@ using System.Windows.Forms;
 public sealed partial class MainForm
 {
     // The controls that the form's code uses.
-    private DataGridView pc, jx, mi, hn, lt, qg, lr, qn, ly, oz, pl, ok, lo;
+    private DataGridView dpfsParamsGrid, stageSettingsGrid, plateSettingsGrid, fsParamsGrid, dvpFreqGrid, maskSetGrid,
+        stagePosGrid, dropVolGrid, dvpConstantsGrid, nozParamsGrid, pl, blockCheckGrid, dispParamsGrid;
     private DataGridView dddispoptionssettings, ddSettingsTable, ddDispCurveTable;
     private ComboBox oi, mg, ic, oe;
     private TextBox hz, hv, qy, ke, kc, ie;
@@ -35,19 +36,19 @@ public sealed partial class MainForm
 
         var grids = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoScroll = true };
         settingsPage.Controls.Add(grids);
-        pc = NewGrid(grids, nameof(pc), 1);
-        jx = NewGrid(grids, nameof(jx), 1);
-        mi = NewGrid(grids, nameof(mi), 1);
-        hn = NewGrid(grids, nameof(hn), 1);
-        lt = NewGrid(grids, nameof(lt), 2);
-        qg = NewGrid(grids, nameof(qg), 1);
-        lr = NewGrid(grids, nameof(lr), 1);
-        qn = NewGrid(grids, nameof(qn), 1);
-        ly = NewGrid(grids, nameof(ly), 1);
-        oz = NewGrid(grids, nameof(oz), 1);
+        dpfsParamsGrid = NewGrid(grids, nameof(dpfsParamsGrid), 1);
+        stageSettingsGrid = NewGrid(grids, nameof(stageSettingsGrid), 1);
+        plateSettingsGrid = NewGrid(grids, nameof(plateSettingsGrid), 1);
+        fsParamsGrid = NewGrid(grids, nameof(fsParamsGrid), 1);
+        dvpFreqGrid = NewGrid(grids, nameof(dvpFreqGrid), 2);
+        maskSetGrid = NewGrid(grids, nameof(maskSetGrid), 1);
+        stagePosGrid = NewGrid(grids, nameof(stagePosGrid), 1);
+        dropVolGrid = NewGrid(grids, nameof(dropVolGrid), 1);
+        dvpConstantsGrid = NewGrid(grids, nameof(dvpConstantsGrid), 1);
+        nozParamsGrid = NewGrid(grids, nameof(nozParamsGrid), 1);
         pl = NewGrid(grids, nameof(pl), 1);
-        ok = NewGrid(grids, nameof(ok), (int)ConfiguratorColumnAndZeroOffset.ConfiguratorColumn.BLOCK_CHECK_COLUMN + 1);
-        lo = NewGrid(grids, nameof(lo), 1);
+        blockCheckGrid = NewGrid(grids, nameof(blockCheckGrid), (int)ConfiguratorColumnAndZeroOffset.ConfiguratorColumn.BLOCK_CHECK_COLUMN + 1);
+        dispParamsGrid = NewGrid(grids, nameof(dispParamsGrid), 1);
         dddispoptionssettings = NewGrid(grids, nameof(dddispoptionssettings), 1);
         ddSettingsTable = NewGrid(grids, nameof(ddSettingsTable), 1);
         ddDispCurveTable = NewGrid(grids, nameof(ddDispCurveTable), 1);

@@ -16,21 +16,21 @@ public sealed partial class MainForm : Form
 		{
 			// Clearing first makes the row count exactly RowCount. Without it, repeated calls
 			// would keep appending rows.
-			Owner.ly.Rows.Clear();
+			Owner.dvpConstantsGrid.Rows.Clear();
 			// RowCount must be at least 3, because rows 0 to 2 are addressed below. A smaller
 			// count makes the Rows indexer throw ArgumentOutOfRangeException.
-			Owner.ly.Rows.Add(RowCount);
+			Owner.dvpConstantsGrid.Rows.Add(RowCount);
 			// ColumnIndex is used as a row index here. Its final value, 2, is left behind in the
 			// field.
 			ColumnIndex = 0;
-			Owner.ly.Rows[ColumnIndex].HeaderCell.Value = StringTable.akg(612246790);
-			Owner.ly.Rows[ColumnIndex].HeaderCell.ToolTipText = StringTable.akg(612246814);
+			Owner.dvpConstantsGrid.Rows[ColumnIndex].HeaderCell.Value = StringTable.akg(612246790);
+			Owner.dvpConstantsGrid.Rows[ColumnIndex].HeaderCell.ToolTipText = StringTable.akg(612246814);
 			ColumnIndex = 1;
-			Owner.ly.Rows[ColumnIndex].HeaderCell.Value = StringTable.akg(612246730);
-			Owner.ly.Rows[ColumnIndex].HeaderCell.ToolTipText = StringTable.akg(612246749);
+			Owner.dvpConstantsGrid.Rows[ColumnIndex].HeaderCell.Value = StringTable.akg(612246730);
+			Owner.dvpConstantsGrid.Rows[ColumnIndex].HeaderCell.ToolTipText = StringTable.akg(612246749);
 			ColumnIndex = 2;
-			Owner.ly.Rows[ColumnIndex].HeaderCell.Value = StringTable.akg(612246672);
-			Owner.ly.Rows[ColumnIndex].HeaderCell.ToolTipText = StringTable.akg(612246699);
+			Owner.dvpConstantsGrid.Rows[ColumnIndex].HeaderCell.Value = StringTable.akg(612246672);
+			Owner.dvpConstantsGrid.Rows[ColumnIndex].HeaderCell.ToolTipText = StringTable.akg(612246699);
 		}
 	}
 
@@ -47,7 +47,7 @@ public sealed partial class MainForm : Form
 		internal void CaptureItemCount()
 		{
 			// Reads the current row count, so call it after the header setup has rebuilt the rows.
-			ItemCount = Owner.ly.Rows.Count;
+			ItemCount = Owner.dvpConstantsGrid.Rows.Count;
 		}
 
 		internal void WriteFirstValue()
@@ -55,7 +55,7 @@ public sealed partial class MainForm : Form
 			double value;
 			// The DataGridView indexer takes the column first, then the row. This writes column 0
 			// of row RowIndex.
-			System.Windows.Forms.DataGridViewCell dataGridViewCell = Owner.ly[0, RowIndex];
+			System.Windows.Forms.DataGridViewCell dataGridViewCell = Owner.dvpConstantsGrid[0, RowIndex];
 
             // Value must be a boxed double. Unboxing does not convert, so a boxed int, float or
             // null throws. ToString uses the current culture, so the decimal separator shown
@@ -68,7 +68,7 @@ public sealed partial class MainForm : Form
 		internal void WriteSecondValue()
 		{
 			double value;
-			System.Windows.Forms.DataGridViewCell dataGridViewCell = Owner.ly[0, RowIndex];
+			System.Windows.Forms.DataGridViewCell dataGridViewCell = Owner.dvpConstantsGrid[0, RowIndex];
 
             value = (double)Value;
 
@@ -78,7 +78,7 @@ public sealed partial class MainForm : Form
 		internal void WriteThirdValue()
 		{
 			double value;
-			System.Windows.Forms.DataGridViewCell dataGridViewCell = Owner.ly[0, RowIndex];
+			System.Windows.Forms.DataGridViewCell dataGridViewCell = Owner.dvpConstantsGrid[0, RowIndex];
 
             value = (double)Value;
 
@@ -96,21 +96,21 @@ public sealed partial class MainForm : Form
 
 		internal void Populate()
 		{
-			Owner.lt.Rows.Clear();
+			Owner.dvpFreqGrid.Rows.Clear();
 			// RowCount must be at least 4 for rows 0 to 3.
-			Owner.lt.Rows.Add(RowCount);
+			Owner.dvpFreqGrid.Rows.Add(RowCount);
 			RowIndex = 0;
-			Owner.lt.Rows[RowIndex].HeaderCell.Value = StringTable.akg(612246622);
-			Owner.lt.Rows[RowIndex].HeaderCell.ToolTipText = StringTable.akg(612246634);
+			Owner.dvpFreqGrid.Rows[RowIndex].HeaderCell.Value = StringTable.akg(612246622);
+			Owner.dvpFreqGrid.Rows[RowIndex].HeaderCell.ToolTipText = StringTable.akg(612246634);
 			RowIndex = 1;
-			Owner.lt.Rows[RowIndex].HeaderCell.Value = StringTable.akg(612246563);
-			Owner.lt.Rows[RowIndex].HeaderCell.ToolTipText = StringTable.akg(612246574);
+			Owner.dvpFreqGrid.Rows[RowIndex].HeaderCell.Value = StringTable.akg(612246563);
+			Owner.dvpFreqGrid.Rows[RowIndex].HeaderCell.ToolTipText = StringTable.akg(612246574);
 			RowIndex = 2;
-			Owner.lt.Rows[RowIndex].HeaderCell.Value = StringTable.akg(612247517);
-			Owner.lt.Rows[RowIndex].HeaderCell.ToolTipText = StringTable.akg(612247528);
+			Owner.dvpFreqGrid.Rows[RowIndex].HeaderCell.Value = StringTable.akg(612247517);
+			Owner.dvpFreqGrid.Rows[RowIndex].HeaderCell.ToolTipText = StringTable.akg(612247528);
 			RowIndex = 3;
-			Owner.lt.Rows[RowIndex].HeaderCell.Value = StringTable.akg(612247452);
-			Owner.lt.Rows[RowIndex].HeaderCell.ToolTipText = StringTable.akg(612247465);
+			Owner.dvpFreqGrid.Rows[RowIndex].HeaderCell.Value = StringTable.akg(612247452);
+			Owner.dvpFreqGrid.Rows[RowIndex].HeaderCell.ToolTipText = StringTable.akg(612247465);
 		}
 	}
 
@@ -126,7 +126,7 @@ public sealed partial class MainForm : Form
 
 		internal void CaptureItemCount()
 		{
-			ItemCount = Owner.lt.Rows.Count;
+			ItemCount = Owner.dvpFreqGrid.Rows.Count;
 		}
 
 		internal void WriteFirstValue()
@@ -134,7 +134,7 @@ public sealed partial class MainForm : Form
 			double value;
 			// The writers of this grid alternate columns. Odd-numbered writers fill column 0 and
 			// even-numbered ones fill column 1 of row RowIndex.
-			System.Windows.Forms.DataGridViewCell dataGridViewCell = Owner.lt[0, RowIndex];
+			System.Windows.Forms.DataGridViewCell dataGridViewCell = Owner.dvpFreqGrid[0, RowIndex];
 
             value = (double)Value;
 
@@ -144,7 +144,7 @@ public sealed partial class MainForm : Form
 		internal void WriteSecondValue()
 		{
 			double value;
-			System.Windows.Forms.DataGridViewCell dataGridViewCell = Owner.lt[1, RowIndex];
+			System.Windows.Forms.DataGridViewCell dataGridViewCell = Owner.dvpFreqGrid[1, RowIndex];
 
             value = (double)Value;
 
@@ -154,7 +154,7 @@ public sealed partial class MainForm : Form
 		internal void WriteThirdValue()
 		{
 			double value;
-			System.Windows.Forms.DataGridViewCell dataGridViewCell = Owner.lt[0, RowIndex];
+			System.Windows.Forms.DataGridViewCell dataGridViewCell = Owner.dvpFreqGrid[0, RowIndex];
 
             value = (double)Value;
 
@@ -164,7 +164,7 @@ public sealed partial class MainForm : Form
 		internal void WriteFourthValue()
 		{
 			double value;
-			System.Windows.Forms.DataGridViewCell dataGridViewCell = Owner.lt[1, RowIndex];
+			System.Windows.Forms.DataGridViewCell dataGridViewCell = Owner.dvpFreqGrid[1, RowIndex];
 
             value = (double)Value;
 
@@ -174,7 +174,7 @@ public sealed partial class MainForm : Form
 		internal void WriteFifthValue()
 		{
 			double value;
-			System.Windows.Forms.DataGridViewCell dataGridViewCell = Owner.lt[0, RowIndex];
+			System.Windows.Forms.DataGridViewCell dataGridViewCell = Owner.dvpFreqGrid[0, RowIndex];
 
             value = (double)Value;
 
@@ -184,7 +184,7 @@ public sealed partial class MainForm : Form
 		internal void WriteSixthValue()
 		{
 			double value;
-			System.Windows.Forms.DataGridViewCell dataGridViewCell = Owner.lt[1, RowIndex];
+			System.Windows.Forms.DataGridViewCell dataGridViewCell = Owner.dvpFreqGrid[1, RowIndex];
 
             value = (double)Value;
 
@@ -194,7 +194,7 @@ public sealed partial class MainForm : Form
 		internal void WriteSeventhValue()
 		{
 			double value;
-			System.Windows.Forms.DataGridViewCell dataGridViewCell = Owner.lt[0, RowIndex];
+			System.Windows.Forms.DataGridViewCell dataGridViewCell = Owner.dvpFreqGrid[0, RowIndex];
 
             value = (double)Value;
 
@@ -204,7 +204,7 @@ public sealed partial class MainForm : Form
 		internal void WriteEighthValue()
 		{
 			double value;
-			System.Windows.Forms.DataGridViewCell dataGridViewCell = Owner.lt[1, RowIndex];
+			System.Windows.Forms.DataGridViewCell dataGridViewCell = Owner.dvpFreqGrid[1, RowIndex];
 
             value = (double)Value;
 
@@ -383,43 +383,43 @@ public sealed partial class MainForm : Form
 
 		internal void Populate()
 		{
-			Owner.hn.Rows.Clear();
+			Owner.fsParamsGrid.Rows.Clear();
 			// RowCount must be at least 7, or at least 10 when IsReady is true.
-			Owner.hn.Rows.Add(RowCount);
+			Owner.fsParamsGrid.Rows.Add(RowCount);
 			RowIndex = 0;
-			Owner.hn.Rows[RowIndex].HeaderCell.Value = StringTable.akg(612250621);
-			Owner.hn.Rows[RowIndex].HeaderCell.ToolTipText = StringTable.akg(612250511);
+			Owner.fsParamsGrid.Rows[RowIndex].HeaderCell.Value = StringTable.akg(612250621);
+			Owner.fsParamsGrid.Rows[RowIndex].HeaderCell.ToolTipText = StringTable.akg(612250511);
 			RowIndex = 1;
-			Owner.hn.Rows[RowIndex].HeaderCell.Value = StringTable.akg(612250474);
-			Owner.hn.Rows[RowIndex].HeaderCell.ToolTipText = StringTable.akg(612250370);
+			Owner.fsParamsGrid.Rows[RowIndex].HeaderCell.Value = StringTable.akg(612250474);
+			Owner.fsParamsGrid.Rows[RowIndex].HeaderCell.ToolTipText = StringTable.akg(612250370);
 			RowIndex = 2;
-			Owner.hn.Rows[RowIndex].HeaderCell.Value = StringTable.akg(612250417);
-			Owner.hn.Rows[RowIndex].HeaderCell.ToolTipText = StringTable.akg(612250313);
+			Owner.fsParamsGrid.Rows[RowIndex].HeaderCell.Value = StringTable.akg(612250417);
+			Owner.fsParamsGrid.Rows[RowIndex].HeaderCell.ToolTipText = StringTable.akg(612250313);
 			RowIndex = 3;
-			Owner.hn.Rows[RowIndex].HeaderCell.Value = StringTable.akg(612250257);
-			Owner.hn.Rows[RowIndex].HeaderCell.ToolTipText = StringTable.akg(612250276);
+			Owner.fsParamsGrid.Rows[RowIndex].HeaderCell.Value = StringTable.akg(612250257);
+			Owner.fsParamsGrid.Rows[RowIndex].HeaderCell.ToolTipText = StringTable.akg(612250276);
 			RowIndex = 4;
-			Owner.hn.Rows[RowIndex].HeaderCell.Value = StringTable.akg(612250528);
-			Owner.hn.Rows[RowIndex].HeaderCell.ToolTipText = StringTable.akg(612250554);
+			Owner.fsParamsGrid.Rows[RowIndex].HeaderCell.Value = StringTable.akg(612250528);
+			Owner.fsParamsGrid.Rows[RowIndex].HeaderCell.ToolTipText = StringTable.akg(612250554);
 			RowIndex = 5;
-			Owner.hn.Rows[RowIndex].HeaderCell.Value = StringTable.akg(612250867);
-			Owner.hn.Rows[RowIndex].HeaderCell.ToolTipText = StringTable.akg(612250770);
+			Owner.fsParamsGrid.Rows[RowIndex].HeaderCell.Value = StringTable.akg(612250867);
+			Owner.fsParamsGrid.Rows[RowIndex].HeaderCell.ToolTipText = StringTable.akg(612250770);
 			RowIndex = 6;
-			Owner.hn.Rows[RowIndex].HeaderCell.Value = StringTable.akg(612251596);
-			Owner.hn.Rows[RowIndex].HeaderCell.ToolTipText = StringTable.akg(612251625);
+			Owner.fsParamsGrid.Rows[RowIndex].HeaderCell.Value = StringTable.akg(612251596);
+			Owner.fsParamsGrid.Rows[RowIndex].HeaderCell.ToolTipText = StringTable.akg(612251625);
 			// Rows 7 to 9 get headers only when IsReady is true. RowCount must then be at least
 			// 10, or Rows[7] throws. When IsReady is false, any extra rows stay without headers.
 			if (configurator.@global.IsReady)
 			{
 				RowIndex = 7;
-				Owner.hn.Rows[RowIndex].HeaderCell.Value = StringTable.akg(612251210);
-				Owner.hn.Rows[RowIndex].HeaderCell.ToolTipText = StringTable.akg(612251230);
+				Owner.fsParamsGrid.Rows[RowIndex].HeaderCell.Value = StringTable.akg(612251210);
+				Owner.fsParamsGrid.Rows[RowIndex].HeaderCell.ToolTipText = StringTable.akg(612251230);
 				RowIndex = 8;
-				Owner.hn.Rows[RowIndex].HeaderCell.Value = StringTable.akg(612251151);
-				Owner.hn.Rows[RowIndex].HeaderCell.ToolTipText = StringTable.akg(612251184);
+				Owner.fsParamsGrid.Rows[RowIndex].HeaderCell.Value = StringTable.akg(612251151);
+				Owner.fsParamsGrid.Rows[RowIndex].HeaderCell.ToolTipText = StringTable.akg(612251184);
 				RowIndex = 9;
-				Owner.hn.Rows[RowIndex].HeaderCell.Value = StringTable.akg(612248048);
-				Owner.hn.Rows[RowIndex].HeaderCell.ToolTipText = StringTable.akg(612247966);
+				Owner.fsParamsGrid.Rows[RowIndex].HeaderCell.Value = StringTable.akg(612248048);
+				Owner.fsParamsGrid.Rows[RowIndex].HeaderCell.ToolTipText = StringTable.akg(612247966);
 			}
 		}
 	}
@@ -436,52 +436,52 @@ public sealed partial class MainForm : Form
 
 		internal void WriteCellOne()
 		{
-			Owner.hn[0, ColumnIndex].Value = FirstValue.ToString();
+			Owner.fsParamsGrid[0, ColumnIndex].Value = FirstValue.ToString();
 		}
 
 		internal void WriteCellTwo()
 		{
-			Owner.hn[0, ColumnIndex].Value = FirstValue.ToString();
+			Owner.fsParamsGrid[0, ColumnIndex].Value = FirstValue.ToString();
 		}
 
 		internal void WriteCellThree()
 		{
-			Owner.hn[0, ColumnIndex].Value = FirstValue.ToString();
+			Owner.fsParamsGrid[0, ColumnIndex].Value = FirstValue.ToString();
 		}
 
 		internal void WriteCellFour()
 		{
-			Owner.hn[0, ColumnIndex].Value = FirstValue.ToString();
+			Owner.fsParamsGrid[0, ColumnIndex].Value = FirstValue.ToString();
 		}
 
 		internal void WriteCellFive()
 		{
-			Owner.hn[0, ColumnIndex].Value = FirstValue.ToString();
+			Owner.fsParamsGrid[0, ColumnIndex].Value = FirstValue.ToString();
 		}
 
 		internal void WriteCellSix()
 		{
-			Owner.hn[0, ColumnIndex].Value = SecondValue.ToString();
+			Owner.fsParamsGrid[0, ColumnIndex].Value = SecondValue.ToString();
 		}
 
 		internal void WriteCellSeven()
 		{
-			Owner.hn[0, ColumnIndex].Value = SecondValue.ToString();
+			Owner.fsParamsGrid[0, ColumnIndex].Value = SecondValue.ToString();
 		}
 
 		internal void WriteCellEight()
 		{
-			Owner.hn[0, ColumnIndex].Value = SecondValue.ToString();
+			Owner.fsParamsGrid[0, ColumnIndex].Value = SecondValue.ToString();
 		}
 
 		internal void WriteCellNine()
 		{
-			Owner.hn[0, ColumnIndex].Value = FirstValue.ToString();
+			Owner.fsParamsGrid[0, ColumnIndex].Value = FirstValue.ToString();
 		}
 
 		internal void WriteCellTen()
 		{
-			Owner.hn[0, ColumnIndex].Value = FirstValue.ToString();
+			Owner.fsParamsGrid[0, ColumnIndex].Value = FirstValue.ToString();
 		}
 	}
 
@@ -528,47 +528,47 @@ public sealed partial class MainForm : Form
 
 		internal void Populate()
 		{
-			Owner.mi.Rows.Clear();
+			Owner.plateSettingsGrid.Rows.Clear();
 			// RowCount must be at least 10 for rows 0 to 9.
-			Owner.mi.Rows.Add(RowCount);
+			Owner.plateSettingsGrid.Rows.Add(RowCount);
 			RowIndex = 0;
-			Owner.mi.Rows[RowIndex].HeaderCell.Value = StringTable.akg(612247335);
-			Owner.mi.Rows[RowIndex].HeaderCell.ToolTipText = StringTable.akg(612247357);
+			Owner.plateSettingsGrid.Rows[RowIndex].HeaderCell.Value = StringTable.akg(612247335);
+			Owner.plateSettingsGrid.Rows[RowIndex].HeaderCell.ToolTipText = StringTable.akg(612247357);
 			RowIndex = 1;
-			Owner.mi.Rows[RowIndex].HeaderCell.Value = StringTable.akg(612247277);
-			Owner.mi.Rows[RowIndex].HeaderCell.ToolTipText = StringTable.akg(612247179);
+			Owner.plateSettingsGrid.Rows[RowIndex].HeaderCell.Value = StringTable.akg(612247277);
+			Owner.plateSettingsGrid.Rows[RowIndex].HeaderCell.ToolTipText = StringTable.akg(612247179);
 			RowIndex = 2;
-			Owner.mi.Rows[RowIndex].HeaderCell.Value = StringTable.akg(612247227);
-			Owner.mi.Rows[RowIndex].HeaderCell.ToolTipText = StringTable.akg(612247127);
+			Owner.plateSettingsGrid.Rows[RowIndex].HeaderCell.Value = StringTable.akg(612247227);
+			Owner.plateSettingsGrid.Rows[RowIndex].HeaderCell.ToolTipText = StringTable.akg(612247127);
 			RowIndex = 3;
-			Owner.mi.Rows[RowIndex].HeaderCell.Value = StringTable.akg(612247044);
-			Owner.mi.Rows[RowIndex].HeaderCell.ToolTipText = StringTable.akg(612247085);
+			Owner.plateSettingsGrid.Rows[RowIndex].HeaderCell.Value = StringTable.akg(612247044);
+			Owner.plateSettingsGrid.Rows[RowIndex].HeaderCell.ToolTipText = StringTable.akg(612247085);
 			RowIndex = 4;
 			// Rows 4 to 6 alone get the Thistle background and Purple selection colour, which sets
 			// them apart as a group. Their per-row style overrides the grid default.
-			Owner.mi.Rows[RowIndex].DefaultCellStyle.BackColor = Color.Thistle;
-			Owner.mi.Rows[RowIndex].DefaultCellStyle.SelectionBackColor = Color.Purple;
-			Owner.mi.Rows[RowIndex].HeaderCell.Value = StringTable.akg(612260336);
-			Owner.mi.Rows[RowIndex].HeaderCell.ToolTipText = StringTable.akg(612260243);
+			Owner.plateSettingsGrid.Rows[RowIndex].DefaultCellStyle.BackColor = Color.Thistle;
+			Owner.plateSettingsGrid.Rows[RowIndex].DefaultCellStyle.SelectionBackColor = Color.Purple;
+			Owner.plateSettingsGrid.Rows[RowIndex].HeaderCell.Value = StringTable.akg(612260336);
+			Owner.plateSettingsGrid.Rows[RowIndex].HeaderCell.ToolTipText = StringTable.akg(612260243);
 			RowIndex = 5;
-			Owner.mi.Rows[RowIndex].DefaultCellStyle.BackColor = Color.Thistle;
-			Owner.mi.Rows[RowIndex].DefaultCellStyle.SelectionBackColor = Color.Purple;
-			Owner.mi.Rows[RowIndex].HeaderCell.Value = StringTable.akg(612260168);
-			Owner.mi.Rows[RowIndex].HeaderCell.ToolTipText = StringTable.akg(612260203);
+			Owner.plateSettingsGrid.Rows[RowIndex].DefaultCellStyle.BackColor = Color.Thistle;
+			Owner.plateSettingsGrid.Rows[RowIndex].DefaultCellStyle.SelectionBackColor = Color.Purple;
+			Owner.plateSettingsGrid.Rows[RowIndex].HeaderCell.Value = StringTable.akg(612260168);
+			Owner.plateSettingsGrid.Rows[RowIndex].HeaderCell.ToolTipText = StringTable.akg(612260203);
 			RowIndex = 6;
-			Owner.mi.Rows[RowIndex].DefaultCellStyle.BackColor = Color.Thistle;
-			Owner.mi.Rows[RowIndex].DefaultCellStyle.SelectionBackColor = Color.Purple;
-			Owner.mi.Rows[RowIndex].HeaderCell.Value = StringTable.akg(612260055);
-			Owner.mi.Rows[RowIndex].HeaderCell.ToolTipText = StringTable.akg(612260082);
+			Owner.plateSettingsGrid.Rows[RowIndex].DefaultCellStyle.BackColor = Color.Thistle;
+			Owner.plateSettingsGrid.Rows[RowIndex].DefaultCellStyle.SelectionBackColor = Color.Purple;
+			Owner.plateSettingsGrid.Rows[RowIndex].HeaderCell.Value = StringTable.akg(612260055);
+			Owner.plateSettingsGrid.Rows[RowIndex].HeaderCell.ToolTipText = StringTable.akg(612260082);
 			RowIndex = 7;
-			Owner.mi.Rows[RowIndex].HeaderCell.Value = StringTable.akg(612259939);
-			Owner.mi.Rows[RowIndex].HeaderCell.ToolTipText = StringTable.akg(612259966);
+			Owner.plateSettingsGrid.Rows[RowIndex].HeaderCell.Value = StringTable.akg(612259939);
+			Owner.plateSettingsGrid.Rows[RowIndex].HeaderCell.ToolTipText = StringTable.akg(612259966);
 			RowIndex = 8;
-			Owner.mi.Rows[RowIndex].HeaderCell.Value = StringTable.akg(612260801);
-			Owner.mi.Rows[RowIndex].HeaderCell.ToolTipText = StringTable.akg(612260835);
+			Owner.plateSettingsGrid.Rows[RowIndex].HeaderCell.Value = StringTable.akg(612260801);
+			Owner.plateSettingsGrid.Rows[RowIndex].HeaderCell.ToolTipText = StringTable.akg(612260835);
 			RowIndex = 9;
-			Owner.mi.Rows[RowIndex].HeaderCell.Value = StringTable.akg(612260779);
-			Owner.mi.Rows[RowIndex].HeaderCell.ToolTipText = StringTable.akg(612260681);
+			Owner.plateSettingsGrid.Rows[RowIndex].HeaderCell.Value = StringTable.akg(612260779);
+			Owner.plateSettingsGrid.Rows[RowIndex].HeaderCell.ToolTipText = StringTable.akg(612260681);
 		}
 	}
 
@@ -623,13 +623,13 @@ public sealed partial class MainForm : Form
 		internal void CaptureState()
 		{
 			ComboIndex = Owner.acl(Owner.mg);
-			RowCount = Owner.mi.Rows.Count;
+			RowCount = Owner.plateSettingsGrid.Rows.Count;
 		}
 
 		internal void WriteFirstCell()
 		{
 			double value;
-			System.Windows.Forms.DataGridViewCell dataGridViewCell = Owner.mi[0, ColumnIndex];
+			System.Windows.Forms.DataGridViewCell dataGridViewCell = Owner.plateSettingsGrid[0, ColumnIndex];
 
             // Unboxing needs PendingValue to hold a boxed double exactly. A boxed int or float
             // throws InvalidCastException instead of converting.
@@ -641,7 +641,7 @@ public sealed partial class MainForm : Form
 		internal void WriteSecondCell()
 		{
 			double value;
-			System.Windows.Forms.DataGridViewCell dataGridViewCell = Owner.mi[0, ColumnIndex];
+			System.Windows.Forms.DataGridViewCell dataGridViewCell = Owner.plateSettingsGrid[0, ColumnIndex];
 
             value = (double)PendingValue;
 
@@ -651,7 +651,7 @@ public sealed partial class MainForm : Form
 		internal void WriteThirdCell()
 		{
 			double value;
-			System.Windows.Forms.DataGridViewCell dataGridViewCell = Owner.mi[0, ColumnIndex];
+			System.Windows.Forms.DataGridViewCell dataGridViewCell = Owner.plateSettingsGrid[0, ColumnIndex];
 
             value = (double)PendingValue;
 
@@ -661,7 +661,7 @@ public sealed partial class MainForm : Form
 		internal void WriteFourthCell()
 		{
 			int value;
-			System.Windows.Forms.DataGridViewCell dataGridViewCell = Owner.mi[0, ColumnIndex];
+			System.Windows.Forms.DataGridViewCell dataGridViewCell = Owner.plateSettingsGrid[0, ColumnIndex];
 
 			// Unlike the three writers above, this one expects a boxed int. A boxed double here
 			// throws InvalidCastException.
@@ -675,7 +675,7 @@ public sealed partial class MainForm : Form
 			// Adding a double to a string concatenates rather than adds. Both numbers are
 			// formatted with the current culture, and the separator between them comes from the
 			// string table.
-			Owner.mi[0, ColumnIndex].Value = First + StringTable.akg(612244011) + RatioB;
+			Owner.plateSettingsGrid[0, ColumnIndex].Value = First + StringTable.akg(612244011) + RatioB;
 		}
 	}
 }

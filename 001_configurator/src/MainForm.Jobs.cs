@@ -54,20 +54,20 @@ public sealed partial class MainForm
         new NumberedRowBuilder { owner = this, rowCount = configurator.global.CodeList.Count }.BuildNumberedRows();
         new RowLayoutWriter { OwnerForm = this, RowCount = 1 }.ResetHeaderRows();
         new TooltipRowWriter { OwnerForm = this, RowCount = 9 }.FillRowHeaders();
-        settingsTableRows = NamedRows<stagesettingstablerows>(jx);
-        NamedRows<dispparamssettingstablerows>(lo);
+        settingsTableRows = NamedRows<stagesettingstablerows>(stageSettingsGrid);
+        NamedRows<dispparamssettingstablerows>(dispParamsGrid);
         NamedRows<dispoptssettingstablerows>(dddispoptionssettings);
 
         var pcw = new PrimaryCellWriter { Owner = this };
         pcw.CaptureRowCount();
-        FillTable(pc, typeof(dpfsparamstablerows), 0, (row, value) =>
+        FillTable(dpfsParamsGrid, typeof(dpfsparamstablerows), 0, (row, value) =>
         {
             pcw.RowIndex = row;
             pcw.CellValue = value;
             Write(value, pcw.WriteDoubleCell, pcw.WriteIntCell, pcw.WriteBoolCell);
         });
         var hnw = new ThirdGridValueWriter { Owner = this };
-        FillTable(hn, typeof(fsparamstablerows), 0, (row, value) =>
+        FillTable(fsParamsGrid, typeof(fsparamstablerows), 0, (row, value) =>
         {
             hnw.ColumnIndex = row;
             hnw.FirstValue = value as double? ?? 0;
@@ -76,7 +76,7 @@ public sealed partial class MainForm
         });
         var miw = new CellWriter { Owner = this };
         miw.CaptureState();
-        FillTable(mi, typeof(platesettingstablerows), 0, (row, value) =>
+        FillTable(plateSettingsGrid, typeof(platesettingstablerows), 0, (row, value) =>
         {
             miw.ColumnIndex = row;
             miw.PendingValue = value;
@@ -84,7 +84,7 @@ public sealed partial class MainForm
         });
         var qgw = new TertiaryNozzleWriter { Owner = this };
         qgw.CaptureRowCount();
-        FillTable(qg, typeof(masksettablerows), 0, (row, value) =>
+        FillTable(maskSetGrid, typeof(masksettablerows), 0, (row, value) =>
         {
             qgw.RowIndex = row;
             qgw.CellValue = value;
@@ -92,7 +92,7 @@ public sealed partial class MainForm
         });
         var ozw = new SecondaryCellWriter { Owner = this };
         ozw.CaptureRowCount();
-        FillTable(oz, typeof(nozparamstablerows), 0, (row, value) =>
+        FillTable(nozParamsGrid, typeof(nozparamstablerows), 0, (row, value) =>
         {
             ozw.RowIndex = row;
             ozw.CellValue = value;
@@ -101,7 +101,7 @@ public sealed partial class MainForm
         // The indexers of these two writers take RowIndex as the column and ColumnIndex as the row.
         var qnw = new QuaternaryCellWriter { Owner = this };
         qnw.CaptureRowCount();
-        FillTable(qn, typeof(dropvoltablerows), 0, (row, value) =>
+        FillTable(dropVolGrid, typeof(dropvoltablerows), 0, (row, value) =>
         {
             qnw.ColumnIndex = row;
             qnw.CellValue = value;
@@ -109,7 +109,7 @@ public sealed partial class MainForm
         });
         var lrw = new QuinaryCellWriter { Owner = this };
         lrw.CaptureRowCount();
-        FillTable(lr, typeof(stagepostablerows), 0, (row, value) =>
+        FillTable(stagePosGrid, typeof(stagepostablerows), 0, (row, value) =>
         {
             lrw.ColumnIndex = row;
             lrw.CellValue = value;
@@ -117,7 +117,7 @@ public sealed partial class MainForm
         });
         var lyw = new FirstGridValueWriter { Owner = this };
         lyw.CaptureItemCount();
-        FillTable(ly, typeof(dvpconstantstablerows), 0, (row, value) =>
+        FillTable(dvpConstantsGrid, typeof(dvpconstantstablerows), 0, (row, value) =>
         {
             lyw.RowIndex = row;
             lyw.Value = value;
@@ -125,20 +125,20 @@ public sealed partial class MainForm
         });
         var ltw = new SecondGridValueWriter { Owner = this };
         ltw.CaptureItemCount();
-        FillTable(lt, typeof(dvpfreqtablerows), 0, (row, value) =>
+        FillTable(dvpFreqGrid, typeof(dvpfreqtablerows), 0, (row, value) =>
         {
             ltw.RowIndex = row;
             ltw.Value = value;
             Write(value, ltw.WriteFirstValue, null, null);
         });
-        FillTable(lt, typeof(dvpfreqtablerows), 1, (row, value) =>
+        FillTable(dvpFreqGrid, typeof(dvpfreqtablerows), 1, (row, value) =>
         {
             ltw.RowIndex = row;
             ltw.Value = value;
             Write(value, ltw.WriteSecondValue, null, null);
         });
         var low = new LoCellWriter { Owner = this };
-        FillTable(lo, typeof(dispparamssettingstablerows), 0, (row, value) =>
+        FillTable(dispParamsGrid, typeof(dispparamssettingstablerows), 0, (row, value) =>
         {
             low.RowIndex = row;
             low.CellValue = value;
@@ -152,7 +152,7 @@ public sealed partial class MainForm
             Write(value, null, ddw.WriteIntCell, ddw.WriteBoolCell);
         });
         var jxw = new GridRefresher { owner = this };
-        FillTable(jx, typeof(stagesettingstablerows), 0, (row, value) =>
+        FillTable(stageSettingsGrid, typeof(stagesettingstablerows), 0, (row, value) =>
         {
             jxw.rowIndex = row;
             jxw.pendingValue = value;
@@ -320,20 +320,20 @@ public sealed partial class MainForm
     /// </summary>
     private void CheckBlocks(object sender, EventArgs e)
     {
-        new GridColumnClearer { grid = ok }.ClearColumnTwo();
+        new GridColumnClearer { grid = blockCheckGrid }.ClearColumnTwo();
         bool failed = false;
-        for (int row = 0; row < ok.Rows.Count; row++)
+        for (int row = 0; row < blockCheckGrid.Rows.Count; row++)
         {
             if (oj.nh(BlockCheckId + 2 * row, true) is int status)
             {
-                new RowStatusPainter { grid = ok, rowIndex = row, statusCode = status }.ApplyStatusColor();
+                new RowStatusPainter { grid = blockCheckGrid, rowIndex = row, statusCode = status }.ApplyStatusColor();
                 failed |= status == (int)BlockCheckProgress.Failed;
             }
         }
         if (failed)
         {
             configurator.global.ShowMessage(StringTable.akg(612239759));
-            configurator.global.ShowOverlay(ok.PointToScreen(Point.Empty), 3000, 1);
+            configurator.global.ShowOverlay(blockCheckGrid.PointToScreen(Point.Empty), 3000, 1);
         }
         else
         {

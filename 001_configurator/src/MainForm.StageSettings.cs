@@ -149,7 +149,7 @@ public sealed partial class MainForm : Form
         }
         internal void CaptureRowCount()
         {
-            savedRowCount = owner.jx.Rows.Count;
+            savedRowCount = owner.stageSettingsGrid.Rows.Count;
         }
         internal void PushDoubleToCell1()
         {
@@ -159,91 +159,91 @@ public sealed partial class MainForm : Form
             value = (double)pendingValue;
             // The cell is made editable again and its colour is reset, undoing the greyed
             // read-only state set when a property is absent.
-            owner.jx[0, rowIndex].Value = value.ToString();
-            owner.jx[0, rowIndex].ReadOnly = false;
-            owner.jx[0, rowIndex].Style.BackColor = Color.Empty;
+            owner.stageSettingsGrid[0, rowIndex].Value = value.ToString();
+            owner.stageSettingsGrid[0, rowIndex].ReadOnly = false;
+            owner.stageSettingsGrid[0, rowIndex].Style.BackColor = Color.Empty;
         }
         internal void PushDoubleToCell2()
         {
             double value;
             value = (double)pendingValue;
-            owner.jx[0, rowIndex].Value = value.ToString();
-            owner.jx[0, rowIndex].ReadOnly = false;
-            owner.jx[0, rowIndex].Style.BackColor = Color.Empty;
+            owner.stageSettingsGrid[0, rowIndex].Value = value.ToString();
+            owner.stageSettingsGrid[0, rowIndex].ReadOnly = false;
+            owner.stageSettingsGrid[0, rowIndex].Style.BackColor = Color.Empty;
         }
         internal void PushDoubleToCell3()
         {
             double value;
             value = (double)pendingValue;
-            owner.jx[0, rowIndex].Value = value.ToString();
+            owner.stageSettingsGrid[0, rowIndex].Value = value.ToString();
         }
         internal void PushDoubleToCell4()
         {
             double value;
             value = (double)pendingValue;
-            owner.jx[0, rowIndex].Value = value.ToString();
+            owner.stageSettingsGrid[0, rowIndex].Value = value.ToString();
         }
         internal void PushIntToCell1()
         {
             int value;
             // pendingValue must be a boxed int here, and a boxed short or long will not unbox.
             value = (int)pendingValue;
-            owner.jx[0, rowIndex].Value = value.ToString();
+            owner.stageSettingsGrid[0, rowIndex].Value = value.ToString();
         }
         internal void PushIntToCell2()
         {
             int value;
             value = (int)pendingValue;
-            owner.jx[0, rowIndex].Value = value.ToString();
+            owner.stageSettingsGrid[0, rowIndex].Value = value.ToString();
         }
         internal void PushIntToCell3()
         {
             int value;
             value = (int)pendingValue;
-            owner.jx[0, rowIndex].Value = value.ToString();
+            owner.stageSettingsGrid[0, rowIndex].Value = value.ToString();
         }
         internal void PushIntToCell4()
         {
             int value;
             value = (int)pendingValue;
-            owner.jx[0, rowIndex].Value = value.ToString();
+            owner.stageSettingsGrid[0, rowIndex].Value = value.ToString();
         }
         internal void PushIntToCell5()
         {
             int value;
             value = (int)pendingValue;
-            owner.jx[0, rowIndex].Value = value.ToString();
+            owner.stageSettingsGrid[0, rowIndex].Value = value.ToString();
         }
         internal void PushIntToCell6()
         {
             int value;
             value = (int)pendingValue;
-            owner.jx[0, rowIndex].Value = value.ToString();
+            owner.stageSettingsGrid[0, rowIndex].Value = value.ToString();
         }
         internal void PushIntToCell7()
         {
             int value;
             value = (int)pendingValue;
-            owner.jx[0, rowIndex].Value = value.ToString();
+            owner.stageSettingsGrid[0, rowIndex].Value = value.ToString();
         }
         internal void PushIntToCell8()
         {
             int value;
             value = (int)pendingValue;
-            owner.jx[0, rowIndex].Value = value.ToString();
+            owner.stageSettingsGrid[0, rowIndex].Value = value.ToString();
         }
         internal void PushBoolToCell1()
         {
             bool value;
             // The cell shows bool.ToString(), which is "True" or "False" regardless of culture.
             value = (bool)pendingValue;
-            owner.jx[0, rowIndex].Value = value.ToString();
+            owner.stageSettingsGrid[0, rowIndex].Value = value.ToString();
         }
         internal void PushBoolToCell2()
         {
             bool value;
             value = (bool)pendingValue;
-            owner.jx[0, rowIndex].Value = value.ToString();
+            owner.stageSettingsGrid[0, rowIndex].Value = value.ToString();
         }
         internal void PushDoubleToCell5()
         {
@@ -251,97 +251,97 @@ public sealed partial class MainForm : Form
             value = (double)pendingValue;
             // double.ToString() uses the current culture, so the decimal separator in the cell
             // follows the user's regional settings.
-            owner.jx[0, rowIndex].Value = value.ToString();
+            owner.stageSettingsGrid[0, rowIndex].Value = value.ToString();
         }
         internal void PushDoubleToCell6()
         {
             double value;
             value = (double)pendingValue;
-            owner.jx[0, rowIndex].Value = value.ToString();
+            owner.stageSettingsGrid[0, rowIndex].Value = value.ToString();
         }
         internal void PushDoubleToCell7()
         {
             double value;
             value = (double)pendingValue;
-            owner.jx[0, rowIndex].Value = value.ToString();
+            owner.stageSettingsGrid[0, rowIndex].Value = value.ToString();
         }
         internal void PushDoubleToCell8()
         {
             double value;
             value = (double)pendingValue;
-            owner.jx[0, rowIndex].Value = value.ToString();
+            owner.stageSettingsGrid[0, rowIndex].Value = value.ToString();
         }
         internal void PushDoubleToCell9()
         {
             double value;
             value = (double)pendingValue;
-            owner.jx[0, rowIndex].Value = value.ToString();
+            owner.stageSettingsGrid[0, rowIndex].Value = value.ToString();
         }
         internal void PushDoubleToCell10()
         {
             double value;
             value = (double)pendingValue;
-            owner.jx[0, rowIndex].Value = value.ToString();
+            owner.stageSettingsGrid[0, rowIndex].Value = value.ToString();
         }
         internal void PushDoubleToCell11()
         {
             double value;
             value = (double)pendingValue;
-            owner.jx[0, rowIndex].Value = value.ToString();
+            owner.stageSettingsGrid[0, rowIndex].Value = value.ToString();
         }
         internal void PushDoubleToCell12()
         {
             double value;
             value = (double)pendingValue;
-            owner.jx[0, rowIndex].Value = value.ToString();
+            owner.stageSettingsGrid[0, rowIndex].Value = value.ToString();
         }
         internal void PushDoubleToCell13()
         {
             double value;
             value = (double)pendingValue;
-            owner.jx[0, rowIndex].Value = value.ToString();
+            owner.stageSettingsGrid[0, rowIndex].Value = value.ToString();
         }
         internal void PushDoubleToCell14()
         {
             double value;
             value = (double)pendingValue;
-            owner.jx[0, rowIndex].Value = value.ToString();
+            owner.stageSettingsGrid[0, rowIndex].Value = value.ToString();
         }
         internal void PushDoubleToCell15()
         {
             double value;
             value = (double)pendingValue;
-            owner.jx[0, rowIndex].Value = value.ToString();
+            owner.stageSettingsGrid[0, rowIndex].Value = value.ToString();
         }
         internal void PushDoubleToCell16()
         {
             double value;
             value = (double)pendingValue;
-            owner.jx[0, rowIndex].Value = value.ToString();
+            owner.stageSettingsGrid[0, rowIndex].Value = value.ToString();
         }
         internal void PushDoubleToCell17()
         {
             double value;
             value = (double)pendingValue;
-            owner.jx[0, rowIndex].Value = value.ToString();
+            owner.stageSettingsGrid[0, rowIndex].Value = value.ToString();
         }
         internal void PushDoubleToCell18()
         {
             double value;
             value = (double)pendingValue;
-            owner.jx[0, rowIndex].Value = value.ToString();
+            owner.stageSettingsGrid[0, rowIndex].Value = value.ToString();
         }
         internal void PushDoubleToCell19()
         {
             double value;
             value = (double)pendingValue;
-            owner.jx[0, rowIndex].Value = value.ToString();
+            owner.stageSettingsGrid[0, rowIndex].Value = value.ToString();
         }
         internal void PushDoubleToCell20()
         {
             double value;
             value = (double)pendingValue;
-            owner.jx[0, rowIndex].Value = value.ToString();
+            owner.stageSettingsGrid[0, rowIndex].Value = value.ToString();
         }
         internal void RefreshStageSettingsRows()
         {
@@ -353,9 +353,9 @@ public sealed partial class MainForm : Form
             {
                 // A missing property is shown as an empty, read-only, greyed cell so the user
                 // cannot type a value that has nowhere to go.
-                owner.jx[0, rowIndex].Value = string.Empty;
-                owner.jx[0, rowIndex].ReadOnly = true;
-                owner.jx[0, rowIndex].Style.BackColor = SystemColors.Control;
+                owner.stageSettingsGrid[0, rowIndex].Value = string.Empty;
+                owner.stageSettingsGrid[0, rowIndex].ReadOnly = true;
+                owner.stageSettingsGrid[0, rowIndex].Style.BackColor = SystemColors.Control;
             }
             //machines before 8.8.3 don't have the penToPenSpacing so need to protect from being
             //called - we can't check at the callsite here as what is checked is the call to controlBoardPropertyIsMissing
@@ -363,9 +363,9 @@ public sealed partial class MainForm : Form
             rowIndex = owner.settingsTableRows.IndexOf(MainForm.stagesettingstablerows.penpenspacing);
             if (rowIndex >= 0)
             {
-                owner.jx[0, rowIndex].Value = string.Empty;
-                owner.jx[0, rowIndex].ReadOnly = true;
-                owner.jx[0, rowIndex].Style.BackColor = SystemColors.Control;
+                owner.stageSettingsGrid[0, rowIndex].Value = string.Empty;
+                owner.stageSettingsGrid[0, rowIndex].ReadOnly = true;
+                owner.stageSettingsGrid[0, rowIndex].Style.BackColor = SystemColors.Control;
             }
             rowIndex = owner.settingsTableRows.IndexOf(MainForm.stagesettingstablerows.stagecalfactorx);
             if (rowIndex >= 0)
@@ -377,7 +377,7 @@ public sealed partial class MainForm : Form
                     // Runs the cell write on the grid's UI thread and blocks until it finishes.
                     // pendingValue and rowIndex are shared fields, so they must not be reassigned
                     // before Invoke returns, or the delegate would read the next row's values.
-                    this.owner.jx.Invoke(new MethodInvoker(this.PushDoubleToCell21));
+                    this.owner.stageSettingsGrid.Invoke(new MethodInvoker(this.PushDoubleToCell21));
                 }
             }
             rowIndex = owner.settingsTableRows.IndexOf(MainForm.stagesettingstablerows.stagecalfactory);
@@ -389,7 +389,7 @@ public sealed partial class MainForm : Form
                     // Same hand-off as the X factor. rowIndex was just overwritten with the Y row,
                     // which is only correct because the previous Invoke already completed
                     // synchronously.
-                    this.owner.jx.Invoke(new MethodInvoker(this.PushDoubleToCell22));
+                    this.owner.stageSettingsGrid.Invoke(new MethodInvoker(this.PushDoubleToCell22));
                 }
             }
         }
@@ -397,13 +397,13 @@ public sealed partial class MainForm : Form
         {
             double value;
             value = (double)pendingValue;
-            this.owner.jx[0, this.rowIndex].Value = value.ToString();
+            this.owner.stageSettingsGrid[0, this.rowIndex].Value = value.ToString();
         }
         internal void PushDoubleToCell22()
         {
             double value;
             value = (double)pendingValue;
-            this.owner.jx[0, this.rowIndex].Value = value.ToString();
+            this.owner.stageSettingsGrid[0, this.rowIndex].Value = value.ToString();
         }
         internal void PushArrayIntToCell1()
         {
@@ -412,83 +412,83 @@ public sealed partial class MainForm : Form
             // thirdRowIndex, so pendingValues needs at least as many elements as rows being
             // filled, or IndexOutOfRangeException is thrown.
             value = (int)pendingValues[0];
-            owner.jx[0, rowIndex].Value = value.ToString();
+            owner.stageSettingsGrid[0, rowIndex].Value = value.ToString();
         }
         internal void PushArrayIntToCell2()
         {
             int value;
             value = (int)pendingValues[1];
-            owner.jx[0, secondRowIndex].Value = value.ToString();
+            owner.stageSettingsGrid[0, secondRowIndex].Value = value.ToString();
         }
         internal void PushArrayIntToCell3()
         {
             int value;
             value = (int)pendingValues[2];
-            owner.jx[0, thirdRowIndex].Value = value.ToString();
+            owner.stageSettingsGrid[0, thirdRowIndex].Value = value.ToString();
         }
         internal void PushArrayIntToCell4()
         {
             int value;
             value = (int)pendingValues[0];
-            owner.jx[0, rowIndex].Value = value.ToString();
+            owner.stageSettingsGrid[0, rowIndex].Value = value.ToString();
         }
         internal void PushArrayIntToCell5()
         {
             int value;
             value = (int)pendingValues[1];
-            owner.jx[0, secondRowIndex].Value = value.ToString();
+            owner.stageSettingsGrid[0, secondRowIndex].Value = value.ToString();
         }
         internal void PushArrayIntToCell6()
         {
             int value;
             value = (int)pendingValues[2];
-            owner.jx[0, thirdRowIndex].Value = value.ToString();
+            owner.stageSettingsGrid[0, thirdRowIndex].Value = value.ToString();
         }
         internal void PushArrayIntToCell7()
         {
             int value;
             value = (int)pendingValues[0];
-            owner.jx[0, rowIndex].Value = value.ToString();
+            owner.stageSettingsGrid[0, rowIndex].Value = value.ToString();
         }
         internal void PushArrayIntToCell8()
         {
             int value;
             value = (int)pendingValues[1];
-            owner.jx[0, secondRowIndex].Value = value.ToString();
+            owner.stageSettingsGrid[0, secondRowIndex].Value = value.ToString();
         }
         internal void SetStatusTextCell1()
         {
             // Writes a fixed status string instead of a value. The rowIndex and secondRowIndex
             // variants let the two rows of a pair be marked independently.
-            owner.jx[0, rowIndex].Value = StringTable.akg(612239849);
+            owner.stageSettingsGrid[0, rowIndex].Value = StringTable.akg(612239849);
         }
         internal void SetStatusTextCell2()
         {
-            owner.jx[0, secondRowIndex].Value = StringTable.akg(612239849);
+            owner.stageSettingsGrid[0, secondRowIndex].Value = StringTable.akg(612239849);
         }
         internal void SetStatusTextCell3()
         {
-            owner.jx[0, rowIndex].Value = StringTable.akg(612239860);
+            owner.stageSettingsGrid[0, rowIndex].Value = StringTable.akg(612239860);
         }
         internal void SetStatusTextCell4()
         {
-            owner.jx[0, secondRowIndex].Value = StringTable.akg(612239849);
+            owner.stageSettingsGrid[0, secondRowIndex].Value = StringTable.akg(612239849);
         }
         internal void SetStatusTextCell5()
         {
-            owner.jx[0, rowIndex].Value = StringTable.akg(612239849);
+            owner.stageSettingsGrid[0, rowIndex].Value = StringTable.akg(612239849);
         }
         internal void SetStatusTextCell6()
         {
-            owner.jx[0, secondRowIndex].Value = StringTable.akg(612239860);
+            owner.stageSettingsGrid[0, secondRowIndex].Value = StringTable.akg(612239860);
         }
         internal void SetStatusTextCell7()
         {
-            owner.jx[0, rowIndex].Value = StringTable.akg(612239860);
+            owner.stageSettingsGrid[0, rowIndex].Value = StringTable.akg(612239860);
         }
         internal void SetStatusTextCell8()
         {
-            owner.jx[0, secondRowIndex].Value = StringTable.akg(612239860);
+            owner.stageSettingsGrid[0, secondRowIndex].Value = StringTable.akg(612239860);
         }
         internal void PushArrayDoubleToCell1()
         {
@@ -496,97 +496,97 @@ public sealed partial class MainForm : Form
             // Only element 0 is used, so a longer array contributes only its first value to this
             // row.
             value = (double)pendingValues[0];
-            owner.jx[0, rowIndex].Value = value.ToString();
+            owner.stageSettingsGrid[0, rowIndex].Value = value.ToString();
         }
         internal void PushArrayDoubleToCell2()
         {
             double value;
             value = (double)pendingValues[0];
-            owner.jx[0, rowIndex].Value = value.ToString();
+            owner.stageSettingsGrid[0, rowIndex].Value = value.ToString();
         }
         internal void PushArrayDoubleToCell3()
         {
             double value;
             value = (double)pendingValues[0];
-            owner.jx[0, rowIndex].Value = value.ToString();
+            owner.stageSettingsGrid[0, rowIndex].Value = value.ToString();
         }
         internal void PushArrayDoubleToCell4()
         {
             double value;
             value = (double)pendingValues[0];
-            owner.jx[0, rowIndex].Value = value.ToString();
+            owner.stageSettingsGrid[0, rowIndex].Value = value.ToString();
         }
         internal void PushArrayDoubleToCell5()
         {
             double value;
             value = (double)pendingValues[0];
-            owner.jx[0, rowIndex].Value = value.ToString();
+            owner.stageSettingsGrid[0, rowIndex].Value = value.ToString();
         }
         internal void PushArrayDoubleToCell6()
         {
             double value;
             value = (double)pendingValues[0];
-            owner.jx[0, rowIndex].Value = value.ToString();
+            owner.stageSettingsGrid[0, rowIndex].Value = value.ToString();
         }
         internal void PushArrayDoubleToCell7()
         {
             double value;
             value = (double)pendingValues[0];
-            owner.jx[0, rowIndex].Value = value.ToString();
+            owner.stageSettingsGrid[0, rowIndex].Value = value.ToString();
         }
         internal void PushArrayDoubleToCell8()
         {
             double value;
             value = (double)pendingValues[0];
-            owner.jx[0, rowIndex].Value = value.ToString();
+            owner.stageSettingsGrid[0, rowIndex].Value = value.ToString();
         }
         internal void PushArrayDoubleToCell9()
         {
             double value;
             value = (double)pendingValues[0];
-            owner.jx[0, rowIndex].Value = value.ToString();
+            owner.stageSettingsGrid[0, rowIndex].Value = value.ToString();
         }
         internal void PushArrayDoubleToCell10()
         {
             double value;
             value = (double)pendingValues[0];
-            owner.jx[0, rowIndex].Value = value.ToString();
+            owner.stageSettingsGrid[0, rowIndex].Value = value.ToString();
         }
         internal void PushArrayDoubleToCell11()
         {
             double value;
             value = (double)pendingValues[0];
-            owner.jx[0, rowIndex].Value = value.ToString();
+            owner.stageSettingsGrid[0, rowIndex].Value = value.ToString();
         }
         internal void PushArrayDoubleToCell12()
         {
             double value;
             value = (double)pendingValues[0];
-            owner.jx[0, rowIndex].Value = value.ToString();
+            owner.stageSettingsGrid[0, rowIndex].Value = value.ToString();
         }
         internal void PushArrayDoubleToCell13()
         {
             double value;
             value = (double)pendingValues[0];
-            owner.jx[0, rowIndex].Value = value.ToString();
+            owner.stageSettingsGrid[0, rowIndex].Value = value.ToString();
         }
         internal void PushArrayDoubleToCell14()
         {
             double value;
             value = (double)pendingValues[0];
-            owner.jx[0, rowIndex].Value = value.ToString();
+            owner.stageSettingsGrid[0, rowIndex].Value = value.ToString();
         }
         internal void PushArrayDoubleToCell15()
         {
             double value;
             value = (double)pendingValues[0];
-            owner.jx[0, rowIndex].Value = value.ToString();
+            owner.stageSettingsGrid[0, rowIndex].Value = value.ToString();
         }
         internal void PushArrayDoubleToCell16()
         {
             double value;
             value = (double)pendingValues[0];
-            owner.jx[0, rowIndex].Value = value.ToString();
+            owner.stageSettingsGrid[0, rowIndex].Value = value.ToString();
         }
     }
 
@@ -690,15 +690,15 @@ public sealed partial class MainForm : Form
         public int rowIndex;
         internal void BuildNumberedRows()
         {
-            owner.ok.Rows.Clear();
-            owner.ok.Rows.Add(rowCount);
+            owner.blockCheckGrid.Rows.Clear();
+            owner.blockCheckGrid.Rows.Add(rowCount);
             //Create a header name
             for (rowIndex = 0; rowIndex < rowCount; rowIndex++)
             {
                 // Headers are numbered from 0, so with rowCount 3 the suffixes are 0, 1 and 2, and
                 // the same number is used in each tooltip.
-                owner.ok.Rows[rowIndex].HeaderCell.Value = StringTable.akg(612239548) + rowIndex.ToString();
-                owner.ok.Rows[rowIndex].HeaderCell.ToolTipText = StringTable.akg(612239443) + rowIndex.ToString();
+                owner.blockCheckGrid.Rows[rowIndex].HeaderCell.Value = StringTable.akg(612239548) + rowIndex.ToString();
+                owner.blockCheckGrid.Rows[rowIndex].HeaderCell.ToolTipText = StringTable.akg(612239443) + rowIndex.ToString();
             }
         }
     }

@@ -16,18 +16,18 @@ public class JobTests
         Ui.Run(() =>
         {
             MainForm form = Ui.ShownForm((221001, 7.5), (221003, 3), (225003, true), (224001, 12), (229001, 1.25), (229002, 2.5));
-            var pc = Ui.Field<DataGridView>(form, "pc");
-            Assert.Equal(14, pc.Rows.Count);
-            Assert.Equal(StringTable.akg(612250621), pc.Rows[0].HeaderCell.Value);
-            Assert.Equal(7.5.ToString(), Cell(form, "pc", 0, 0));
-            Assert.Equal("3", Cell(form, "pc", 0, 1));
-            Assert.Null(Cell(form, "pc", 0, 2));
-            Assert.Equal("True", Cell(form, "oz", 0, 1));
-            Assert.Equal(HPD.Common.NozzleInt2Str(12), Cell(form, "qg", 0, 0));
-            Assert.Equal(new[] { 1.25.ToString(), 2.5.ToString() }, new[] { Cell(form, "lt", 0, 0), Cell(form, "lt", 1, 0) });
-            Assert.Equal(10, Ui.Field<DataGridView>(form, "mi").Rows.Count);
+            var dpfsParamsGrid = Ui.Field<DataGridView>(form, "dpfsParamsGrid");
+            Assert.Equal(14, dpfsParamsGrid.Rows.Count);
+            Assert.Equal(StringTable.akg(612250621), dpfsParamsGrid.Rows[0].HeaderCell.Value);
+            Assert.Equal(7.5.ToString(), Cell(form, "dpfsParamsGrid", 0, 0));
+            Assert.Equal("3", Cell(form, "dpfsParamsGrid", 0, 1));
+            Assert.Null(Cell(form, "dpfsParamsGrid", 0, 2));
+            Assert.Equal("True", Cell(form, "nozParamsGrid", 0, 1));
+            Assert.Equal(HPD.Common.NozzleInt2Str(12), Cell(form, "maskSetGrid", 0, 0));
+            Assert.Equal(new[] { 1.25.ToString(), 2.5.ToString() }, new[] { Cell(form, "dvpFreqGrid", 0, 0), Cell(form, "dvpFreqGrid", 1, 0) });
+            Assert.Equal(10, Ui.Field<DataGridView>(form, "plateSettingsGrid").Rows.Count);
             Assert.Equal(9, Ui.Field<DataGridView>(form, "ddSettingsTable").Rows.Count);
-            Assert.Equal("stagecalfactorx", Ui.Field<DataGridView>(form, "jx").Rows[2].HeaderCell.Value);
+            Assert.Equal("stagecalfactorx", Ui.Field<DataGridView>(form, "stageSettingsGrid").Rows[2].HeaderCell.Value);
             form.Dispose();
         });
     }
@@ -39,11 +39,11 @@ public class JobTests
         {
             MainForm form = Ui.ShownForm((220039, 1.5));
             configurator.global.ActiveProfileValue.Properties.Remove(220041);
-            var jx = Ui.Field<DataGridView>(form, "jx");
-            Assert.Equal(1.5.ToString(), Cell(form, "jx", 0, 2));
-            Assert.Equal(1.0.ToString(), Cell(form, "jx", 0, 3));
-            Assert.True(jx[0, 0].ReadOnly);
-            Assert.Equal(SystemColors.Control, jx[0, 1].Style.BackColor);
+            var stageSettingsGrid = Ui.Field<DataGridView>(form, "stageSettingsGrid");
+            Assert.Equal(1.5.ToString(), Cell(form, "stageSettingsGrid", 0, 2));
+            Assert.Equal(1.0.ToString(), Cell(form, "stageSettingsGrid", 0, 3));
+            Assert.True(stageSettingsGrid[0, 0].ReadOnly);
+            Assert.Equal(SystemColors.Control, stageSettingsGrid[0, 1].Style.BackColor);
             form.Dispose();
         });
     }
@@ -54,12 +54,12 @@ public class JobTests
         Ui.Run(() =>
         {
             MainForm form = Ui.ShownForm((241001, (int)BlockCheckProgress.NotStarted), (241003, (int)BlockCheckProgress.Failed), (241005, (int)BlockCheckProgress.Passed));
-            var ok = Ui.Field<DataGridView>(form, "ok");
-            ok[2, 3].Value = "old";
+            var blockCheckGrid = Ui.Field<DataGridView>(form, "blockCheckGrid");
+            blockCheckGrid[2, 3].Value = "old";
             Ui.Click(form, "Block check");
-            Assert.Equal(new[] { Color.Empty, Color.Red, Color.LimeGreen }, Enumerable.Range(0, 3).Select(r => ok[2, r].Style.BackColor));
-            Assert.Equal(new[] { 612239744, 612239759, 612239770 }.Select(StringTable.akg), Enumerable.Range(0, 3).Select(r => (string)ok[2, r].Value));
-            Assert.Null(ok[2, 3].Value);
+            Assert.Equal(new[] { Color.Empty, Color.Red, Color.LimeGreen }, Enumerable.Range(0, 3).Select(r => blockCheckGrid[2, r].Style.BackColor));
+            Assert.Equal(new[] { 612239744, 612239759, 612239770 }.Select(StringTable.akg), Enumerable.Range(0, 3).Select(r => (string)blockCheckGrid[2, r].Value));
+            Assert.Null(blockCheckGrid[2, 3].Value);
             Assert.True(configurator.global.IsOverlayVisible());
 
             configurator.global.ActiveProfileValue.Properties[241003] = (int)BlockCheckProgress.Passed;

@@ -12,7 +12,8 @@ public class StartTests
         {
             HPD.Common.SetTierForTest(HPD.Common.Tier.Tier2);
             MainForm form = new MainForm();
-            string[] names = { "pc", "jx", "mi", "hn", "lt", "qg", "lr", "qn", "ly", "oz", "pl", "ok", "lo",
+            string[] names = { "dpfsParamsGrid", "stageSettingsGrid", "plateSettingsGrid", "fsParamsGrid", "dvpFreqGrid",
+                "maskSetGrid", "stagePosGrid", "dropVolGrid", "dvpConstantsGrid", "nozParamsGrid", "pl", "blockCheckGrid", "dispParamsGrid",
                 "dddispoptionssettings", "ddSettingsTable", "ddDispCurveTable", "oi", "mg", "ic", "oe",
                 "hz", "hv", "qy", "ke", "kc", "ie", "hp", "hu", "hx", "mm", "lblStatus" };
             foreach (string name in names)
