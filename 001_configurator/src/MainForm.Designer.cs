@@ -7,14 +7,14 @@ public sealed partial class MainForm
     private DataGridView dpfsParamsGrid, stageSettingsGrid, plateSettingsGrid, fsParamsGrid, dvpFreqGrid, maskSetGrid,
         stagePosGrid, dropVolGrid, dvpConstantsGrid, nozParamsGrid, pl, blockCheckGrid, dispParamsGrid;
     private DataGridView dddispoptionssettings, ddSettingsTable, ddDispCurveTable;
-    private ComboBox oi, mg, ic, oe;
-    private TextBox hz, hv, qy, ke, kc, ie;
+    private ComboBox channelCodeList, channelNameList, channelChooser, entryList;
+    private TextBox firstReadingBox, secondReadingBox, countBox, statusCountBox, storedCountBox, channelCodeBox;
     private Button hp, hu, hx, mm;
     private Label lblStatus;
 
-    private Label[] abn => labelGroup1;
+    private Label[] indicatorLabels => labelGroup1;
 
-    private Label[] abo => labelGroup2;
+    private Label[] valueLabels => labelGroup2;
 
     /// <summary>
     /// The device whose properties the grids show.
@@ -55,31 +55,31 @@ public sealed partial class MainForm
 
         var readings = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoScroll = true };
         readingsPage.Controls.Add(readings);
-        oe = NewControl<ComboBox>(readings, nameof(oe));
-        oi = NewControl<ComboBox>(readings, nameof(oi));
-        mg = NewControl<ComboBox>(readings, nameof(mg));
-        ic = NewControl<ComboBox>(readings, nameof(ic));
-        hz = NewControl<TextBox>(readings, nameof(hz));
-        hv = NewControl<TextBox>(readings, nameof(hv));
-        qy = NewControl<TextBox>(readings, nameof(qy));
-        ke = NewControl<TextBox>(readings, nameof(ke));
-        kc = NewControl<TextBox>(readings, nameof(kc));
-        ie = NewControl<TextBox>(readings, nameof(ie));
+        entryList = NewControl<ComboBox>(readings, nameof(entryList));
+        channelCodeList = NewControl<ComboBox>(readings, nameof(channelCodeList));
+        channelNameList = NewControl<ComboBox>(readings, nameof(channelNameList));
+        channelChooser = NewControl<ComboBox>(readings, nameof(channelChooser));
+        firstReadingBox = NewControl<TextBox>(readings, nameof(firstReadingBox));
+        secondReadingBox = NewControl<TextBox>(readings, nameof(secondReadingBox));
+        countBox = NewControl<TextBox>(readings, nameof(countBox));
+        statusCountBox = NewControl<TextBox>(readings, nameof(statusCountBox));
+        storedCountBox = NewControl<TextBox>(readings, nameof(storedCountBox));
+        channelCodeBox = NewControl<TextBox>(readings, nameof(channelCodeBox));
         hp = NewControl<Button>(readings, nameof(hp));
         hu = NewControl<Button>(readings, nameof(hu));
         hx = NewControl<Button>(readings, nameof(hx));
         mm = NewControl<Button>(readings, nameof(mm));
         for (int i = 0; i < labelGroup1.Length; i++)
         {
-            labelGroup1[i] = NewControl<Label>(readings, nameof(abn) + i);
-            labelGroup2[i] = NewControl<Label>(readings, nameof(abo) + i);
+            labelGroup1[i] = NewControl<Label>(readings, nameof(indicatorLabels) + i);
+            labelGroup2[i] = NewControl<Label>(readings, nameof(valueLabels) + i);
         }
         lblStatus = NewControl<Label>(readings, nameof(lblStatus));
         foreach (Button button in new[] { hp, hu, hx, mm })
         {
             button.Enabled = false;
         }
-        ic.SelectedIndexChanged += ChannelChosen;
+        channelChooser.SelectedIndexChanged += ChannelChosen;
 
         var commands = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true };
         NewCommand(commands, "Read", ReadReadings);
@@ -131,7 +131,7 @@ public sealed partial class MainForm
     /// </summary>
     private int bom()
     {
-        return oe.Items.Count;
+        return entryList.Items.Count;
     }
 
     /// <summary>
@@ -139,8 +139,8 @@ public sealed partial class MainForm
     /// </summary>
     private void aes()
     {
-        hz.Text = string.Empty;
-        hv.Text = string.Empty;
+        firstReadingBox.Text = string.Empty;
+        secondReadingBox.Text = string.Empty;
     }
 
     /// <summary>

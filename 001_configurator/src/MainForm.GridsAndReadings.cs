@@ -220,28 +220,28 @@ public sealed partial class MainForm : Form
 
 		internal void PaintGreen()
 		{
-            // LabelIndex must be a valid index into abn.
-            Owner.abn[LabelIndex].BackColor = Color.LightGreen;
+            // LabelIndex must be a valid index into indicatorLabels.
+            Owner.indicatorLabels[LabelIndex].BackColor = Color.LightGreen;
 		}
 
 		internal void PaintGray()
 		{
-            Owner.abn[LabelIndex].BackColor = Color.LightGray;
+            Owner.indicatorLabels[LabelIndex].BackColor = Color.LightGray;
 		}
 
 		internal void ShowLabelOne()
 		{
-			Owner.abn[LabelIndex].Visible = true;
+			Owner.indicatorLabels[LabelIndex].Visible = true;
 		}
 
 		internal void ShowLabelTwo()
 		{
-			Owner.abn[LabelIndex].Visible = true;
+			Owner.indicatorLabels[LabelIndex].Visible = true;
 		}
 
 		internal void ShowLabelThree()
 		{
-			Owner.abn[LabelIndex].Visible = true;
+			Owner.indicatorLabels[LabelIndex].Visible = true;
 		}
 	}
 
@@ -282,7 +282,7 @@ public sealed partial class MainForm : Form
             // double.
             text = (int)Value;
 
-            Owner.qy.Text = text.ToString();
+            Owner.countBox.Text = text.ToString();
 		}
 
 		internal void UpdateDisplay()
@@ -291,11 +291,11 @@ public sealed partial class MainForm : Form
 			// zero shows First.
 			if (IsSet == 0)
 			{
-				Owner.hz.Text = First.ToString(StringTable.akg(612247301));
+				Owner.firstReadingBox.Text = First.ToString(StringTable.akg(612247301));
 			}
 			else
 			{
-				Owner.hz.Text = StringTable.akg(612247314);
+				Owner.firstReadingBox.Text = StringTable.akg(612247314);
 			}
 		}
 
@@ -303,20 +303,20 @@ public sealed partial class MainForm : Form
 		{
 			if (IsSet == 0)
 			{
-				Owner.hv.Text = Second.ToString(StringTable.akg(612247301));
-				Owner.hz.Text = First.ToString(StringTable.akg(612247301));
-				// The third value is appended after First has been written, so hz then holds
-				// First, a separator and Third. The order of these steps matters.
+				Owner.secondReadingBox.Text = Second.ToString(StringTable.akg(612247301));
+				Owner.firstReadingBox.Text = First.ToString(StringTable.akg(612247301));
+				// The third value is appended after First has been written, so firstReadingBox then
+				// holds First, a separator and Third. The order of these steps matters.
 				if (HasThird)
 				{
-					System.Windows.Forms.TextBox textBox = Owner.hz;
+					System.Windows.Forms.TextBox textBox = Owner.firstReadingBox;
 					textBox.Text = textBox.Text + StringTable.akg(612244011) + Third.ToString(StringTable.akg(612247301));
 				}
 			}
 			else
 			{
-				Owner.hv.Text = StringTable.akg(612247314);
-				Owner.hz.Text = StringTable.akg(612247314);
+				Owner.secondReadingBox.Text = StringTable.akg(612247314);
+				Owner.firstReadingBox.Text = StringTable.akg(612247314);
 			}
 		}
 	}
@@ -331,9 +331,9 @@ public sealed partial class MainForm : Form
 
 		internal void SetLabelText()
 		{
-			// Index selects both the label and its value, so abo and Values must be aligned and
-			// Index must be in range for both.
-			Owner.abo[Index].Text = Values[Index].ToString() + StringTable.akg(612247320);
+			// Index selects both the label and its value, so valueLabels and Values must be aligned
+			// and Index must be in range for both.
+			Owner.valueLabels[Index].Text = Values[Index].ToString() + StringTable.akg(612247320);
 		}
 	}
 
@@ -347,29 +347,29 @@ public sealed partial class MainForm : Form
 
 		internal void ClearInput()
 		{
-			Owner.ie.Text = string.Empty;
+			Owner.channelCodeBox.Text = string.Empty;
 		}
 
 		internal void SelectFirstItem()
 		{
-			// This throws if ic has no items.
-			Owner.ic.SelectedIndex = 0;
+			// This throws if channelChooser has no items.
+			Owner.channelChooser.SelectedIndex = 0;
 		}
 
 		internal void WriteNumberToInput()
 		{
-			Owner.ie.Text = Number.ToString();
+			Owner.channelCodeBox.Text = Number.ToString();
 		}
 
 		internal void SelectItemAt()
 		{
-			// SelectedIndex must be -1 or below the item count of ic, or the setter throws.
-			Owner.ic.SelectedIndex = SelectedIndex;
+			// SelectedIndex must be -1 or below the item count of channelChooser, or the setter throws.
+			Owner.channelChooser.SelectedIndex = SelectedIndex;
 		}
 
 		internal void ResetNumberInput()
 		{
-			Owner.ie.Text = Number.ToString();
+			Owner.channelCodeBox.Text = Number.ToString();
 		}
 	}
 
@@ -500,12 +500,12 @@ public sealed partial class MainForm : Form
 
 		internal void WriteValueText()
 		{
-			Owner.ke.Text = Value.ToString();
+			Owner.statusCountBox.Text = Value.ToString();
 		}
 
 		internal void ClearStatusText()
 		{
-			Owner.ke.Text = StringTable.akg(612247314);
+			Owner.statusCountBox.Text = StringTable.akg(612247314);
 		}
 
 		internal void WriteStoredText()
@@ -514,7 +514,7 @@ public sealed partial class MainForm : Form
             // StoredValue must be a boxed int, as the unboxing cast allows no conversion.
             text = (int)StoredValue;
 
-            Owner.kc.Text = text.ToString();
+            Owner.storedCountBox.Text = text.ToString();
 		}
 	}
 
@@ -584,22 +584,22 @@ public sealed partial class MainForm : Form
 
 		internal void ClearItems()
 		{
-			Owner.mg.Items.Clear();
+			Owner.channelNameList.Items.Clear();
 		}
 
 		internal void AddItem()
 		{
 			// Items are appended in call order, so ClearItems must run first to avoid duplicates.
-			int num = Owner.mg.Items.Add(Item);
+			int num = Owner.channelNameList.Items.Add(Item);
 		}
 
 		internal void SelectDefault()
 		{
 			// A default is picked only when Codes has entries and nothing is selected yet, so an
 			// existing choice is kept. Codes must not be null, or Length throws.
-			if (Codes.Length != 0 && Owner.mg.SelectedIndex < 0)
+			if (Codes.Length != 0 && Owner.channelNameList.SelectedIndex < 0)
 			{
-				Owner.mg.SelectedIndex = 0;
+				Owner.channelNameList.SelectedIndex = 0;
 			}
 		}
 	}
@@ -622,7 +622,7 @@ public sealed partial class MainForm : Form
 
 		internal void CaptureState()
 		{
-			ComboIndex = Owner.acl(Owner.mg);
+			ComboIndex = Owner.acl(Owner.channelNameList);
 			RowCount = Owner.plateSettingsGrid.Rows.Count;
 		}
 

@@ -233,19 +233,19 @@ public sealed partial class MainForm
             new ItemAdder { owner = codes, itemNumber = code }.AddNumberItem();
         }
         codes.SelectFirstItem();
-        ic.Items.Clear();
-        ic.Items.AddRange(configurator.global.ResourceNames.ToArray());
+        channelChooser.Items.Clear();
+        channelChooser.Items.AddRange(configurator.global.ResourceNames.ToArray());
         var input = new InputFieldResetter { Owner = this };
         input.ClearInput();
         input.SelectFirstItem();
     }
 
     /// <summary>
-    /// The code of the channel chosen in ic goes into the input field.
+    /// The code of the channel chosen in channelChooser goes into the input field.
     /// </summary>
     private void ChannelChosen(object sender, EventArgs e)
     {
-        var input = new InputFieldResetter { Owner = this, SelectedIndex = ic.SelectedIndex };
+        var input = new InputFieldResetter { Owner = this, SelectedIndex = channelChooser.SelectedIndex };
         if (input.SelectedIndex >= 0)
         {
             input.Number = configurator.global.CodeList[input.SelectedIndex];
@@ -296,7 +296,7 @@ public sealed partial class MainForm
         status.RefreshView();
         var labels = new LabelTextUpdater { Owner = this, Values = values.Select(v => v ?? 0).ToArray() };
         var painter = new IndicatorLabelPainter { Owner = this };
-        for (int i = 0; i < abn.Length; i++)
+        for (int i = 0; i < indicatorLabels.Length; i++)
         {
             painter.LabelIndex = i;
             painter.ShowLabelOne();

@@ -145,7 +145,7 @@ public sealed partial class MainForm : Form
         internal void CaptureSelectionState()
         {
             savedCount = owner.bom();
-            savedSelectedIndex = owner.oe.SelectedIndex;
+            savedSelectedIndex = owner.entryList.SelectedIndex;
         }
         internal void CaptureRowCount()
         {
@@ -596,7 +596,7 @@ public sealed partial class MainForm : Form
         public int[] items;
         internal void ClearListItems()
         {
-            owner.oi.Items.Clear();
+            owner.channelCodeList.Items.Clear();
         }
         internal void SelectFirstItem()
         {
@@ -604,9 +604,9 @@ public sealed partial class MainForm : Form
             // yet, so an existing user selection is kept.
             if (items.Length > 0)
             {
-                if (owner.oi.SelectedIndex < 0)
+                if (owner.channelCodeList.SelectedIndex < 0)
                 {
-                    owner.oi.SelectedIndex = 0;
+                    owner.channelCodeList.SelectedIndex = 0;
                 }
             }
         }
@@ -619,7 +619,7 @@ public sealed partial class MainForm : Form
         {
             // Items are added as decimal text, so any later parsing of the selected item has to
             // convert them back to int.
-            owner.owner.oi.Items.Add(itemNumber.ToString());
+            owner.owner.channelCodeList.Items.Add(itemNumber.ToString());
         }
     }
 

@@ -130,16 +130,16 @@ public class JobTests
         Ui.Run(() =>
         {
             MainForm form = Ui.ShownForm((240001, 42), (240003, 1.5), (240005, 2.5), (240009, 9));
-            Assert.Equal(configurator.global.ResourceNames, Ui.Field<ComboBox>(form, "mg").Items.Cast<string>());
-            Assert.Equal(configurator.global.CodeList.Select(c => c.ToString()), Ui.Field<ComboBox>(form, "oi").Items.Cast<string>());
-            Ui.Field<ComboBox>(form, "ic").SelectedIndex = 2;
-            Assert.Equal("81", Ui.Field<TextBox>(form, "ie").Text);
+            Assert.Equal(configurator.global.ResourceNames, Ui.Field<ComboBox>(form, "channelNameList").Items.Cast<string>());
+            Assert.Equal(configurator.global.CodeList.Select(c => c.ToString()), Ui.Field<ComboBox>(form, "channelCodeList").Items.Cast<string>());
+            Ui.Field<ComboBox>(form, "channelChooser").SelectedIndex = 2;
+            Assert.Equal("81", Ui.Field<TextBox>(form, "channelCodeBox").Text);
 
             Ui.Click(form, "Read");
-            Assert.Equal("42", Ui.Field<TextBox>(form, "qy").Text);
-            Assert.Equal("42", Ui.Field<TextBox>(form, "ke").Text);
-            Assert.Equal("9", Ui.Field<TextBox>(form, "kc").Text);
-            Assert.Equal(1.5.ToString(StringTable.akg(612247301)), Ui.Field<TextBox>(form, "hz").Text);
+            Assert.Equal("42", Ui.Field<TextBox>(form, "countBox").Text);
+            Assert.Equal("42", Ui.Field<TextBox>(form, "statusCountBox").Text);
+            Assert.Equal("9", Ui.Field<TextBox>(form, "storedCountBox").Text);
+            Assert.Equal(1.5.ToString(StringTable.akg(612247301)), Ui.Field<TextBox>(form, "firstReadingBox").Text);
             Assert.True(Ui.Field<Button>(form, "hp").Enabled);
             Label[] indicators = Ui.Field<Label[]>(form, "labelGroup1");
             Assert.Equal(new[] { Color.LightGreen, Color.LightGreen, Color.LightGray }, indicators.Select(l => l.BackColor));

@@ -14,8 +14,9 @@ public class StartTests
             MainForm form = new MainForm();
             string[] names = { "dpfsParamsGrid", "stageSettingsGrid", "plateSettingsGrid", "fsParamsGrid", "dvpFreqGrid",
                 "maskSetGrid", "stagePosGrid", "dropVolGrid", "dvpConstantsGrid", "nozParamsGrid", "pl", "blockCheckGrid", "dispParamsGrid",
-                "dddispoptionssettings", "ddSettingsTable", "ddDispCurveTable", "oi", "mg", "ic", "oe",
-                "hz", "hv", "qy", "ke", "kc", "ie", "hp", "hu", "hx", "mm", "lblStatus" };
+                "dddispoptionssettings", "ddSettingsTable", "ddDispCurveTable", "channelCodeList", "channelNameList",
+                "channelChooser", "entryList", "firstReadingBox", "secondReadingBox", "countBox", "statusCountBox",
+                "storedCountBox", "channelCodeBox", "hp", "hu", "hx", "mm", "lblStatus" };
             foreach (string name in names)
             {
                 Control control = Ui.Field<Control>(form, name);
