@@ -19,7 +19,7 @@ public sealed partial class MainForm
     /// <summary>
     /// The device whose properties the grids show.
     /// </summary>
-    private HPD.D100 oj => configurator.global.ActiveProfileValue;
+    private HPD.D100 device => configurator.global.ActiveProfileValue;
 
     /// <summary>
     /// Builds the window: the settings grids on one page, the readings on the other.
@@ -129,7 +129,7 @@ public sealed partial class MainForm
     /// <summary>
     /// The number of entries in the entry list.
     /// </summary>
-    private int bom()
+    private int EntryCount()
     {
         return entryList.Items.Count;
     }
@@ -137,7 +137,7 @@ public sealed partial class MainForm
     /// <summary>
     /// Clears the readings before a new calculation.
     /// </summary>
-    private void aes()
+    private void ClearReadings()
     {
         firstReadingBox.Text = string.Empty;
         secondReadingBox.Text = string.Empty;
@@ -146,7 +146,7 @@ public sealed partial class MainForm
     /// <summary>
     /// Redraws the form with its new values.
     /// </summary>
-    private void aev()
+    private void RefreshView()
     {
         Refresh();
     }
@@ -154,7 +154,7 @@ public sealed partial class MainForm
     /// <summary>
     /// The selected index of a list.
     /// </summary>
-    private int acl(ComboBox list)
+    private int SelectedIndexOf(ComboBox list)
     {
         return list.SelectedIndex;
     }

@@ -263,7 +263,7 @@ public sealed partial class MainForm : Form
 
 		internal void ResetCalculation()
 		{
-			Owner.aes();
+			Owner.ClearReadings();
 		}
 
 		internal void EnableControls()
@@ -495,7 +495,7 @@ public sealed partial class MainForm : Form
 
 		internal void RefreshView()
 		{
-			Owner.aev();
+			Owner.RefreshView();
 		}
 
 		internal void WriteValueText()
@@ -622,7 +622,7 @@ public sealed partial class MainForm : Form
 
 		internal void CaptureState()
 		{
-			ComboIndex = Owner.acl(Owner.channelNameList);
+			ComboIndex = Owner.SelectedIndexOf(Owner.channelNameList);
 			RowCount = Owner.plateSettingsGrid.Rows.Count;
 		}
 

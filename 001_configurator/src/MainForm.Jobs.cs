@@ -185,7 +185,7 @@ public sealed partial class MainForm
     {
         for (int row = 0; row < grid.Rows.Count; row++)
         {
-            object value = oj.nh(SettingsTableIds[rows] + 2 * row + slot, true);
+            object value = device.nh(SettingsTableIds[rows] + 2 * row + slot, true);
             if (value != null)
             {
                 write(row, value);
@@ -259,9 +259,9 @@ public sealed partial class MainForm
     /// </summary>
     private void ReadReadings(object sender, EventArgs e)
     {
-        object count = oj.nh(ReadingsId, true);
-        double?[] values = { oj.nh(ReadingsId + 2, true) as double?, oj.nh(ReadingsId + 4, true) as double?, oj.nh(ReadingsId + 6, true) as double? };
-        object stored = oj.nh(ReadingsId + 8, true);
+        object count = device.nh(ReadingsId, true);
+        double?[] values = { device.nh(ReadingsId + 2, true) as double?, device.nh(ReadingsId + 4, true) as double?, device.nh(ReadingsId + 6, true) as double? };
+        object stored = device.nh(ReadingsId + 8, true);
         var reading = new ReadingTextUpdater
         {
             Owner = this,
@@ -324,7 +324,7 @@ public sealed partial class MainForm
         bool failed = false;
         for (int row = 0; row < blockCheckGrid.Rows.Count; row++)
         {
-            if (oj.nh(BlockCheckId + 2 * row, true) is int status)
+            if (device.nh(BlockCheckId + 2 * row, true) is int status)
             {
                 new RowStatusPainter { grid = blockCheckGrid, rowIndex = row, statusCode = status }.ApplyStatusColor();
                 failed |= status == (int)BlockCheckProgress.Failed;

@@ -144,7 +144,7 @@ public sealed partial class MainForm : Form
         /// </summary>
         internal void CaptureSelectionState()
         {
-            savedCount = owner.bom();
+            savedCount = owner.EntryCount();
             savedSelectedIndex = owner.entryList.SelectedIndex;
         }
         internal void CaptureRowCount()
@@ -371,7 +371,7 @@ public sealed partial class MainForm : Form
             if (rowIndex >= 0)
             {
                 //the idea behind having the buttons to reset the stage calibrations is to be able to fix problems with Stage movements
-                pendingValue = owner.oj.nh(220039, true);
+                pendingValue = owner.device.nh(220039, true);
                 if (pendingValue != null)
                 {
                     // Runs the cell write on the grid's UI thread and blocks until it finishes.
@@ -383,7 +383,7 @@ public sealed partial class MainForm : Form
             rowIndex = owner.settingsTableRows.IndexOf(MainForm.stagesettingstablerows.stagecalfactory);
             if (rowIndex >= 0)
             {
-                pendingValue = owner.oj.nh(220041, true);
+                pendingValue = owner.device.nh(220041, true);
                 if (pendingValue != null)
                 {
                     // Same hand-off as the X factor. rowIndex was just overwritten with the Y row,
