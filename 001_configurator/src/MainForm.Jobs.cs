@@ -58,105 +58,105 @@ public sealed partial class MainForm
         NamedRows<dispparamssettingstablerows>(dispParamsGrid);
         NamedRows<dispoptssettingstablerows>(dddispoptionssettings);
 
-        var pcw = new PrimaryCellWriter { Owner = this };
-        pcw.CaptureRowCount();
+        var dpfsParamsWriter = new PrimaryCellWriter { Owner = this };
+        dpfsParamsWriter.CaptureRowCount();
         FillTable(dpfsParamsGrid, typeof(dpfsparamstablerows), 0, (row, value) =>
         {
-            pcw.RowIndex = row;
-            pcw.CellValue = value;
-            Write(value, pcw.WriteDoubleCell, pcw.WriteIntCell, pcw.WriteBoolCell);
+            dpfsParamsWriter.RowIndex = row;
+            dpfsParamsWriter.CellValue = value;
+            Write(value, dpfsParamsWriter.WriteDoubleCell, dpfsParamsWriter.WriteIntCell, dpfsParamsWriter.WriteBoolCell);
         });
-        var hnw = new ThirdGridValueWriter { Owner = this };
+        var fsParamsWriter = new ThirdGridValueWriter { Owner = this };
         FillTable(fsParamsGrid, typeof(fsparamstablerows), 0, (row, value) =>
         {
-            hnw.ColumnIndex = row;
-            hnw.FirstValue = value as double? ?? 0;
-            hnw.SecondValue = value as int? ?? 0;
-            Write(value, hnw.WriteCellOne, hnw.WriteCellSix, null);
+            fsParamsWriter.ColumnIndex = row;
+            fsParamsWriter.FirstValue = value as double? ?? 0;
+            fsParamsWriter.SecondValue = value as int? ?? 0;
+            Write(value, fsParamsWriter.WriteCellOne, fsParamsWriter.WriteCellSix, null);
         });
-        var miw = new CellWriter { Owner = this };
-        miw.CaptureState();
+        var plateSettingsWriter = new CellWriter { Owner = this };
+        plateSettingsWriter.CaptureState();
         FillTable(plateSettingsGrid, typeof(platesettingstablerows), 0, (row, value) =>
         {
-            miw.ColumnIndex = row;
-            miw.PendingValue = value;
-            Write(value, miw.WriteFirstCell, miw.WriteFourthCell, null);
+            plateSettingsWriter.ColumnIndex = row;
+            plateSettingsWriter.PendingValue = value;
+            Write(value, plateSettingsWriter.WriteFirstCell, plateSettingsWriter.WriteFourthCell, null);
         });
-        var qgw = new TertiaryNozzleWriter { Owner = this };
-        qgw.CaptureRowCount();
+        var maskSetWriter = new TertiaryNozzleWriter { Owner = this };
+        maskSetWriter.CaptureRowCount();
         FillTable(maskSetGrid, typeof(masksettablerows), 0, (row, value) =>
         {
-            qgw.RowIndex = row;
-            qgw.CellValue = value;
-            Write(value, qgw.WriteDoubleCell, qgw.WriteNozzleCell, null);
+            maskSetWriter.RowIndex = row;
+            maskSetWriter.CellValue = value;
+            Write(value, maskSetWriter.WriteDoubleCell, maskSetWriter.WriteNozzleCell, null);
         });
-        var ozw = new SecondaryCellWriter { Owner = this };
-        ozw.CaptureRowCount();
+        var nozParamsWriter = new SecondaryCellWriter { Owner = this };
+        nozParamsWriter.CaptureRowCount();
         FillTable(nozParamsGrid, typeof(nozparamstablerows), 0, (row, value) =>
         {
-            ozw.RowIndex = row;
-            ozw.CellValue = value;
-            Write(value, ozw.WriteDoubleCell, null, ozw.WriteBoolCell);
+            nozParamsWriter.RowIndex = row;
+            nozParamsWriter.CellValue = value;
+            Write(value, nozParamsWriter.WriteDoubleCell, null, nozParamsWriter.WriteBoolCell);
         });
         // The indexers of these two writers take RowIndex as the column and ColumnIndex as the row.
-        var qnw = new QuaternaryCellWriter { Owner = this };
-        qnw.CaptureRowCount();
+        var dropVolWriter = new QuaternaryCellWriter { Owner = this };
+        dropVolWriter.CaptureRowCount();
         FillTable(dropVolGrid, typeof(dropvoltablerows), 0, (row, value) =>
         {
-            qnw.ColumnIndex = row;
-            qnw.CellValue = value;
-            Write(value, qnw.WriteDoubleCell, null, null);
+            dropVolWriter.ColumnIndex = row;
+            dropVolWriter.CellValue = value;
+            Write(value, dropVolWriter.WriteDoubleCell, null, null);
         });
-        var lrw = new QuinaryCellWriter { Owner = this };
-        lrw.CaptureRowCount();
+        var stagePosWriter = new QuinaryCellWriter { Owner = this };
+        stagePosWriter.CaptureRowCount();
         FillTable(stagePosGrid, typeof(stagepostablerows), 0, (row, value) =>
         {
-            lrw.ColumnIndex = row;
-            lrw.CellValue = value;
-            Write(value, lrw.WriteDoubleCell, null, null);
+            stagePosWriter.ColumnIndex = row;
+            stagePosWriter.CellValue = value;
+            Write(value, stagePosWriter.WriteDoubleCell, null, null);
         });
-        var lyw = new FirstGridValueWriter { Owner = this };
-        lyw.CaptureItemCount();
+        var dvpConstantsWriter = new FirstGridValueWriter { Owner = this };
+        dvpConstantsWriter.CaptureItemCount();
         FillTable(dvpConstantsGrid, typeof(dvpconstantstablerows), 0, (row, value) =>
         {
-            lyw.RowIndex = row;
-            lyw.Value = value;
-            Write(value, lyw.WriteFirstValue, null, null);
+            dvpConstantsWriter.RowIndex = row;
+            dvpConstantsWriter.Value = value;
+            Write(value, dvpConstantsWriter.WriteFirstValue, null, null);
         });
-        var ltw = new SecondGridValueWriter { Owner = this };
-        ltw.CaptureItemCount();
+        var dvpFreqWriter = new SecondGridValueWriter { Owner = this };
+        dvpFreqWriter.CaptureItemCount();
         FillTable(dvpFreqGrid, typeof(dvpfreqtablerows), 0, (row, value) =>
         {
-            ltw.RowIndex = row;
-            ltw.Value = value;
-            Write(value, ltw.WriteFirstValue, null, null);
+            dvpFreqWriter.RowIndex = row;
+            dvpFreqWriter.Value = value;
+            Write(value, dvpFreqWriter.WriteFirstValue, null, null);
         });
         FillTable(dvpFreqGrid, typeof(dvpfreqtablerows), 1, (row, value) =>
         {
-            ltw.RowIndex = row;
-            ltw.Value = value;
-            Write(value, ltw.WriteSecondValue, null, null);
+            dvpFreqWriter.RowIndex = row;
+            dvpFreqWriter.Value = value;
+            Write(value, dvpFreqWriter.WriteSecondValue, null, null);
         });
-        var low = new LoCellWriter { Owner = this };
+        var dispParamsWriter = new LoCellWriter { Owner = this };
         FillTable(dispParamsGrid, typeof(dispparamssettingstablerows), 0, (row, value) =>
         {
-            low.RowIndex = row;
-            low.CellValue = value;
-            Write(value, low.WriteDoubleCell, low.WriteIntCell, low.WriteBoolCell);
+            dispParamsWriter.RowIndex = row;
+            dispParamsWriter.CellValue = value;
+            Write(value, dispParamsWriter.WriteDoubleCell, dispParamsWriter.WriteIntCell, dispParamsWriter.WriteBoolCell);
         });
-        var ddw = new CellWriter { Owner = this };
+        var dispOptionsWriter = new CellWriter { Owner = this };
         FillTable(dddispoptionssettings, typeof(dispoptssettingstablerows), 0, (row, value) =>
         {
-            ddw.ColumnIndex = row;
-            ddw.PendingValue = value;
-            Write(value, null, ddw.WriteIntCell, ddw.WriteBoolCell);
+            dispOptionsWriter.ColumnIndex = row;
+            dispOptionsWriter.PendingValue = value;
+            Write(value, null, dispOptionsWriter.WriteIntCell, dispOptionsWriter.WriteBoolCell);
         });
-        var jxw = new GridRefresher { owner = this };
+        var stageSettingsWriter = new GridRefresher { owner = this };
         FillTable(stageSettingsGrid, typeof(stagesettingstablerows), 0, (row, value) =>
         {
-            jxw.rowIndex = row;
-            jxw.pendingValue = value;
-            Write(value, jxw.PushDoubleToCell1, jxw.PushIntToCell1, jxw.PushBoolToCell1);
+            stageSettingsWriter.rowIndex = row;
+            stageSettingsWriter.pendingValue = value;
+            Write(value, stageSettingsWriter.PushDoubleToCell1, stageSettingsWriter.PushIntToCell1, stageSettingsWriter.PushBoolToCell1);
         });
         RefreshStageCalibration();
         LoadChannelLists();
