@@ -76,13 +76,13 @@ namespace configurator
                     // The form is updated, shown and brought to front on the UI thread here.
                     overlayForm.Invoke(new MethodInvoker(() =>
                     {
-                        overlayForm.fw(aLocation, aPressTimeOut, aAuxMode);
+                        overlayForm.PlaceAt(aLocation, aPressTimeOut, aAuxMode);
                         overlayForm.Show();
                         overlayForm.BringToFront();
                     }));
                     return;                  
                 }
-                overlayForm.fw(aLocation, aPressTimeOut, aAuxMode);
+                overlayForm.PlaceAt(aLocation, aPressTimeOut, aAuxMode);
                 overlayForm.Show();
                 overlayForm.BringToFront();
             }
@@ -113,10 +113,10 @@ namespace configurator
             {
                 // Invoke blocks until the message is set on the form's thread, so the caller may
                 // rely on it being shown when this returns.
-                overlayForm.Invoke(new MethodInvoker(() => overlayForm.fw(aStr)));
+                overlayForm.Invoke(new MethodInvoker(() => overlayForm.SetMessage(aStr)));
                 return;
             }
-            overlayForm.fw(aStr);
+            overlayForm.SetMessage(aStr);
         }
 
         public static bool IsOverlayVisible()
