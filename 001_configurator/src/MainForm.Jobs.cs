@@ -352,21 +352,21 @@ public sealed partial class MainForm
     /// </summary>
     private void EnterText(object sender, EventArgs e)
     {
-        deviceSettings.ShowDialog(this);
-        new StatusWriter { OwnerForm = this, IsSuccess = deviceSettings.GetEnteredText().Length > 0 }.ApplyStatus();
+        textEntryDialog.ShowDialog(this);
+        new StatusWriter { OwnerForm = this, IsSuccess = textEntryDialog.GetEnteredText().Length > 0 }.ApplyStatus();
     }
 
     private void EnterBytes(object sender, EventArgs e)
     {
-        captureSettings = new ByteEntryForm();
-        bool entered = captureSettings.ShowDialog(this) == DialogResult.OK;
-        new StatusWriter { OwnerForm = this, IsSuccess = entered && captureSettings.GetEnteredBytes().Length > 0 }.ApplyStatus();
+        passwordDialog = new ByteEntryForm();
+        bool entered = passwordDialog.ShowDialog(this) == DialogResult.OK;
+        new StatusWriter { OwnerForm = this, IsSuccess = entered && passwordDialog.GetEnteredBytes().Length > 0 }.ApplyStatus();
     }
 
     private void ChooseOutputFile(object sender, EventArgs e)
     {
-        captureState = new OutputFileForm();
-        bool chosen = captureState.ShowDialog(this) == DialogResult.OK;
-        new StatusWriter { OwnerForm = this, IsSuccess = chosen && captureState.FileName.Length > 0 }.ApplyStatus();
+        outputFileDialog = new OutputFileForm();
+        bool chosen = outputFileDialog.ShowDialog(this) == DialogResult.OK;
+        new StatusWriter { OwnerForm = this, IsSuccess = chosen && outputFileDialog.FileName.Length > 0 }.ApplyStatus();
     }
 }

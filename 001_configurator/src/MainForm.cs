@@ -1124,13 +1124,9 @@ public sealed partial class MainForm : Form
 
 	private DataGridViewTextBoxColumn textColumn136;
 
-	/// <summary>
-	/// The names of these fields and their types do not match. Go by the type when tracing how they
-	/// are used.
-	/// </summary>
-	private ByteEntryForm captureSettings;
+	private ByteEntryForm passwordDialog;
 
-	private OutputFileForm captureState;
+	private OutputFileForm outputFileDialog;
 
 	private bool isInitialized = false;
 
@@ -1153,7 +1149,7 @@ public sealed partial class MainForm : Form
 	/// Created when the form is constructed, so it is never null, unlike channelConfig, which
 	/// starts out null.
 	/// </summary>
-	private TextEntryDialog deviceSettings = new TextEntryDialog();
+	private TextEntryDialog textEntryDialog = new TextEntryDialog();
 
 	/// <summary>
 	/// Starts at 0.0 because no initializer is given, while voltageRangeC starts at 10.0. Code that
