@@ -52,16 +52,16 @@ public sealed partial class MainForm : Form
         // Parse the command line arguments.
         //The arguments are stored in a List<string> arguments:
         List<string> arguments = Environment.GetCommandLineArgs().ToList();
-        int languageArgIndex = arguments.IndexOf(StringTable.akg(612261819));
+        int optionIndex = arguments.IndexOf(StringTable.akg(612261819));
         // The option takes a value from the next argument. A flag given as the last argument is
         // ignored rather than causing an out-of-range read. Only the first occurrence is used.
-        if (languageArgIndex >= 0 && languageArgIndex + 1 < arguments.Count)
+        if (optionIndex >= 0 && optionIndex + 1 < arguments.Count)
         {
-            string lang = arguments[languageArgIndex + 1];
-            //Convert the lang into lower case
-            //Remove leading and trailing spaces from the lang variable:
-            lang = lang.ToLower().Trim();
-            if (lang == StringTable.akg(612261696))
+            string optionValue = arguments[optionIndex + 1];
+            //Convert the optionValue into lower case
+            //Remove leading and trailing spaces from the optionValue variable:
+            optionValue = optionValue.ToLower().Trim();
+            if (optionValue == StringTable.akg(612261696))
             {
                 // Every recognised option sets IsBusy. The first two options differ only in the
                 // title suffix and ActiveIndex, 0 or 1. The third sets IsReady instead of
@@ -70,13 +70,13 @@ public sealed partial class MainForm : Form
                 Text = Text + StringTable.akg(612261711);
                 configurator.global.ActiveIndex = 0;
             }
-            else if (lang == StringTable.akg(612261735))
+            else if (optionValue == StringTable.akg(612261735))
             {
                 configurator.global.IsBusy = true;
                 Text = Text + StringTable.akg(612261747);
                 configurator.global.ActiveIndex = 1;
             }
-            else if (lang == StringTable.akg(612261640))
+            else if (optionValue == StringTable.akg(612261640))
             {
                 configurator.global.IsBusy = true;
                 Text = Text + StringTable.akg(612261655);
@@ -85,12 +85,12 @@ public sealed partial class MainForm : Form
         }
     }
 
-    protected override void Dispose(bool a)
+    protected override void Dispose(bool disposing)
     {
         // Components are disposed only when called from Dispose(), not from the finalizer, where
         // managed objects may already be collected.
-        if (a){ if (components != null) { components.Dispose(); } }
-        base.Dispose(a);
+        if (disposing){ if (components != null) { components.Dispose(); } }
+        base.Dispose(disposing);
     }
 
     /// <summary>
