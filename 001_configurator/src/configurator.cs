@@ -607,13 +607,13 @@ public sealed class TextEntryDialog : Form {
 public sealed class HardwareStatusForm : Form {
   private System.ComponentModel.IContainer components;
   private Label lblStageReady;
-  private System.Timers.Timer tmrVPOpen;
+  private System.Timers.Timer tmrStagePoll;
   private System.ComponentModel.BackgroundWorker worker = new System.ComponentModel.BackgroundWorker();
 
   public HardwareStatusForm() {
     InitializeComponent();
-    worker.DoWork += new DoWorkEventHandler(OpenVPOpenPort);
-    worker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(OpenVPClosePort);
+    worker.DoWork += new DoWorkEventHandler(QueryStageLimit);
+    worker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(ShowStageState);
   }//end HardwareStatusForm
 
   private void Stage_Load(object sender, System.EventArgs e) {
@@ -621,7 +621,7 @@ public sealed class HardwareStatusForm : Form {
     // the label shows the error state and never polls.
     int num = configurator.@global.ActiveProfileValue.Hw.Open(false);
     if ((num == 1000) || (num == 0)) {
-      tmrVPOpen.Start();
+      tmrStagePoll.Start();
     } else {
       lblStageReady.BackColor = System.Drawing.Color.Red;
       lblStageReady.Text = "Stage Error";
@@ -632,25 +632,25 @@ public sealed class HardwareStatusForm : Form {
   /// The timer is stopped before the hardware is closed, so no later tick starts a stage query on a
   /// closed connection.
   /// </summary>
-  private void OpenVPree(object sender, FormClosingEventArgs e) {
-    tmrVPOpen.Stop();
+  private void CloseHardware(object sender, FormClosingEventArgs e) {
+    tmrStagePoll.Stop();
     configurator.@global.ActiveProfileValue.Hw.Close();
-  }//EndOpenVPree
+  }//end CloseHardware
 
   /// <summary>
   /// Ticks arrive every 200 ms. The IsBusy check skips a tick while the previous query is still
   /// running, because RunWorkerAsync on a busy worker throws InvalidOperationException.
   /// </summary>
-  private void OpenVPClosePort(object sender, System.Timers.ElapsedEventArgs e) {
+  private void PollStage(object sender, System.Timers.ElapsedEventArgs e) {
     if (!worker.IsBusy)  {
-      worker.RunWorkerAsync();} }//end OpenVPClosePort
+      worker.RunWorkerAsync();} }//end PollStage
 
   /// <summary>
   /// This runs on a worker thread and only sets e.Result. The label is updated in the completed
   /// handler on the UI thread. Results: 1 means at limit, 0 means not at limit, -1 means the query
   /// itself returned nonzero.
   /// </summary>
-  private void OpenVPOpenPort(object sender, DoWorkEventArgs e) {
+  private void QueryStageLimit(object sender, DoWorkEventArgs e) {
     System.Boolean isAtLimit = true;
     // isAtLimit is read only when the call returns 0. Its initial true value is never shown.
     if (configurator.@global.ActiveProfileValue.Hw.Stage.IsAtLimitPlus(2, out isAtLimit) == 0) {
@@ -662,13 +662,13 @@ public sealed class HardwareStatusForm : Form {
     } else {
       e.Result = -1;// an error occurred
     }//end if
-  }//EndOpenPortOpenVP
+  }//end QueryStageLimit
 
   /// <summary>
   /// The cast assumes DoWork always sets an int. If DoWork threw, reading e.Result rethrows that
-  /// exception here. The 1/0/-1 codes must stay in step with OpenVPOpenPort.
+  /// exception here. The 1/0/-1 codes must stay in step with QueryStageLimit.
   /// </summary>
-  private void OpenVPClosePort(object sender, RunWorkerCompletedEventArgs e) {
+  private void ShowStageState(object sender, RunWorkerCompletedEventArgs e) {
     int result = (int)e.Result;
     if (result == 1)    {
       lblStageReady.BackColor = System.Drawing.SystemColors.Control;
@@ -680,7 +680,7 @@ public sealed class HardwareStatusForm : Form {
       lblStageReady.BackColor = System.Drawing.Color.Red;
       lblStageReady.Text = "Stage Error";
     }//end if result
-  }//end ClosePortOpenVP
+  }//end ShowStageState
 
   protected override void Dispose(bool disposing) {
     if (disposing && (components != null)) {
@@ -691,8 +691,8 @@ public sealed class HardwareStatusForm : Form {
 
   private void InitializeComponent() {
     lblStageReady = new Label();
-    tmrVPOpen = new System.Timers.Timer();
-    ((ISupportInitialize)tmrVPOpen).BeginInit();
+    tmrStagePoll = new System.Timers.Timer();
+    ((ISupportInitialize)tmrStagePoll).BeginInit();
     SuspendLayout();
     //
     // lblStageReady
@@ -705,11 +705,11 @@ public sealed class HardwareStatusForm : Form {
     lblStageReady.Text = "Stage Ready";
     lblStageReady.TextAlign = ContentAlignment.MiddleCenter;
     //
-    // tmrVPOpen
+    // tmrStagePoll
     //
-    tmrVPOpen.Interval = 200d;
-    tmrVPOpen.SynchronizingObject = this;
-    tmrVPOpen.Elapsed += new ElapsedEventHandler(OpenVPClosePort);
+    tmrStagePoll.Interval = 200d;
+    tmrStagePoll.SynchronizingObject = this;
+    tmrStagePoll.Elapsed += new ElapsedEventHandler(PollStage);
     //
     // HardwareStatusForm
     //
@@ -724,9 +724,9 @@ public sealed class HardwareStatusForm : Form {
     ShowInTaskbar = false;
     StartPosition = FormStartPosition.CenterParent;
     Text = StringTable.Get(612280738);
-    FormClosing += new FormClosingEventHandler(OpenVPree);
+    FormClosing += new FormClosingEventHandler(CloseHardware);
     Load += new EventHandler(Stage_Load);
-    ((ISupportInitialize)tmrVPOpen).EndInit();
+    ((ISupportInitialize)tmrStagePoll).EndInit();
     ResumeLayout(false);
   }//end InitializeComponent
 
