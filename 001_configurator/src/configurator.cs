@@ -619,8 +619,8 @@ public sealed class HardwareStatusForm : Form {
   private void Stage_Load(object sender, System.EventArgs e) {
     // Hw.Open reports success as either 0 or 1000. Any other value leaves the timer stopped, so
     // the label shows the error state and never polls.
-    int num = configurator.@global.ActiveProfileValue.Hw.Open(false);
-    if ((num == 1000) || (num == 0)) {
+    int result = configurator.@global.ActiveProfileValue.Hw.Open(false);
+    if ((result == (int)HPD.DeviceErrorCodes.DEVICE_OK) || (result == (int)HPD.DeviceErrorCodes.HW_OK)) {
       tmrStagePoll.Start();
     } else {
       lblStageReady.BackColor = System.Drawing.Color.Red;
