@@ -488,11 +488,11 @@ public sealed partial class ByteEntryForm : Form {
 public sealed class TextEntryDialog : Form {
   private System.ComponentModel.IContainer components;
   private Button btnCancel;
-  private TextBox TextBox6;
+  private TextBox tbText;
   private Button btnOk;
   private Label label1;
 
-  private String mstPassResetResult = string.Empty;
+  private String enteredText = string.Empty;
 
   /// <summary>
   /// The culture is applied before InitializeComponent, so it is already in effect when the
@@ -510,25 +510,25 @@ public sealed class TextEntryDialog : Form {
   /// copying the box's text.
   /// </summary>
   public String GetEnteredText() {
-    return mstPassResetResult;
+    return enteredText;
   }//end GetEnteredText
 
   /// <summary>
-  /// This is also wired to Load, so each showing starts with an empty box and an empty result.
+  /// This is wired to Load, so each showing starts with an empty box and an empty result.
   /// </summary>
-  private void Reset_Click(object sender, EventArgs e) {
-    mstPassResetResult = String.Empty;
-    TextBox6.Text = String.Empty;
-  }//end Reset_Click
+  private void ClearEntry(object sender, EventArgs e) {
+    enteredText = String.Empty;
+    tbText.Text = String.Empty;
+  }//end ClearEntry
 
   /// <summary>
   /// The text is captured before Close, so it is still available from GetEnteredText after the
   /// dialog is dismissed.
   /// </summary>
-  private void GetPassResetValue(object sender, EventArgs e) {
-    mstPassResetResult = TextBox6.Text;
+  private void AcceptText(object sender, EventArgs e) {
+    enteredText = tbText.Text;
     Close();
-  }//end GetPassResetValue
+  }//end AcceptText
 
   protected override void Dispose(bool disposing) {
     if (disposing && (components != null)) {
@@ -539,7 +539,7 @@ public sealed class TextEntryDialog : Form {
 
   private void InitializeComponent() {
     btnCancel = new Button();
-    TextBox6 = new TextBox();
+    tbText = new TextBox();
     btnOk = new Button();
     label1 = new Label();
     SuspendLayout();
@@ -554,12 +554,12 @@ public sealed class TextEntryDialog : Form {
     btnCancel.Text = StringTable.Get(612284039);
     btnCancel.UseVisualStyleBackColor = true;
     //
-    // TextBox6
+    // tbText
     //
-    TextBox6.Location = new Point(104, 16);
-    TextBox6.Name = StringTable.Get(612284080);
-    TextBox6.Size = new Size(136, 20);
-    TextBox6.TabIndex = 1;
+    tbText.Location = new Point(104, 16);
+    tbText.Name = StringTable.Get(612284080);
+    tbText.Size = new Size(136, 20);
+    tbText.TabIndex = 1;
     //
     // btnOk
     //
@@ -569,7 +569,7 @@ public sealed class TextEntryDialog : Form {
     btnOk.TabIndex = 2;
     btnOk.Text = StringTable.Get(612284140);
     btnOk.UseVisualStyleBackColor = true;
-    btnOk.Click += new EventHandler(GetPassResetValue);
+    btnOk.Click += new EventHandler(AcceptText);
     //
     // label1
     //
@@ -588,7 +588,7 @@ public sealed class TextEntryDialog : Form {
     ClientSize = new Size(258, 86);
     Controls.Add(label1);
     Controls.Add(btnOk);
-    Controls.Add(TextBox6);
+    Controls.Add(tbText);
     Controls.Add(btnCancel);
     FormBorderStyle = FormBorderStyle.FixedDialog;
     MaximizeBox = false;
@@ -597,7 +597,7 @@ public sealed class TextEntryDialog : Form {
     ShowInTaskbar = false;
     StartPosition = FormStartPosition.CenterParent;
     Text = StringTable.Get(612284029);
-    Load += new EventHandler(Reset_Click);
+    Load += new EventHandler(ClearEntry);
     ResumeLayout(false);
     PerformLayout();
   }//end InitializeComponent

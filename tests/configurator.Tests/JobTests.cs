@@ -112,7 +112,7 @@ public class JobTests
         {
             MainForm form = Ui.ShownForm();
             var status = Ui.Field<Label>(form, "lblStatus");
-            Ui.Click<TextEntryDialog>(form, "Text entry", d => { Ui.Field<TextBox>(d, "TextBox6").Text = "abc"; Ui.Field<Button>(d, "btnOk").PerformClick(); });
+            Ui.Click<TextEntryDialog>(form, "Text entry", d => { Ui.Field<TextBox>(d, "tbText").Text = "abc"; Ui.Field<Button>(d, "btnOk").PerformClick(); });
             Assert.Equal(StringTable.Get(612243717), status.Text);
             Ui.Click<ByteEntryForm>(form, "Password", d => Ui.Field<Button>(d, "pbPassCancel").PerformClick());
             Assert.Equal(StringTable.Get(612243729), status.Text);
