@@ -8,15 +8,15 @@ public sealed partial class ByteEntryForm
     /// </summary>
     public byte[] GetEnteredBytes()
     {
-        return stdin;
+        return enteredBytes;
     }
 
     private void InitializeComponent()
     {
         tbPassword = new TextBox();
         label1 = new Label();
-        pbPassCancel = new Button();
-        btnPassReset = new Button();
+        btnCancel = new Button();
+        btnOk = new Button();
         SuspendLayout();
         //
         // label1
@@ -33,36 +33,36 @@ public sealed partial class ByteEntryForm
         tbPassword.TabIndex = 0;
         tbPassword.UseSystemPasswordChar = true;
         //
-        // btnPassReset
+        // btnOk
         //
-        btnPassReset.DialogResult = DialogResult.OK;
-        btnPassReset.Location = new Point(52, 48);
-        btnPassReset.Size = new Size(75, 23);
-        btnPassReset.TabIndex = 1;
-        btnPassReset.Text = "OK";
-        btnPassReset.UseVisualStyleBackColor = true;
-        btnPassReset.Click += (sender, e) => stdin = System.Text.Encoding.ASCII.GetBytes(tbPassword.Text);
+        btnOk.DialogResult = DialogResult.OK;
+        btnOk.Location = new Point(52, 48);
+        btnOk.Size = new Size(75, 23);
+        btnOk.TabIndex = 1;
+        btnOk.Text = "OK";
+        btnOk.UseVisualStyleBackColor = true;
+        btnOk.Click += (sender, e) => enteredBytes = System.Text.Encoding.ASCII.GetBytes(tbPassword.Text);
         //
-        // pbPassCancel
+        // btnCancel
         //
-        pbPassCancel.DialogResult = DialogResult.Cancel;
-        pbPassCancel.Location = new Point(132, 48);
-        pbPassCancel.Size = new Size(75, 23);
-        pbPassCancel.TabIndex = 2;
-        pbPassCancel.Text = "Cancel";
-        pbPassCancel.UseVisualStyleBackColor = true;
+        btnCancel.DialogResult = DialogResult.Cancel;
+        btnCancel.Location = new Point(132, 48);
+        btnCancel.Size = new Size(75, 23);
+        btnCancel.TabIndex = 2;
+        btnCancel.Text = "Cancel";
+        btnCancel.UseVisualStyleBackColor = true;
         //
         // ByteEntryForm
         //
-        AcceptButton = btnPassReset;
-        CancelButton = pbPassCancel;
+        AcceptButton = btnOk;
+        CancelButton = btnCancel;
         AutoScaleDimensions = new SizeF(6f, 13f);
         AutoScaleMode = AutoScaleMode.Font;
         ClientSize = new Size(258, 86);
         Controls.Add(label1);
         Controls.Add(tbPassword);
-        Controls.Add(btnPassReset);
-        Controls.Add(pbPassCancel);
+        Controls.Add(btnOk);
+        Controls.Add(btnCancel);
         FormBorderStyle = FormBorderStyle.FixedDialog;
         MaximizeBox = false;
         MinimizeBox = false;

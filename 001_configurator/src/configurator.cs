@@ -451,7 +451,7 @@ public sealed partial class OutputFileForm : Form {
 }//end OutputFileForm
 
 public sealed partial class ByteEntryForm : Form {
-  private byte[] stdin;
+  private byte[] enteredBytes;
   private byte stkey;
 
   private System.ComponentModel.IContainer components;
@@ -460,19 +460,19 @@ public sealed partial class ByteEntryForm : Form {
   #pragma warning disable 649
   private TextBox tbPassword;
   private Label label1;
-  private Button pbPassCancel;
-  private Button btnPassReset;
+  private Button btnCancel;
+  private Button btnOk;
   #pragma warning restore 169
   #pragma warning restore 649
 
   /// <summary>
-  /// The culture is applied before the controls are built. stdin starts as an empty array rather
-  /// than null.
+  /// The culture is applied before the controls are built. enteredBytes starts as an empty array
+  /// rather than null.
   /// </summary>
   public ByteEntryForm() {
     configurator.@global.ApplyCulture();
     InitializeComponent();
-    stdin = new byte[0];
+    enteredBytes = new byte[0];
     stkey = 0;
   }//end ByteEntryForm
 

@@ -114,9 +114,9 @@ public class JobTests
             var status = Ui.Field<Label>(form, "lblStatus");
             Ui.Click<TextEntryDialog>(form, "Text entry", d => { Ui.Field<TextBox>(d, "tbText").Text = "abc"; Ui.Field<Button>(d, "btnOk").PerformClick(); });
             Assert.Equal(StringTable.Get(612243717), status.Text);
-            Ui.Click<ByteEntryForm>(form, "Password", d => Ui.Field<Button>(d, "pbPassCancel").PerformClick());
+            Ui.Click<ByteEntryForm>(form, "Password", d => Ui.Field<Button>(d, "btnCancel").PerformClick());
             Assert.Equal(StringTable.Get(612243729), status.Text);
-            Ui.Click<ByteEntryForm>(form, "Password", d => { Ui.Field<TextBox>(d, "tbPassword").Text = "key"; Ui.Field<Button>(d, "btnPassReset").PerformClick(); });
+            Ui.Click<ByteEntryForm>(form, "Password", d => { Ui.Field<TextBox>(d, "tbPassword").Text = "key"; Ui.Field<Button>(d, "btnOk").PerformClick(); });
             Assert.Equal(StringTable.Get(612243717), status.Text);
             Ui.Click<OutputFileForm>(form, "Output file", d => { Ui.Field<TextBox>(d, "tbOutputFile").Text = "/tmp/out.csv"; d.DialogResult = DialogResult.OK; });
             Assert.Equal(StringTable.Get(612243717), status.Text);
