@@ -11,7 +11,7 @@ using System.Windows.Forms;
 public sealed partial class MainForm : Form {
   private sealed partial class CellWriter {
     /// <summary>
-    /// Each writer targets row 0 of the column at ColumnIndex. The unboxing cast throws
+    /// Each writer targets column 0 of the row at ColumnIndex. The unboxing cast throws
     /// InvalidCastException unless PendingValue holds exactly a bool. A null value throws as well.
     /// </summary>
     internal void WriteBoolCell() {
