@@ -10,7 +10,7 @@ public sealed partial class MainForm : Form
 
 		public int RowCount;
 
-		public int ColumnIndex;
+		public int RowIndex;
 
 		internal void Populate()
 		{
@@ -20,17 +20,16 @@ public sealed partial class MainForm : Form
 			// RowCount must be at least 3, because rows 0 to 2 are addressed below. A smaller
 			// count makes the Rows indexer throw ArgumentOutOfRangeException.
 			Owner.dvpConstantsGrid.Rows.Add(RowCount);
-			// ColumnIndex is used as a row index here. Its final value, 2, is left behind in the
-			// field.
-			ColumnIndex = 0;
-			Owner.dvpConstantsGrid.Rows[ColumnIndex].HeaderCell.Value = StringTable.akg(612246790);
-			Owner.dvpConstantsGrid.Rows[ColumnIndex].HeaderCell.ToolTipText = StringTable.akg(612246814);
-			ColumnIndex = 1;
-			Owner.dvpConstantsGrid.Rows[ColumnIndex].HeaderCell.Value = StringTable.akg(612246730);
-			Owner.dvpConstantsGrid.Rows[ColumnIndex].HeaderCell.ToolTipText = StringTable.akg(612246749);
-			ColumnIndex = 2;
-			Owner.dvpConstantsGrid.Rows[ColumnIndex].HeaderCell.Value = StringTable.akg(612246672);
-			Owner.dvpConstantsGrid.Rows[ColumnIndex].HeaderCell.ToolTipText = StringTable.akg(612246699);
+			// RowIndex keeps its final value, 2, after the method returns.
+			RowIndex = 0;
+			Owner.dvpConstantsGrid.Rows[RowIndex].HeaderCell.Value = StringTable.akg(612246790);
+			Owner.dvpConstantsGrid.Rows[RowIndex].HeaderCell.ToolTipText = StringTable.akg(612246814);
+			RowIndex = 1;
+			Owner.dvpConstantsGrid.Rows[RowIndex].HeaderCell.Value = StringTable.akg(612246730);
+			Owner.dvpConstantsGrid.Rows[RowIndex].HeaderCell.ToolTipText = StringTable.akg(612246749);
+			RowIndex = 2;
+			Owner.dvpConstantsGrid.Rows[RowIndex].HeaderCell.Value = StringTable.akg(612246672);
+			Owner.dvpConstantsGrid.Rows[RowIndex].HeaderCell.ToolTipText = StringTable.akg(612246699);
 		}
 	}
 
@@ -428,7 +427,7 @@ public sealed partial class MainForm : Form
 	{
 		public MainForm Owner;
 
-		public int ColumnIndex;
+		public int RowIndex;
 
 		public double FirstValue;
 
@@ -436,52 +435,52 @@ public sealed partial class MainForm : Form
 
 		internal void WriteCellOne()
 		{
-			Owner.fsParamsGrid[0, ColumnIndex].Value = FirstValue.ToString();
+			Owner.fsParamsGrid[0, RowIndex].Value = FirstValue.ToString();
 		}
 
 		internal void WriteCellTwo()
 		{
-			Owner.fsParamsGrid[0, ColumnIndex].Value = FirstValue.ToString();
+			Owner.fsParamsGrid[0, RowIndex].Value = FirstValue.ToString();
 		}
 
 		internal void WriteCellThree()
 		{
-			Owner.fsParamsGrid[0, ColumnIndex].Value = FirstValue.ToString();
+			Owner.fsParamsGrid[0, RowIndex].Value = FirstValue.ToString();
 		}
 
 		internal void WriteCellFour()
 		{
-			Owner.fsParamsGrid[0, ColumnIndex].Value = FirstValue.ToString();
+			Owner.fsParamsGrid[0, RowIndex].Value = FirstValue.ToString();
 		}
 
 		internal void WriteCellFive()
 		{
-			Owner.fsParamsGrid[0, ColumnIndex].Value = FirstValue.ToString();
+			Owner.fsParamsGrid[0, RowIndex].Value = FirstValue.ToString();
 		}
 
 		internal void WriteCellSix()
 		{
-			Owner.fsParamsGrid[0, ColumnIndex].Value = SecondValue.ToString();
+			Owner.fsParamsGrid[0, RowIndex].Value = SecondValue.ToString();
 		}
 
 		internal void WriteCellSeven()
 		{
-			Owner.fsParamsGrid[0, ColumnIndex].Value = SecondValue.ToString();
+			Owner.fsParamsGrid[0, RowIndex].Value = SecondValue.ToString();
 		}
 
 		internal void WriteCellEight()
 		{
-			Owner.fsParamsGrid[0, ColumnIndex].Value = SecondValue.ToString();
+			Owner.fsParamsGrid[0, RowIndex].Value = SecondValue.ToString();
 		}
 
 		internal void WriteCellNine()
 		{
-			Owner.fsParamsGrid[0, ColumnIndex].Value = FirstValue.ToString();
+			Owner.fsParamsGrid[0, RowIndex].Value = FirstValue.ToString();
 		}
 
 		internal void WriteCellTen()
 		{
-			Owner.fsParamsGrid[0, ColumnIndex].Value = FirstValue.ToString();
+			Owner.fsParamsGrid[0, RowIndex].Value = FirstValue.ToString();
 		}
 	}
 
@@ -612,7 +611,7 @@ public sealed partial class MainForm : Form
 
 		public int RowCount;
 
-		public int ColumnIndex;
+		public int RowIndex;
 
 		public object PendingValue;
 
@@ -629,7 +628,7 @@ public sealed partial class MainForm : Form
 		internal void WriteFirstCell()
 		{
 			double value;
-			System.Windows.Forms.DataGridViewCell dataGridViewCell = Owner.plateSettingsGrid[0, ColumnIndex];
+			System.Windows.Forms.DataGridViewCell dataGridViewCell = Owner.plateSettingsGrid[0, RowIndex];
 
             // Unboxing needs PendingValue to hold a boxed double exactly. A boxed int or float
             // throws InvalidCastException instead of converting.
@@ -641,7 +640,7 @@ public sealed partial class MainForm : Form
 		internal void WriteSecondCell()
 		{
 			double value;
-			System.Windows.Forms.DataGridViewCell dataGridViewCell = Owner.plateSettingsGrid[0, ColumnIndex];
+			System.Windows.Forms.DataGridViewCell dataGridViewCell = Owner.plateSettingsGrid[0, RowIndex];
 
             value = (double)PendingValue;
 
@@ -651,7 +650,7 @@ public sealed partial class MainForm : Form
 		internal void WriteThirdCell()
 		{
 			double value;
-			System.Windows.Forms.DataGridViewCell dataGridViewCell = Owner.plateSettingsGrid[0, ColumnIndex];
+			System.Windows.Forms.DataGridViewCell dataGridViewCell = Owner.plateSettingsGrid[0, RowIndex];
 
             value = (double)PendingValue;
 
@@ -661,7 +660,7 @@ public sealed partial class MainForm : Form
 		internal void WriteFourthCell()
 		{
 			int value;
-			System.Windows.Forms.DataGridViewCell dataGridViewCell = Owner.plateSettingsGrid[0, ColumnIndex];
+			System.Windows.Forms.DataGridViewCell dataGridViewCell = Owner.plateSettingsGrid[0, RowIndex];
 
 			// Unlike the three writers above, this one expects a boxed int. A boxed double here
 			// throws InvalidCastException.
@@ -675,7 +674,7 @@ public sealed partial class MainForm : Form
 			// Adding a double to a string concatenates rather than adds. Both numbers are
 			// formatted with the current culture, and the separator between them comes from the
 			// string table.
-			Owner.plateSettingsGrid[0, ColumnIndex].Value = First + StringTable.akg(612244011) + RatioB;
+			Owner.plateSettingsGrid[0, RowIndex].Value = First + StringTable.akg(612244011) + RatioB;
 		}
 	}
 }

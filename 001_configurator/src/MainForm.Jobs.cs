@@ -69,7 +69,7 @@ public sealed partial class MainForm
         var fsParamsWriter = new ThirdGridValueWriter { Owner = this };
         FillTable(fsParamsGrid, typeof(fsparamstablerows), 0, (row, value) =>
         {
-            fsParamsWriter.ColumnIndex = row;
+            fsParamsWriter.RowIndex = row;
             fsParamsWriter.FirstValue = value as double? ?? 0;
             fsParamsWriter.SecondValue = value as int? ?? 0;
             Write(value, fsParamsWriter.WriteCellOne, fsParamsWriter.WriteCellSix, null);
@@ -78,7 +78,7 @@ public sealed partial class MainForm
         plateSettingsWriter.CaptureState();
         FillTable(plateSettingsGrid, typeof(platesettingstablerows), 0, (row, value) =>
         {
-            plateSettingsWriter.ColumnIndex = row;
+            plateSettingsWriter.RowIndex = row;
             plateSettingsWriter.PendingValue = value;
             Write(value, plateSettingsWriter.WriteFirstCell, plateSettingsWriter.WriteFourthCell, null);
         });
@@ -147,7 +147,7 @@ public sealed partial class MainForm
         var dispOptionsWriter = new CellWriter { Owner = this };
         FillTable(dddispoptionssettings, typeof(dispoptssettingstablerows), 0, (row, value) =>
         {
-            dispOptionsWriter.ColumnIndex = row;
+            dispOptionsWriter.RowIndex = row;
             dispOptionsWriter.PendingValue = value;
             Write(value, null, dispOptionsWriter.WriteIntCell, dispOptionsWriter.WriteBoolCell);
         });

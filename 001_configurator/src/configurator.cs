@@ -11,18 +11,18 @@ using System.Windows.Forms;
 public sealed partial class MainForm : Form {
   private sealed partial class CellWriter {
     /// <summary>
-    /// Each writer targets column 0 of the row at ColumnIndex. The unboxing cast throws
+    /// Each writer targets column 0 of the row at RowIndex. The unboxing cast throws
     /// InvalidCastException unless PendingValue holds exactly a bool. A null value throws as well.
     /// </summary>
     internal void WriteBoolCell() {
-      DataGridViewCell thisCell = Owner.dddispoptionssettings[0, ColumnIndex];
+      DataGridViewCell thisCell = Owner.dddispoptionssettings[0, RowIndex];
       bool val = (bool)PendingValue;
       thisCell.Value = val.ToString();
     }//end WriteBoolCell
 
     internal void WriteRatioCell() {
       DataGridView grid = Owner.dddispoptionssettings;
-      DataGridViewCell thisCell = grid[0, ColumnIndex];
+      DataGridViewCell thisCell = grid[0, RowIndex];
       // The cell shows First, then the separator string, then RatioB, as one string.
       thisCell.Value = First.ToString() + StringTable.Get(612244011) + RatioB.ToString();
     }//end WriteRatioCell
@@ -32,19 +32,19 @@ public sealed partial class MainForm : Form {
     /// and null throws too.
     /// </summary>
     internal void WriteIntCell() {
-      DataGridViewCell thisCell = Owner.dddispoptionssettings[0, ColumnIndex];
+      DataGridViewCell thisCell = Owner.dddispoptionssettings[0, RowIndex];
       int val = (int)PendingValue;
       thisCell.Value = val.ToString();
     }//end WriteIntCell
 
     internal void WriteCountCell() {
-      DataGridViewCell thisCell = Owner.dddispoptionssettings[0, ColumnIndex];
+      DataGridViewCell thisCell = Owner.dddispoptionssettings[0, RowIndex];
       int val = (int)PendingValue;
       thisCell.Value = val.ToString();
     }//end WriteCountCell
 
     internal void WriteFlagIntCell() {
-      DataGridViewCell thisCell = Owner.dddispoptionssettings[0, ColumnIndex];
+      DataGridViewCell thisCell = Owner.dddispoptionssettings[0, RowIndex];
       int val = (int)PendingValue;
       thisCell.Value = val.ToString();
     }//end WriteFlagIntCell
