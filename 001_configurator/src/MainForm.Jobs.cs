@@ -98,12 +98,11 @@ public sealed partial class MainForm
             nozParamsWriter.CellValue = value;
             Write(value, nozParamsWriter.WriteDoubleCell, null, nozParamsWriter.WriteBoolCell);
         });
-        // The indexers of these two writers take RowIndex as the column and ColumnIndex as the row.
         var dropVolWriter = new QuaternaryCellWriter { Owner = this };
         dropVolWriter.CaptureRowCount();
         FillTable(dropVolGrid, typeof(dropvoltablerows), 0, (row, value) =>
         {
-            dropVolWriter.ColumnIndex = row;
+            dropVolWriter.RowIndex = row;
             dropVolWriter.CellValue = value;
             Write(value, dropVolWriter.WriteDoubleCell, null, null);
         });
@@ -111,7 +110,7 @@ public sealed partial class MainForm
         stagePosWriter.CaptureRowCount();
         FillTable(stagePosGrid, typeof(stagepostablerows), 0, (row, value) =>
         {
-            stagePosWriter.ColumnIndex = row;
+            stagePosWriter.RowIndex = row;
             stagePosWriter.CellValue = value;
             Write(value, stagePosWriter.WriteDoubleCell, null, null);
         });

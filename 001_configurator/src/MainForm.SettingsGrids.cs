@@ -592,9 +592,9 @@ public sealed partial class MainForm : Form
 
 		public MainForm Owner;
 
-		public int RowIndex;
-
 		public int ColumnIndex;
+
+		public int RowIndex;
 
 		public object CellValue;
 
@@ -604,23 +604,22 @@ public sealed partial class MainForm : Form
 		}
 
 		/// <summary>
-		/// The DataGridView indexer is [column, row], so RowIndex is passed as the column argument
-		/// and ColumnIndex as the row argument. Both must be within the grid's column and row
-		/// counts, or the indexer throws ArgumentOutOfRangeException.
+		/// The DataGridView indexer is [column, row]. ColumnIndex and RowIndex must be within the
+		/// grid's column and row counts, or the indexer throws ArgumentOutOfRangeException.
 		/// </summary>
 		internal void WriteDoubleCell()
 		{
-			Owner.dropVolGrid[RowIndex, ColumnIndex].Value = ((double)CellValue).ToString();
+			Owner.dropVolGrid[ColumnIndex, RowIndex].Value = ((double)CellValue).ToString();
 		}
 
 		internal void WriteDoubleCell2()
 		{
-			Owner.dropVolGrid[RowIndex, ColumnIndex].Value = ((double)CellValue).ToString();
+			Owner.dropVolGrid[ColumnIndex, RowIndex].Value = ((double)CellValue).ToString();
 		}
 
 		internal void WriteDoubleCell3()
 		{
-			Owner.dropVolGrid[RowIndex, ColumnIndex].Value = ((double)CellValue).ToString();
+			Owner.dropVolGrid[ColumnIndex, RowIndex].Value = ((double)CellValue).ToString();
 		}
 	}
 
@@ -630,9 +629,9 @@ public sealed partial class MainForm : Form
 
 		public MainForm Owner;
 
-		public int RowIndex;
-
 		public int ColumnIndex;
+
+		public int RowIndex;
 
 		public object CellValue;
 
@@ -642,27 +641,27 @@ public sealed partial class MainForm : Form
 		}
 
 		/// <summary>
-		/// The DataGridView indexer is [column, row], so RowIndex supplies the column and
-		/// ColumnIndex the row. Both must be within range of stagePosGrid, or the indexer throws.
+		/// The DataGridView indexer is [column, row]. ColumnIndex and RowIndex must be within range
+		/// of stagePosGrid, or the indexer throws.
 		/// </summary>
 		internal void WriteDoubleCell()
 		{
-			Owner.stagePosGrid[RowIndex, ColumnIndex].Value = ((double)CellValue).ToString();
+			Owner.stagePosGrid[ColumnIndex, RowIndex].Value = ((double)CellValue).ToString();
 		}
 
 		internal void WriteDoubleCell2()
 		{
-			Owner.stagePosGrid[RowIndex, ColumnIndex].Value = ((double)CellValue).ToString();
+			Owner.stagePosGrid[ColumnIndex, RowIndex].Value = ((double)CellValue).ToString();
 		}
 
 		internal void WriteDoubleCell3()
 		{
-			Owner.stagePosGrid[RowIndex, ColumnIndex].Value = ((double)CellValue).ToString();
+			Owner.stagePosGrid[ColumnIndex, RowIndex].Value = ((double)CellValue).ToString();
 		}
 
 		internal void WriteDoubleCell4()
 		{
-			Owner.stagePosGrid[RowIndex, ColumnIndex].Value = ((double)CellValue).ToString();
+			Owner.stagePosGrid[ColumnIndex, RowIndex].Value = ((double)CellValue).ToString();
 		}
 	}
 }
