@@ -276,12 +276,9 @@ public sealed partial class MainForm : Form
 
 		internal void WriteText()
 		{
-			int text;
             // Value must be a boxed int; unboxing throws for any other type, including long or
             // double.
-            text = (int)Value;
-
-            Owner.countBox.Text = text.ToString();
+            Owner.countBox.Text = ((int)Value).ToString();
 		}
 
 		internal void UpdateDisplay()
@@ -308,8 +305,7 @@ public sealed partial class MainForm : Form
 				// holds First, a separator and Third. The order of these steps matters.
 				if (HasThird)
 				{
-					System.Windows.Forms.TextBox textBox = Owner.firstReadingBox;
-					textBox.Text = textBox.Text + StringTable.akg(612244011) + Third.ToString(StringTable.akg(612247301));
+					Owner.firstReadingBox.Text += StringTable.akg(612244011) + Third.ToString(StringTable.akg(612247301));
 				}
 			}
 			else
@@ -509,11 +505,8 @@ public sealed partial class MainForm : Form
 
 		internal void WriteStoredText()
 		{
-			int text;
             // StoredValue must be a boxed int, as the unboxing cast allows no conversion.
-            text = (int)StoredValue;
-
-            Owner.storedCountBox.Text = text.ToString();
+            Owner.storedCountBox.Text = ((int)StoredValue).ToString();
 		}
 	}
 
@@ -589,7 +582,7 @@ public sealed partial class MainForm : Form
 		internal void AddItem()
 		{
 			// Items are appended in call order, so ClearItems must run first to avoid duplicates.
-			int num = Owner.channelNameList.Items.Add(Item);
+			Owner.channelNameList.Items.Add(Item);
 		}
 
 		internal void SelectDefault()

@@ -121,11 +121,7 @@ namespace configurator
 
         public static bool IsOverlayVisible()
         {
-            if (overlayVisible == true)
-            {
-                return true;
-            }
-            return false;
+            return overlayVisible;
         }
 
         public static void BringOverlayToFront()
