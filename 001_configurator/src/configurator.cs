@@ -653,7 +653,7 @@ public sealed class HardwareStatusForm : Form {
   private void QueryStageLimit(object sender, DoWorkEventArgs e) {
     System.Boolean isAtLimit = true;
     // isAtLimit is read only when the call returns 0. Its initial true value is never shown.
-    if (configurator.@global.ActiveProfileValue.Hw.Stage.IsAtLimitPlus(2, out isAtLimit) == 0) {
+    if (configurator.@global.ActiveProfileValue.Hw.Stage.IsAtLimitPlus(2, out isAtLimit) == (int)HPD.DeviceErrorCodes.HW_OK) {
       if (isAtLimit) {
         e.Result = 1;
       } else {
