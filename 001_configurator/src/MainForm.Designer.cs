@@ -4,21 +4,22 @@ using System.Windows.Forms;
 public sealed partial class MainForm
 {
     // The controls that the form's code uses.
-    private DataGridView pc, jx, mi, hn, lt, qg, lr, qn, ly, oz, pl, ok, lo;
+    private DataGridView dpfsParamsGrid, stageSettingsGrid, plateSettingsGrid, fsParamsGrid, dvpFreqGrid, maskSetGrid,
+        stagePosGrid, dropVolGrid, dvpConstantsGrid, nozParamsGrid, pl, blockCheckGrid, dispParamsGrid;
     private DataGridView dddispoptionssettings, ddSettingsTable, ddDispCurveTable;
-    private ComboBox oi, mg, ic, oe;
-    private TextBox hz, hv, qy, ke, kc, ie;
+    private ComboBox channelCodeList, channelNameList, channelChooser, entryList;
+    private TextBox firstReadingBox, secondReadingBox, countBox, statusCountBox, storedCountBox, channelCodeBox;
     private Button hp, hu, hx, mm;
     private Label lblStatus;
 
-    private Label[] abn => labelGroup1;
+    private Label[] indicatorLabels => labelGroup1;
 
-    private Label[] abo => labelGroup2;
+    private Label[] valueLabels => labelGroup2;
 
     /// <summary>
     /// The device whose properties the grids show.
     /// </summary>
-    private HPD.D100 oj => configurator.global.ActiveProfileValue;
+    private HPD.D100 device => configurator.global.ActiveProfileValue;
 
     /// <summary>
     /// Builds the window: the settings grids on one page, the readings on the other.
@@ -35,50 +36,50 @@ public sealed partial class MainForm
 
         var grids = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoScroll = true };
         settingsPage.Controls.Add(grids);
-        pc = NewGrid(grids, nameof(pc), 1);
-        jx = NewGrid(grids, nameof(jx), 1);
-        mi = NewGrid(grids, nameof(mi), 1);
-        hn = NewGrid(grids, nameof(hn), 1);
-        lt = NewGrid(grids, nameof(lt), 2);
-        qg = NewGrid(grids, nameof(qg), 1);
-        lr = NewGrid(grids, nameof(lr), 1);
-        qn = NewGrid(grids, nameof(qn), 1);
-        ly = NewGrid(grids, nameof(ly), 1);
-        oz = NewGrid(grids, nameof(oz), 1);
+        dpfsParamsGrid = NewGrid(grids, nameof(dpfsParamsGrid), 1);
+        stageSettingsGrid = NewGrid(grids, nameof(stageSettingsGrid), 1);
+        plateSettingsGrid = NewGrid(grids, nameof(plateSettingsGrid), 1);
+        fsParamsGrid = NewGrid(grids, nameof(fsParamsGrid), 1);
+        dvpFreqGrid = NewGrid(grids, nameof(dvpFreqGrid), 2);
+        maskSetGrid = NewGrid(grids, nameof(maskSetGrid), 1);
+        stagePosGrid = NewGrid(grids, nameof(stagePosGrid), 1);
+        dropVolGrid = NewGrid(grids, nameof(dropVolGrid), 1);
+        dvpConstantsGrid = NewGrid(grids, nameof(dvpConstantsGrid), 1);
+        nozParamsGrid = NewGrid(grids, nameof(nozParamsGrid), 1);
         pl = NewGrid(grids, nameof(pl), 1);
-        ok = NewGrid(grids, nameof(ok), (int)ConfiguratorColumnAndZeroOffset.ConfiguratorColumn.BLOCK_CHECK_COLUMN + 1);
-        lo = NewGrid(grids, nameof(lo), 1);
+        blockCheckGrid = NewGrid(grids, nameof(blockCheckGrid), (int)ConfiguratorColumnAndZeroOffset.ConfiguratorColumn.BLOCK_CHECK_COLUMN + 1);
+        dispParamsGrid = NewGrid(grids, nameof(dispParamsGrid), 1);
         dddispoptionssettings = NewGrid(grids, nameof(dddispoptionssettings), 1);
         ddSettingsTable = NewGrid(grids, nameof(ddSettingsTable), 1);
         ddDispCurveTable = NewGrid(grids, nameof(ddDispCurveTable), 1);
 
         var readings = new FlowLayoutPanel { Dock = DockStyle.Fill, AutoScroll = true };
         readingsPage.Controls.Add(readings);
-        oe = NewControl<ComboBox>(readings, nameof(oe));
-        oi = NewControl<ComboBox>(readings, nameof(oi));
-        mg = NewControl<ComboBox>(readings, nameof(mg));
-        ic = NewControl<ComboBox>(readings, nameof(ic));
-        hz = NewControl<TextBox>(readings, nameof(hz));
-        hv = NewControl<TextBox>(readings, nameof(hv));
-        qy = NewControl<TextBox>(readings, nameof(qy));
-        ke = NewControl<TextBox>(readings, nameof(ke));
-        kc = NewControl<TextBox>(readings, nameof(kc));
-        ie = NewControl<TextBox>(readings, nameof(ie));
+        entryList = NewControl<ComboBox>(readings, nameof(entryList));
+        channelCodeList = NewControl<ComboBox>(readings, nameof(channelCodeList));
+        channelNameList = NewControl<ComboBox>(readings, nameof(channelNameList));
+        channelChooser = NewControl<ComboBox>(readings, nameof(channelChooser));
+        firstReadingBox = NewControl<TextBox>(readings, nameof(firstReadingBox));
+        secondReadingBox = NewControl<TextBox>(readings, nameof(secondReadingBox));
+        countBox = NewControl<TextBox>(readings, nameof(countBox));
+        statusCountBox = NewControl<TextBox>(readings, nameof(statusCountBox));
+        storedCountBox = NewControl<TextBox>(readings, nameof(storedCountBox));
+        channelCodeBox = NewControl<TextBox>(readings, nameof(channelCodeBox));
         hp = NewControl<Button>(readings, nameof(hp));
         hu = NewControl<Button>(readings, nameof(hu));
         hx = NewControl<Button>(readings, nameof(hx));
         mm = NewControl<Button>(readings, nameof(mm));
         for (int i = 0; i < labelGroup1.Length; i++)
         {
-            labelGroup1[i] = NewControl<Label>(readings, nameof(abn) + i);
-            labelGroup2[i] = NewControl<Label>(readings, nameof(abo) + i);
+            labelGroup1[i] = NewControl<Label>(readings, nameof(indicatorLabels) + i);
+            labelGroup2[i] = NewControl<Label>(readings, nameof(valueLabels) + i);
         }
         lblStatus = NewControl<Label>(readings, nameof(lblStatus));
         foreach (Button button in new[] { hp, hu, hx, mm })
         {
             button.Enabled = false;
         }
-        ic.SelectedIndexChanged += ChannelChosen;
+        channelChooser.SelectedIndexChanged += ChannelChosen;
 
         var commands = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true };
         NewCommand(commands, "Read", ReadReadings);
@@ -128,24 +129,24 @@ public sealed partial class MainForm
     /// <summary>
     /// The number of entries in the entry list.
     /// </summary>
-    private int bom()
+    private int EntryCount()
     {
-        return oe.Items.Count;
+        return entryList.Items.Count;
     }
 
     /// <summary>
     /// Clears the readings before a new calculation.
     /// </summary>
-    private void aes()
+    private void ClearReadings()
     {
-        hz.Text = string.Empty;
-        hv.Text = string.Empty;
+        firstReadingBox.Text = string.Empty;
+        secondReadingBox.Text = string.Empty;
     }
 
     /// <summary>
     /// Redraws the form with its new values.
     /// </summary>
-    private void aev()
+    private void RefreshView()
     {
         Refresh();
     }
@@ -153,7 +154,7 @@ public sealed partial class MainForm
     /// <summary>
     /// The selected index of a list.
     /// </summary>
-    private int acl(ComboBox list)
+    private int SelectedIndexOf(ComboBox list)
     {
         return list.SelectedIndex;
     }

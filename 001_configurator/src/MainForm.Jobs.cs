@@ -54,109 +54,108 @@ public sealed partial class MainForm
         new NumberedRowBuilder { owner = this, rowCount = configurator.global.CodeList.Count }.BuildNumberedRows();
         new RowLayoutWriter { OwnerForm = this, RowCount = 1 }.ResetHeaderRows();
         new TooltipRowWriter { OwnerForm = this, RowCount = 9 }.FillRowHeaders();
-        settingsTableRows = NamedRows<stagesettingstablerows>(jx);
-        NamedRows<dispparamssettingstablerows>(lo);
+        settingsTableRows = NamedRows<stagesettingstablerows>(stageSettingsGrid);
+        NamedRows<dispparamssettingstablerows>(dispParamsGrid);
         NamedRows<dispoptssettingstablerows>(dddispoptionssettings);
 
-        var pcw = new PrimaryCellWriter { Owner = this };
-        pcw.CaptureRowCount();
-        FillTable(pc, typeof(dpfsparamstablerows), 0, (row, value) =>
+        var dpfsParamsWriter = new PrimaryCellWriter { Owner = this };
+        dpfsParamsWriter.CaptureRowCount();
+        FillTable(dpfsParamsGrid, typeof(dpfsparamstablerows), 0, (row, value) =>
         {
-            pcw.RowIndex = row;
-            pcw.CellValue = value;
-            Write(value, pcw.WriteDoubleCell, pcw.WriteIntCell, pcw.WriteBoolCell);
+            dpfsParamsWriter.RowIndex = row;
+            dpfsParamsWriter.CellValue = value;
+            Write(value, dpfsParamsWriter.WriteDoubleCell, dpfsParamsWriter.WriteIntCell, dpfsParamsWriter.WriteBoolCell);
         });
-        var hnw = new ThirdGridValueWriter { Owner = this };
-        FillTable(hn, typeof(fsparamstablerows), 0, (row, value) =>
+        var fsParamsWriter = new ThirdGridValueWriter { Owner = this };
+        FillTable(fsParamsGrid, typeof(fsparamstablerows), 0, (row, value) =>
         {
-            hnw.ColumnIndex = row;
-            hnw.FirstValue = value as double? ?? 0;
-            hnw.SecondValue = value as int? ?? 0;
-            Write(value, hnw.WriteCellOne, hnw.WriteCellSix, null);
+            fsParamsWriter.RowIndex = row;
+            fsParamsWriter.FirstValue = value as double? ?? 0;
+            fsParamsWriter.SecondValue = value as int? ?? 0;
+            Write(value, fsParamsWriter.WriteCellOne, fsParamsWriter.WriteCellSix, null);
         });
-        var miw = new CellWriter { Owner = this };
-        miw.CaptureState();
-        FillTable(mi, typeof(platesettingstablerows), 0, (row, value) =>
+        var plateSettingsWriter = new CellWriter { Owner = this };
+        plateSettingsWriter.CaptureState();
+        FillTable(plateSettingsGrid, typeof(platesettingstablerows), 0, (row, value) =>
         {
-            miw.ColumnIndex = row;
-            miw.PendingValue = value;
-            Write(value, miw.WriteFirstCell, miw.WriteFourthCell, null);
+            plateSettingsWriter.RowIndex = row;
+            plateSettingsWriter.PendingValue = value;
+            Write(value, plateSettingsWriter.WriteFirstCell, plateSettingsWriter.WriteFourthCell, null);
         });
-        var qgw = new TertiaryNozzleWriter { Owner = this };
-        qgw.CaptureRowCount();
-        FillTable(qg, typeof(masksettablerows), 0, (row, value) =>
+        var maskSetWriter = new TertiaryNozzleWriter { Owner = this };
+        maskSetWriter.CaptureRowCount();
+        FillTable(maskSetGrid, typeof(masksettablerows), 0, (row, value) =>
         {
-            qgw.RowIndex = row;
-            qgw.CellValue = value;
-            Write(value, qgw.WriteDoubleCell, qgw.WriteNozzleCell, null);
+            maskSetWriter.RowIndex = row;
+            maskSetWriter.CellValue = value;
+            Write(value, maskSetWriter.WriteDoubleCell, maskSetWriter.WriteNozzleCell, null);
         });
-        var ozw = new SecondaryCellWriter { Owner = this };
-        ozw.CaptureRowCount();
-        FillTable(oz, typeof(nozparamstablerows), 0, (row, value) =>
+        var nozParamsWriter = new SecondaryCellWriter { Owner = this };
+        nozParamsWriter.CaptureRowCount();
+        FillTable(nozParamsGrid, typeof(nozparamstablerows), 0, (row, value) =>
         {
-            ozw.RowIndex = row;
-            ozw.CellValue = value;
-            Write(value, ozw.WriteDoubleCell, null, ozw.WriteBoolCell);
+            nozParamsWriter.RowIndex = row;
+            nozParamsWriter.CellValue = value;
+            Write(value, nozParamsWriter.WriteDoubleCell, null, nozParamsWriter.WriteBoolCell);
         });
-        // The indexers of these two writers take RowIndex as the column and ColumnIndex as the row.
-        var qnw = new QuaternaryCellWriter { Owner = this };
-        qnw.CaptureRowCount();
-        FillTable(qn, typeof(dropvoltablerows), 0, (row, value) =>
+        var dropVolWriter = new QuaternaryCellWriter { Owner = this };
+        dropVolWriter.CaptureRowCount();
+        FillTable(dropVolGrid, typeof(dropvoltablerows), 0, (row, value) =>
         {
-            qnw.ColumnIndex = row;
-            qnw.CellValue = value;
-            Write(value, qnw.WriteDoubleCell, null, null);
+            dropVolWriter.RowIndex = row;
+            dropVolWriter.CellValue = value;
+            Write(value, dropVolWriter.WriteDoubleCell, null, null);
         });
-        var lrw = new QuinaryCellWriter { Owner = this };
-        lrw.CaptureRowCount();
-        FillTable(lr, typeof(stagepostablerows), 0, (row, value) =>
+        var stagePosWriter = new QuinaryCellWriter { Owner = this };
+        stagePosWriter.CaptureRowCount();
+        FillTable(stagePosGrid, typeof(stagepostablerows), 0, (row, value) =>
         {
-            lrw.ColumnIndex = row;
-            lrw.CellValue = value;
-            Write(value, lrw.WriteDoubleCell, null, null);
+            stagePosWriter.RowIndex = row;
+            stagePosWriter.CellValue = value;
+            Write(value, stagePosWriter.WriteDoubleCell, null, null);
         });
-        var lyw = new FirstGridValueWriter { Owner = this };
-        lyw.CaptureItemCount();
-        FillTable(ly, typeof(dvpconstantstablerows), 0, (row, value) =>
+        var dvpConstantsWriter = new FirstGridValueWriter { Owner = this };
+        dvpConstantsWriter.CaptureItemCount();
+        FillTable(dvpConstantsGrid, typeof(dvpconstantstablerows), 0, (row, value) =>
         {
-            lyw.RowIndex = row;
-            lyw.Value = value;
-            Write(value, lyw.WriteFirstValue, null, null);
+            dvpConstantsWriter.RowIndex = row;
+            dvpConstantsWriter.Value = value;
+            Write(value, dvpConstantsWriter.WriteFirstValue, null, null);
         });
-        var ltw = new SecondGridValueWriter { Owner = this };
-        ltw.CaptureItemCount();
-        FillTable(lt, typeof(dvpfreqtablerows), 0, (row, value) =>
+        var dvpFreqWriter = new SecondGridValueWriter { Owner = this };
+        dvpFreqWriter.CaptureItemCount();
+        FillTable(dvpFreqGrid, typeof(dvpfreqtablerows), 0, (row, value) =>
         {
-            ltw.RowIndex = row;
-            ltw.Value = value;
-            Write(value, ltw.WriteFirstValue, null, null);
+            dvpFreqWriter.RowIndex = row;
+            dvpFreqWriter.Value = value;
+            Write(value, dvpFreqWriter.WriteFirstValue, null, null);
         });
-        FillTable(lt, typeof(dvpfreqtablerows), 1, (row, value) =>
+        FillTable(dvpFreqGrid, typeof(dvpfreqtablerows), 1, (row, value) =>
         {
-            ltw.RowIndex = row;
-            ltw.Value = value;
-            Write(value, ltw.WriteSecondValue, null, null);
+            dvpFreqWriter.RowIndex = row;
+            dvpFreqWriter.Value = value;
+            Write(value, dvpFreqWriter.WriteSecondValue, null, null);
         });
-        var low = new LoCellWriter { Owner = this };
-        FillTable(lo, typeof(dispparamssettingstablerows), 0, (row, value) =>
+        var dispParamsWriter = new LoCellWriter { Owner = this };
+        FillTable(dispParamsGrid, typeof(dispparamssettingstablerows), 0, (row, value) =>
         {
-            low.RowIndex = row;
-            low.CellValue = value;
-            Write(value, low.WriteDoubleCell, low.WriteIntCell, low.WriteBoolCell);
+            dispParamsWriter.RowIndex = row;
+            dispParamsWriter.CellValue = value;
+            Write(value, dispParamsWriter.WriteDoubleCell, dispParamsWriter.WriteIntCell, dispParamsWriter.WriteBoolCell);
         });
-        var ddw = new CellWriter { Owner = this };
+        var dispOptionsWriter = new CellWriter { Owner = this };
         FillTable(dddispoptionssettings, typeof(dispoptssettingstablerows), 0, (row, value) =>
         {
-            ddw.ColumnIndex = row;
-            ddw.PendingValue = value;
-            Write(value, null, ddw.WriteIntCell, ddw.WriteBoolCell);
+            dispOptionsWriter.RowIndex = row;
+            dispOptionsWriter.PendingValue = value;
+            Write(value, null, dispOptionsWriter.WriteIntCell, dispOptionsWriter.WriteBoolCell);
         });
-        var jxw = new GridRefresher { owner = this };
-        FillTable(jx, typeof(stagesettingstablerows), 0, (row, value) =>
+        var stageSettingsWriter = new GridRefresher { owner = this };
+        FillTable(stageSettingsGrid, typeof(stagesettingstablerows), 0, (row, value) =>
         {
-            jxw.rowIndex = row;
-            jxw.pendingValue = value;
-            Write(value, jxw.PushDoubleToCell1, jxw.PushIntToCell1, jxw.PushBoolToCell1);
+            stageSettingsWriter.rowIndex = row;
+            stageSettingsWriter.pendingValue = value;
+            Write(value, stageSettingsWriter.PushDoubleToCell1, stageSettingsWriter.PushIntToCell1, stageSettingsWriter.PushBoolToCell1);
         });
         RefreshStageCalibration();
         LoadChannelLists();
@@ -185,7 +184,7 @@ public sealed partial class MainForm
     {
         for (int row = 0; row < grid.Rows.Count; row++)
         {
-            object value = oj.nh(SettingsTableIds[rows] + 2 * row + slot, true);
+            object value = device.nh(SettingsTableIds[rows] + 2 * row + slot, true);
             if (value != null)
             {
                 write(row, value);
@@ -233,19 +232,19 @@ public sealed partial class MainForm
             new ItemAdder { owner = codes, itemNumber = code }.AddNumberItem();
         }
         codes.SelectFirstItem();
-        ic.Items.Clear();
-        ic.Items.AddRange(configurator.global.ResourceNames.ToArray());
+        channelChooser.Items.Clear();
+        channelChooser.Items.AddRange(configurator.global.ResourceNames.ToArray());
         var input = new InputFieldResetter { Owner = this };
         input.ClearInput();
         input.SelectFirstItem();
     }
 
     /// <summary>
-    /// The code of the channel chosen in ic goes into the input field.
+    /// The code of the channel chosen in channelChooser goes into the input field.
     /// </summary>
     private void ChannelChosen(object sender, EventArgs e)
     {
-        var input = new InputFieldResetter { Owner = this, SelectedIndex = ic.SelectedIndex };
+        var input = new InputFieldResetter { Owner = this, SelectedIndex = channelChooser.SelectedIndex };
         if (input.SelectedIndex >= 0)
         {
             input.Number = configurator.global.CodeList[input.SelectedIndex];
@@ -259,9 +258,9 @@ public sealed partial class MainForm
     /// </summary>
     private void ReadReadings(object sender, EventArgs e)
     {
-        object count = oj.nh(ReadingsId, true);
-        double?[] values = { oj.nh(ReadingsId + 2, true) as double?, oj.nh(ReadingsId + 4, true) as double?, oj.nh(ReadingsId + 6, true) as double? };
-        object stored = oj.nh(ReadingsId + 8, true);
+        object count = device.nh(ReadingsId, true);
+        double?[] values = { device.nh(ReadingsId + 2, true) as double?, device.nh(ReadingsId + 4, true) as double?, device.nh(ReadingsId + 6, true) as double? };
+        object stored = device.nh(ReadingsId + 8, true);
         var reading = new ReadingTextUpdater
         {
             Owner = this,
@@ -296,7 +295,7 @@ public sealed partial class MainForm
         status.RefreshView();
         var labels = new LabelTextUpdater { Owner = this, Values = values.Select(v => v ?? 0).ToArray() };
         var painter = new IndicatorLabelPainter { Owner = this };
-        for (int i = 0; i < abn.Length; i++)
+        for (int i = 0; i < indicatorLabels.Length; i++)
         {
             painter.LabelIndex = i;
             painter.ShowLabelOne();
@@ -320,20 +319,20 @@ public sealed partial class MainForm
     /// </summary>
     private void CheckBlocks(object sender, EventArgs e)
     {
-        new GridColumnClearer { grid = ok }.ClearColumnTwo();
+        new GridColumnClearer { grid = blockCheckGrid }.ClearColumnTwo();
         bool failed = false;
-        for (int row = 0; row < ok.Rows.Count; row++)
+        for (int row = 0; row < blockCheckGrid.Rows.Count; row++)
         {
-            if (oj.nh(BlockCheckId + 2 * row, true) is int status)
+            if (device.nh(BlockCheckId + 2 * row, true) is int status)
             {
-                new RowStatusPainter { grid = ok, rowIndex = row, statusCode = status }.ApplyStatusColor();
+                new RowStatusPainter { grid = blockCheckGrid, rowIndex = row, statusCode = status }.ApplyStatusColor();
                 failed |= status == (int)BlockCheckProgress.Failed;
             }
         }
         if (failed)
         {
             configurator.global.ShowMessage(StringTable.akg(612239759));
-            configurator.global.ShowOverlay(ok.PointToScreen(Point.Empty), 3000, 1);
+            configurator.global.ShowOverlay(blockCheckGrid.PointToScreen(Point.Empty), 3000, 1);
         }
         else
         {
@@ -352,21 +351,21 @@ public sealed partial class MainForm
     /// </summary>
     private void EnterText(object sender, EventArgs e)
     {
-        deviceSettings.ShowDialog(this);
-        new StatusWriter { OwnerForm = this, IsSuccess = deviceSettings.GetEnteredText().Length > 0 }.ApplyStatus();
+        textEntryDialog.ShowDialog(this);
+        new StatusWriter { OwnerForm = this, IsSuccess = textEntryDialog.GetEnteredText().Length > 0 }.ApplyStatus();
     }
 
     private void EnterBytes(object sender, EventArgs e)
     {
-        captureSettings = new ByteEntryForm();
-        bool entered = captureSettings.ShowDialog(this) == DialogResult.OK;
-        new StatusWriter { OwnerForm = this, IsSuccess = entered && captureSettings.GetEnteredBytes().Length > 0 }.ApplyStatus();
+        passwordDialog = new ByteEntryForm();
+        bool entered = passwordDialog.ShowDialog(this) == DialogResult.OK;
+        new StatusWriter { OwnerForm = this, IsSuccess = entered && passwordDialog.GetEnteredBytes().Length > 0 }.ApplyStatus();
     }
 
     private void ChooseOutputFile(object sender, EventArgs e)
     {
-        captureState = new OutputFileForm();
-        bool chosen = captureState.ShowDialog(this) == DialogResult.OK;
-        new StatusWriter { OwnerForm = this, IsSuccess = chosen && captureState.FileName.Length > 0 }.ApplyStatus();
+        outputFileDialog = new OutputFileForm();
+        bool chosen = outputFileDialog.ShowDialog(this) == DialogResult.OK;
+        new StatusWriter { OwnerForm = this, IsSuccess = chosen && outputFileDialog.FileName.Length > 0 }.ApplyStatus();
     }
 }

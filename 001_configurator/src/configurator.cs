@@ -11,18 +11,18 @@ using System.Windows.Forms;
 public sealed partial class MainForm : Form {
   private sealed partial class CellWriter {
     /// <summary>
-    /// Each writer targets row 0 of the column at ColumnIndex. The unboxing cast throws
+    /// Each writer targets column 0 of the row at RowIndex. The unboxing cast throws
     /// InvalidCastException unless PendingValue holds exactly a bool. A null value throws as well.
     /// </summary>
     internal void WriteBoolCell() {
-      DataGridViewCell thisCell = Owner.dddispoptionssettings[0, ColumnIndex];
+      DataGridViewCell thisCell = Owner.dddispoptionssettings[0, RowIndex];
       bool val = (bool)PendingValue;
       thisCell.Value = val.ToString();
     }//end WriteBoolCell
 
     internal void WriteRatioCell() {
       DataGridView grid = Owner.dddispoptionssettings;
-      DataGridViewCell thisCell = grid[0, ColumnIndex];
+      DataGridViewCell thisCell = grid[0, RowIndex];
       // The cell shows First, then the separator string, then RatioB, as one string.
       thisCell.Value = First.ToString() + StringTable.Get(612244011) + RatioB.ToString();
     }//end WriteRatioCell
@@ -32,19 +32,19 @@ public sealed partial class MainForm : Form {
     /// and null throws too.
     /// </summary>
     internal void WriteIntCell() {
-      DataGridViewCell thisCell = Owner.dddispoptionssettings[0, ColumnIndex];
+      DataGridViewCell thisCell = Owner.dddispoptionssettings[0, RowIndex];
       int val = (int)PendingValue;
       thisCell.Value = val.ToString();
     }//end WriteIntCell
 
     internal void WriteCountCell() {
-      DataGridViewCell thisCell = Owner.dddispoptionssettings[0, ColumnIndex];
+      DataGridViewCell thisCell = Owner.dddispoptionssettings[0, RowIndex];
       int val = (int)PendingValue;
       thisCell.Value = val.ToString();
     }//end WriteCountCell
 
     internal void WriteFlagIntCell() {
-      DataGridViewCell thisCell = Owner.dddispoptionssettings[0, ColumnIndex];
+      DataGridViewCell thisCell = Owner.dddispoptionssettings[0, RowIndex];
       int val = (int)PendingValue;
       thisCell.Value = val.ToString();
     }//end WriteFlagIntCell
@@ -451,7 +451,7 @@ public sealed partial class OutputFileForm : Form {
 }//end OutputFileForm
 
 public sealed partial class ByteEntryForm : Form {
-  private byte[] stdin;
+  private byte[] enteredBytes;
   private byte stkey;
 
   private System.ComponentModel.IContainer components;
@@ -460,19 +460,19 @@ public sealed partial class ByteEntryForm : Form {
   #pragma warning disable 649
   private TextBox tbPassword;
   private Label label1;
-  private Button pbPassCancel;
-  private Button btnPassReset;
+  private Button btnCancel;
+  private Button btnOk;
   #pragma warning restore 169
   #pragma warning restore 649
 
   /// <summary>
-  /// The culture is applied before the controls are built. stdin starts as an empty array rather
-  /// than null.
+  /// The culture is applied before the controls are built. enteredBytes starts as an empty array
+  /// rather than null.
   /// </summary>
   public ByteEntryForm() {
     configurator.@global.ApplyCulture();
     InitializeComponent();
-    stdin = new byte[0];
+    enteredBytes = new byte[0];
     stkey = 0;
   }//end ByteEntryForm
 
@@ -488,11 +488,11 @@ public sealed partial class ByteEntryForm : Form {
 public sealed class TextEntryDialog : Form {
   private System.ComponentModel.IContainer components;
   private Button btnCancel;
-  private TextBox TextBox6;
+  private TextBox tbText;
   private Button btnOk;
   private Label label1;
 
-  private String mstPassResetResult = string.Empty;
+  private String enteredText = string.Empty;
 
   /// <summary>
   /// The culture is applied before InitializeComponent, so it is already in effect when the
@@ -510,25 +510,25 @@ public sealed class TextEntryDialog : Form {
   /// copying the box's text.
   /// </summary>
   public String GetEnteredText() {
-    return mstPassResetResult;
+    return enteredText;
   }//end GetEnteredText
 
   /// <summary>
-  /// This is also wired to Load, so each showing starts with an empty box and an empty result.
+  /// This is wired to Load, so each showing starts with an empty box and an empty result.
   /// </summary>
-  private void Reset_Click(object sender, EventArgs e) {
-    mstPassResetResult = String.Empty;
-    TextBox6.Text = String.Empty;
-  }//end Reset_Click
+  private void ClearEntry(object sender, EventArgs e) {
+    enteredText = String.Empty;
+    tbText.Text = String.Empty;
+  }//end ClearEntry
 
   /// <summary>
   /// The text is captured before Close, so it is still available from GetEnteredText after the
   /// dialog is dismissed.
   /// </summary>
-  private void GetPassResetValue(object sender, EventArgs e) {
-    mstPassResetResult = TextBox6.Text;
+  private void AcceptText(object sender, EventArgs e) {
+    enteredText = tbText.Text;
     Close();
-  }//end GetPassResetValue
+  }//end AcceptText
 
   protected override void Dispose(bool disposing) {
     if (disposing && (components != null)) {
@@ -539,7 +539,7 @@ public sealed class TextEntryDialog : Form {
 
   private void InitializeComponent() {
     btnCancel = new Button();
-    TextBox6 = new TextBox();
+    tbText = new TextBox();
     btnOk = new Button();
     label1 = new Label();
     SuspendLayout();
@@ -554,12 +554,12 @@ public sealed class TextEntryDialog : Form {
     btnCancel.Text = StringTable.Get(612284039);
     btnCancel.UseVisualStyleBackColor = true;
     //
-    // TextBox6
+    // tbText
     //
-    TextBox6.Location = new Point(104, 16);
-    TextBox6.Name = StringTable.Get(612284080);
-    TextBox6.Size = new Size(136, 20);
-    TextBox6.TabIndex = 1;
+    tbText.Location = new Point(104, 16);
+    tbText.Name = StringTable.Get(612284080);
+    tbText.Size = new Size(136, 20);
+    tbText.TabIndex = 1;
     //
     // btnOk
     //
@@ -569,7 +569,7 @@ public sealed class TextEntryDialog : Form {
     btnOk.TabIndex = 2;
     btnOk.Text = StringTable.Get(612284140);
     btnOk.UseVisualStyleBackColor = true;
-    btnOk.Click += new EventHandler(GetPassResetValue);
+    btnOk.Click += new EventHandler(AcceptText);
     //
     // label1
     //
@@ -588,7 +588,7 @@ public sealed class TextEntryDialog : Form {
     ClientSize = new Size(258, 86);
     Controls.Add(label1);
     Controls.Add(btnOk);
-    Controls.Add(TextBox6);
+    Controls.Add(tbText);
     Controls.Add(btnCancel);
     FormBorderStyle = FormBorderStyle.FixedDialog;
     MaximizeBox = false;
@@ -597,7 +597,7 @@ public sealed class TextEntryDialog : Form {
     ShowInTaskbar = false;
     StartPosition = FormStartPosition.CenterParent;
     Text = StringTable.Get(612284029);
-    Load += new EventHandler(Reset_Click);
+    Load += new EventHandler(ClearEntry);
     ResumeLayout(false);
     PerformLayout();
   }//end InitializeComponent
@@ -607,21 +607,21 @@ public sealed class TextEntryDialog : Form {
 public sealed class HardwareStatusForm : Form {
   private System.ComponentModel.IContainer components;
   private Label lblStageReady;
-  private System.Timers.Timer tmrVPOpen;
+  private System.Timers.Timer tmrStagePoll;
   private System.ComponentModel.BackgroundWorker worker = new System.ComponentModel.BackgroundWorker();
 
   public HardwareStatusForm() {
     InitializeComponent();
-    worker.DoWork += new DoWorkEventHandler(OpenVPOpenPort);
-    worker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(OpenVPClosePort);
+    worker.DoWork += new DoWorkEventHandler(QueryStageLimit);
+    worker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(ShowStageState);
   }//end HardwareStatusForm
 
   private void Stage_Load(object sender, System.EventArgs e) {
     // Hw.Open reports success as either 0 or 1000. Any other value leaves the timer stopped, so
     // the label shows the error state and never polls.
-    int num = configurator.@global.ActiveProfileValue.Hw.Open(false);
-    if ((num == 1000) || (num == 0)) {
-      tmrVPOpen.Start();
+    int result = configurator.@global.ActiveProfileValue.Hw.Open(false);
+    if ((result == (int)HPD.DeviceErrorCodes.DEVICE_OK) || (result == (int)HPD.DeviceErrorCodes.HW_OK)) {
+      tmrStagePoll.Start();
     } else {
       lblStageReady.BackColor = System.Drawing.Color.Red;
       lblStageReady.Text = "Stage Error";
@@ -632,28 +632,28 @@ public sealed class HardwareStatusForm : Form {
   /// The timer is stopped before the hardware is closed, so no later tick starts a stage query on a
   /// closed connection.
   /// </summary>
-  private void OpenVPree(object sender, FormClosingEventArgs e) {
-    tmrVPOpen.Stop();
+  private void CloseHardware(object sender, FormClosingEventArgs e) {
+    tmrStagePoll.Stop();
     configurator.@global.ActiveProfileValue.Hw.Close();
-  }//EndOpenVPree
+  }//end CloseHardware
 
   /// <summary>
   /// Ticks arrive every 200 ms. The IsBusy check skips a tick while the previous query is still
   /// running, because RunWorkerAsync on a busy worker throws InvalidOperationException.
   /// </summary>
-  private void OpenVPClosePort(object sender, System.Timers.ElapsedEventArgs e) {
+  private void PollStage(object sender, System.Timers.ElapsedEventArgs e) {
     if (!worker.IsBusy)  {
-      worker.RunWorkerAsync();} }//end OpenVPClosePort
+      worker.RunWorkerAsync();} }//end PollStage
 
   /// <summary>
   /// This runs on a worker thread and only sets e.Result. The label is updated in the completed
   /// handler on the UI thread. Results: 1 means at limit, 0 means not at limit, -1 means the query
   /// itself returned nonzero.
   /// </summary>
-  private void OpenVPOpenPort(object sender, DoWorkEventArgs e) {
+  private void QueryStageLimit(object sender, DoWorkEventArgs e) {
     System.Boolean isAtLimit = true;
     // isAtLimit is read only when the call returns 0. Its initial true value is never shown.
-    if (configurator.@global.ActiveProfileValue.Hw.Stage.IsAtLimitPlus(2, out isAtLimit) == 0) {
+    if (configurator.@global.ActiveProfileValue.Hw.Stage.IsAtLimitPlus(2, out isAtLimit) == (int)HPD.DeviceErrorCodes.HW_OK) {
       if (isAtLimit) {
         e.Result = 1;
       } else {
@@ -662,13 +662,13 @@ public sealed class HardwareStatusForm : Form {
     } else {
       e.Result = -1;// an error occurred
     }//end if
-  }//EndOpenPortOpenVP
+  }//end QueryStageLimit
 
   /// <summary>
   /// The cast assumes DoWork always sets an int. If DoWork threw, reading e.Result rethrows that
-  /// exception here. The 1/0/-1 codes must stay in step with OpenVPOpenPort.
+  /// exception here. The 1/0/-1 codes must stay in step with QueryStageLimit.
   /// </summary>
-  private void OpenVPClosePort(object sender, RunWorkerCompletedEventArgs e) {
+  private void ShowStageState(object sender, RunWorkerCompletedEventArgs e) {
     int result = (int)e.Result;
     if (result == 1)    {
       lblStageReady.BackColor = System.Drawing.SystemColors.Control;
@@ -680,7 +680,7 @@ public sealed class HardwareStatusForm : Form {
       lblStageReady.BackColor = System.Drawing.Color.Red;
       lblStageReady.Text = "Stage Error";
     }//end if result
-  }//end ClosePortOpenVP
+  }//end ShowStageState
 
   protected override void Dispose(bool disposing) {
     if (disposing && (components != null)) {
@@ -691,8 +691,8 @@ public sealed class HardwareStatusForm : Form {
 
   private void InitializeComponent() {
     lblStageReady = new Label();
-    tmrVPOpen = new System.Timers.Timer();
-    ((ISupportInitialize)tmrVPOpen).BeginInit();
+    tmrStagePoll = new System.Timers.Timer();
+    ((ISupportInitialize)tmrStagePoll).BeginInit();
     SuspendLayout();
     //
     // lblStageReady
@@ -705,11 +705,11 @@ public sealed class HardwareStatusForm : Form {
     lblStageReady.Text = "Stage Ready";
     lblStageReady.TextAlign = ContentAlignment.MiddleCenter;
     //
-    // tmrVPOpen
+    // tmrStagePoll
     //
-    tmrVPOpen.Interval = 200d;
-    tmrVPOpen.SynchronizingObject = this;
-    tmrVPOpen.Elapsed += new ElapsedEventHandler(OpenVPClosePort);
+    tmrStagePoll.Interval = 200d;
+    tmrStagePoll.SynchronizingObject = this;
+    tmrStagePoll.Elapsed += new ElapsedEventHandler(PollStage);
     //
     // HardwareStatusForm
     //
@@ -724,9 +724,9 @@ public sealed class HardwareStatusForm : Form {
     ShowInTaskbar = false;
     StartPosition = FormStartPosition.CenterParent;
     Text = StringTable.Get(612280738);
-    FormClosing += new FormClosingEventHandler(OpenVPree);
+    FormClosing += new FormClosingEventHandler(CloseHardware);
     Load += new EventHandler(Stage_Load);
-    ((ISupportInitialize)tmrVPOpen).EndInit();
+    ((ISupportInitialize)tmrStagePoll).EndInit();
     ResumeLayout(false);
   }//end InitializeComponent
 
