@@ -10,6 +10,7 @@ internal static class LaunchHost
     [STAThread]
     private static int Main(string[] args)
     {
+        Display.StartGdiPlusFirst();
         HPD.Common.SetTierForTest(HPD.Common.Tier.Tier2);
         using (var form = new MainForm())
         {

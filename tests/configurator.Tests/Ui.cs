@@ -18,19 +18,35 @@ internal static class Ui
     static Ui()
     {
         // The thread touches no static of this class: it would wait for this initialiser to end.
+        Display.StartGdiPlusFirst();
         var ready = new ManualResetEvent(false);
         Form created = null;
+        Exception failure = null;
         var thread = new Thread(() =>
         {
-            created = new Form();
-            IntPtr handle = created.Handle;
+            try
+            {
+                created = new Form();
+                IntPtr handle = created.Handle;
+            }
+            catch (Exception e)
+            {
+                failure = e;
+            }
             ready.Set();
-            Application.Run();
+            if (failure == null)
+            {
+                Application.Run();
+            }
         });
         thread.SetApartmentState(ApartmentState.STA);
         thread.IsBackground = true;
         thread.Start();
         ready.WaitOne();
+        if (failure != null)
+        {
+            throw new InvalidOperationException("The UI thread could not start", failure);
+        }
         host = created;
     }
 
@@ -110,5 +126,20 @@ internal static class Ui
             }
             Click(control, command);
         }
+    }
+}
+
+/// <summary>
+/// Test helper: libgdiplus opens and closes a display connection when it starts, and Xvfb now and
+/// then refuses a connection made right after another one closes; Windows Forms keeps such a refusal
+/// for the life of the process. So GDI+ is started first, and its connection has closed before Windows
+/// Forms connects.
+/// </summary>
+internal static class Display
+{
+    public static void StartGdiPlusFirst()
+    {
+        new System.Drawing.Bitmap(1, 1).Dispose();
+        Thread.Sleep(200);
     }
 }
