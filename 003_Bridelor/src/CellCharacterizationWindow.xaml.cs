@@ -933,11 +933,11 @@ namespace Bridelor
         }
         private static bool RetryError(string message)
         {
-            // The box offers only OK and sets its title to "Cell Size".
+            // OK sends the split again; Cancel ends the dispense.
             MessageBoxResult result = MessageBox.Show(message + " has occurred.  " +
                 "'CANCEL' wizard to end activity.", "Cell Size",
-                MessageBoxButton.OK, MessageBoxImage.Hand);
-            if (result == MessageBoxResult.Yes)
+                MessageBoxButton.OKCancel, MessageBoxImage.Hand);
+            if (result == MessageBoxResult.Cancel)
                 return true;
             return false;
         }
