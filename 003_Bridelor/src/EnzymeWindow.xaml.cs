@@ -495,11 +495,11 @@ namespace Bridelor
 				switch (count)
 				{
 					case 0:
-						dimension = RowColReversed ? FluidFixedOrTitrate.GridDimensions.Rows : FluidFixedOrTitrate.GridDimensions.Columns;
+						dimension = RowColReversed ? FluidFixedOrTitrate.GridDimensions.Columns : FluidFixedOrTitrate.GridDimensions.Rows;
 						count++;
 						break;
 					case 1:
-						dimension = RowColReversed ? FluidFixedOrTitrate.GridDimensions.Columns : FluidFixedOrTitrate.GridDimensions.Rows;
+						dimension = RowColReversed ? FluidFixedOrTitrate.GridDimensions.Rows : FluidFixedOrTitrate.GridDimensions.Columns;
 						count++;
 						break;
 				}

@@ -17,8 +17,8 @@ namespace Bridelor
             EventManager.RegisterRoutedEvent("DimensionChanged", RoutingStrategy.Bubble, typeof(RoutedEventHandler), typeof(FluidFixedOrTitrate));
 
         /// <summary>
-        /// Raised when the user flips the dimension of a titrated fluid. GridDimension still holds
-        /// the one shown; the window answers by assigning the flipped dimensions.
+        /// Raised when the user flips the dimension of a titrated fluid. GridDimension already holds
+        /// the one picked; the window answers by assigning both dimensions from it.
         /// </summary>
         public event RoutedEventHandler DimensionChanged
         {
@@ -71,6 +71,7 @@ namespace Bridelor
         {
             // Handled, so the click does not also reach the page's CheckBox.Click handler
             e.Handled = true;
+            GridDimension = GridDimension == GridDimensions.Rows ? GridDimensions.Columns : GridDimensions.Rows;
             RaiseEvent(new RoutedEventArgs(DimensionChangedEvent, this));
         }
     }
