@@ -586,8 +586,8 @@ namespace Bridelor
 					// Titrated fluids index the titration panels and fixed fluids index the fixed
 					// panels, each by its own TitratedOrFixedIdx. The ranges are 0–1 and 0–3
 					// respectively.
-					if (fp.IsTitrated) TitrationWizardPanels[fp.TitratedOrFixedIdx].SetLimitParams(TotalFixedVolume, DMSOLimit);
-					else FixedWizardPanels[fp.TitratedOrFixedIdx].SetLimitParams(TotalFixedVolume, DMSOLimit);
+					if (fp.IsTitrated) TitrationWizardPanels[fp.TitratedOrFixedIdx].SetLimitParams(TotalFixedVolume, DMSOLimitPerTitration);
+					else FixedWizardPanels[fp.TitratedOrFixedIdx].SetLimitParams(TotalFixedVolume, DMSOLimitPerTitration);
 				}
 			}
 		}
