@@ -867,12 +867,13 @@ namespace Bridelor
 				FluidPlus fp = GetTitratedOrFixed(Idx, false);
 				fft.Message = TypeString(fp.Type, MultiInhibitor);
 				fft.Fluid = fp.Fluid;
-				double inhibitorMinDispense = 0, inhibitorMaxDispense = 0;
+				double inhibitorMinDispense = -1, inhibitorMaxDispense = -1;
 				if (fp.Type == EnzTypes.Inhibitor)
 				{
 					inhibitorMinDispense = this.InhibitorMinDispense;
 					inhibitorMaxDispense = this.InhibitorMaxDispense;
 				}
+				fft.ValuePanel.SetMinAndMaxDispense(inhibitorMinDispense, inhibitorMaxDispense);
 				// For Multi-Titrations Inhibitor Fluids are combined
 				fft.HideFluid = (fp.Type == EnzTypes.Inhibitor && this.MultiInhibitor);
 				fft.Visibility = Visibility.Visible;
