@@ -971,7 +971,7 @@ namespace Bridelor
 			// Add in non-titrated fluids
 			for (int idx = 0; idx < AllSelectedFluids.Count; idx++)
 			{
-				if (AllSelectedFluids[idx].IsFixed)
+				if (AllSelectedFluids[idx].IsFixed && AllSelectedFluids[idx].TitratedOrFixedIdx >= 0)
 				{
 					List<IDAndValue> fixedVal = _GetIDVList(idx, InhibitorIdx);
 					// A fixed fluid contributes only its first value.
