@@ -9,8 +9,8 @@ namespace Bridelor {
 		#region Properties
 
 		/// <summary>
-		/// Filled once by the constructor; nothing raises change notifications, so the bindings
-		/// read these values only as they stand at first binding.
+		/// Filled once by the constructor before it sets the data context; nothing raises change
+		/// notifications, so the bindings read these values only as they stand at first binding.
 		/// </summary>
 		public int Index { get; set; }
 		public RawFluid SrcFluid { get; set; }
@@ -50,8 +50,6 @@ namespace Bridelor {
 
 			InitializeComponent();
 
-			LayoutRoot.DataContext = this;
-
 			this.Index = Index;
 			this.SrcFluid = SrcFluid;
 			this.SrcName = SrcName;
@@ -60,6 +58,8 @@ namespace Bridelor {
 			// Seeding LastFluid with the initial choice stops the binding's first push of
 			// SelectedFluid from being reported as a user change.
 			SelectedFluid = LastFluid = SelectedDest;
+
+			LayoutRoot.DataContext = this;
 		}
 
 		#endregion Constructor / Initialization code
