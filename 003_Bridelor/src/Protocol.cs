@@ -2372,7 +2372,14 @@ namespace Bridelor
 				xmlDoc.Save(NewProtocol.FilePath);
 
 				if (saveProtocol)
+					{
+					// The reparse reads every section again, so what the first parse added goes.
+					NewProtocol.PlateList.Clear();
+					NewProtocol.BackfillGroups.Clear();
+					NewProtocol.Revisions.Clear();
+					NewProtocol.MetaData.Clear();
 					OpenProtocol_work(NewProtocol, NewProtocol.FilePath, false);
+					}
 				}
 			catch (Exception ex)
 				{
